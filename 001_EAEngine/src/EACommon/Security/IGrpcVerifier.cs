@@ -1,0 +1,7 @@
+namespace EACommon.Security
+{
+    public interface IGrpcVerifier
+    {
+        void Verify(string pipeName);
+    }
+}

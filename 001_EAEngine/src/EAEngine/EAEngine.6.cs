@@ -1,0 +1,6 @@
+namespace EAEngine
+{
+    internal partial class EAEngine
+    {
+    }
+}

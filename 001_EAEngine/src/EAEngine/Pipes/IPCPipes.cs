@@ -1,0 +1,347 @@
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace EAEngine.Pipes
+{
+    public class IPCPipes : MarshalByRefObject, IIPCPipes, IDisposable
+    {
+        private const string READER_NAME = "MBEA2_W";
+        private const string WRITER_NAME = "MBEA2_R";
+
+        static readonly ILog log = LogManager.GetLogger("IPCPipes");
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool GetNamedPipeClientProcessId(IntPtr Pipe, out ulong ClientProcessId);
+
+        readonly CancellationToken cancelToken;
+        bool isDisposed = false;
+
+
+
+        Func<ulong, bool> onClientConnected = null;
+        Action<String, ulong> onMessageReceived = null;
+
+        NamedPipeServerStream rootWriterStream;
+        Dictionary<ulong, NamedPipeServerStream> clientWriteStreams;
+        Dictionary<ulong, NamedPipeServerStream> clientReadStreams;
+        private bool canGetPipePid;
+        private ulong legacyPipeCounter;
+
+        public IPCPipes(CancellationToken cancelToken)
+        {
+            this.cancelToken = cancelToken;
+            clientWriteStreams = new Dictionary<ulong, NamedPipeServerStream>();
+            clientReadStreams = new Dictionary<ulong, NamedPipeServerStream>();
+            Version winSvr2008 = new Version(6, 0, 0, 0);
+            this.canGetPipePid = Environment.OSVersion.Version.CompareTo(winSvr2008) >= 0;
+        }
+
+        public Func<ulong, bool> OnValidateClient { get => onClientConnected; set => onClientConnected = value; }
+        public Action<String, ulong> OnMessageReceived { get => onMessageReceived; set => onMessageReceived = value; }
+        public Action<ulong> OnClientDisconnected { get; set; }
+
+        public async Task Start()
+        {
+            while (!cancelToken.IsCancellationRequested)
+            {
+                rootWriterStream = CreateServerStream(isReader: false);
+                NamedPipeServerStream clientWriterStream = null;
+                try
+                {
+                    var s = await WaitForConnection(rootWriterStream, cancelToken);
+                    if (!s)
+                    {
+                        continue;
+                    }
+                    ulong processId = 0;
+                    if (rootWriterStream.IsConnected)
+                    {
+                        if (this.canGetPipePid)
+                        {
+                             processId = getNamedPipeClientProcID(rootWriterStream);
+                            log.Debug($"Client connected PID:{processId}");
+
+                            if (onClientConnected == null)
+                            {
+                                log.Warn("Could not validate client connection (OnClientConnected is null)");
+                                continue;
+                            }
+
+                            if (!onClientConnected(processId))
+                            {
+                                rootWriterStream.Dispose();
+                                continue;
+                            }
+                        }
+                        else
+                        {
+                            processId = ++this.legacyPipeCounter;
+                            log.Debug($"Client connected assigned id = {processId}");
+                        }
+                    }
+                    else
+                    {
+                        rootWriterStream.Dispose();
+                        continue;
+                    }
+
+                    String commandLine = null;
+
+                    do
+                    {
+                        var clientReaderStream = CreateServerStream(isReader: true);
+
+                        if (clientReadStreams.ContainsKey(processId))
+                        {
+                            clientReadStreams.Remove(processId);
+                        }
+
+                        clientReadStreams.Add(processId, clientReaderStream);
+
+                        StartClientServerPipeListening(clientReaderStream, processId);
+
+                        clientWriterStream = rootWriterStream;
+
+                        if (clientWriteStreams.ContainsKey(processId))
+                        {
+                            clientWriteStreams.Remove(processId);
+                        }
+
+                        clientWriteStreams.Add(processId, clientWriterStream);
+
+                    } while (!cancelToken.IsCancellationRequested && !String.IsNullOrEmpty(commandLine));
+
+                }
+                catch (Exception e)
+                {
+                    log.Info("Client pipe error", e);
+                    rootWriterStream.Dispose();
+                    rootWriterStream = CreateServerStream(isReader: false);
+                    if (clientWriterStream != null)
+                    {
+                        clientWriterStream.Dispose();
+                    }
+                }
+
+                clientWriterStream = null;
+            }
+        }
+
+        public void Stop()
+        {
+        }
+
+        public async Task SendToAll(String json)
+        {
+            foreach (var stream in clientWriteStreams.Values)
+            {
+                try
+                {
+                    await Send(stream, json);
+                }
+                catch (Exception e)
+                {
+                    log.Info("Error sending to client pipe", e);
+                }
+            }
+        }
+
+        public async Task Send(ulong id, String json)
+        {
+            if (!clientWriteStreams.ContainsKey(id))
+            {
+                return;
+            }
+
+            await Send(clientWriteStreams[id], json);
+        }
+
+        #region IDisposable
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (isDisposed) return;
+
+            rootWriterStream.Dispose();
+
+            foreach (var stream in clientWriteStreams.Values)
+            {
+                stream.Dispose();
+            }
+
+            foreach (var stream in clientReadStreams.Values)
+            {
+                stream.Dispose();
+            }
+
+            isDisposed = true;
+        }
+
+        protected ulong getNamedPipeClientProcID(NamedPipeServerStream pipeServer)
+        {
+            var handle = pipeServer.SafePipeHandle.DangerousGetHandle();
+
+            ulong procID;
+
+            if (GetNamedPipeClientProcessId(handle, out procID))
+            {
+                return procID;
+            }
+
+            return 0;
+        }
+
+        #endregion
+
+        private async Task Send(NamedPipeServerStream stream, String message)
+        {
+            using (var writer = new StreamWriter(stream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true), 32768, leaveOpen: true))
+            {
+                await writer.WriteLineAsync(message);
+                await writer.FlushAsync();
+            }
+        }
+
+        private Task StartClientServerPipeListening(NamedPipeServerStream serverStream, ulong clientPid)
+        {
+            return Task.Factory.StartNew(async () =>
+            {
+                try
+                {
+                    var s = await WaitForConnection(serverStream, cancelToken, 30000);
+
+                    if (s && this.canGetPipePid)
+                    {
+                        var readerPid = getNamedPipeClientProcID(serverStream);
+                        if (readerPid != clientPid)
+                        {
+                            log.Warn($"Reader pipe client PID:{readerPid} does not match validated client PID:{clientPid}");
+                            s = false;
+                        }
+                    }
+
+                    if (s)
+                    {
+                        String commandLine = null;
+
+                        do
+                        {
+                            commandLine = await WaitForMessages(serverStream);
+
+                            if (!String.IsNullOrEmpty(commandLine))
+                            {
+                                onMessageReceived?.Invoke(commandLine, clientPid);
+                            }
+
+                        } while (!cancelToken.IsCancellationRequested && !String.IsNullOrEmpty(commandLine));
+                    }
+                }
+                catch (Exception e)
+                {
+                    log.Info("Client pipe error", e);
+                }
+                finally
+                {
+                    serverStream.Dispose();
+                    clientReadStreams.Remove(clientPid);
+
+                    if (clientWriteStreams.ContainsKey(clientPid))
+                    {
+                        clientWriteStreams[clientPid].Dispose();
+                        clientWriteStreams.Remove(clientPid);
+                    }
+
+                    OnClientDisconnected?.Invoke(clientPid);
+                    log.Debug($"Client disconnected {clientPid}");
+                }
+            }, cancelToken);
+
+        }
+
+        private Task<bool> WaitForConnection(NamedPipeServerStream serverStream, CancellationToken cancelToken, int waitTimeout = -1)
+        {
+            IAsyncResult ar = serverStream.BeginWaitForConnection(null, null);
+
+            var handles = new List<WaitHandle>() { ar.AsyncWaitHandle, cancelToken.WaitHandle };
+
+            return Task.Factory.StartNew(() =>
+            {
+                var opResult = WaitHandle.WaitAny(handles.ToArray(), waitTimeout);
+
+                if (opResult == 0)
+                {
+                    serverStream.EndWaitForConnection(ar);
+                    return true;
+                }
+
+                return false;
+                });
+        }
+
+
+        private async Task<String> WaitForMessages(NamedPipeServerStream stream)
+        {
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true, 1024, true))
+            {
+                try
+                {
+                    String json = await reader.ReadLineAsync();
+                    return json;
+                }
+                catch (Exception e)
+                {
+                    log.Debug($"Could not read messages from pipe {stream}", e);
+                    return null;
+                }
+            }
+        }
+
+        private NamedPipeServerStream CreateServerStream(bool isReader)
+        {
+            string pipeName = isReader ? READER_NAME : WRITER_NAME;
+            var sec = new PipeSecurity();
+            var allUserSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            var buildinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            var owner = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
+            var localSys = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+
+            sec.AddAccessRule(new PipeAccessRule(allUserSid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            sec.AddAccessRule(new PipeAccessRule(buildinUsers,
+                    PipeAccessRights.ReadData | PipeAccessRights.WriteData |
+                    PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes |
+                    PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes |
+                    PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions,
+                    AccessControlType.Allow));
+            sec.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.FullControl, AccessControlType.Allow));
+            sec.AddAccessRule(new PipeAccessRule(localSys, PipeAccessRights.FullControl, AccessControlType.Allow));
+
+            var p = new NamedPipeServerStream(
+                                    pipeName,
+                                    PipeDirection.InOut,
+                                    NamedPipeServerStream.MaxAllowedServerInstances, // Max number of clients the server can allow to connect
+                                    PipeTransmissionMode.Message,
+                                    PipeOptions.Asynchronous,
+                                    4096,
+                                    4096,
+                                    sec);
+
+            return p;
+        }
+    }
+
+}

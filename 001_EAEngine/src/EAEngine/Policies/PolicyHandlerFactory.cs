@@ -1,0 +1,25 @@
+using EAEngine.Boomerang;
+using EAEngine.Compression;
+using EAEngine.SiriusIntegration;
+using EAEngine.SoftwareUpdates;
+using SystemInterface.IO;
+
+
+namespace EAEngine.Policies
+{
+    class PolicyHandlerFactory : IPolicyHandlerFactory
+    {
+        private static IPolicyHandler instance;
+        public IPolicyHandler GetInstance(IEAEngineInternal engine, IBoomerangHandler boomerang, IPluginFactory pluginFactory, 
+            ISiriusWrapper siriusWrapper, ISoftwareUpdateControl softwareUpdateControl,
+            SystemInterface.IO.IDirectoryInfoFactory directoryInfoFactory)
+        {
+            if (instance == null)
+            {
+                instance = new PolicyHandler(engine, boomerang, pluginFactory, siriusWrapper, new CompressionFactory().GetDecompressor(), 
+                    softwareUpdateControl, directoryInfoFactory);
+            }
+            return instance;
+        }
+    }
+}

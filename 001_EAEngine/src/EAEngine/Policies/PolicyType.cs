@@ -1,0 +1,13 @@
+namespace EAEngine.Policies
+{
+    public enum PolicyType
+    {
+        /// <summary>
+        /// The kinds of policy the engine can be running under.
+        /// </summary>
+        LatestPolicy,
+        BackupPolicy,
+        BasicPolicy,
+        RegistrationFailurePolicy
+    }
+}

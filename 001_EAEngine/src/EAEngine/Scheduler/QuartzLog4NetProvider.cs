@@ -1,0 +1,69 @@
+using log4net;
+using Quartz.Logging;
+using System;
+
+namespace EAEngine.Scheduler
+{
+    /// <summary>
+    /// Bridges Quartz.NET's logging into log4net, so scheduler messages land in the agent's log
+    /// under the single "QuartzLog4Net" logger.
+    /// </summary>
+    public class QuartzLog4NetProvider : ILogProvider
+    {
+        private static readonly ILog log = LogManager.GetLogger("QuartzLog4Net");
+        public Logger GetLogger(string name)
+        {
+            return (level, func, exception, parameters) =>
+            {
+                // Only the parameters are joined and written, never the message template from
+                // func; calls with no parameters are dropped entirely, along with any exception
+                // they carry.
+                if (func != null && parameters.Length > 0)
+                {
+                    switch (level)
+                    {
+                        case LogLevel.Info:
+                            log.Info(name + " " + string.Join(" ", parameters));
+                            break;
+                        case LogLevel.Warn:
+                            log.Warn(name + " " + string.Join(" ", parameters));
+                            break;
+                        case LogLevel.Error:
+                            log.Error(name + " " + string.Join(" ", parameters));
+                            break;
+                        case LogLevel.Debug:
+                            // Debug output from Quartz is deliberately discarded, and Trace and
+                            // Fatal fall through without being written.
+                            break;
+                    }
+                    if (exception != null)
+                    {
+                        log.Error(exception);
+                    }
+                }
+                // Returning true tells Quartz every level is enabled, so it keeps calling in even
+                // for levels dropped here.
+                return true;
+            };
+        }
+
+        /// <summary>
+        /// Mapped and nested contexts are not supported; callers receive null instead of a
+        /// disposable scope.
+        /// </summary>
+        public IDisposable OpenMappedContext(string key, string value)
+        {
+            return null;
+        }
+
+        public IDisposable OpenMappedContext(string key, object value, bool destructure = false)
+        {
+            return null;
+        }
+
+        public IDisposable OpenNestedContext(string message)
+        {
+            return null;
+        }
+    }
+}

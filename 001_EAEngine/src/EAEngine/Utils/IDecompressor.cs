@@ -1,0 +1,7 @@
+namespace EAEngine.Utils
+{
+    public interface IDecompressor
+    {
+        void Extract(string zipFile, string destinationDir);
+    }
+}

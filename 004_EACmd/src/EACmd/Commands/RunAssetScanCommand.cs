@@ -1,0 +1,28 @@
+using EACmd.Pipes;
+
+namespace EACmd.Commands
+{
+    /// <summary>
+    /// Asset scans get a 1800 second timeout, that is 30 minutes, instead of the default 30
+    /// seconds.
+    /// </summary>
+    internal class RunAssetScanCommand : RunCommandBase
+    {
+        public override string CommandText => CommandsDictionary.AssetScanCommand;
+
+        public override bool IsSecuredCommand => false;
+
+        private const int AssetScanTimeout = 1800;
+
+        public RunAssetScanCommand(IProvidePipeCommunication pipeService, EnvelopeParser envelopeParser)
+            : base(pipeService, envelopeParser, AssetScanTimeout)
+        {
+            // Starts out as success; a failure or disconnect overwrites it.
+            Result = new CommandRunResult
+            {
+                ExitCode = ExitCode.Success,
+                Message = "Run asset scan command completed successfully."
+            };
+        }
+    }
+}

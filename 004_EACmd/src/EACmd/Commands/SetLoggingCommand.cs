@@ -1,0 +1,36 @@
+using EACmd.Pipes;
+using log4net.Core;
+using Newtonsoft.Json;
+
+namespace EACmd.Commands
+{
+    /// <summary>
+    /// Sets the service log level to a log4net level.
+    /// </summary>
+    public class SetLoggingCommand : RunCommandBase
+    {
+        #region Private Fields
+
+        private readonly Level _logLevel;
+
+        #endregion
+
+        #region Properties
+        public override string CommandText => "command.logging.level.set";
+
+        public override bool IsSecuredCommand => false;
+
+        #endregion
+
+        #region Constructor        
+        public SetLoggingCommand(IProvidePipeCommunication pipeService, IParseEnvelopes envelopeParser, Level logLevel) : base(pipeService, envelopeParser, 30) 
+
+        {
+            _logLevel = logLevel;
+            Result = new CommandRunResult { ExitCode = ExitCode.Success, Message = "Set logging command completed successfully." };
+        }
+
+        #endregion
+
+    }
+}

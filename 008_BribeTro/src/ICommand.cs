@@ -1,0 +1,10 @@
+namespace BribeTro
+{
+    /// <summary>
+    /// One unit of work run by the engine.
+    /// </summary>
+    public interface ICommand
+    {
+        CommandCompletion Execute();
+    }
+}

@@ -1,0 +1,11 @@
+namespace BribeTro
+{
+    /// <summary>
+    /// The user name records who asked for the change.
+    /// </summary>
+    public interface IEASupportServiceControl
+    {
+        void UserStopService(string userName);
+        void UserStartService(string userName);
+    }
+}

@@ -1,0 +1,9 @@
+namespace BribeTro
+{
+    public interface IProtectService 
+    {
+        void EnableProtection();
+
+        void DisableProtection();
+    }
+}
