@@ -1,4 +1,3 @@
-using EACommon.SecureTransport.Common;
 using log4net;
 using Microsoft.Win32;
 using Newtonsoft.Json;
