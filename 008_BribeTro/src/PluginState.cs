@@ -20,6 +20,11 @@ namespace BribeTro
         Restoring = 4,
         Removing = 5,
         Stopping = 6,
-        Listing = 7
+        Listing = 7,
+        Unknown = 8,
+        Starting = 9,
+        Started = 10,
+        Ready = 11,
+        FailedToStart = 12
     }
 }
