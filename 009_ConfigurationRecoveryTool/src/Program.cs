@@ -339,10 +339,12 @@ namespace ConfigurationRecoveryTool
                 if (section.SectionInformation.IsProtected == false)
                 {
                     // DPAPI encryption ties the section to this machine; ForceSave makes Save
-                    // write it even though no setting changed.
+                    // write it even though no setting changed. Mono writes an unchanged section as
+                    // empty in the default Modified mode (and fails to encrypt it), so there the
+                    // whole file is saved.
                     section.SectionInformation.ProtectSection("DataProtectionConfigurationProvider");
                     section.SectionInformation.ForceSave = true;
-                    config.Save();
+                    config.Save(Environment.OSVersion.Platform == PlatformID.Unix ? ConfigurationSaveMode.Full : ConfigurationSaveMode.Modified);
                 }
             }
             catch (Exception e)
