@@ -16,6 +16,10 @@ namespace EACommon.Security
         {
             try
             {
+                // On Linux the transport (stubs/GrpcDotNetNamedPipes) is a Unix socket, which only
+                // callers on this machine reach; Grpc.Core names them "unix:<socket>" with no pid.
+                if (Environment.OSVersion.Platform == PlatformID.Unix && remoteEndpointUri.StartsWith("unix:"))
+                    return;
                 var remoteUri = new Uri(remoteEndpointUri);
                 if ((remoteUri.Host == "localhost" || remoteUri.Host == "127.0.0.1" || remoteUri.Host == "[::1]") && remoteUri.Segments.Length == 3)
                 {

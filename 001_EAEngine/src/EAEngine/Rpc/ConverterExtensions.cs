@@ -179,7 +179,7 @@ namespace EAEngine.Rpc
             }
             catch
             {
-                return BribeTro.TrayStatusEnum.Green;
+                return BribeTro.TrayStatusEnum.DefaultMsg;
             }
         }
 
@@ -193,7 +193,7 @@ namespace EAEngine.Rpc
             }
             catch
             {
-                return BribeTro.ProductCodeEnum.All;
+                return BribeTro.ProductCodeEnum.Default;
             }
         }
 
@@ -221,7 +221,7 @@ namespace EAEngine.Rpc
             }
             catch
             {
-                return BribeTro.ScanPhaseEnum.FileScan;
+                return BribeTro.ScanPhaseEnum.ScanFileSystem;
             }
         }
 
@@ -272,7 +272,7 @@ namespace EAEngine.Rpc
                 BribeTro.DeferSaveSettings result = (BribeTro.DeferSaveSettings)dss;
                 return result;
             }
-            catch { return BribeTro.DeferSaveSettings.SaveImmediately; }
+            catch { return BribeTro.DeferSaveSettings.NoDefer; }
         }
     }
 }

@@ -121,7 +121,7 @@ namespace EAEngine.Rpc
             return Task.FromResult(new StringValue { Value = text });
         }
 
-        public override Task<Exclusions> GetExclusions(Empty request, ServerCallContext context)
+        public override Task<Draberia.EA.Rpc.Exclusions> GetExclusions(Empty request, ServerCallContext context)
         {
             _engine.GrpcVerifier.Verify(context?.Peer);
             var storage = _engine.ExclusionsRegistrar.GetExclusionStorage();

@@ -33,8 +33,8 @@ namespace EAEngine.Rpc
             RpcHelper.Execute(() =>
             {
                 var pluginState = request.PluginState;
-                // PluginState is forwarded without conversion.
-                _engine.FireScannerStateChanged(pluginState);
+                // PluginState is forwarded by its number, which both enums share.
+                _engine.FireScannerStateChanged((BribeTro.PluginState)pluginState);
             }, context, "IEAEngineSupportTrayIPCScanEventsRpc.FireScannerStateChanged");
             return Task.FromResult(new Empty());
         }
