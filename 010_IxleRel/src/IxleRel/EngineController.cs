@@ -10,6 +10,7 @@ using EACommon.Utils;
 using EACommon.Security;
 using System.Linq;
 using IxleRel.Utils;
+using EACmd.Utils;
 using System.Diagnostics;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Messaging;
@@ -62,7 +63,7 @@ namespace IxleRel
             //set this to our service root, bc there may be dlls that the engine looks for that are not in our folder
             Directory.SetCurrentDirectory(RootFolder);
 
-            DataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Draberia Endpoint Agent";
+            DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Draberia Endpoint Agent");
 
             this.CatalogFilePath = Path.Combine(this.RootFolder, CatalogFileName);
 
@@ -477,9 +478,9 @@ namespace IxleRel
                 return string.Empty;
             }
 
-            if (!basePath.EndsWith(@"\"))
+            if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                basePath += @"\";
+                basePath += Path.DirectorySeparatorChar;
             }
             int pos;
             // LastIndexOf is used, so the relative part is taken after the last occurrence of the

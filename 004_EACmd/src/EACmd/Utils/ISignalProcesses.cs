@@ -2,7 +2,6 @@ using log4net;
 using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using EACmd;
 
 namespace EACmd.Utils
 {

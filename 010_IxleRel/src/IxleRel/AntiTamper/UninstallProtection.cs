@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using log4net;
 using IxleRel.Utils;
 using EACommon.Security;
+using EAControllerDomain;
 
 namespace IxleRel.AntiTamper
 {

@@ -141,7 +141,7 @@ namespace IxleRel.Logging
                                    "      </layout>\r\n" +
                                    "    </appender>\r\n" +
                                    "    <appender name=\"RollingFileAppender\" type=\"log4net.Appender.RollingFileAppender\">\r\n" +
-                                   "      <file type=\"log4net.Util.PatternString\" value=\"%envFolderPath{CommonApplicationData}\\\\Draberia Endpoint Agent\\\\Logs\\\\EndpointAgent.txt\" />\r\n" +
+                                   "      <file type=\"log4net.Util.PatternString\" value=\"" + Path.Combine("%envFolderPath{CommonApplicationData}", "Draberia Endpoint Agent", "Logs", "EndpointAgent.txt") + "\" />\r\n" +
                                    "      <appendToFile value=\"true\" />\r\n" +
                                    "      <rollingStyle value=\"Size\" />\r\n" +
                                    "      <maxSizeRollBackups value=\"10\" />\r\n" +

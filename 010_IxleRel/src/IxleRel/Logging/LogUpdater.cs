@@ -12,7 +12,7 @@ namespace IxleRel.Logging
         /// as LogUpdateChecker uses, so both point at one file only when the two directories
         /// coincide.
         /// </summary>
-        private static readonly string log4netConfigFile = "log4net.Config";
+        private static readonly string log4netConfigFile = "log4net.config";
 
         private readonly bool validLog4netConfig;
 

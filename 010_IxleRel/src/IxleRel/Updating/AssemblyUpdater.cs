@@ -41,7 +41,7 @@ namespace IxleRel.Updating
         /// The SQLite and Quartz redirects are each added at most once. Each addition is saved on
         /// its own.
         /// </summary>
-        public void UpdateAppConfigXml()
+        public void UpdateAppConfigXml(string configFilePath)
         {
             try
             {
@@ -53,7 +53,7 @@ namespace IxleRel.Updating
                     // logs.
                     if (appConfigMutex.WaitOne())
                     {
-                        Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                        Configuration config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = configFilePath }, ConfigurationUserLevel.None);
                         ConfigurationSection section = config.GetSection(assemblyBindingSection);
 
                         try
@@ -112,6 +112,34 @@ namespace IxleRel.Updating
             {
                 // Failures are only logged, so startup carries on with the config file as it was.
                 log.Info("Unable to add the assemblies redirect to the runtime section in the application configuration file", e);
+            }
+        }
+
+        /// <summary>
+        /// Writes a config file holding only the runtime section's assemblyBinding, which
+        /// UpdateAppConfigXml adds the redirects to; an existing file is left as it is.
+        /// </summary>
+        public bool CreateDefaultAppConfigFile(string configFilePath)
+        {
+            try
+            {
+                if (!File.Exists(configFilePath))
+                {
+                    File.WriteAllText(configFilePath,
+                        "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Environment.NewLine +
+                        "<configuration>" + Environment.NewLine +
+                        "  <runtime>" + Environment.NewLine +
+                        "    <assemblyBinding xmlns=\"urn:schemas-microsoft-com:asm.v1\">" + Environment.NewLine +
+                        "    </assemblyBinding>" + Environment.NewLine +
+                        "  </runtime>" + Environment.NewLine +
+                        "</configuration>" + Environment.NewLine);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                log.Info("Unable to create the default application configuration file", e);
+                return false;
             }
         }
 

@@ -1,5 +1,3 @@
-using IxleRel.Config;
-
 namespace IxleRel.Updating
 {
 	/// <summary>
