@@ -183,7 +183,8 @@ namespace IxleRel.AntiTamper
                 // The WPF dialog needs an STA thread; Join blocks until the user closes it.
                 Thread passwordDialogThread = new Thread(() =>
                 {
-                    isUninstallAllowed = ShowPasswordDialog(_uninstallPassword);
+                    // WPF does not run on Mono: no dialog is shown there, so no password is given.
+                    isUninstallAllowed = Environment.OSVersion.Platform != PlatformID.Unix && ShowPasswordDialog(_uninstallPassword);
                 });
                 passwordDialogThread.SetApartmentState(ApartmentState.STA);
                 passwordDialogThread.Start();
