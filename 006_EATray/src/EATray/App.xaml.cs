@@ -2,29 +2,27 @@ using EATray.Interfaces;
 
 namespace EATray
 {
-    using EAInfrastructure;
     using EATray.Components;
     using EATray.Enums;
-    using EATray.Factories;
     using EATray.Logging;
     using EATray.NotificationIcon;
     using EATray.Pipes;
     using EATray.Properties;
     using EATray.Utils;
     using EATray.ViewModels;
-    using EATray.ViewModels.UserInterface;
     using EACommon.Utils;
     using EAEngine.Policies;
     
     using BribeTro;
 
-    using Draberia.Infrastructure;
+    using BribeTro.Payloads;
+    using EAEngine.Pipes;
+    using IxleRel.WPF.Themes;
 
     using Microsoft.Extensions.Logging;
     using Microsoft.Win32;
     using Newtonsoft.Json;
 
-    using SolsaRix.Sinks.File;
     using SolsaRix.UI.TrayNotification;
 
     using Serilog.Events;
@@ -407,7 +405,7 @@ namespace EATray
             // is reset. The app does not exit here.
             if (Tray?.IsScanInProgress ?? false)
             {
-                Tray.CompleteScan(ScanStatus.Error, 0);
+                Tray.CompleteScan(ScanStatus.Error, 0, false);
                 ResetCompletely();
             }
         }
@@ -763,7 +761,9 @@ namespace EATray
             {
                 Owner = scanDialog
             };
+            Tray.IsConfirmationDialogOpen = true;
             var cancelClicked = confirmDialog.ShowDialog() ?? false;
+            Tray.IsConfirmationDialogOpen = false;
 
             if (cancelClicked)
             {

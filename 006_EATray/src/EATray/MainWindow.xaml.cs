@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using EACore.ProcessWatcher.WMI;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using System.Security.Principal;

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Timers;
-using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 
 namespace EATray
 {

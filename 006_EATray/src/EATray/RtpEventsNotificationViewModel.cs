@@ -17,7 +17,7 @@ namespace EATray
 
         public RtpEventsNotificationViewModel(string jsonData)
 		{
-			var data = Draberia.Infrastructure.PayloadContainer<BribeTro.Payloads.RealtimeEventData>.DeserializeThis(jsonData);
+			var data = BribeTro.Payloads.PayloadContainer<BribeTro.Payloads.RealtimeEventData>.DeserializeThis(jsonData);
 			if (data != null)
 			{
 				var evt = data.Data;

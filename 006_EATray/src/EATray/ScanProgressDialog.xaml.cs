@@ -1,6 +1,5 @@
 using EATray.Logging;
 using Microsoft.Extensions.Logging;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System;
 using System.Windows;
 using System.Windows.Interop;
@@ -40,15 +39,14 @@ namespace EATray
         {
             try
             {
-                // Setting a window property needs a native handle. EnsureHandle creates one if it
-                // does not exist yet.
+                // The native handle is created here. The shell property that kept the dialog from
+                // being pinned (PreventPinning, set through a library that is not served and has no
+                // .NET counterpart) is left out.
                 new WindowInteropHelper(this).EnsureHandle();
-                PropertyKey pk = new(new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), 9);
-                WindowProperties.SetWindowProperty(this, pk, "1");
             }
             catch (Exception ex)
             {
-                // Failure is only logged, so the dialog still shows without the property.
+                // Failure is only logged, so the dialog still shows.
                 AppLog.Error(log, "ScanProgressDialog_Loaded: ", ex);
             }
         }

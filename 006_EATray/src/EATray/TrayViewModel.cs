@@ -1,4 +1,4 @@
-using Draberia.Infrastructure;
+using EAEngine.Pipes;
 using BribeTro;
 using EAEngine.Policies;
 using BribeTro.Payloads;
@@ -12,7 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Timers;
-using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using System.Threading;
 using EATray.Interfaces;
 using EATray.Logging;
@@ -960,7 +960,7 @@ namespace EATray
         /// Dispatches on the first envelope kind that matches, in the order tested below.
         /// Unparsable envelopes and envelopes without a type name are dropped without a log entry.
         /// </summary>
-        public void EngineMessageReceivedHandler(string message, IParseEnvelopes? envelopeParser)
+        public void EngineMessageReceivedHandler(string message, EnvelopeParser? envelopeParser)
         {
             Envelope? envelope = envelopeParser.GetEnvelope(message);
             if (envelope == null || string.IsNullOrEmpty(envelope.TypeName))

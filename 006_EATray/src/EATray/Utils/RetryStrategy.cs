@@ -1,5 +1,4 @@
 using EATray.Logging;
-using Draberia.Infrastructure;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

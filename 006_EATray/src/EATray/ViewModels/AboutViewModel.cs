@@ -2,7 +2,8 @@ using EATray.Data;
 using EATray.Logging;
 using EATray.Pipes;
 using EATray.Utils;
-using Draberia.Infrastructure;
+using BribeTro;
+using EAEngine.Pipes;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -12,7 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Security.Principal;
 using System.Windows;
-using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 
 namespace EATray.ViewModels
 {

@@ -20,7 +20,7 @@ using EAEngine.Policies;
 using EATray.Data;
 using Microsoft.Extensions.Logging;
 using System.Text;
-using Draberia.Infrastructure;
+using IxleRel.WPF.Themes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 

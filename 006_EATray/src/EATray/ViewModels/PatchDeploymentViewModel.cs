@@ -1,4 +1,4 @@
-using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand;
 using EATray.Data;
 using EATray.Enums;
 using EATray.Interfaces;
@@ -10,7 +10,8 @@ using Newtonsoft.Json;
 using System.Timers;
 using EATray.Components;
 using System.Security.Principal;
-using Draberia.Infrastructure;
+using BribeTro;
+using BribeTro.Utils;
 using System.Security.Claims;
 using System.Linq;
 using System.Collections.Generic;
@@ -295,7 +296,7 @@ namespace EATray.ViewModels
             try
             {
                 _preDeploymentCountDown?.Stop();
-                TrayPipeConnector.Instance.Send(new Draberia.Infrastructure.CommandContext()
+                TrayPipeConnector.Instance.Send(new CommandContext()
                 {
                     Command = CancelCommand,
                     InitiatingUserSID = WindowsIdentity.GetCurrent().User.Value,
@@ -329,17 +330,17 @@ namespace EATray.ViewModels
             {
 
                 var rRuleParser = new RRuleParser();
-                var recurrence = rRuleParser.ParseRRule(rrule, ScheduleFrequency.OneTime);
+                var recurrence = rRuleParser.ParseRRule(rrule, ScheduleFrequency.DAILY);
                 switch (recurrence.Frequency)
                 {
-                    case ScheduleFrequency.Hourly:
+                    case ScheduleFrequency.HOURLY:
                         if (recurrence.Interval.HasValue)
                         {
                             _timeoutInSeconds = recurrence.Interval.Value * 60 * 60;
                         }
 
                         break;
-                    case ScheduleFrequency.Minutely:
+                    case ScheduleFrequency.MINUTELY:
                         if (recurrence.Interval.HasValue)
                         {
                             _timeoutInSeconds = recurrence.Interval.Value * 60;

@@ -33,11 +33,10 @@ namespace EATray.ViewModels
 
         public StopContextMenuItem(EndpointInterfaceOptions interfaceOptions, ICanExitApplication canExitApplication)
         {
-            // The constructor does not call ResetEnabled, so IsEnabled keeps its base value until
-            // InterfaceOptions is set.
             this.interfaceOptions = interfaceOptions;
             this.canExitApplication = canExitApplication;
             this.ClickAction = StopService;
+            this.ResetEnabled();
             this.Label = Resources.LABEL_STOP_EA_SERVICE;
         }
 

@@ -21,6 +21,7 @@ public partial class PasswordDialog : Window, INotifyPropertyChanged, IDataError
     public PasswordDialog(ICanControlWinSvc winSvcControl)
     {
         InitializeComponent();
+        PasswordBox1.PasswordChanged += (_, _) => Password = PasswordBox1.Password;
         // Escape closes without setting DialogResult, so it never counts as a successful unlock.
         PreviewKeyDown += (_, e) =>
         {
@@ -74,6 +75,7 @@ public partial class PasswordDialog : Window, INotifyPropertyChanged, IDataError
                 TextBox1.Visibility = Visibility.Collapsed;
                 // PasswordBox has no public SelectionStart, so SetSelection moves the caret to the
                 // end, matching the TextBox branch above.
+                PasswordBox1.Password = Password;
                 SetSelection(PasswordBox1, Password.Length, 0);
                 PasswordBox1.Focus();
             }

@@ -1,0 +1,11 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+
+namespace EATray.Data
+{
+    public class VersionsData
+    {
+        [JsonProperty("versions")]
+        public List<VersionData> Versions { get; set; }
+    }
+}

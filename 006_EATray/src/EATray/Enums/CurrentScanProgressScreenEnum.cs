@@ -1,0 +1,9 @@
+namespace EATray.Enums
+{
+    public enum CurrentScanProgressScreenEnum
+    {
+        None,
+        InProgress,
+        Complete
+    }
+}

@@ -1,0 +1,9 @@
+namespace EATray.Enums
+{
+    public enum TrayIcon
+    {
+        SolsaRix,
+        Failure,
+        PatchDeploy
+    }
+}

@@ -1,0 +1,7 @@
+namespace EATray.Interfaces
+{
+    public interface ICanCollectDiag
+    {
+        void CollectDiag();
+    }
+}

@@ -1,0 +1,9 @@
+namespace EATray.Interfaces
+{
+    public interface ICanExitApplication
+    {
+        void ExitApplication();
+
+        void StopService();
+    }
+}

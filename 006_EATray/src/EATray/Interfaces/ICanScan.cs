@@ -1,0 +1,9 @@
+namespace EATray.Interfaces
+{
+    public interface ICanScan
+    {
+        void StartScan();
+
+        void FocusScanProgress();
+    }
+}

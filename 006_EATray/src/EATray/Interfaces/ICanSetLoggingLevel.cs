@@ -1,0 +1,9 @@
+using BribeTro;
+
+namespace EATray.Interfaces
+{
+    public interface ICanSetLoggingLevel
+    {
+        void SetLoggingLevel(LoggingLevel level);
+    }
+}

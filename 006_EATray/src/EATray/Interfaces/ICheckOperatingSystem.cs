@@ -1,0 +1,9 @@
+using System;
+
+namespace EATray.Interfaces
+{
+    public interface ICheckOperatingSystem
+    {
+        bool AtLeast(Version version);
+    }
+}

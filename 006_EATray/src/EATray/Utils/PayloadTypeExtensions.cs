@@ -1,0 +1,19 @@
+using BribeTro.Payloads;
+using Newtonsoft.Json;
+using System;
+
+namespace EATray.Utils
+{
+    public static class PayloadTypeExtensions
+    {
+        /// <summary>
+        /// The type a PayloadContainer's payload_type names, looked up in BribeTro.dll and then in
+        /// the tray (which holds its own EAEngine.Policies.EndpointUIOptions); null if neither has it.
+        /// </summary>
+        public static Type DiscoverPayloadType(this string payload)
+        {
+            return PayloadContainerBase.DiscoverPayloadType(payload)
+                ?? Type.GetType(JsonConvert.DeserializeObject<PayloadContainerBase>(payload).PayloadType);
+        }
+    }
+}
