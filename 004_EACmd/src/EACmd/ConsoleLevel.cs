@@ -12,4 +12,15 @@ namespace EACmd
     /// None, Default or Force decides whether a message also goes to the console.
     /// </summary>
     public enum ConsoleLevel { None, Default, Force }    
+
+    public static class ConsoleLevelExtensions
+    {
+        /// <summary>
+        /// None never writes, Force always does, Default unless EACmd runs quiet.
+        /// </summary>
+        public static bool ShouldAllowToConsole(this ConsoleLevel consoleLevel)
+        {
+            return consoleLevel == ConsoleLevel.Force || (consoleLevel == ConsoleLevel.Default && !Program.Quiet);
+        }
+    }
 }

@@ -7,7 +7,7 @@ namespace EACmd
         /// <summary>
         /// Kept as the raw JSON string; callers interpret its value.
         /// </summary>
-        [JsonProperty( "token_match" )]
+        [JsonProperty( "verified" )]
         public string TokenMatch { get; set; }
     }
 }

@@ -1,6 +1,8 @@
 using BribeTro;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -19,6 +21,26 @@ namespace EACmd.Commands
             : base(pipeService, envelopeParser, 30)
         {
             _newAccountToken = newAccountToken;
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(new { account_token = _newAccountToken })));
+        }
+
+        /// <summary>
+        /// The service answers with success and a message; a refused change is a failure.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.ChangeAccountTokenResult))
+            {
+                var result = JsonConvert.DeserializeAnonymousType(context.Json, new { success = false, message = "" });
+                if (!result.success)
+                    SetResult(ExitCode.CommandFailure, result.message);
+                return;
+            }
+            HandleOutcome(context);
         }
     }
 }

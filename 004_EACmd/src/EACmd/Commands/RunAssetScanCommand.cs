@@ -1,4 +1,8 @@
 using EACmd.Pipes;
+using BribeTro;
+using EACmd.DataContract;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -23,6 +27,16 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Run asset scan command completed successfully."
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext());
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
         }
     }
 }

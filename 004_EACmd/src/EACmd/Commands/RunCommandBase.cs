@@ -5,6 +5,8 @@ using BribeTro;
 using EACmd.Commands.Interface;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -103,6 +105,98 @@ namespace EACmd.Commands
             }
         }
 
+        /// <summary>
+        /// Sends the command and waits until a reply ends the wait, the pipe drops or Timeout
+        /// passes. Every client subscribed to a command gets its replies, so only those carrying
+        /// this job's id are handled.
+        /// </summary>
+        protected CommandRunResult SendAndWait(CommandContext context)
+        {
+            if (!PipeService.IsConnected && !PipeService.Connect())
+            {
+                SetResult(ExitCode.EngineNotReadyToProcess);
+                return Result;
+            }
+
+            PipeService.WaitForMessages(OnMessageReceived, PipeCancelTokenSource.Token);
+            if (!PipeService.Send(context))
+            {
+                SetResult(ExitCode.EngineNotReadyToProcess);
+                return Result;
+            }
+
+            if (!PipeCancelTokenSource.Token.WaitHandle.WaitOne(Timeout))
+            {
+                ConsoleLog(Logger.Warn, $"No answer from the service to {CommandsDictionary.ToDisplayString(CommandText)} within {Timeout.TotalSeconds} seconds.", null, ConsoleLevel.None);
+                SetResult(ExitCode.Timeout);
+            }
+
+            lock (_resultLock)
+            {
+                return Result;
+            }
+        }
+
+        /// <summary>
+        /// A context for this command with a new job id and the given data.
+        /// </summary>
+        protected CommandContext NewContext(string data = null, string userSid = null)
+        {
+            return new CommandContext
+            {
+                Command = CommandText,
+                UserJobId = GenerateNewUserJobId(),
+                InitiatingUserSID = userSid,
+                Data = data
+            };
+        }
+
+        private void OnMessageReceived(string message)
+        {
+            try
+            {
+                var context = _envelopeParser.GetResultsFor(message, _currentUserJobId);
+                if (context == null)
+                    return;
+
+                HandleCommandResponse(context);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Could not handle the service's answer", e);
+            }
+        }
+
+        /// <summary>
+        /// The outcome events every command gets: failure sets CommandFailure with the service's
+        /// message, success keeps the result so far; both end the wait.
+        /// </summary>
+        protected bool HandleOutcome(CommandContextWithResults context, bool suppressReceived = false)
+        {
+            if (context.IsFailureMessage())
+            {
+                SetResult(ExitCode.CommandFailure, context.CommandContext.ErrorMessage);
+                PipeCancelTokenSource.Cancel();
+                return true;
+            }
+            if (context.IsSuccessMessage())
+            {
+                PipeCancelTokenSource.Cancel();
+                return true;
+            }
+            if (!suppressReceived && context.IsReceivedMessage())
+                ConsoleLog(Logger.Info, CommandsDictionary.ToDisplayString(CommandText) + " command received by the service.");
+            return false;
+        }
+
+        /// <summary>
+        /// True when the reply carries the given result type.
+        /// </summary>
+        protected static bool IsResult(CommandContextWithResults context, ExtendedResultTypes resultType)
+        {
+            return context.ResultType.ToExtendedResultType() == resultType;
+        }
+
         public abstract CommandRunResult Run();
         protected abstract void HandleCommandResponse(CommandContextWithResults context);
     }
@@ -143,6 +237,11 @@ namespace EACmd.Commands
         /// <summary>
         /// Failure or success ends the wait; any other message keeps it waiting.
         /// </summary>
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(GetContext());
+        }
+
         protected override void HandleCommandResponse(CommandContextWithResults context)
         {
             if (context.IsFailureMessage())

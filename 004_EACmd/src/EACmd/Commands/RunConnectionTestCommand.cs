@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using BribeTro;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -21,6 +24,25 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Connection test completed successfully"
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(new { include_bg = _include_bg })));
+        }
+
+        /// <summary>
+        /// Prints each tested address with its outcome as the service reports it.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.ConnectionStatus))
+            {
+                var status = JsonConvert.DeserializeAnonymousType(context.Json, new { UriTested = "", Result = false, StatusCode = 0, Message = "" });
+                ConsoleLog(Logger.Info, $"{status.UriTested}: {(status.Result ? "Success" : "Failure")} ({status.StatusCode}) {status.Message}");
+                return;
+            }
+            HandleOutcome(context);
         }
     }
 }

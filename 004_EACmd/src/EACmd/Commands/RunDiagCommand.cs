@@ -2,6 +2,7 @@ using EACmd.DataContract;
 using BribeTro;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -28,5 +29,29 @@ namespace EACmd.Commands
         }
 
 
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(_diagSettings)));
+        }
+
+        /// <summary>
+        /// Prints the collection progress; the last result names the package written.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.DiagStatus))
+            {
+                ConsoleLog(Logger.Info, JsonConvert.DeserializeAnonymousType(context.Json, new { status = "" }).status);
+                return;
+            }
+            if (IsResult(context, ExtendedResultTypes.DiagResult))
+            {
+                var filename = JsonConvert.DeserializeAnonymousType(context.Json, new { filename = "" }).filename;
+                SetResult(ExitCode.Success, "Collect diagnostics command completed successfully. Package saved to: " + filename);
+                return;
+            }
+            HandleOutcome(context);
+        }
     }
 }

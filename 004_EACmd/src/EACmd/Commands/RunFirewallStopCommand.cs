@@ -1,6 +1,8 @@
 using BribeTro;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -26,6 +28,17 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Disabling Firewall Management plugin completed successfully."
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            var settings = new UpdateSettings { Settings = new System.Collections.Generic.Dictionary<string, string> { { "postpone", _hoursToPostpone } } };
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(settings)));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
         }
     }
 }

@@ -2,6 +2,7 @@ using EACmd.DataContract;
 using BribeTro;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -30,6 +31,16 @@ namespace EACmd.Commands
         protected RunGenericCommand(IProvidePipeCommunication pipeService, EnvelopeParser envelopeParser, string userSid, string data) : this(pipeService, envelopeParser, userSid)
         {
             _data = data;
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(_data, _userSid));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
         }
     }
 }

@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using BribeTro;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -20,6 +23,22 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Get the machine ids command completed successfully."
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext());
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.GetMachineIdsResult))
+            {
+                var ids = JsonConvert.DeserializeObject<GetMachineIdsResult>(context.Json);
+                SetResult(ExitCode.Success, $"Account Id: {ids.AccountId}{System.Environment.NewLine}Machine Id: {ids.MachineId}{System.Environment.NewLine}Nebula Machine Id: {ids.NebulaMachineId}");
+                return;
+            }
+            HandleOutcome(context);
         }
     }
 }

@@ -1,6 +1,8 @@
 using EACmd.DataContract;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using BribeTro;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -27,6 +29,22 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Health check completed successfully."
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext());
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.HealthCheckResult))
+            {
+                HealthCheckResult = JsonConvert.DeserializeObject<HealthCheckResult>(context.Json);
+                SetResult(ExitCode.Success, "Health check status: " + HealthCheckResult?.Status);
+                return;
+            }
+            HandleOutcome(context);
         }
     }
 }

@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using EACmd.Pipes;
 using System;
 using System.Security.Principal;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -49,12 +50,13 @@ namespace EACmd.Commands
 
         private CommandContext CreateCommandContext()
         {
-            // A new job id per context; the SID is null when the identity has no user.
+            // A new job id per context; the SID is null when the identity has no user (on Unix it
+            // comes from the uid).
             return new CommandContext
             {
                 Command = CommandText,
                 UserJobId = Guid.NewGuid().ToString(),
-                InitiatingUserSID = _identity.User?.Value,
+                InitiatingUserSID = Program.GetUserSid(_identity),
                 User = _identity.Name
             };
         }
@@ -78,6 +80,30 @@ namespace EACmd.Commands
             {
                 logger.Error(ex);
             }
+        }
+
+        /// <summary>
+        /// Only an administrator may send it. The service does not answer: it stops, so the
+        /// command has done its work when the service has stopped within TimeOut.
+        /// </summary>
+        public CommandRunResult Run()
+        {
+            if (!ValidateUserRights())
+                return Finish(ExitCode.AccessDenied, CommandDescription + " requires administrator rights.");
+
+            if ((!_pipeService.IsConnected && !_pipeService.Connect()) || !_pipeService.Send(CreateCommandContext()))
+                return Finish(ExitCode.EngineNotReadyToProcess, null);
+
+            ConsoleLog(Logger, Logger.Info, "Waiting for " + WaitingForText);
+            if (!_scm.WaitForServiceStop(TimeOut))
+                return Finish(ExitCode.Timeout, null);
+
+            return Finish(ExitCode.Success, CommandDescription + " completed successfully.");
+        }
+
+        private CommandRunResult Finish(ExitCode exitCode, string message)
+        {
+            return new CommandRunResult { ExitCode = exitCode, Message = message ?? exitCode.ToFriendlyString() };
         }
     }
 }

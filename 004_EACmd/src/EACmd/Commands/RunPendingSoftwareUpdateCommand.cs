@@ -1,6 +1,8 @@
 using BribeTro;
 using Newtonsoft.Json;
 using EACmd.Pipes;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -21,6 +23,21 @@ namespace EACmd.Commands
                 ExitCode = ExitCode.Success,
                 Message = "Run pending software update completed successfully."
             };
+        }
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext());
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.PendingSoftwareUpdateStatus))
+            {
+                ConsoleLog(Logger.Info, context.Json);
+                return;
+            }
+            HandleOutcome(context);
         }
     }
 }

@@ -2,6 +2,9 @@ using EACmd.Commands.Interface;
 using EACmd.DataContract;
 using EACmd.Pipes;
 using log4net;
+using BribeTro;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -43,5 +46,30 @@ namespace EACmd.Commands
 
         #endregion
 
+
+        /// <summary>
+        /// Once the service has reset the ids it is stopped, so it registers anew when started.
+        /// </summary>
+        public override CommandRunResult Run()
+        {
+            var result = SendAndWait(NewContext());
+            if (result.ExitCode != ExitCode.Success)
+                return result;
+
+            var stopResult = _serviceStopper.Run();
+            return stopResult.ExitCode == ExitCode.Success ? result : stopResult;
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.ResetNebulaMachineId))
+            {
+                var result = JsonConvert.DeserializeObject<ResetNebulaMachineIdResult>(context.Json);
+                if (!result.Success)
+                    SetResult(ExitCode.CommandFailure, result.Message);
+                return;
+            }
+            HandleOutcome(context);
+        }
     }
 }

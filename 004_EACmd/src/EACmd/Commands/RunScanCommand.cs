@@ -1,6 +1,9 @@
 using EACmd.Pipes;
 using log4net;
 using Newtonsoft.Json;
+using BribeTro;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -35,5 +38,22 @@ namespace EACmd.Commands
         }
 
         #endregion
+
+        /// <summary>
+        /// Scans the paths listed in the list file.
+        /// </summary>
+        public override CommandRunResult Run()
+        {
+            var scanCommand = new ScanCommand();
+            scanCommand.Settings.Type = ScanSettings.ScanType.CustomScan;
+            scanCommand.Settings.ScanPathFromListFile = true;
+            scanCommand.Settings.ScanPath = _listFile;
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(scanCommand), _userSid));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
+        }
     }
 }

@@ -1,6 +1,9 @@
 using BribeTro;
 using System.Collections.Generic;
 using System.Security.Principal;
+using EACmd.DataContract;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -51,6 +54,27 @@ namespace EACmd.Commands
 
             var principal = new WindowsPrincipal(_identity);
             return principal.IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        private void ValidateCommand(string command)
+        {
+            if (!System.Linq.Enumerable.Contains(_allowedCommands, command))
+                throw new System.ArgumentException("Unsupported service control command: " + command, nameof(command));
+        }
+
+        public override CommandRunResult Run()
+        {
+            if (!ValidateUserRights(_isStopCommand))
+            {
+                SetResult(ExitCode.AccessDenied);
+                return Result;
+            }
+            return SendAndWait(NewContext("SOLSALIXService", Program.GetUserSid(_identity)));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
         }
     }
 }

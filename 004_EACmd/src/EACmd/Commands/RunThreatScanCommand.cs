@@ -4,6 +4,8 @@ using log4net;
 using BribeTro;
 using Newtonsoft.Json;
 using System;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -73,5 +75,25 @@ namespace EACmd.Commands
         }
 
         #endregion
+
+        public override CommandRunResult Run()
+        {
+            if (!IsScanAllowed())
+            {
+                SetResult(ExitCode.AccessDenied, "Running a threat scan is not allowed on this endpoint.");
+                return Result;
+            }
+            if (IsOtherScanIsInPorgress())
+            {
+                SetResult(ExitCode.CommandFailure, "Another scan is in progress.");
+                return Result;
+            }
+            return SendAndWait(NewContext(GetScanCommandJson(), _userSid));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
+        }
     }
 }

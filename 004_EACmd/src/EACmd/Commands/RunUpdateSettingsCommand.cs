@@ -1,6 +1,8 @@
 using EACmd.DataContract;
 using EACmd.Pipes;
 using Newtonsoft.Json;
+using BribeTro;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -36,5 +38,21 @@ namespace EACmd.Commands
 
         #endregion
 
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(_updateSettings)));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.UpdateSettingsResult))
+            {
+                if (!JsonConvert.DeserializeAnonymousType(context.Json, new { success = false }).success)
+                    SetResult(ExitCode.CommandFailure, "Command to " + _description + " failed.");
+                return;
+            }
+            HandleOutcome(context);
+        }
     }
 }

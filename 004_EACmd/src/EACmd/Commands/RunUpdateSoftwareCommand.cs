@@ -1,4 +1,8 @@
 using EACmd.Pipes;
+using BribeTro;
+using EACmd.DataContract;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -31,5 +35,15 @@ namespace EACmd.Commands
         public override bool IsSecuredCommand => false;
 
         #endregion
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(new { ignore_metering = _bypassMetering }), _userSid));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
+        }
     }
 }

@@ -1,4 +1,8 @@
 using EACmd.Pipes;
+using BribeTro;
+using EACmd.DataContract;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -31,5 +35,27 @@ namespace EACmd.Commands
             _accountToken = accountTokenToTest;
         }
         #endregion
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(new { account_token = _accountToken })));
+        }
+
+        /// <summary>
+        /// A token that does not match the service's is a failure.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.VerifyAccountTokenResult))
+            {
+                var result = JsonConvert.DeserializeObject<VerifyAccountTokenResult>(context.Json);
+                if (bool.TryParse(result?.TokenMatch, out var match) && match)
+                    SetResult(ExitCode.Success, "The account token matches.");
+                else
+                    SetResult(ExitCode.CommandFailure, "The account token does not match.");
+                return;
+            }
+            HandleOutcome(context);
+        }
     }
 }

@@ -1,4 +1,10 @@
 using EACmd.Pipes;
+using EACmd.DataContract.Responses;
+using System.Collections.Generic;
+using BribeTro;
+using EACmd.DataContract;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -20,5 +26,25 @@ namespace EACmd.Commands
             Result = new CommandRunResult { ExitCode = ExitCode.Success, Message = "Gather versions completed successfully." };
         }
         #endregion
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext());
+        }
+
+        /// <summary>
+        /// Prints one line per component, name and version.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (IsResult(context, ExtendedResultTypes.VersionData))
+            {
+                var data = JsonConvert.DeserializeObject<VersionsResult>(context.Json);
+                foreach (var version in data?.Versions ?? new List<VersionEntry>())
+                    ConsoleLog(Logger.Info, $"{version.Name}: {version.Version}");
+                return;
+            }
+            HandleOutcome(context);
+        }
     }
 }

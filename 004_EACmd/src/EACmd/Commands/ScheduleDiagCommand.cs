@@ -3,6 +3,9 @@ using EACmd.Pipes;
 using log4net;
 using System;
 using System.Threading;
+using BribeTro;
+using Newtonsoft.Json;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -98,5 +101,67 @@ namespace EACmd.Commands
         }
 
         #endregion
+
+        #region Public Methods
+
+        /// <summary>
+        /// Asks the service to run the diagnostics command on the recurrence rule; the service
+        /// answers with the id of the scheduled job.
+        /// </summary>
+        public CommandRunResult Schedule()
+        {
+            if (!_pipeService.IsConnected && !_pipeService.Connect())
+            {
+                SetResult(ExitCode.EngineNotReadyToProcess);
+                return _result;
+            }
+
+            var diagContext = new CommandContext
+            {
+                Command = CommandsDictionary.DiagCommand,
+                UserJobId = Guid.NewGuid().ToString(),
+                Data = JsonConvert.SerializeObject(_diagSettings)
+            };
+            var job = new ScheduleUserJob { CommandContext = JsonConvert.SerializeObject(diagContext), Id = Guid.NewGuid().ToString(), RRule = _rrule };
+            _userJobId = Guid.NewGuid().ToString();
+
+            _pipeService.WaitForMessages(OnMessageReceived, _cancelTokenSource.Token);
+            if (!_pipeService.Send(new CommandContext { Command = Command, UserJobId = _userJobId, Data = JsonConvert.SerializeObject(job) }))
+            {
+                SetResult(ExitCode.EngineNotReadyToProcess);
+                return _result;
+            }
+
+            if (!_cancelTokenSource.Token.WaitHandle.WaitOne(Timeout))
+                SetResult(ExitCode.Timeout);
+            return _result;
+        }
+
+        #endregion
+
+        private string _userJobId;
+
+        private void OnMessageReceived(string message)
+        {
+            var context = _envelopeParser.GetResultsFor(message, _userJobId);
+            if (context == null)
+                return;
+
+            if (context.ResultType.ToExtendedResultType() == ExtendedResultTypes.ScheduleUserJobResult)
+            {
+                var id = JsonConvert.DeserializeAnonymousType(context.Json, new { id = "" }).id;
+                SetResult(ExitCode.Success, "Schedule diag command completed successfully. Job id: " + id);
+                ConsoleLog(_log.Info, _result.Message, null, ConsoleLevel.None);
+            }
+            else if (context.IsFailureMessage())
+            {
+                SetResult(ExitCode.CommandFailure, context.CommandContext.ErrorMessage);
+                _cancelTokenSource.Cancel();
+            }
+            else if (context.IsSuccessMessage())
+            {
+                _cancelTokenSource.Cancel();
+            }
+        }
     }
 }

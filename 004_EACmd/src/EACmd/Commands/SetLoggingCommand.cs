@@ -1,6 +1,9 @@
 using EACmd.Pipes;
 using log4net.Core;
 using Newtonsoft.Json;
+using BribeTro;
+using EACmd.DataContract;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -32,5 +35,15 @@ namespace EACmd.Commands
 
         #endregion
 
+
+        public override CommandRunResult Run()
+        {
+            return SendAndWait(NewContext(JsonConvert.SerializeObject(new SetLogLevelCommand { Value = _logLevel.Name.ToLowerInvariant() })));
+        }
+
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            HandleOutcome(context);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using EACommon.Security;
 using EACmd.DataContract;
 using EACmd.Pipes;
+using EACmd.Utils;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -9,6 +10,8 @@ using System.Management;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
+using BribeTro;
+using CommandContextWithResults = EAEngine.Pipes.CommandContextWithResults;
 
 namespace EACmd.Commands
 {
@@ -85,8 +88,10 @@ namespace EACmd.Commands
         private bool IsUninstallFromService()
         {
             Logger.Info("Check if uninstallation call is from the service");
-            var serviceUninstallDetected = false;
-            var logicUninstallDetected = false;
+            // Mono has no WMI; there the processes' command lines are read from /proc.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return IsUninstallFromService(UnixProcesses.Find("IxleRel", "EACmd"));
+
             var query = new ObjectQuery("SELECT Name, ExecutablePath, CommandLine FROM Win32_Process WHERE Name like 'IxleRel%' OR Name like 'EACmd%'");
 
             using (var searcher = new ManagementObjectSearcher(query))
@@ -135,38 +140,48 @@ namespace EACmd.Commands
                     results.Add(newResult);
                 }
 
-                foreach (var process in results)
-                {
-                    switch (process.Name)
-                    {
-                        case "IxleRel.exe":
-                            if (logicUninstallDetected) { continue; }
-                            // A match at index 0 is not counted, so "uninstall" has to follow the
-                            // start of the command line.
-                            if (process.CommandLine.IndexOf("uninstall", StringComparison.InvariantCultureIgnoreCase) > 0)
-                            {
-                                // Verify returns nothing, so the flag is set unless it throws; a
-                                // throw ends the whole check.
-                                _fileVerifier.Verify(process.ExecutablePath);
-                                logicUninstallDetected = true;
-                            }
-                            break;
-                        case "EACmd.exe":
-                            if (!serviceUninstallDetected && process.CommandLine.IndexOf("uninstall", StringComparison.InvariantCultureIgnoreCase) > 0)
-                            {
-                                _fileVerifier.Verify(process.ExecutablePath);
-                                serviceUninstallDetected = true;
-                            }
-                            break;
-                    }
+                return IsUninstallFromService(results);
+            }
+        }
 
+        /// <summary>
+        /// True when an agent and an EACmd process both have "uninstall" on their command lines.
+        /// </summary>
+        private bool IsUninstallFromService(List<ExternalCommand> results)
+        {
+            var serviceUninstallDetected = false;
+            var logicUninstallDetected = false;
+            foreach (var process in results)
+            {
+                switch (process.Name)
+                {
+                    case "IxleRel.exe":
+                        if (logicUninstallDetected) { continue; }
+                        // A match at index 0 is not counted, so "uninstall" has to follow the
+                        // start of the command line.
+                        if (process.CommandLine.IndexOf("uninstall", StringComparison.InvariantCultureIgnoreCase) > 0)
+                        {
+                            // Verify returns nothing, so the flag is set unless it throws; a
+                            // throw ends the whole check.
+                            _fileVerifier.Verify(process.ExecutablePath);
+                            logicUninstallDetected = true;
+                        }
+                        break;
+                    case "EACmd.exe":
+                        if (!serviceUninstallDetected && process.CommandLine.IndexOf("uninstall", StringComparison.InvariantCultureIgnoreCase) > 0)
+                        {
+                            _fileVerifier.Verify(process.ExecutablePath);
+                            serviceUninstallDetected = true;
+                        }
+                        break;
                 }
 
-                Logger.Debug($"MSI uninstallation detected: {logicUninstallDetected}; Endpoint Agent Service uninstallation detected: {serviceUninstallDetected}");
-                // Non-short-circuit AND, but both operands are plain bools, so the result equals
-                // &&.
-                return logicUninstallDetected & serviceUninstallDetected;
             }
+
+            Logger.Debug($"MSI uninstallation detected: {logicUninstallDetected}; Endpoint Agent Service uninstallation detected: {serviceUninstallDetected}");
+            // Non-short-circuit AND, but both operands are plain bools, so the result equals
+            // &&.
+            return logicUninstallDetected & serviceUninstallDetected;
         }
 
         /// <summary>
@@ -222,5 +237,44 @@ namespace EACmd.Commands
             }
         }
         #endregion
+
+        #region Public Methods
+
+        /// <summary>
+        /// Without a password this only asks whether a password is set: then Success means one
+        /// is needed and TamperProtectionDisabled that none is. An uninstall that the service's
+        /// own uninstall started is let through without asking.
+        /// </summary>
+        public override CommandRunResult Run()
+        {
+            if (_checkForEAUninstall && IsUninstallFromService())
+            {
+                SetResult(ExitCode.TamperProtectionDisabled, "Uninstall started by the Endpoint Agent, no password needed.");
+                return Result;
+            }
+
+            return SendAndWait(NewContext(_inject ? InjectVerifyInformation() : GetVerifyInformation()));
+        }
+
+        #endregion
+
+        /// <summary>
+        /// The service puts its verdict in the command's error code, on the result and on the
+        /// outcome event alike; whichever comes first decides.
+        /// </summary>
+        protected override void HandleCommandResponse(CommandContextWithResults context)
+        {
+            if (!IsResult(context, ExtendedResultTypes.VerifyUninstallPasswordResult) && !context.IsFailureMessage() && !context.IsSuccessMessage())
+            {
+                HandleOutcome(context, _suppressReceived);
+                return;
+            }
+
+            var exitCode = (ExitCode)context.CommandContext.ErrorCode;
+            if (_securePassword == null && exitCode == ExitCode.TamperProtectionEnabled)
+                exitCode = ExitCode.Success;
+            SetResult(exitCode, context.CommandContext.ErrorMessage);
+            PipeCancelTokenSource.Cancel();
+        }
     }
 }

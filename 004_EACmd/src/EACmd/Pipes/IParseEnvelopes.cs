@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using EAEngine.Pipes;
 
 namespace EACmd.Pipes
 {

@@ -1,0 +1,61 @@
+using EACmd;
+using EACmd.Commands;
+using EACmd.Pipes;
+using NUnit.Framework;
+
+namespace AlphaTests.EACmd
+{
+    /// <summary>
+    /// EACmd's command line with no service listening: the pipe client fails to connect, as it
+    /// does when the service is not running.
+    /// </summary>
+    [TestFixture]
+    public class ProgramTest
+    {
+        private static ExitCode Run(params string[] args)
+        {
+            using (var pipeService = new PipeService(100))
+            {
+                return Program.Run(args, pipeService);
+            }
+        }
+
+        [Test]
+        public void CommandWithoutServiceReportsEngineNotReady()
+        {
+            Assert.That(Run("-versions"), Is.EqualTo(ExitCode.EngineNotReadyToProcess));
+        }
+
+        [TestCase("-resetnebulaid")]
+        [TestCase("-uninstall")]
+        [TestCase("-proxy.clear")]
+        public void SecuredCommandIsRefusedWhenThePasswordCannotBeVerified(string command)
+        {
+            Assert.That(Run(command), Is.EqualTo(ExitCode.AccessDenied));
+        }
+
+        [TestCase]
+        [TestCase("-versions", "-getmachineids")]
+        [TestCase("-versions", "stray")]
+        [TestCase("-proxy.clear", "-proxy.server=host")]
+        [TestCase("-setlogging=loud")]
+        [TestCase("-verifypassword")]
+        public void InvalidCommandLineIsRejected(params string[] args)
+        {
+            Assert.That(Run(args), Is.EqualTo(ExitCode.InvalidArguments));
+        }
+
+        [Test]
+        public void ProxyOptionsMakeOneSecuredSettingsUpdate()
+        {
+            var options = new Program.CommandLine();
+            options.Parse(new[] { "-proxy.server=host", "-proxy.port=8080" });
+
+            var command = Program.CreateCommand(options, new PipeService(100));
+
+            Assert.That(options.Commands, Is.EqualTo(new[] { "proxy" }));
+            Assert.That(command, Is.TypeOf<RunUpdateProxySettingsCommand>());
+            Assert.That(command.IsSecuredCommand, Is.True);
+        }
+    }
+}
