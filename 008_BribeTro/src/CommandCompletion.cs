@@ -46,6 +46,7 @@ namespace BribeTro
         /// errors must not be null, because string.Join throws ArgumentNullException on a null
         /// sequence.
         /// </summary>
+        public static CommandCompletion Errors(string error) { return Errors(new[] { error }); }
         public static CommandCompletion Errors(IEnumerable<string> errors) { return new CommandCompletion() { ErrorCode = -1, Mesage = string.Join("\r\n", errors) }; }
     }
 }

@@ -9,7 +9,8 @@ namespace BribeTro
         Info,
         Error,
         Warn,
-        Debug
+        Debug,
+        Off
     }
 
     public enum NebulaStatus

@@ -8,7 +8,8 @@ namespace BribeTro
     {
         Protected = 0,
         Unprotected = 1,
-        RequiresProcessProtection = 2
+        RequiresProcessProtection = 2,
+        WarnOnELAMFailure = 3
     }
 
     /// <summary>

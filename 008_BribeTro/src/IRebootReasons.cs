@@ -36,6 +36,8 @@ namespace BribeTro
         /// </summary>
         AssetSoftwareUpdate     = (1 << 4),
         AssetPatch              = (1 << 5),
+        SystemUpdate            = (1 << 6),
+        BIOSRestart             = (1 << 7),
         /// <summary>
         /// Unknown sets the top four bits of the 64-bit value, so it never overlaps the low
         /// single-bit reasons.

@@ -11,7 +11,9 @@ namespace BribeTro
         Clean = 3,
         ThreatDetected = 4,
         Error = 5,
-        Cancelled = 6
+        Cancelled = 6,
+        ScanStarted = 7,
+        UnknownError = 8
     }
 
     /// <summary>

@@ -29,6 +29,12 @@ namespace BribeTro
         FIREWALL_ACTIVITY_EVENT,
         EVENTLOG_UPLOAD,
         PORT_AVAILABILITY_RESULT,
+        // Names the engine posts under; numbers after PORT_AVAILABILITY_RESULT, below the
+        // engine's extended types (101 on).
+        DaBoomerang = 21,
+        EmailRequest = 22,
+        BoomerangCommandSubmitted = 23,
+        MachineRebootPostponed = 24,
         /// <summary>
         /// Set to 500 explicitly, so it stays fixed even if the members above change.
         /// </summary>

@@ -2,15 +2,13 @@ using System;
 using System.Threading.Tasks;
 using BribeTro;
 using NebulaCommunication.Contract;
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using EAEngine.Commands;
 using EAEngine.DataContract;
-using EAEngine.Httpx;
 using EAEngine.UserModules;
 using System.Collections.Generic;
 using EAEngine.Info;
 using System.Collections;
-using NetEAEngine;
 using EAEngine.Utils;
 using EAEngine.Native;
 using System.Reflection;
@@ -30,7 +28,6 @@ using EAEngine.Http;
 using EAEngine.Policies;
 using System.Timers;
 using System.Runtime.InteropServices;
-using EAEngine.SOLSALIX.Utils;
 
 namespace EAEngine
 {
@@ -117,7 +114,7 @@ namespace EAEngine
         IAppSettingsConfiguration GetAppSettingConfig();
         IList<PipeSubscription> PipeSubscriptions { get; }
 
-        TrayState TrayState { get; }
+        Communication.TrayState TrayState { get; }
         OperatingSystem OSVersion { get;}
         bool MinimumSHA2Supported { get;}
         string GetUninstallPassword();

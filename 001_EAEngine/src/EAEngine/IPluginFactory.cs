@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BribeTro;
-using Draberia.EA.Rpc.IEAPlugin;
+using static Draberia.EA.Rpc.IEAPlugin;
 using EACommon.Utils;
 
 namespace EAEngine

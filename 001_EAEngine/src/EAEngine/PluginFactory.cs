@@ -10,8 +10,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using EAEngine.Conditions;
-using EAEngine.Native.WindowSession;
-using EAEngine.Native.WindowSession.Native;
+using static EAEngine.Native.WindowSession;
+using static EAEngine.Native.WindowSession.Native;
 using EAEngine.Policies;
 using EAEngine.Rpc;
 using EAEngine.UserModules;
@@ -717,7 +717,7 @@ namespace EAEngine
 			{
 				// A None report clears both timestamps, so the next pending reboot starts a fresh
 				// 24-hour window.
-				if (rebootReasons == RebootReasons.None)
+				if (rebootReasons == RebootReasons.NoReboot)
 				{
 					_engineInternal.DeleteRegistryKey(Registry.LocalMachine, "SOFTWARE\\Draberia\\EPA", "AssetRebootReasonsFirstSeen");
 					_engineInternal.DeleteRegistryKey(Registry.LocalMachine, "SOFTWARE\\Draberia\\EPA", "AssetRebootRequiredEventLastSeen");
@@ -752,7 +752,7 @@ namespace EAEngine
 							if (string.IsNullOrWhiteSpace(text2))
 							{
 								instance.Set("AssetRebootRequiredEventLastSeen", DateTime.Now.ToString());
-								_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.None);
+								_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);
 							}
 							else if (DateTime.TryParse(text2, out var result2))
 							{
@@ -760,11 +760,11 @@ namespace EAEngine
 								if (totalHours2 >= 24.0)
 								{
 									instance.Set("AssetRebootRequiredEventLastSeen", DateTime.Now.ToString());
-									_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.None);
+									_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);
 								}
 							}
 							log.Debug((object)"Reset reboot reasons to no reboot");
-							return RebootReasons.None;
+							return RebootReasons.NoReboot;
 						}
 					}
 				}

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using log4net;
-using MBeaCommunication.DataContract;
 using BribeTro;
 using EACommon.Utils;
 using Newtonsoft.Json;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using log4net;
-using MBeaCommunication.DataContract;
 using BribeTro;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
@@ -141,7 +140,7 @@ namespace EAEngine.Commands
                 // The request's port objects, updated with their statuses, are sent back as the
                 // result.
                 var jsonString = JsonConvert.SerializeObject(portsAvailabilityRequest.Ports);
-                _engine.PostResultsToNebulaAsync(_commandContext, ResultType.CheckPortAvailabilityResult, jsonString);
+                _engine.PostResultsToNebulaAsync(_commandContext, ResultType.PORT_AVAILABILITY_RESULT, jsonString);
                 return CommandCompletion.Success();
             }
             catch (Exception ex)

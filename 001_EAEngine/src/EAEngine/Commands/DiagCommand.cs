@@ -1,6 +1,5 @@
 using EAEngine.Http;
 using log4net;
-using BribeTro.Exceptions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,6 @@
 using log4net;
 using BribeTro;
+using EAEngine.Configuration;
 using Newtonsoft.Json;
 using System;
 using System.Linq;
@@ -88,7 +89,7 @@ namespace EAEngine.Commands
                             // We set the number of hours to the maximum value of 24 to ensure the plugin will not reinstall
                             // before the EndpointAgent restart is performed. The postpone will correct the number of hours properly
                             int timeHours = postpone - 24;
-                            var failedPackages = _engine.Settings.GetSetting(nameof(SettingsConfiguration.FailedPackages)) ?? string.Empty;
+                            var failedPackages = _engine.Settings.GetSetting(nameof(EASettingsKeys.FailedPackages)) ?? string.Empty;
                             var failedPkgsData = JsonConvert.DeserializeObject<FailedPackages>(failedPackages) ?? new FailedPackages();
 
                             int indexFailedPkg = failedPkgsData.Packages.FindIndex(x => x.PackageName == PackageName);
@@ -104,7 +105,7 @@ namespace EAEngine.Commands
                                 failedPkgsData.Packages.Add(new FailedPackageData { PackageName = PackageName, FailedAttempts = 3, LastRetryTime = DateTime.Now.AddHours(timeHours) });
                             }
 
-                            _engine.Settings.SaveSetting(nameof(SettingsConfiguration.FailedPackages), JsonConvert.SerializeObject(failedPkgsData));
+                            _engine.Settings.SaveSetting(nameof(EASettingsKeys.FailedPackages), JsonConvert.SerializeObject(failedPkgsData));
                             _log.Info($"Request to disable Firewall Management for {postpone} hours was applied. The plugin will not be enabled in the next {postpone} hours.");
                         }
                         catch (Exception ex)

@@ -1,7 +1,6 @@
 using EAEngine.Configuration;
 using EAEngine.DataContract;
 using EACommon.Utils;
-using EAEngine.Models;
 using log4net;
 using BribeTro;
 using Newtonsoft.Json;

@@ -1,16 +1,12 @@
 using EACommon.Utils;
 using EAEngine.DataContract;
-using EAEngine.EventLogging;
-using EAEngine.Models;
 using log4net;
 using BribeTro;
-using BribeTro.Messages.EventLog;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Threading;
-using EAEngine.GoodBye;
 
 namespace EAEngine.Commands
 {

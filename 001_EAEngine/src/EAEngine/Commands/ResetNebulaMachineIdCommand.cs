@@ -4,6 +4,7 @@ using log4net;
 using Newtonsoft.Json;
 
 using BribeTro;
+using EAEngine.Configuration;
 
 namespace EAEngine.Commands
 {
@@ -65,10 +66,10 @@ namespace EAEngine.Commands
                 _log.Debug("Nebula machine id reset, reset Jwt");
 
 
-                _engine.Settings.SaveSetting(nameof(SettingsConfiguration.Jwt), string.Empty);
-                _engine.Settings.SaveSetting(nameof(SettingsConfiguration.JwtExpires), string.Empty);
-                _engine.Settings.SaveSetting(nameof(SettingsConfiguration.JwtRefresh), string.Empty);
-                _engine.Settings.SaveSetting(nameof(SettingsConfiguration.JwtRefreshExpires), string.Empty);
+                _engine.Settings.SaveSetting(nameof(EASettingsKeys.Jwt), string.Empty);
+                _engine.Settings.SaveSetting(nameof(EASettingsKeys.JwtExpires), string.Empty);
+                _engine.Settings.SaveSetting(nameof(EASettingsKeys.JwtRefresh), string.Empty);
+                _engine.Settings.SaveSetting(nameof(EASettingsKeys.JwtRefreshExpires), string.Empty);
 
                 _log.Debug("Settings reset, refresh account settings");
 

@@ -1,12 +1,10 @@
 using EAEngine.Http;
 using log4net;
-using BribeTro.Exceptions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
 using System.Threading;
-using SystemInterface.IO;
 using BribeTro;
 
 namespace EAEngine.Commands

@@ -7,16 +7,13 @@ using System.Threading;
 using log4net;
 using Newtonsoft.Json;
 
-using EAEngine.Services;
 using EAEngine.Utils;
 using EACommon.Utils;
 
 
 using Microsoft.Win32;
-using BribeTro.Nebula;
 using System.Security.AccessControl;
 using System.Linq;
-using BribeTro.AbstractCommands;
 
 namespace EAEngine.Commands
 {

@@ -1,10 +1,7 @@
-using EAEngine.Services;
 using EAEngine.SiriusIntegration;
 using EAEngine.Utils;
 using BribeTro;
-using BribeTro.AbstractCommands;
-using BribeTro.Configuration;
-using BribeTro.Nebula;
+using EAEngine.Configuration;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -232,12 +229,12 @@ namespace EAEngine.Commands
                 // they are cleared with it.
                 if (key == "PullPlugins")
                 {
-                    _log.Info($"Removing EA Setting {nameof(AppSettings.PluginsFallbackEngineVersion)}");
-                    _engine.Settings.RemoveSetting(nameof(AppSettings.PluginsFallbackEngineVersion));
-                    _log.Info($"Removing EA Setting {nameof(AppSettings.FallbackPackages)}");
-                    _engine.Settings.RemoveSetting(nameof(AppSettings.FallbackPackages));
-                    _log.Info($"Removing EA Setting {nameof(AppSettings.FailedPackages)}");
-                    _engine.Settings.RemoveSetting(nameof(AppSettings.FailedPackages));
+                    _log.Info($"Removing EA Setting {nameof(EASettingsKeys.PluginsFallbackEngineVersion)}");
+                    _engine.Settings.RemoveSetting(nameof(EASettingsKeys.PluginsFallbackEngineVersion));
+                    _log.Info($"Removing EA Setting {nameof(EASettingsKeys.FallbackPackages)}");
+                    _engine.Settings.RemoveSetting(nameof(EASettingsKeys.FallbackPackages));
+                    _log.Info($"Removing EA Setting {nameof(EASettingsKeys.FailedPackages)}");
+                    _engine.Settings.RemoveSetting(nameof(EASettingsKeys.FailedPackages));
                 }
             }
             catch (Exception ex)
@@ -255,14 +252,14 @@ namespace EAEngine.Commands
         {
             try
             {
-                if ((nameof(AppSettings.SiriusRing) == key || nameof(AppSettings.NCEPSiriusRing) == key || nameof(AppSettings.MB3PluginSiriusChannel) == key || SolsalixPluginSiriusChannel == key))
+                if ((nameof(EASettingsKeys.SiriusRing) == key || nameof(EASettingsKeys.NCEPSiriusRing) == key || nameof(EASettingsKeys.MB3PluginSiriusChannel) == key || SolsalixPluginSiriusChannel == key))
                 {
                     if (!SiriusWrapper.ValidSiriusChannels.Contains(value))
                     {
                         return true;
                     }
                 }
-                if (nameof(AppSettings.PullPlugins) == key)
+                if (nameof(EASettingsKeys.PullPlugins) == key)
                 {
                     // An empty PullPlugins value is allowed, e.g. to clear it; otherwise it must
                     // parse as a Version such as "1.2.3".
@@ -275,7 +272,7 @@ namespace EAEngine.Commands
                         return true;
                     }
                 }
-                if (nameof(AppSettings.InitialScanDate) == key)
+                if (nameof(EASettingsKeys.InitialScanDate) == key)
                 {
                     // Only the round-trip "o" format is accepted, e.g.
                     // "2020-01-02T03:04:05.0000000Z".
@@ -284,7 +281,7 @@ namespace EAEngine.Commands
                         return true;
                     }
                 }
-                if (nameof(AppSettings.PostRetryOverride) == key)
+                if (nameof(EASettingsKeys.PostRetryOverride) == key)
                 {
                     // Any Int32, including negative values, passes.
                     if (!int.TryParse(value, out _))
@@ -310,7 +307,7 @@ namespace EAEngine.Commands
             }
             foreach (KeyValuePair<string, string> i in _updateSettings.Settings)
             {
-                if (nameof(AppSettings.SiriusRing) == i.Key || nameof(AppSettings.NCEPSiriusRing) == i.Key || nameof(AppSettings.MB3PluginSiriusChannel) == i.Key || SolsalixPluginSiriusChannel == i.Key || nameof(AppSettings.PullPlugins) == i.Key || EASettingsFiles.Contains(i.Key))
+                if (nameof(EASettingsKeys.SiriusRing) == i.Key || nameof(EASettingsKeys.NCEPSiriusRing) == i.Key || nameof(EASettingsKeys.MB3PluginSiriusChannel) == i.Key || SolsalixPluginSiriusChannel == i.Key || nameof(EASettingsKeys.PullPlugins) == i.Key || EASettingsFiles.Contains(i.Key))
                 {
                     return true;
                 }

@@ -2,6 +2,7 @@ namespace EAEngine.Communication
 {
     using BribeTro;
     using BribeTro.Payloads;
+    using EAEngine.Policies;
 
     /// <summary>
     /// The interface for updating the state kept for Tray.
@@ -14,7 +15,7 @@ namespace EAEngine.Communication
         /// </summary>
         void UpdateScanStatus(TrayStatusEnum statusCode, ProductCodeEnum productCode);
 
-        void UpdateEndpointInterfaceOptions(EndpointInterfaceOptions options);
+        void UpdateEndpointInterfaceOptions(EndpointUIOptions options);
 
         void UpdateScannerState(PluginState newState);
 

@@ -7,7 +7,6 @@ namespace EAEngine.Communication
     using System.ServiceModel.Description;
     using System.ServiceModel.Dispatcher;
 
-    using EACommon.CommonDomain;
 
     using log4net;
 

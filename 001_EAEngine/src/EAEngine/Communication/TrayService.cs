@@ -14,6 +14,7 @@ namespace EAEngine.Communication
     using log4net;
 
     using BribeTro.Payloads;
+    using EAEngine.Policies;
 
     using Newtonsoft.Json;
 
@@ -73,14 +74,14 @@ namespace EAEngine.Communication
 
         protected void InternalFireRebootPostponeRequestToAll()
         {
-            var jsonRequest = JsonConvert.SerializeObject(this.trayState.rebootPostponeRequest);
+            var jsonRequest = JsonConvert.SerializeObject(this.trayState.RebootPostponeRequest);
             log.Debug($"Fire Reboot toaster to All ==> {jsonRequest}");
             this.ExecuteCallbackAllSubscribers<ITrayServiceCallback>("InternalFireRebootPostponeRequestToAll", cb => cb.Toaster(jsonRequest));
         }
 
         protected void InternalFireRebootPostponeRequestToSingle(string uid)
         {
-            var jsonRequest = JsonConvert.SerializeObject(this.trayState.rebootPostponeRequest);
+            var jsonRequest = JsonConvert.SerializeObject(this.trayState.RebootPostponeRequest);
             log.Debug($"Fire Reboot toaster to single subscriber({uid}) ==> {jsonRequest}");
             this.ExecuteCallbackSingleSubscriber<ITrayServiceCallback>(
                 "InternalFireRebootPostponeRequestToSingle", uid, false,
@@ -292,7 +293,7 @@ namespace EAEngine.Communication
             this.trayState.ScanStatus = statusCode;
         }
 
-        public void UpdateEndpointInterfaceOptions(EndpointInterfaceOptions options)
+        public void UpdateEndpointInterfaceOptions(EndpointUIOptions options)
         {
             this.trayState.EndpointInterfaceOptions = options;
         }
@@ -320,7 +321,7 @@ namespace EAEngine.Communication
         /// </summary>
         private void UpdateRebootPostponeRequest(RebootPostponeCommand rebootPostponeRequest)
         {
-            this.trayState.rebootPostponeRequest = rebootPostponeRequest;
+            this.trayState.RebootPostponeRequest = rebootPostponeRequest;
         }
 
         public void UpdateServiceControlStatus(ServiceControlStatusEnum status)
@@ -388,7 +389,7 @@ namespace EAEngine.Communication
             
             try
             {
-                if (this.trayState.rebootPostponeRequest != null)
+                if (this.trayState.RebootPostponeRequest != null)
                 {
                     this.InternalFireRebootPostponeRequestToSingle(newSessionId);
                 }

@@ -3,6 +3,7 @@ namespace EAEngine.Communication
     using EAEngine.Conditions;
     using BribeTro;
     using BribeTro.Payloads;
+    using EAEngine.Policies;
 
     using Newtonsoft.Json;
 
@@ -19,10 +20,11 @@ namespace EAEngine.Communication
         /// Starts as a default object, never null, so the options can be replayed before any update
         /// arrives.
         /// </summary>
-        public EndpointInterfaceOptions EndpointInterfaceOptions = new EndpointInterfaceOptions();
+        public EndpointUIOptions EndpointInterfaceOptions = new EndpointUIOptions();
         public PluginState ScannerState = PluginState.Unknown;
         public ScanProgressPayload ScanProgress;
-        public RebootPostponeCommand rebootPostponeRequest;
+        public RebootPostponeCommand RebootPostponeRequest;
+        public string AntiTamperPasswordHash;
         public ServiceControlStatusEnum ServiceControlStatus;
 
         public TrayState(IEAEngine engine)

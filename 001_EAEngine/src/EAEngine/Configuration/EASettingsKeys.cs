@@ -69,5 +69,7 @@ namespace EAEngine.Configuration
         /// Stored name for the channel setting of the plugin this key is named after.
         /// </summary>
         public const string MB3PluginSiriusChannel = "MB3PluginSiriusChannel";
+        public const string SiriusRing = "SiriusRing";
+        public const string NCEPSiriusRing = "NCEPSiriusRing";
     }
 }

@@ -133,7 +133,7 @@ namespace EAEngine.Exclusions
                         {
                             Etag = Guid.NewGuid().ToString(),
                             Id = "00000000-0000-0000-0000-000000000001",
-                            Type = ExclusionType.Folder,
+                            Type = ExclusionType.ExclusionTypePathFolder,
                             ExcludeFrom = new ExcludeFromOptions()
                             {
                                 MalwareProtection = true

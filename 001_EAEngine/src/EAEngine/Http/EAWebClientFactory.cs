@@ -7,17 +7,6 @@ using System.Net.Http;
 
 namespace EAEngine.Http
 {
-    public interface IEAWebClientFactory
-    {
-        string MachineId { set; }
-        string NebMachineId { set; }
-        RegistrationStatus RegistrationStatus { set; }
-        IEAWebClient GetAuthenticatedClient();
-        IEAWebClient GetUnauthenticatedClient();
-        void Cleanup();
-        HttpMessageHandler GetBaseHandler();
-        HttpMessageHandler GetBaseHandler(bool disableCompression);
-    }
     class EAWebClientFactory : IEAWebClientFactory
     {
         static readonly ILog log = LogManager.GetLogger(nameof(EAWebClientFactory));

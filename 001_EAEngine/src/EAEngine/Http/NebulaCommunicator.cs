@@ -6,8 +6,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using SystemInterface.Threading.Tasks;
-using SystemWrapper.Threading.Tasks;
 
 namespace EAEngine.Http
 {

@@ -1,4 +1,3 @@
-using EAEngine.ServiceMonitor;
 using log4net;
 using System;
 using System.ComponentModel;
@@ -7,6 +6,8 @@ using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
 using System.ServiceProcess;
+using EAEngine.Native.Advapi32;
+using NativeMethods = EAEngine.Native.Advapi32.Advapi32Imports;
 
 namespace EAEngine.Monitor
 {

@@ -2,7 +2,7 @@ using EAEngine.Compression;
 using EAEngine.Engine;
 using EAEngine.Scheduler;
 using EAEngine.SiriusIntegration;
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using EAEngine.SoftwareUpdates;
 using EAEngine.UserModules;
 using EAEngine.Utils;

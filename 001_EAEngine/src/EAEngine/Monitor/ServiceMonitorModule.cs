@@ -13,8 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using log4net;
 using BribeTro;
-using NebulaExclusions.Models;
-using NebulaExclusions.NebulaInterface;
 using SystemWrapper.IO;
 using EACommon.Utils;
 using EAEngine.SiriusIntegration;

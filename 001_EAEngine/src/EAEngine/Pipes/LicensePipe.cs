@@ -229,7 +229,7 @@ namespace EAEngine.Pipes
         {
             FileVerifier SOLSALIXVerifObj = new FileVerifier();
 
-            bool status = SOLSALIXVerifObj.SOLSALIXVerifyProcess(pid);
+            bool status = SOLSALIXVerifObj.SOLSALIXVerifyProcess((uint)pid);
             return status;
         }
 

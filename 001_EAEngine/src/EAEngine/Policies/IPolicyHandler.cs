@@ -2,7 +2,7 @@ using EAEngine.Boomerang;
 using EAEngine.Rpc;
 using EAEngine.SiriusIntegration;
 using EAEngine.SoftwareUpdates;
-using SystemInterface.IO;
+using EAEngine.SystemIO;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

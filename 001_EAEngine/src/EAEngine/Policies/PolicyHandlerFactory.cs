@@ -2,7 +2,7 @@ using EAEngine.Boomerang;
 using EAEngine.Compression;
 using EAEngine.SiriusIntegration;
 using EAEngine.SoftwareUpdates;
-using SystemInterface.IO;
+using EAEngine.SystemIO;
 
 
 namespace EAEngine.Policies
@@ -12,7 +12,7 @@ namespace EAEngine.Policies
         private static IPolicyHandler instance;
         public IPolicyHandler GetInstance(IEAEngineInternal engine, IBoomerangHandler boomerang, IPluginFactory pluginFactory, 
             ISiriusWrapper siriusWrapper, ISoftwareUpdateControl softwareUpdateControl,
-            SystemInterface.IO.IDirectoryInfoFactory directoryInfoFactory)
+            IDirectoryInfoFactory directoryInfoFactory)
         {
             if (instance == null)
             {

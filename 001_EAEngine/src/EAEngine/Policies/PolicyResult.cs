@@ -1,4 +1,4 @@
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using Newtonsoft.Json;
 
 namespace EAEngine.Policies

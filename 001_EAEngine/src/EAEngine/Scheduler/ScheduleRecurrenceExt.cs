@@ -37,7 +37,7 @@ namespace EAEngine.Scheduler
         {
             switch (Frequency)
             {
-                case ScheduleFrequency.Weekly:
+                case ScheduleFrequency.WEEKLY:
                     if (WeekDays.Count > 0)
                     {
                         foreach (DayOfWeek wd in WeekDays)
@@ -52,7 +52,7 @@ namespace EAEngine.Scheduler
                     else
                         yield return Start;
                     break;
-                case ScheduleFrequency.Monthly:
+                case ScheduleFrequency.MONTHLY:
                     if (MonthDays.Count>0)
                     {
                         foreach(sbyte md in MonthDays)
@@ -112,7 +112,7 @@ namespace EAEngine.Scheduler
             string specificRule = string.Empty;
             switch (Frequency)
             {
-                case ScheduleFrequency.Weekly:
+                case ScheduleFrequency.WEEKLY:
                     specificRule = ";BYDAY=" + string.Join(",", WeekDays.Select(d
                         =>
                     {
@@ -139,7 +139,7 @@ namespace EAEngine.Scheduler
                     }
                     ));
                     break;
-                case ScheduleFrequency.Monthly:
+                case ScheduleFrequency.MONTHLY:
                     specificRule = ";BYMONTHDAY=" + string.Join(",", MonthDays);
                     break;
             }

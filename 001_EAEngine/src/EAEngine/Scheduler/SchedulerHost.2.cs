@@ -7,7 +7,6 @@ using Polly.Retry;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Impl.AdoJobStore;
-using System.Data.SQLite;
 using EAEngine.Utils;
 using NebulaExclusions;
 

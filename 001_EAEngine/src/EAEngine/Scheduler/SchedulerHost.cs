@@ -713,27 +713,27 @@ namespace EAEngine.Scheduler
         {
             switch (recurrence.Frequency)
             {
-                case ScheduleFrequency.Minutes:
+                case ScheduleFrequency.MINUTELY:
                     builder = builder
                         .PreserveHourOfDayAcrossDaylightSavings(true)
                         .WithIntervalInMinutes(recurrence.Interval ?? 1);
                     break;
-                case ScheduleFrequency.Days:
+                case ScheduleFrequency.DAILY:
                     builder = builder
                         .PreserveHourOfDayAcrossDaylightSavings(true)
                         .WithIntervalInDays(recurrence.Interval ?? 1);
                     break;
-                case ScheduleFrequency.Hours:
+                case ScheduleFrequency.HOURLY:
                     builder = builder
                         .PreserveHourOfDayAcrossDaylightSavings(true)
                         .WithIntervalInHours(recurrence.Interval ?? 1);
                     break;
-                case ScheduleFrequency.Weeks:
+                case ScheduleFrequency.WEEKLY:
                     builder = builder
                         .PreserveHourOfDayAcrossDaylightSavings(true)
                         .WithIntervalInWeeks(recurrence.Interval ?? 1);
                     break;
-                case ScheduleFrequency.Months:
+                case ScheduleFrequency.MONTHLY:
                     builder = builder
                         .PreserveHourOfDayAcrossDaylightSavings(true)
                         .WithIntervalInMonths(recurrence.Interval ?? 1);

@@ -1,3 +1,4 @@
+using EAEngine.Compression;
 using EAEngine.Utils;
 using log4net;
 using Sirius;

@@ -1,4 +1,4 @@
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

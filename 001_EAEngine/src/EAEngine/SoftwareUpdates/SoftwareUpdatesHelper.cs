@@ -5,9 +5,7 @@ using System.Net.Http;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using EACommon.Messaging;
 using EAEngine.Configuration;
-using EAEngine.Interface.Messaging;
 using Timer = System.Timers.Timer;
 
 namespace EAEngine.SoftwareUpdates

@@ -679,7 +679,7 @@ namespace EAEngine.UserModules
         /// folder, otherwise "Endpoint Agent Tray". Every name-based lookup, kill and registry
         /// value uses this result, so it must be stable while the folder contents are.
         /// </summary>
-        private static string GetTrayName()
+        internal static string GetTrayName()
         {
             // Depends on _trayFolder, which is static and set by Initialize. Until then it is
             // empty, so the path is relative to the current directory and usually resolves to the

@@ -1,14 +1,7 @@
-using EACommon.ExtensionMethods;
-using EACommon.Messaging;
-using EACommon.Policy.Bindings;
-using EACommon.Processes;
 using EACommon.Security;
 using EAEngine.Commands;
 using EAEngine.Configuration;
 using EAEngine.Engine;
-using EAEngine.ExtensionMethods;
-using EAEngine.Helpers;
-using EAEngine.Messaging;
 using EAEngine.Pipes;
 using log4net;
 using log4net.Util;
@@ -455,7 +448,7 @@ namespace EAEngine.UserModules
                 {
                     // Add in deadlock timeout to avoid hang when service
                     // is shutting down
-                    Monitor.TryEnter(_updateLock,50, ref lockTaken);
+                    System.Threading.Monitor.TryEnter(_updateLock,50, ref lockTaken);
                     if (!lockTaken)
                     {
                         _log.Debug(@"Unable to obtain updateLock due to update in progress. Policy enforcement will proceed when update completes");
@@ -472,7 +465,7 @@ namespace EAEngine.UserModules
                 finally
                 {
                     if(lockTaken)
-                        Monitor.Exit(_updateLock);
+                        System.Threading.Monitor.Exit(_updateLock);
                 }
             }
         }
