@@ -16,7 +16,7 @@ namespace NebulaCommunication
     public interface IClient
     {
         Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content, CancellationToken cancellationToken);
-        Task<HttpResponseMessage> PostAsync(string requestUri, HttpContent content, IEnumerable<KeyValuePair<string, string>> headers, CancellationToken cancellationToken);
+        Task<HttpResponseMessage> PostAsync(string url, HttpContent content, IEnumerable<KeyValuePair<string, string>> headers, CancellationToken ct);
         Task<HttpResponseMessage> PostJsonAsync(string requestUri, string json, CancellationToken cancellationToken);
         Task<HttpResponseMessage> PostJsonAsync(string requestUri, string json, IEnumerable<KeyValuePair<string, string>> headers, CancellationToken cancellationToken);
         Task<HttpResponseMessage> PutJsonAsync(string requestUri, string json, CancellationToken cancellationToken);

@@ -20,7 +20,7 @@ namespace NebulaCommunication
         IClient BuildAuthenticatedClient();
         HttpMessageHandler GetBaseHandler();
         HttpMessageHandler GetBaseHandler(bool autoRedirect);
-        HttpMessageHandler GetBaseHandler(bool autoRedirect, bool disableCompression);
+        HttpMessageHandler GetBaseHandler(bool enableTraceLog, bool disableCompression);
         IClient BuildUnAuthenticatedClient();
     }
 }

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
-using BribeTro.Utils;
+using EAEngine;
+using EAEngine.Exclusions;
 using NebulaExclusions.DataContract;
 using NebulaExclusions.Store;
-using Newtonsoft.Json;
 using NUnit.Framework;
 
 namespace AlphaTests.Rules
@@ -27,13 +26,13 @@ namespace AlphaTests.Rules
         [Test]
         public void SavedListIsEncryptedAndLoadsInANewStore()
         {
-            var io = new FileIO();
+            var io = new IOWrapperImpl();
             var list = new List<Exclusion> { new Exclusion { Value = @"C:\tools", Type = ExclusionType.ExclusionTypePathFolder, Id = "1", Etag = "e1" } };
-            new ExclusionStore(new AesEncryptor(io), io, folder).Save("etag-7", list);
+            new ExclusionStore(Encryptor(io), io, folder).Save("etag-7", list);
 
             var file = Path.Combine(folder, "exclusions.dat");
             Assert.That(File.ReadAllText(file), Does.Not.Contain("tools"));
-            var loaded = new ExclusionStore(new AesEncryptor(io), io, folder).Load();
+            var loaded = new ExclusionStore(Encryptor(io), io, folder).Load();
             Assert.That(loaded.Etag, Is.EqualTo("etag-7"));
             Assert.That(loaded.Exclusions.Single().Value, Is.EqualTo(@"C:\tools"));
             Assert.That(loaded.Exclusions.Single().Type, Is.EqualTo(ExclusionType.ExclusionTypePathFolder));
@@ -42,11 +41,11 @@ namespace AlphaTests.Rules
         [Test]
         public void UnreadableFileGivesAnEmptyListThatAsksForAFetch()
         {
-            var io = new FileIO();
+            var io = new IOWrapperImpl();
             var file = Path.Combine(folder, "exclusions.dat");
-            File.WriteAllText(file, "not encrypted");
+            io.WriteBinaryFile(file, "not encrypted");
 
-            var store = new ExclusionStore(new AesEncryptor(io), io, folder);
+            var store = new ExclusionStore(Encryptor(io), io, folder);
             var loaded = store.Load();
             Assert.That(loaded.Exclusions, Is.Empty);
             Assert.That(File.Exists(file), Is.False);
@@ -54,42 +53,7 @@ namespace AlphaTests.Rules
             Assert.That(store.ShouldFetchExclusions(loaded.Etag), Is.False);
         }
 
-        private sealed class FileIO : IOWrapper
-        {
-            public bool FileExists(string fileName) => File.Exists(fileName);
-            public string ReadBinaryFile(string fileName) => File.ReadAllText(fileName);
-            public void WriteBinaryFile(string fileName, string data) => File.WriteAllText(fileName, data);
-            public bool DirectoryExists(string path) => Directory.Exists(path);
-            public DirectoryInfo CreateDirectory(string path) => Directory.CreateDirectory(path);
-        }
-
-        private sealed class AesEncryptor : IExclusionEncryptor
-        {
-            private static readonly byte[] Key = Encoding.UTF8.GetBytes("0123456789abcdef0123456789abcdef");
-            private readonly IOWrapper io;
-
-            public AesEncryptor(IOWrapper io) => this.io = io;
-
-            public bool TryDecrypt(string encryptedFile, out string exclusions)
-            {
-                exclusions = null;
-                if (!io.FileExists(encryptedFile))
-                {
-                    return false;
-                }
-                try
-                {
-                    exclusions = new AESEncryption().Decrypt(io.ReadBinaryFile(encryptedFile), Key);
-                    return true;
-                }
-                catch (System.Exception)
-                {
-                    return false;
-                }
-            }
-
-            public void EncryptAndSave(IExclusionStorage wrapper, string file) =>
-                io.WriteBinaryFile(file, new AESEncryption().Encrypt(JsonConvert.SerializeObject(wrapper), Key));
-        }
+        // The engine builds its store this way: AES keyed from the machine id and account token.
+        private static ExclusionEncryptor Encryptor(IOWrapperImpl io) => new ExclusionEncryptor(() => "machine-id" + "account-token", io, new AESEncryption());
     }
 }
