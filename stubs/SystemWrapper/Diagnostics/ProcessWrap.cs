@@ -1,10 +1,12 @@
 // Stands in for SystemWrapper.Diagnostics.ProcessWrap of the SystemWrapper library (not served),
-// whose other parts EACmd carries in 004_EACmd/src/SystemWrapper and src/SystemInterface. Used by
-// EACmd's SCM.GetServiceProcess; each member passes through to System.Diagnostics.Process.
+// whose IProcess EACmd carries in 004_EACmd/src/SystemInterface. Used by EACmd's
+// SCM.GetServiceProcess; each member passes through to System.Diagnostics.Process. Built into
+// EACmd.exe, beside IProcess (the SystemWrapper.dll stand-in in the folder above has no IProcess).
 using System;
 using System.Diagnostics;
 using SystemInterface.Diagnostics;
 using SystemInterface.IO;
+using SystemWrapper.IO;
 
 namespace SystemWrapper.Diagnostics
 {
