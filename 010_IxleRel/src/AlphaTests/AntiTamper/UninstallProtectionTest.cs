@@ -18,7 +18,13 @@ namespace AlphaTests.AntiTamper
         public void TheUninstallersPasswordDecides(string password, bool allowed)
         {
             var engine = new ProtectedEngine(BCrypt.Net.BCrypt.HashPassword("s3cret"));
-            using (Process uninstaller = Process.Start("/bin/sh", $"-c \"sleep 30; true\" EndpointAgent.exe /quiet password={password}"))
+            // A shell waiting on its input stands for the uninstaller; its arguments are in /proc.
+            var start = new ProcessStartInfo("/bin/sh", $"-c \"read line\" EndpointAgent.exe /quiet password={password}")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true
+            };
+            using (Process uninstaller = Process.Start(start))
             {
                 try
                 {
