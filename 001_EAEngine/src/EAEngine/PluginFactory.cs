@@ -639,7 +639,7 @@ namespace EAEngine
 					{
 						_ = Assembly.ReflectionOnlyLoad(assemblyName.FullName);
 					}
-					if (assembly.GetTypes().Any((Type t) => t.GetInterface("IEAPluginLoader") != null))
+					if (assembly.GetTypes().Any((System.Type t) => t.GetInterface("IEAPluginLoader") != null))
 					{
 						return fileSystemInfo.FullName;
 					}

@@ -213,7 +213,7 @@ namespace EAEngine.Exclusions
                 List<Draberia.EA.Rpc.Exclusion> rpcExclusions = exclusions.ToList().ConvertAll(x => new Draberia.EA.Rpc.Exclusion
                 {
                     ExcludeFrom = x.ExcludeFrom.ToGrpcExcludeFromOptions(),
-                    Type = x.Type,
+                    Type = x.Type.ToGrpcExclusionType(),
                     Value = x.Value,
                     Id = x.Id,
                     Etag = x.Etag
