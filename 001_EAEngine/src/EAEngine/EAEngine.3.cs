@@ -27,32 +27,19 @@ namespace EAEngine {
 	using Polly.Retry;
 	using Quartz;
 	using SystemInterface.IO;
-	using SystemInterface.Reflection;
 	using SystemWrapper.IO;
 	using Configuration;
-	using Diagnostics;
-	using Elam;
 	using ELAM;
 	using Engine;
-	using Provider.Interfaces;
-	using P4.HostMailbox.Contract;
-	using P4.HostMailbox.Transport;
 	using Rpc;
-	using Scheduling;
 	using SiriusIntegration;
-	using SiriusIntegration.Commands;
-	using SiriusIntegration.Contract.Request;
-	using SiriusIntegration.Contract.Response;
+	using Sirius;
 	using Commands;
+	using Native.Ws2_32;
 	using Collectors;
 	using UserModules;
 	using Utils;
-	using FileSystem;
 	using Info;
-	using JsonSerialization;
-	using Network;
-	using PolicyEvents;
-	using Serialization;
 
 	/// <summary>
 	///     This class defines the EA Engine and acts

@@ -13,14 +13,12 @@ using EAEngine.Native.Advapi32;
 using EAEngine.Native.User32;
 using EAEngine.Native.WindowsKernel;
 using EAEngine.Policies;
-using EAEngine.ResumeSupport;
 using EAEngine.Rpc;
 using EAEngine.Scheduler;
 using EAEngine.UserModules;
 using EAEngine.Utils;
 using log4net;
 using BribeTro;
-using BribeTro.IoCContainer;
 using BribeTro.Payloads;
 using BribeTro.PubSubEvents;
 using NebulaCommunication;
@@ -28,8 +26,6 @@ using NebulaCommunication.Auth;
 using NebulaCommunication.Handlers;
 using NebulaExclusions.Host;
 using EACommon.Utils;
-using NebulaExclusions.Shared.ValueRetrievers;
-using NebulaExclusions.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,26 +38,19 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using EAControllerDomain.AgentTask;
-using EAEngine.Native.Pipes;
-using GrpcDotNetNamedPipes;
 using SystemWrapper.IO;
-using NebulaExclusions.Shared.Triple.SupportUtils;
 using System.Security;
 using Draberia.EA.Rpc;
 using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
 using BoolValue = Google.Protobuf.WellKnownTypes.BoolValue;
 using StringValue = Google.Protobuf.WellKnownTypes.StringValue;
-using EAEngine.Policies.StartupOption;
 using BCrypt.Net;
 using EACommon;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using NebulaExclusions.Host.Parser;
-using EAEngine.RestartService;
 using System.Security.Cryptography.X509Certificates;
 using System.Data;
-using GenericMethodRequestEnum = NebulaExclusions.Host.Parser.GenericMethodRequestEnum;
 
 namespace EAEngine
 {
@@ -794,7 +783,7 @@ namespace EAEngine
             {
                 return new Task(() =>
                 {
-                    completions.Add(plugin.Value.Plugin.Command(commandContext));
+                    completions.Add(plugin.Value.Plugin.Command(commandContext, Newtonsoft.Json.JsonConvert.SerializeObject(commandContext)));
                 });
             }).ToList();
 

@@ -183,7 +183,7 @@ namespace EAEngine
 
             try
             {
-                IFileVersionInfoWrap solsalixServiceFileVersionInfo = _fileVersionInfoFactory.Create(solsalixLocation);
+                EACommon.Utils.IFileVersionInfoWrap solsalixServiceFileVersionInfo = _fileVersionInfoFactory.Create(solsalixLocation);
                 // Version.Parse needs two to four numeric parts; a product version with extra text
                 // throws and ends in the generic catch, returning null.
                 Version solsalixServiceVersion      = Version.Parse(solsalixServiceFileVersionInfo.ProductVersion);
@@ -651,7 +651,7 @@ namespace EAEngine
         {
             try
             {
-                using (var localKey = new RegistryKeyWrap(root))
+                using (var localKey = new Wrappers.Registry.RegistryKeyWrap(root))
                 {
                     // Opened writable so the value can be deleted; a missing subkey is a no-op.
                     var key = localKey.OpenSubKey(subKey, true);
@@ -686,7 +686,7 @@ namespace EAEngine
         {
             try
             {
-                using (var localKey = new RegistryKeyWrap(root))
+                using (var localKey = new Wrappers.Registry.RegistryKeyWrap(root))
                 {
                     // Opened writable even though only read, so a key without write access reports
                     // false.

@@ -13,10 +13,17 @@ using BribeTro;
 using BribeTro.PubSubEvents;
 using EACommon.Utils;
 using EAControllerDomain;
+using EAControllerDomain.AgentTask;
 using EAEngine.Boomerang;
+using EACommon.Security;
 using EAEngine.Collectors;
+using EAEngine.Commands;
 using EAEngine.Communication;
 using EAEngine.Configuration;
+using EAEngine.Engine;
+using EAEngine.Factory;
+using BribeTro.Utils;
+using EASettingsKeys = EAEngine.Configuration.EASettingsKeys;
 using EAEngine.DataContract;
 using EAEngine.ELAM;
 using EAEngine.Exclusions;
@@ -33,7 +40,7 @@ using EAEngine.Pipes;
 using EAEngine.Policies;
 using EAEngine.Scheduler;
 using EAEngine.SiriusIntegration;
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using EAEngine.SoftwareUpdates;
 using EAEngine.SystemIO;
 using EAEngine.UserModules;
@@ -68,8 +75,8 @@ namespace EAEngine
         // GAC copies that shadow the engine folder's copy (see RenameProblematicGacAssemblies).
         private static readonly string[] ProblematicGacAssemblies = { "EACommon" };
         // The results, events and command-status posts go to these paths of the management server.
-        private const string ResultsApiUrl = "/api/v1/machine/results";
-        private const string EventsApiUrl = "/api/v1/machine/events";
+        internal const string ResultsApiUrl = "/api/v1/machine/results";
+        internal const string EventsApiUrl = "/api/v1/machine/events";
 
         // The engine of this AppDomain (IsNewPlugin reads Engine.PluginFolder).
         private static EAEngine Engine;
@@ -104,7 +111,7 @@ namespace EAEngine
         private IPolicyHandlerFactory policyHandlerFactory;
         private ISiriusWrapper siriusCommunication;
         private ISoftwareUpdateControl softwareUpdateControl;
-        private SystemInterface.IO.IDirectoryInfoFactory directoryInfoFactory;
+        private IDirectoryInfoFactory directoryInfoFactory;
         private ModulesManager modulesManager;
         private ServiceMonitorManager serviceMonitorManager;
         private HostExclusions hostExclusions;
@@ -245,7 +252,7 @@ namespace EAEngine
 
             systemIOWraps = new SystemIOWraps();
             _fileVersionInfoFactory = new FileVersionInfoFactory();
-            directoryInfoFactory = new SystemWrapper.IO.DirectoryInfoFactory();
+            directoryInfoFactory = new DirectoryInfoFactory();
             _appSettings = AppSettingsConfiguration.Instance;
             _accountTokenManager = new AccountTokenManager(_appSettings);
 
@@ -264,7 +271,7 @@ namespace EAEngine
             machine = new MachineImplementationFactory().CreateInstance(this, new NetApi());
             windowSession = new WindowSession();
             _catalogFiles = new CatalogFiles();
-            sqlIBM = new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory);
+            sqlIBM = new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory, Path.GetDirectoryName(typeof(EAEngine).Assembly.Location));
             UnregisterOnStop = Settings.GetBooleanSetting(EASettingsKeys.UnregisterOnStop) ?? false;
         }
 
@@ -338,7 +345,7 @@ namespace EAEngine
             uriHostExclusions.UriHostExclusionsChanged += UriHostExclusionsChanged;
 
             _agentInfoCollector = new AgentInfoCollector(this);
-            _agentInfoSender = new AgentInfoSender(this, webClientFactory);
+            _agentInfoSender = new AgentInfoSender(this);
 
             ReadyToProcessCommands = true;
             var policyResult = RefreshPolicy().Result;
@@ -528,7 +535,7 @@ namespace EAEngine
                 var hierarchy = (Hierarchy)LogManager.GetRepository();
                 hierarchy.Root.Level = value;
                 hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
-                FireLoggingLevelUpdate(LoggingLevelMapper.ToLoggingLevel(value));
+                FireLoggingLevelUpdate(LoggingLevelMapper.FromLog4netLevel(value));
             }
         }
 
@@ -678,7 +685,6 @@ namespace EAEngine
         {
             try
             {
-                _appSettings.Refresh();
                 RefreshWebProxyFromSettings();
                 var tokens = RegisterMachine(false, false).Result;
                 if (tokens == null)
@@ -750,6 +756,12 @@ namespace EAEngine
 
         #region Policy and schedules
 
+        /// <summary>
+        /// Fetches the machine policy and applies it: reboot settings, interface options, update
+        /// pause, modules, then the plugins. When the server cannot be reached the policy saved on
+        /// disk is used, then the backup, then the built-in basic policy (the registration-failure
+        /// policy while the machine is not registered).
+        /// </summary>
         public async Task<PolicyResult> RefreshPolicy()
         {
             var result = new PolicyResult();
@@ -763,14 +775,12 @@ namespace EAEngine
             try
             {
                 EAPolicy newPolicy = null;
+                var policyType = PolicyType.LatestPolicy;
+                string raw = null;
                 try
                 {
-                    var raw = await webClientFactory.GetAuthenticatedClient().GetPolicies(cancelSource.Token);
-                    if (!string.IsNullOrEmpty(raw))
-                    {
-                        newPolicy = new EAPolicy(raw, this);
-                        PolicyCacheHelper.SavePolicy(this, raw);
-                    }
+                    raw = await webClientFactory.GetAuthenticatedClient().GetPolicies(cancelSource.Token);
+                    newPolicy = string.IsNullOrEmpty(raw) ? null : new EAPolicy(raw, this);
                 }
                 catch (Exception ex)
                 {
@@ -781,15 +791,27 @@ namespace EAEngine
                 {
                     result.FailedFromNebula = true;
                     result.LoadedFromDisk = true;
-                    newPolicy = LoadEAPolicy() ?? LoadBackupEAPolicy();
+                    newPolicy = LoadEAPolicy();
+                    if (newPolicy == null)
+                    {
+                        policyType = PolicyType.BackupPolicy;
+                        newPolicy = LoadBackupEAPolicy();
+                    }
+                    if (newPolicy == null)
+                    {
+                        result.LoadedFromDisk = false;
+                        result.RetryLater = true;
+                        policyType = RegistrationStatus == RegistrationStatus.Failed ? PolicyType.RegistrationFailurePolicy : PolicyType.BasicPolicy;
+                        newPolicy = new EAPolicy(policyType == PolicyType.BasicPolicy ? BasicPolicy.GetBasicPolicyJson() : RegistrationFailurePolicy.GetRegistrationFailurePolicyJson(), this);
+                    }
                 }
-                if (newPolicy == null)
+                else if (newPolicy.ETag != Settings.GetPolicyETag())
                 {
-                    result.RetryLater = true;
-                    return result;
+                    SavePolicy(raw, newPolicy.ETag);
                 }
 
                 policy = newPolicy;
+                PolicyCacheHelper.SetCachePolicyValues(policyType, policy);
                 ReplaceIRWithEP();
                 DetermineEngineRebootSettings(policy);
                 if (policy.policy?.StartupOptions?.ToggleOn == true && IsWindows)
@@ -800,6 +822,10 @@ namespace EAEngine
                 {
                     FireUpdateEndpointInterfaceOptions(policy.policy.EndpointInterfaceOptions);
                 }
+                if (!string.IsNullOrEmpty(policy.ReleaseChannel?.Windows))
+                {
+                    SetSiriusChannel(policy.ReleaseChannel.Windows, true);
+                }
                 softwareUpdateControl.ProcessPolicySettings(policy);
                 modulesManager?.UpdatePolicy(policy.policy);
                 Try("service monitor policy", () => serviceMonitorManager?.UpdatePolicy(policy.policy));
@@ -807,12 +833,9 @@ namespace EAEngine
                 var applied = await PolicyHandler.ProcessMachinePolicy(policy, cancelSource.Token);
                 result.RestartNecessary = applied.RestartNecessary;
                 result.PluginUpdatesAvailable = applied.PluginUpdatesAvailable;
-                result.SiriusResponse = applied.SiriusResponse;
+                result.RetryLater |= applied.RetryLater;
                 result.IsCanceled = applied.IsCanceled;
-                if (!result.FailedFromNebula)
-                {
-                    Settings.SavePolicyETag(policy.ETag);
-                }
+                boomerang?.NebulaPolicyRefreshEvent("event.policy.applied", 0, null, policy.ETag, policyType);
 
                 ScheduleEngineJobs();
                 if (!result.FailedFromNebula)
@@ -824,6 +847,7 @@ namespace EAEngine
             catch (Exception ex)
             {
                 log.Error("Policy refresh failed", ex);
+                PolicyCacheHelper.SetLastFailedPolicyEtagDate(policy?.ETag, DateTime.Now);
                 result.RetryLater = true;
                 return result;
             }
@@ -831,6 +855,31 @@ namespace EAEngine
             {
                 isRefreshingPolicy = false;
                 refreshPolicyLock.Release();
+            }
+        }
+
+        private string PolicyFile => Path.Combine(DataFolder, "policy.dat");
+
+        private string BackupPolicyFile => Path.Combine(DataFolder, "policy.bak.dat");
+
+        /// <summary>
+        /// Keeps the new policy (encrypted like the settings) and the one it replaces as backup.
+        /// </summary>
+        private void SavePolicy(string raw, string etag)
+        {
+            try
+            {
+                if (File.Exists(PolicyFile))
+                {
+                    File.Copy(PolicyFile, BackupPolicyFile, true);
+                    Settings.SaveBackupPolicyETag(Settings.GetPolicyETag());
+                }
+                File.WriteAllText(PolicyFile, Encryptor.Encrypt(raw));
+                Settings.SavePolicyETag(etag);
+            }
+            catch (Exception ex)
+            {
+                log.Warn("Could not save the policy", ex);
             }
         }
 
@@ -857,24 +906,23 @@ namespace EAEngine
 
         public EAPolicy LoadEAPolicy()
         {
-            return LoadPolicyFromCache(false);
+            return LoadPolicyFile(PolicyFile);
         }
 
         public EAPolicy LoadBackupEAPolicy()
         {
-            return LoadPolicyFromCache(true);
+            return LoadPolicyFile(BackupPolicyFile);
         }
 
-        private EAPolicy LoadPolicyFromCache(bool backup)
+        private EAPolicy LoadPolicyFile(string file)
         {
             try
             {
-                var raw = backup ? PolicyCacheHelper.LoadBackupPolicy(this) : PolicyCacheHelper.LoadPolicy(this);
-                return string.IsNullOrEmpty(raw) ? null : new EAPolicy(raw, this);
+                return File.Exists(file) ? new EAPolicy(Encryptor.Decrypt(File.ReadAllText(file)), this) : null;
             }
             catch (Exception ex)
             {
-                log.Info($"Could not load the {(backup ? "backup " : string.Empty)}policy from disk", ex);
+                log.Info("Could not load the policy from " + file, ex);
                 return null;
             }
         }
@@ -910,8 +958,9 @@ namespace EAEngine
         {
             try
             {
-                schedulerHost.ScheduleUserJob<ScheduledUserJob>(userJob.Id, userJob.CommandContext, userJob.RRule,
-                    userJob.Recover ? MisfireInstructions.FireOnce : MisfireInstructions.DoNothing);
+                var commandContext = JsonConvert.DeserializeObject<CommandContext>(userJob.CommandContext);
+                schedulerHost.ScheduleUserJob<ScheduledUserJob>(userJob.Id, commandContext, userJob.RRule,
+                    userJob.Recover == true ? MisfireInstructions.FireOnce : MisfireInstructions.DoNothing);
                 return true;
             }
             catch (Exception ex)

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace EAEngine.Commands
 {
-    using EAEngine.Http;
+    using global::EAEngine.Http;
 
     /// <summary>
     /// Remote command that checks the agent can reach each of its cloud endpoints and reports the

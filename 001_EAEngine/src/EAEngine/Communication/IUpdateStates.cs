@@ -2,7 +2,7 @@ namespace EAEngine.Communication
 {
     using BribeTro;
     using BribeTro.Payloads;
-    using EAEngine.Policies;
+    using global::EAEngine.Policies;
 
     /// <summary>
     /// The interface for updating the state kept for Tray.

@@ -1,9 +1,9 @@
 namespace EAEngine.Communication
 {
-    using EAEngine.Conditions;
+    using global::EAEngine.Conditions;
     using BribeTro;
     using BribeTro.Payloads;
-    using EAEngine.Policies;
+    using global::EAEngine.Policies;
 
     using Newtonsoft.Json;
 

@@ -32,14 +32,14 @@ namespace EAEngine.Http
         string machineId;
         readonly int retryMinutes;
         readonly IWebClientStore webClientStore;
-        readonly EAEngine.Configuration.IEASafeSettings _safeSettings;
+        readonly global::EAEngine.Configuration.IEASafeSettings _safeSettings;
 
         public string NebMachineId { get; set; }
 
         internal EAWebClient(IClient client,
                              string machineId,
                              IWebClientStore webClientStore,
-                             EAEngine.Configuration.IEASafeSettings safeSettings)
+                             global::EAEngine.Configuration.IEASafeSettings safeSettings)
         {
             webClient = client;
             this.machineId = machineId;

@@ -15,7 +15,7 @@ namespace EAEngine.Http
         IEAWebClient nullClient;
         readonly IClientFactory clientFactory;
         readonly IWebClientStoreFactory webClientStoreFactory;
-        readonly EAEngine.Configuration.IEASafeSettings _safeSettings;
+        readonly global::EAEngine.Configuration.IEASafeSettings _safeSettings;
 
         public string MachineId { get; set; }
         public string NebMachineId { get; set; }
@@ -27,7 +27,7 @@ namespace EAEngine.Http
 
         public EAWebClientFactory(IClientFactory clientFactory,
                                   IWebClientStoreFactory webClientStoreFactory,
-                                  EAEngine.Configuration.IEASafeSettings safeSettings,
+                                  global::EAEngine.Configuration.IEASafeSettings safeSettings,
                                   RegistrationStatus regStatus = RegistrationStatus.Unknown)
         {
             this.clientFactory = clientFactory;

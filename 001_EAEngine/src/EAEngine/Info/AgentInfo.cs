@@ -103,7 +103,7 @@ namespace EAEngine.Info
         public ActiveDirectoryInfo ActiveDirectory { get; set; }
 
         [JsonProperty("ea_updates")]
-        public EAEngine.Policies.Updates EndpointAgentUpdates { get; set; }
+        public global::EAEngine.Policies.Updates EndpointAgentUpdates { get; set; }
     }
 
     [Serializable]

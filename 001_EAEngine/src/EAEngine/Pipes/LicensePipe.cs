@@ -12,8 +12,8 @@ namespace EAEngine.Pipes
 
     using EACommon.Security;
 
-    using EAEngine.Communication;
-    using EAEngine.Conditions;
+    using global::EAEngine.Communication;
+    using global::EAEngine.Conditions;
 
     using log4net;
 

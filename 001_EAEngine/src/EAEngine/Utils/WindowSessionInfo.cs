@@ -5,7 +5,7 @@ namespace EAEngine.Utils
     /// </summary>
     internal struct WindowSessionInfo
     {
-        internal EAEngine.Native.WindowSession.Native.WTS_SESSION_INFO SessionInfo;
+        internal global::EAEngine.Native.WindowSession.Native.WTS_SESSION_INFO SessionInfo;
         internal string UserName;
     }
 }
