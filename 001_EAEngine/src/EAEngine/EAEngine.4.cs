@@ -611,8 +611,9 @@ namespace EAEngine
                 if (!_isWindows10Plus.HasValue)
                 {
                     // Version.CompareTo(10.0) also returns at least 0 for any later major version,
-                    // so those count as 10+ and go through the build check.
-                    bool osIs10Plus = (Environment.OSVersion.Version.CompareTo(new Version(10, 0)) >= 0);
+                    // so those count as 10+ and go through the build check. Off Windows the
+                    // version is the kernel's, so only Windows counts.
+                    bool osIs10Plus = IsWindows && (Environment.OSVersion.Version.CompareTo(new Version(10, 0)) >= 0);
                     if (osIs10Plus)
                     {
                         // Windows 10 builds before 16299 count as not Windows 10+ here, so ELAM

@@ -35,6 +35,7 @@ namespace EAEngine.Pipes
         Dictionary<ulong, NamedPipeServerStream> clientWriteStreams;
         Dictionary<ulong, NamedPipeServerStream> clientReadStreams;
         private bool canGetPipePid;
+        private readonly bool isWindows;
         private ulong legacyPipeCounter;
 
         public IPCPipes(CancellationToken cancelToken)
@@ -43,7 +44,10 @@ namespace EAEngine.Pipes
             clientWriteStreams = new Dictionary<ulong, NamedPipeServerStream>();
             clientReadStreams = new Dictionary<ulong, NamedPipeServerStream>();
             Version winSvr2008 = new Version(6, 0, 0, 0);
-            this.canGetPipePid = Environment.OSVersion.Version.CompareTo(winSvr2008) >= 0;
+            // Off Windows the version is the kernel's, and pipes have no client PID call, no ACL
+            // and no message mode.
+            this.isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            this.canGetPipePid = isWindows && Environment.OSVersion.Version.CompareTo(winSvr2008) >= 0;
         }
 
         public Func<ulong, bool> OnValidateClient { get => onClientConnected; set => onClientConnected = value; }
@@ -314,6 +318,11 @@ namespace EAEngine.Pipes
         private NamedPipeServerStream CreateServerStream(bool isReader)
         {
             string pipeName = isReader ? READER_NAME : WRITER_NAME;
+            if (!isWindows)
+            {
+                return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+            }
             var sec = new PipeSecurity();
             var allUserSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             var buildinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);

@@ -157,7 +157,7 @@ namespace EAEngine.Pipes
                 // The client PID lookup is used only when the OS version is 6.0 or later. On older
                 // versions the caller is not checked and the method goes straight to reading the
                 // message.
-                if (System.Environment.OSVersion.Version.CompareTo(winVer6) >= 0)                        // WindowsVista, Server2008, or above
+                if (System.Environment.OSVersion.Platform == PlatformID.Win32NT && System.Environment.OSVersion.Version.CompareTo(winVer6) >= 0)                        // WindowsVista, Server2008, or above
                 {
                     long pid = getNamedPipeClientProcID(safePipe.PipeStream);
                     // If the PID lookup fails it returns 0, and that 0 is passed to the verifier
@@ -177,13 +177,14 @@ namespace EAEngine.Pipes
                 {
                     var buffer = new byte[4096];
 
-                    // The pipe is read in message mode. The loop keeps reading 4096-byte chunks
-                    // until IsMessageComplete, so longer messages are put back together in full.
+                    // In message mode the loop keeps reading 4096-byte chunks until
+                    // IsMessageComplete, so longer messages are put back together in full; a
+                    // byte-mode pipe (off Windows) takes one read.
                     do
                     {
                         ms.Write(buffer, 0, safePipe.PipeStream.Read(buffer, 0, buffer.Length));
                     }
-                    while (!safePipe.PipeStream.IsMessageComplete);
+                    while (safePipe.PipeStream.ReadMode == PipeTransmissionMode.Message && !safePipe.PipeStream.IsMessageComplete);
 
                     // Both the request and the reply are UTF-16 (Encoding.Unicode). A client that
                     // uses another encoding will not match "NeedAKey".

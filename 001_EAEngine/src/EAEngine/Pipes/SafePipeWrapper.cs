@@ -23,6 +23,15 @@ namespace EAEngine.Pipes
             lock (this)
             {
                 log.Debug("Create new License Pipe");
+                this.log = log;
+                slim = new ManualResetEventSlim(false);
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    // Off Windows pipes have no ACL and no message mode.
+                    pipeStream = new NamedPipeServerStream("BRAVETO", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+                    return;
+                }
 
                 PipeSecurity pipeSecurity = new PipeSecurity();
                 SecurityIdentifier network = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
@@ -53,9 +62,6 @@ namespace EAEngine.Pipes
                 // bytes.
                 pipeStream = new NamedPipeServerStream("BRAVETO", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, 
                     PipeTransmissionMode.Message, PipeOptions.Asynchronous, 4096, 4096, pipeSecurity);
-                this.log = log;
-
-                slim = new ManualResetEventSlim(false);
 
                 log.Debug("License pipe successfully created");
             }
