@@ -1,33 +1,42 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Management;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using BribeTro;
-using EAEngine.DataContract;
-using log4net;
+using EAEngine.Configuration;
 using Microsoft.Win32;
 
 namespace EAEngine
 {
     /// <summary>
-    /// Facts about this computer (name, network, OS, hardware) and its restart.
+    /// The engine's facts about this machine: names, network cards, OS and hardware, and the
+    /// restart call. The process helpers (OpenProcess, GetLastError) serve the user-agent kill paths.
     /// </summary>
     internal class MachineImpl : MarshalByRefObject, IMachine
     {
-        private static readonly ILog log = LogManager.GetLogger("MachineImpl");
+        private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+        private const string BiosKey = @"HARDWARE\DESCRIPTION\System\BIOS";
         private readonly IEAEngineInternal engine;
         private readonly INetApi netApi;
 
         [Flags]
         public enum ProcessAccessFlags : uint
         {
-            All = 0x001F0FFF,
             Terminate = 0x00000001,
+            CreateThread = 0x00000002,
+            VirtualMemoryOperation = 0x00000008,
+            VirtualMemoryRead = 0x00000010,
+            VirtualMemoryWrite = 0x00000020,
+            DuplicateHandle = 0x00000040,
+            CreateProcess = 0x00000080,
+            SetQuota = 0x00000100,
+            SetInformation = 0x00000200,
             QueryInformation = 0x00000400,
-            Synchronize = 0x00100000
+            QueryLimitedInformation = 0x00001000,
+            Synchronize = 0x00100000,
+            All = 0x001F0FFF
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -36,209 +45,102 @@ namespace EAEngine
         [DllImport("kernel32.dll")]
         public static extern uint GetLastError();
 
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool InitiateSystemShutdownEx(string lpMachineName, string lpMessage, uint dwTimeout, bool bForceAppsClosed, bool bRebootAfterShutdown, uint dwReason);
+
         public MachineImpl(IEAEngineInternal engine, INetApi netApi)
         {
             this.engine = engine;
             this.netApi = netApi;
         }
 
-        public override object InitializeLifetimeService()
-        {
-            return null;
-        }
+        public override object InitializeLifetimeService() => null;
 
         /// <summary>
-        /// Asks Windows to restart after the delay, showing the message; returns the exit code of
-        /// the request (0 when it was taken).
+        /// Asks Windows to restart after the delay, showing the message; 0 when the request was
+        /// taken, else the Windows error code.
         /// </summary>
         public uint Restart(int delaySeconds, string message)
         {
-            log.Info($"Restarting the computer in {delaySeconds} s: {message}");
-            var shutdown = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "shutdown.exe");
-            using (var process = Process.Start(new ProcessStartInfo(shutdown, $"/r /f /t {delaySeconds} /c \"{message?.Replace("\"", "'")}\"")
-                   { UseShellExecute = false, CreateNoWindow = true }))
+            const uint SHTDN_REASON_MAJOR_APPLICATION = 0x00040000, SHTDN_REASON_FLAG_PLANNED = 0x80000000;
+            if (InitiateSystemShutdownEx(null, message, (uint)Math.Max(0, delaySeconds), true, true, SHTDN_REASON_MAJOR_APPLICATION | SHTDN_REASON_FLAG_PLANNED))
             {
-                process.WaitForExit();
-                return (uint)process.ExitCode;
+                return 0;
             }
+            return (uint)Marshal.GetLastWin32Error();
         }
 
-        public string GetName()
-        {
-            return Environment.MachineName;
-        }
+        public string GetName() => Environment.MachineName;
 
         public NetInfo GetNameAndNics()
         {
-            var properties = IPGlobalProperties.GetIPGlobalProperties();
-            var info = new NetInfo
+            var nics = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
+                .Select(n => new NicInfo
+                {
+                    macAddress = string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))),
+                    description = n.Description,
+                    ips = n.GetIPProperties().UnicastAddresses
+                        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork || a.Address.AddressFamily == AddressFamily.InterNetworkV6)
+                        .Select(a => a.Address.ToString()).ToArray()
+                }).ToArray();
+            return new NetInfo
             {
-                hostName = properties.HostName,
-                domainName = properties.DomainName,
-                nics = NetworkInterface.GetAllNetworkInterfaces()
-                    .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
-                    .Select(n => new NicInfo
-                    {
-                        macAddress = string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))),
-                        description = n.Description,
-                        ips = n.GetIPProperties().UnicastAddresses
-                            .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork || a.Address.AddressFamily == AddressFamily.InterNetworkV6)
-                            .Select(a => a.Address.ToString()).ToArray()
-                    }).ToArray()
+                hostName = Dns.GetHostName(),
+                domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName,
+                objectGuid = engine?.Settings?.GetSetting(EASettingsKeys.ADGuid),
+                objectSid = engine?.Settings?.GetSetting(EASettingsKeys.ADSid),
+                nics = nics
             };
-            try
-            {
-                var domainJoined = netApi.IsDomainJoined();
-                log.Debug($"Domain joined: {domainJoined}");
-                engine.AzureAdInfo = netApi.GetAzureAdInfo();
-            }
-            catch (Exception ex)
-            {
-                log.Debug("Join information is not available", ex);
-            }
-            return info;
         }
 
         /// <summary>
-        /// The edition (e.g. "Windows 10 Pro") the registry names, when it names one.
+        /// Release name and workstation/server type from the Windows version key; left as they
+        /// are where the key has no value.
         /// </summary>
         public void GetOSEdition(ref OSInfo osInfo)
         {
-            try
+            using (var key = Registry.LocalMachine.OpenSubKey(CurrentVersionKey))
             {
-                using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
-                {
-                    var product = key?.GetValue("ProductName") as string;
-                    if (!string.IsNullOrEmpty(product))
-                    {
-                        osInfo.osReleaseName = product;
-                    }
-                    var installation = key?.GetValue("InstallationType") as string;
-                    if (!string.IsNullOrEmpty(installation))
-                    {
-                        osInfo.osType = installation;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                log.Debug("OS edition is not available", ex);
+                osInfo.osReleaseName = key?.GetValue("ProductName") as string ?? osInfo.osReleaseName;
+                osInfo.osType = key?.GetValue("InstallationType") as string ?? osInfo.osType;
             }
         }
 
         public OSInfo GetOSInfo()
         {
-            var os = Environment.OSVersion;
-            var info = new OSInfo
+            var osInfo = new OSInfo
             {
-                osPlatform = os.Platform == PlatformID.Win32NT ? "windows" : os.Platform.ToString().ToLowerInvariant(),
-                osVersion = os.Version.ToString(),
+                osPlatform = "windows",
+                osVersion = Environment.OSVersion.Version.ToString(),
                 osArchitecture = GetProcessorArchitecture(),
-                osReleaseName = os.VersionString,
-                osType = Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit"
+                osReleaseName = Environment.OSVersion.VersionString,
+                osType = string.Empty
             };
-            GetOSEdition(ref info);
-            return info;
+            GetOSEdition(ref osInfo);
+            return osInfo;
         }
 
-        /// <summary>
-        /// Maker and model from WMI; empty where WMI cannot tell.
-        /// </summary>
         public ComputerSystemInfo GetComputerSystemInfo()
         {
-            var info = new ComputerSystemInfo();
-            try
+            using (var key = Registry.LocalMachine.OpenSubKey(BiosKey))
             {
-                using (var searcher = new ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+                return new ComputerSystemInfo
                 {
-                    foreach (var item in searcher.Get())
-                    {
-                        info.Manufacturer = item["Manufacturer"]?.ToString();
-                        info.Model = item["Model"]?.ToString();
-                    }
-                }
+                    Manufacturer = key?.GetValue("SystemManufacturer") as string ?? string.Empty,
+                    Model = key?.GetValue("SystemProductName") as string ?? string.Empty
+                };
             }
-            catch (Exception ex)
-            {
-                log.Debug("Computer system information is not available", ex);
-            }
-            return info;
         }
 
         public string GetProcessorArchitecture()
         {
-            return RuntimeInformation.OSArchitecture.ToString();
-        }
-    }
-
-    /// <summary>
-    /// Domain and Azure AD membership of this computer (netapi32).
-    /// </summary>
-    internal class NetApi : INetApi
-    {
-        private const int NetSetupDomainName = 3;
-
-        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int NetGetJoinInformation(string server, out IntPtr domain, out int status);
-
-        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
-        private static extern int NetGetAadJoinInformation(string tenantId, out IntPtr joinInfo);
-
-        [DllImport("netapi32.dll")]
-        private static extern void NetFreeAadJoinInformation(IntPtr joinInfo);
-
-        [DllImport("netapi32.dll")]
-        private static extern int NetApiBufferFree(IntPtr buffer);
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        private struct DSREG_JOIN_INFO
-        {
-            public int joinType;
-            public IntPtr pJoinCertificate;
-            public string pszDeviceId;
-            public string pszIdpDomain;
-            public string pszTenantId;
-            public string pszJoinUserEmail;
-            public string pszTenantDisplayName;
-        }
-
-        public bool IsDomainJoined()
-        {
-            if (NetGetJoinInformation(null, out var domain, out var status) != 0)
+            switch (RuntimeInformation.OSArchitecture)
             {
-                return false;
-            }
-            NetApiBufferFree(domain);
-            return status == NetSetupDomainName;
-        }
-
-        /// <summary>
-        /// joinType 1 is an Azure AD join, 2 a workplace join; no information means not joined.
-        /// </summary>
-        public AadJoinedInfo GetAzureAdInfo()
-        {
-            if (NetGetAadJoinInformation(null, out var buffer) != 0 || buffer == IntPtr.Zero)
-            {
-                return new AadJoinedInfo { NotJoined = true };
-            }
-            try
-            {
-                var info = (DSREG_JOIN_INFO)Marshal.PtrToStructure(buffer, typeof(DSREG_JOIN_INFO));
-                return new AadJoinedInfo
-                {
-                    DeviceId = info.pszDeviceId,
-                    IdpDomain = info.pszIdpDomain,
-                    TenantId = info.pszTenantId,
-                    JoinUserEmail = info.pszJoinUserEmail,
-                    TenantDisplayName = info.pszTenantDisplayName,
-                    AzureAdJoined = info.joinType == 1,
-                    WorkplaceJoined = info.joinType == 2,
-                    NotJoined = info.joinType == 0
-                };
-            }
-            finally
-            {
-                NetFreeAadJoinInformation(buffer);
+                case Architecture.X86: return "x86";
+                case Architecture.Arm64: return "arm64";
+                case Architecture.Arm: return "arm";
+                default: return "x64";
             }
         }
     }
