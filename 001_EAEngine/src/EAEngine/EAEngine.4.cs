@@ -40,7 +40,7 @@ using System.Threading.Tasks;
 using EAControllerDomain.AgentTask;
 using SystemWrapper.IO;
 using System.Security;
-using Draberia.EA.Rpc;
+using KeyValueMessage = Draberia.EA.Rpc.KeyValueMessage;
 using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
 using BoolValue = Google.Protobuf.WellKnownTypes.BoolValue;

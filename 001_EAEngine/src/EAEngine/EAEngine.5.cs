@@ -20,7 +20,7 @@ using EAEngine.Scheduler;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Draberia.EA.Rpc;
+using FetchResponse = Draberia.EA.Rpc.FetchResponse;
 using NebulaExclusions.Host;
 using EAEngine.Policies;
 using EAEngine.Rpc;

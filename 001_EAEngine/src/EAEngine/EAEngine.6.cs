@@ -409,6 +409,17 @@ namespace EAEngine
             }
         }
 
+        /// <summary>
+        /// ELAM is in a bad state while the engine holds an ELAM failure alert: the key is the
+        /// alert's position among the plugin alerts, -1 when there is none.
+        /// </summary>
+        internal static KeyValuePair<int, string> IsELAMInABadState()
+        {
+            var alerts = Engine?.PluginAlerts ?? new List<string>();
+            var index = alerts.FindIndex(a => a.Equals(ELAM_FAILURE_ALERT_MSG, StringComparison.InvariantCultureIgnoreCase));
+            return new KeyValuePair<int, string>(index, index > -1 ? alerts[index] : null);
+        }
+
         public bool StartServiceMonitor()
         {
             return serviceMonitorManager?.StartServiceMonitor() ?? false;
@@ -992,10 +1003,10 @@ namespace EAEngine
             PostToNebulaAsync(ResultsApiUrl, body);
         }
 
-        public void PostResultsToNebulaGrpc(CommandContext context, int type, string jsonResults, string peer)
+        public void PostResultsToNebulaGrpc(CommandContext context, Draberia.EA.Rpc.ResultType type, string jsonResults, string peer)
         {
             log.Debug("Results from " + peer);
-            PostResultsToNebulaAsync(context, (ResultType)type, jsonResults);
+            PostResultsToNebulaAsync(context, (ResultType)(int)type, jsonResults);
         }
 
         /// <summary>

@@ -8,13 +8,13 @@ namespace EAEngine.Communication
     using BribeTro;
     using BribeTro.PubSubEvents;
 
-    using EAEngine.Conditions;
-    using EAEngine.Pipes;
+    using global::EAEngine.Conditions;
+    using global::EAEngine.Pipes;
 
     using log4net;
 
     using BribeTro.Payloads;
-    using EAEngine.Policies;
+    using global::EAEngine.Policies;
 
     using Newtonsoft.Json;
 
