@@ -521,7 +521,8 @@ namespace EAEngine
 
         /// <summary>
         /// Plugin keys are read only from Settings. Global keys fall back to the app settings when
-        /// Settings has no entry, and the result starts as an empty string.
+        /// Settings has no entry (or is not open yet: its key is built from the account token read
+        /// here), and the result starts as an empty string.
         /// </summary>
         public string Get(IEAPlugin plugin, string key)
         {
@@ -534,7 +535,7 @@ namespace EAEngine
             else
             {
 
-                if (Settings.ContainsSetting(key))
+                if (Settings?.ContainsSetting(key) == true)
                     value = Settings.GetSetting(key);
                 else
                     value = _appSettings.Get(key);

@@ -239,7 +239,16 @@ namespace EAEngine
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             if (!LogManager.GetRepository().Configured)
             {
-                XmlConfigurator.Configure();
+                // The service's log4net.config, so the engine logs where the service does.
+                var logConfig = new FileInfo(Path.Combine(RootFolder ?? string.Empty, "log4net.config"));
+                if (logConfig.Exists)
+                {
+                    XmlConfigurator.ConfigureAndWatch(logConfig);
+                }
+                else
+                {
+                    XmlConfigurator.Configure();
+                }
             }
             log.Info($"Engine {Version} starting in {RootFolder}, data in {DataFolder}");
             Directory.CreateDirectory(DataFolder);
@@ -253,6 +262,9 @@ namespace EAEngine
             systemIOWraps = new SystemIOWraps();
             _fileVersionInfoFactory = new FileVersionInfoFactory();
             directoryInfoFactory = new DirectoryInfoFactory();
+            // The account data (account token, server addresses, proxy) come from the service's
+            // configuration file the first time and are kept in the registry from then on.
+            AppSettingsConfiguration.Instance.ImportAppConfigSettings();
             _appSettings = AppSettingsConfiguration.Instance;
             _accountTokenManager = new AccountTokenManager(_appSettings);
 
@@ -271,7 +283,8 @@ namespace EAEngine
             machine = new MachineImplementationFactory().CreateInstance(this, new NetApi());
             windowSession = new WindowSession();
             _catalogFiles = new CatalogFiles();
-            sqlIBM = new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory, Path.GetDirectoryName(typeof(EAEngine).Assembly.Location));
+            // The SQLite interop DLLs it swaps exist only on Windows.
+            sqlIBM = IsWindows ? new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory, Path.GetDirectoryName(typeof(EAEngine).Assembly.Location)) : null;
             UnregisterOnStop = Settings.GetBooleanSetting(EASettingsKeys.UnregisterOnStop) ?? false;
         }
 
@@ -679,10 +692,12 @@ namespace EAEngine
                 return null;
             }
 
-            if (!string.IsNullOrEmpty(response.ThisMachine?.NebulaMachineId))
+            if (!string.IsNullOrEmpty(response.ThisMachine?.NebulaMachineId) && response.ThisMachine.NebulaMachineId != NebulaMachineId)
             {
                 _appSettings.Set(AppSettingsConfiguration.NebulaMachineId, response.ThisMachine.NebulaMachineId);
                 webClientFactory.NebMachineId = response.ThisMachine.NebulaMachineId;
+                // The settings key contains the machine's server id.
+                SaveSettingsWithNewKey();
             }
             RegistrationStatus = RegistrationStatus.Succeeded;
             webClientFactory.RegistrationStatus = RegistrationStatus;

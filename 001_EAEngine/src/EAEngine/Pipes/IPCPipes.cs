@@ -56,6 +56,7 @@ namespace EAEngine.Pipes
 
         public async Task Start()
         {
+            log.Info($"Listening on the pipes {WRITER_NAME} and {READER_NAME}");
             while (!cancelToken.IsCancellationRequested)
             {
                 rootWriterStream = CreateServerStream(isReader: false);
