@@ -10,39 +10,28 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using EACommon.Communication.InterProcess;
 using EAControllerDomain;
 using EAEngine;
 using EAEngine.Compression;
 using EAEngine.Configuration;
 using EAEngine.DataContract;
-using EAEngine.DevicePolicy;
 using EAEngine.ELAM;
 using EAEngine.Exclusions;
-using EAEngine.Known_Locations;
-using EAEngine.Logging;
-using EAEngine.Native.WindowSession;
 using static EAEngine.Native.WindowSession.Native;
 using EAEngine.Policies;
-using EAEngine.Resources;
 using EAEngine.Rpc;
 using EAEngine.SiriusIntegration;
-using EAEngine.SiriusIntegration.Contract;
-using EAEngine.SiriusIntegration.Contract.Response;
+using Sirius;
 using EAEngine.UserModules;
 using EAEngine.Utils;
-using EAEngine.Utils.Wrappers;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using log4net;
 using log4net.Core;
 using BribeTro;
-using BribeTro.CommunicationManager.ServiceProtectionEventManager;
 using BribeTro.Payloads;
 using BribeTro.PubSubEvents;
 using Microsoft.Win32;
-using Nebula.Storage;
-using Nebula.Storage.Repositories;
 using NebulaCommunication;
 using NebulaExclusions.Host;
 using Newtonsoft.Json;
@@ -532,7 +521,8 @@ namespace EAEngine
 
         /// <summary>
         /// Plugin keys are read only from Settings. Global keys fall back to the app settings when
-        /// Settings has no entry, and the result starts as an empty string.
+        /// Settings has no entry (or is not open yet: its key is built from the account token read
+        /// here), and the result starts as an empty string.
         /// </summary>
         public string Get(IEAPlugin plugin, string key)
         {
@@ -545,7 +535,7 @@ namespace EAEngine
             else
             {
 
-                if (Settings.ContainsSetting(key))
+                if (Settings?.ContainsSetting(key) == true)
                     value = Settings.GetSetting(key);
                 else
                     value = _appSettings.Get(key);
