@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -28,6 +29,13 @@ namespace EACmd
         private string ServiceName { get; }
         private string ProcessName { get; }
 
+        /// <summary>
+        /// Mono has no service control manager: there mono-service runs the service (README),
+        /// which is running while mono-service's lock file exists; the file holds its pid.
+        /// </summary>
+        private static readonly bool IsMonoService = Environment.OSVersion.Platform == PlatformID.Unix;
+        private string LockFile => Path.Combine(Path.GetTempPath(), ProcessName + ".exe.lock");
+
         #region Implementation of IManageServices
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("SCM");
         /// <summary>
@@ -52,6 +60,13 @@ namespace EACmd
         public bool StartService()
         {
             bool result = false;
+            if (IsMonoService)
+            {
+                if (File.Exists(LockFile))
+                    return false;
+                var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ProcessName + ".exe");
+                return Process.Start("mono-service", $"-l:\"{LockFile}\" -d:\"{AppDomain.CurrentDomain.BaseDirectory}\" \"{exe}\"") != null;
+            }
             // Copied to a local so the lambda below captures a plain string rather than the
             // property.
             string innerServiceName = ServiceName;
@@ -72,6 +87,8 @@ namespace EACmd
 
         public bool ServiceExists(string serviceName, bool sensitiveCaseCompare = true)
         {
+            if (IsMonoService)
+                return File.Exists(LockFile);
             ServiceController[] services = ServiceController.GetServices();
             // Ordinal comparison by default, so a name that differs only in case is not found
             // unless sensitiveCaseCompare is false.
@@ -168,6 +185,13 @@ namespace EACmd
 
         public bool StopService(string serviceName)
         {
+            if (IsMonoService)
+            {
+                // SIGTERM makes mono-service run OnStop and remove its lock file.
+                if (File.Exists(LockFile))
+                    Process.Start("kill", "-TERM " + File.ReadAllText(LockFile).Trim())?.WaitForExit();
+                return WaitForServiceStop(MaxWaitTime);
+            }
             ServiceController[] services = ServiceController.GetServices();
             int numretries = 0;
             // A stop failure on the fourth try (numretries 3 > 2) kills every process named
@@ -265,6 +289,14 @@ namespace EACmd
         private bool WaitForServiceStatus(System.ServiceProcess.ServiceControllerStatus statusWait,
             int attemptsInSeconds)
         {
+            if (IsMonoService)
+            {
+                var running = statusWait == System.ServiceProcess.ServiceControllerStatus.Running;
+                for (var i = 0; i < attemptsInSeconds && File.Exists(LockFile) != running; i++)
+                    System.Threading.Thread.Sleep(1000);
+                return File.Exists(LockFile) == running;
+            }
+
             // Returns false at once when the service is not installed, instead of waiting out the
             // timeout.
             var ctrl = GetService();
@@ -323,6 +355,9 @@ namespace EACmd
 
         private int GetServiceProcessId()
         {
+            if (IsMonoService)
+                return File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out var pid) ? pid : -1;
+
             ServiceController s = GetService();
 
             if (s != null)
