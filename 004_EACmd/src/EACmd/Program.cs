@@ -31,6 +31,12 @@ namespace EACmd
         /// </summary>
         public static bool Quiet { get; private set; }
 
+        /// <summary>
+        /// Whether a user sits at the console. Mono's Environment.UserInteractive is always
+        /// false; there a terminal on the standard input stands for it.
+        /// </summary>
+        internal static bool IsUserInteractive => Environment.OSVersion.Platform == PlatformID.Unix ? !Console.IsInputRedirected : Environment.UserInteractive;
+
         public static int Main(string[] args)
         {
             using (var pipeService = new PipeService())

@@ -22,7 +22,7 @@ namespace EACmd.Commands
         /// <summary>
         /// Secured only when run interactively, so an unattended run is never asked for a password.
         /// </summary>
-        public override bool IsSecuredCommand => Environment.UserInteractive;
+        public override bool IsSecuredCommand => Program.IsUserInteractive;
 
         public override string CommandText => "command.sysprep";
 

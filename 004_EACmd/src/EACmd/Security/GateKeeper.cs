@@ -124,7 +124,7 @@ namespace EACmd.Security
 
             // Without an interactive session no prompt is shown, and an empty password goes on to
             // validation.
-            if (Environment.UserInteractive)
+            if (Program.IsUserInteractive)
             {
                 _console.WriteLine("The command you have requested requires your tamper protection password.");
 

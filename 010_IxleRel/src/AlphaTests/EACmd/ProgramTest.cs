@@ -31,7 +31,7 @@ namespace AlphaTests.EACmd
         [TestCase("-proxy.clear")]
         public void SecuredCommandIsRefusedWhenThePasswordCannotBeVerified(string command)
         {
-            Assert.That(Run(command), Is.EqualTo(ExitCode.AccessDenied));
+            Assert.That(Run(command, "-password=secret"), Is.EqualTo(ExitCode.AccessDenied));
         }
 
         [TestCase]
