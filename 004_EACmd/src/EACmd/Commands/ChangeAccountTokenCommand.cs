@@ -38,6 +38,7 @@ namespace EACmd.Commands
                 var result = JsonConvert.DeserializeAnonymousType(context.Json, new { success = false, message = "" });
                 if (!result.success)
                     SetResult(ExitCode.CommandFailure, result.message);
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

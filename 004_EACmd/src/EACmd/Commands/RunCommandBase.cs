@@ -190,7 +190,8 @@ namespace EACmd.Commands
         }
 
         /// <summary>
-        /// True when the reply carries the given result type.
+        /// True when the reply carries the given result type. A command's final result is its
+        /// answer and ends the wait, whether or not an outcome event follows.
         /// </summary>
         protected static bool IsResult(CommandContextWithResults context, ExtendedResultTypes resultType)
         {

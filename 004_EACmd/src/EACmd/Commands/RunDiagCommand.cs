@@ -49,6 +49,7 @@ namespace EACmd.Commands
             {
                 var filename = JsonConvert.DeserializeAnonymousType(context.Json, new { filename = "" }).filename;
                 SetResult(ExitCode.Success, "Collect diagnostics command completed successfully. Package saved to: " + filename);
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -36,6 +36,7 @@ namespace EACmd.Commands
             {
                 var ids = JsonConvert.DeserializeObject<GetMachineIdsResult>(context.Json);
                 SetResult(ExitCode.Success, $"Account Id: {ids.AccountId}{System.Environment.NewLine}Machine Id: {ids.MachineId}{System.Environment.NewLine}Nebula Machine Id: {ids.NebulaMachineId}");
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -42,6 +42,7 @@ namespace EACmd.Commands
             {
                 HealthCheckResult = JsonConvert.DeserializeObject<HealthCheckResult>(context.Json);
                 SetResult(ExitCode.Success, "Health check status: " + HealthCheckResult?.Status);
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -35,6 +35,7 @@ namespace EACmd.Commands
             if (IsResult(context, ExtendedResultTypes.PendingSoftwareUpdateStatus))
             {
                 ConsoleLog(Logger.Info, context.Json);
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -67,6 +67,7 @@ namespace EACmd.Commands
                 var result = JsonConvert.DeserializeObject<ResetNebulaMachineIdResult>(context.Json);
                 if (!result.Success)
                     SetResult(ExitCode.CommandFailure, result.Message);
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -50,6 +50,7 @@ namespace EACmd.Commands
             {
                 if (!JsonConvert.DeserializeAnonymousType(context.Json, new { success = false }).success)
                     SetResult(ExitCode.CommandFailure, "Command to " + _description + " failed.");
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -53,6 +53,7 @@ namespace EACmd.Commands
                     SetResult(ExitCode.Success, "The account token matches.");
                 else
                     SetResult(ExitCode.CommandFailure, "The account token does not match.");
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -42,6 +42,7 @@ namespace EACmd.Commands
                 var data = JsonConvert.DeserializeObject<VersionsResult>(context.Json);
                 foreach (var version in data?.Versions ?? new List<VersionEntry>())
                     ConsoleLog(Logger.Info, $"{version.Name}: {version.Version}");
+                PipeCancelTokenSource.Cancel();
                 return;
             }
             HandleOutcome(context);

@@ -152,6 +152,7 @@ namespace EACmd.Commands
                 var id = JsonConvert.DeserializeAnonymousType(context.Json, new { id = "" }).id;
                 SetResult(ExitCode.Success, "Schedule diag command completed successfully. Job id: " + id);
                 ConsoleLog(_log.Info, _result.Message, null, ConsoleLevel.None);
+                _cancelTokenSource.Cancel();
             }
             else if (context.IsFailureMessage())
             {
