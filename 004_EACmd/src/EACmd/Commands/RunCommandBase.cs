@@ -171,22 +171,21 @@ namespace EACmd.Commands
         /// The outcome events every command gets: failure sets CommandFailure with the service's
         /// message, success keeps the result so far; both end the wait.
         /// </summary>
-        protected bool HandleOutcome(CommandContextWithResults context, bool suppressReceived = false)
+        protected void HandleOutcome(CommandContextWithResults context, bool suppressReceived = false)
         {
             if (context.IsFailureMessage())
             {
                 SetResult(ExitCode.CommandFailure, context.CommandContext.ErrorMessage);
                 PipeCancelTokenSource.Cancel();
-                return true;
             }
-            if (context.IsSuccessMessage())
+            else if (context.IsSuccessMessage())
             {
                 PipeCancelTokenSource.Cancel();
-                return true;
             }
-            if (!suppressReceived && context.IsReceivedMessage())
+            else if (!suppressReceived && context.IsReceivedMessage())
+            {
                 ConsoleLog(Logger.Info, CommandsDictionary.ToDisplayString(CommandText) + " command received by the service.");
-            return false;
+            }
         }
 
         /// <summary>
@@ -235,14 +234,14 @@ namespace EACmd.Commands
             };
         }
 
-        /// <summary>
-        /// Failure or success ends the wait; any other message keeps it waiting.
-        /// </summary>
         public override CommandRunResult Run()
         {
             return SendAndWait(GetContext());
         }
 
+        /// <summary>
+        /// Failure or success ends the wait; any other message keeps it waiting.
+        /// </summary>
         protected override void HandleCommandResponse(CommandContextWithResults context)
         {
             if (context.IsFailureMessage())
