@@ -283,6 +283,10 @@ namespace EAEngine
             machine = new MachineImplementationFactory().CreateInstance(this, new NetApi());
             windowSession = new WindowSession();
             _catalogFiles = new CatalogFiles();
+            _winKernel32 = new WinKernel32();
+            _advApi32 = new Advapi32();
+            _serviceControllerWrapper = new ServiceControllerWrapper();
+            _securityCatalogManagerFactory = new SecurityCatalogManagerFactory();
             // The SQLite interop DLLs it swaps exist only on Windows.
             sqlIBM = IsWindows ? new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory, Path.GetDirectoryName(typeof(EAEngine).Assembly.Location)) : null;
             UnregisterOnStop = Settings.GetBooleanSetting(EASettingsKeys.UnregisterOnStop) ?? false;
