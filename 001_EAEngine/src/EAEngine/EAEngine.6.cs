@@ -77,6 +77,9 @@ namespace EAEngine
         // The results, events and command-status posts go to these paths of the management server.
         internal const string ResultsApiUrl = "/api/v1/machine/results";
         internal const string EventsApiUrl = "/api/v1/machine/events";
+        private const string EngineCheckSiriusJob = "EngineCheckSirius";
+        private const string EngineRefreshPolicyJob = "EngineRefreshPolicy";
+        private const string EngineRegFailWarnJob = "EngineRegFailWarn";
 
         // The engine of this AppDomain (IsNewPlugin reads Engine.PluginFolder).
         private static EAEngine Engine;
@@ -236,6 +239,10 @@ namespace EAEngine
         // Logging, folders, settings, account data and the machine's identity.
         private void InitializeMinimal()
         {
+            if (cancelSource.IsCancellationRequested)
+            {
+                cancelSource = new CancellationTokenSource();
+            }
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             if (!LogManager.GetRepository().Configured)
             {
@@ -867,7 +874,7 @@ namespace EAEngine
                 result.IsCanceled = applied.IsCanceled;
                 boomerang?.NebulaPolicyRefreshEvent("event.policy.applied", 0, null, policy.ETag, policyType);
 
-                ScheduleEngineJobs();
+                ScheduleEngineJobs(result.RetryLater);
                 if (!result.FailedFromNebula)
                 {
                     await ProcessScheduleEtags(await webClientFactory.GetAuthenticatedClient().GetSchedules(cancelSource.Token));
@@ -913,8 +920,10 @@ namespace EAEngine
             }
         }
 
-        // The engine's own jobs follow the policy: update checks on its schedule, policy refreshes.
-        private void ScheduleEngineJobs()
+        // The engine's own jobs follow the policy: update checks on its schedule; while the server
+        // cannot give the policy, hourly policy refreshes; while the machine is not registered,
+        // hourly warnings to the user.
+        private void ScheduleEngineJobs(bool retryPolicyLater)
         {
             if (schedulerHost == null)
             {
@@ -924,13 +933,26 @@ namespace EAEngine
             {
                 if (!string.IsNullOrEmpty(policy?.policy?.SiriusUpdateSchedule))
                 {
-                    schedulerHost.ScheduleEngineJob<ScheduledEngineCheckSiriusJob>("EngineCheckSirius", null, policy.policy.SiriusUpdateSchedule, MisfireInstructions.FireOnce);
+                    schedulerHost.ScheduleEngineJob<ScheduledEngineCheckSiriusJob>(EngineCheckSiriusJob, null, policy.policy.SiriusUpdateSchedule, MisfireInstructions.FireOnce);
                 }
-                schedulerHost.ScheduleEngineJob<ScheduledEngineRefreshPolicyJob>("EngineRefreshPolicy", null, "FREQ=HOURLY;INTERVAL=1", MisfireInstructions.FireOnce);
+                ScheduleOrRemove<ScheduledEngineRefreshPolicyJob>(EngineRefreshPolicyJob, retryPolicyLater);
+                ScheduleOrRemove<ScheduledRegFailWarnJob>(EngineRegFailWarnJob, RegistrationStatus == RegistrationStatus.Failed);
             }
             catch (Exception ex)
             {
                 log.Warn("Could not schedule the engine jobs", ex);
+            }
+        }
+
+        private void ScheduleOrRemove<T>(string scheduleId, bool wanted) where T : Quartz.IJob
+        {
+            if (wanted)
+            {
+                schedulerHost.ScheduleEngineJob<T>(scheduleId, null, "FREQ=HOURLY;INTERVAL=1", MisfireInstructions.FireOnce);
+            }
+            else
+            {
+                schedulerHost.RemoveScheduledJob(scheduleId);
             }
         }
 

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BribeTro;
 using EAEngine.Commands;
+using EAEngine.Exclusions;
 using EAEngine.Http;
 using EAEngine.Policies;
 using log4net;
@@ -19,7 +20,7 @@ namespace EAEngine.Boomerang
     /// Routes commands to whoever handles them: the engine's own commands run here, the others go
     /// to the plugins that subscribed to them, one queue per plugin (sequenced commands share one
     /// queue), kept on disk until done. Commands from the management server arrive by polling
-    /// its sync endpoint, which also carries the policy and schedule etags.
+    /// its sync endpoint, which also carries the policy, schedule and exclusion etags.
     /// </summary>
     internal class BoomerangHandler : IBoomerangHandler
     {
@@ -404,6 +405,11 @@ namespace EAEngine.Boomerang
             if (sync.ScheduleEtags != null)
             {
                 await engine.ProcessScheduleEtags(sync.ScheduleEtags);
+            }
+            var exclusions = JsonConvert.DeserializeObject<ExclusionsRefreshData>(json);
+            if (!string.IsNullOrEmpty(exclusions?.ExclusionEtag))
+            {
+                engine.ProcessExclusionsEtag(exclusions.ExclusionEtag);
             }
             foreach (var job in sync.Jobs ?? new NebulaCommunication.Contract.NebulaJob[0])
             {
