@@ -294,6 +294,7 @@ namespace EAEngine
             _advApi32 = new Advapi32();
             _serviceControllerWrapper = new ServiceControllerWrapper();
             _securityCatalogManagerFactory = new SecurityCatalogManagerFactory();
+            _serviceProtectionManagerFactory = new ServiceProtectionManagerFactory();
             // The SQLite interop DLLs it swaps exist only on Windows.
             sqlIBM = IsWindows ? new SQLInteropBitnessManager(systemIOWraps, _fileVersionInfoFactory, Path.GetDirectoryName(typeof(EAEngine).Assembly.Location)) : null;
             UnregisterOnStop = Settings.GetBooleanSetting(EASettingsKeys.UnregisterOnStop) ?? false;
