@@ -40,6 +40,8 @@ namespace EAEngine.Boomerang
         private readonly Dictionary<string, ConcurrentQueue<CommandContext>> queues = new Dictionary<string, ConcurrentQueue<CommandContext>>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, SemaphoreSlim> queueSignals = new ConcurrentDictionary<string, SemaphoreSlim>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Func<CommandContext, ICommand>> engineCommands = new Dictionary<string, Func<CommandContext, ICommand>>(StringComparer.OrdinalIgnoreCase);
+        // Engine work that has no command class; a plugin that handles the same command wins.
+        private readonly Dictionary<string, Action<CommandContext>> engineTasks = new Dictionary<string, Action<CommandContext>>(StringComparer.OrdinalIgnoreCase);
         private Task syncLoop;
 
         private class Subscription
@@ -86,6 +88,22 @@ namespace EAEngine.Boomerang
             engineCommands["command.schedule.userjob"] = cc => new ScheduleUserJobCommand(engine, webClientFactory, cc, cancelToken);
             engineCommands["command.test.connections"] = cc => new TestConnections(engine, webClientFactory, cc, cancelToken);
             engineCommands["command.logging.level.set"] = cc => new SetLoggingLevelCommand(engine, cc);
+            engineCommands["command.settings.update"] = cc => new UpdateSettingsCommand(engine, cc, cancelToken);
+            engineCommands[FirewallStopCommand.Command] = cc => new FirewallStopCommand(engine, cc);
+            engineTasks["command.machine.plugin.updateparts"] = cc => engine.UpdatePluginParts(cc);
+            engineTasks["command.agent.info.refresh"] = cc => engine.UpdateAgentInfo(true, cc.Command);
+            engineTasks["command.machine.update.now"] = UpdateMachine;
+        }
+
+        /// <summary>
+        /// Checks the update server for the service, engine, modules and plugins now.
+        /// </summary>
+        private void UpdateMachine(CommandContext context)
+        {
+            var updates = new SoftwareUpdates.SoftwareUpdatesHelper(engine, cancelToken);
+            updates.Processing(context);
+            updates.Complete(context);
+            engine.NebulaEvent(context.ErrorCode == 0 ? "event.command.success" : "event.command.failure", context);
         }
 
         public void Subscribe(string plugInName, IEnumerable<string> cmds, bool syncResponse)
@@ -127,11 +145,16 @@ namespace EAEngine.Boomerang
 
             if (engineCommands.TryGetValue(context.Command, out var create))
             {
-                Task.Run(() => RunEngineCommand(create, context), cancelToken);
+                Task.Run(() => RunEngineCommand(cc => create(cc).Execute(), context), cancelToken);
                 return;
             }
 
             var handlers = subscriptions.Where(s => s.Value.Commands.Contains(context.Command)).Select(s => s.Key).ToList();
+            if (!handlers.Any() && engineTasks.TryGetValue(context.Command, out var task))
+            {
+                Task.Run(() => RunEngineCommand(cc => { task(cc); return CommandCompletion.Success(); }, context), cancelToken);
+                return;
+            }
             if (!handlers.Any())
             {
                 log.Warn($"No plugin handles {context.Command}");
@@ -151,11 +174,11 @@ namespace EAEngine.Boomerang
             }
         }
 
-        private void RunEngineCommand(Func<CommandContext, ICommand> create, CommandContext context)
+        private void RunEngineCommand(Func<CommandContext, CommandCompletion> execute, CommandContext context)
         {
             try
             {
-                var completion = create(context).Execute();
+                var completion = execute(context);
                 log.Info($"{context.Command} finished with {completion?.ErrorCode}: {completion?.Mesage}");
             }
             catch (Exception ex)
