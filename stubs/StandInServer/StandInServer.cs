@@ -3,7 +3,8 @@
 //    machine registration, token refresh, policy, schedules, exclusions, diagnostics upload, health,
 //    the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
 //  - the update server (012 SiriusClient and the engine's update-server wrapper): the manifest and the package files.
-// It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received.
+// It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received,
+// POST /stand-in/jobs/<machine id> {command, data} queues a job for the machine's next sync.
 // Usage: mono StandInServer.exe <port> [data folder]
 // Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions} served to every
 // registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
@@ -34,6 +35,7 @@ namespace StandIns
             public JToken Policy;
             public List<Schedule> Schedules;
             public List<Exclusion> Exclusions;
+            public Queue<JObject> Jobs = new Queue<JObject>();
         }
 
         class Grant
@@ -51,6 +53,7 @@ namespace StandIns
         readonly Dictionary<string, Grant> refreshTokens = new Dictionary<string, Grant>();
         readonly Dictionary<string, Machine> uploadSlots = new Dictionary<string, Machine>();
         readonly JObject record = new JObject();
+        const int SyncSeconds = 5;
 
         public StandInServer(int port, string dataFolder)
         {
@@ -124,6 +127,8 @@ namespace StandIns
                     Register(ctx);
                 else if (path == "/api/v1/auth/refreshmachine" && method == "GET")
                     Refresh(ctx);
+                else if (path.StartsWith("/stand-in/jobs/") && method == "POST")
+                    QueueJob(ctx, path.Substring("/stand-in/jobs/".Length));
                 else if (path.StartsWith("/api/v1/"))
                     MachineCall(ctx, path, method);
                 else
@@ -214,6 +219,25 @@ namespace StandIns
                 }
                 Json(ctx, 200, new JObject { ["id"] = machine.Id });
             }
+            else if (method == "GET" && path == "/api/v1/machine/sync")
+            {
+                // The engine's sync (EAEngine Boomerang/BoomerangHandler): pending jobs, once each, and the etags.
+                JArray jobs;
+                lock (sync)
+                {
+                    jobs = new JArray(machine.Jobs);
+                    machine.Jobs.Clear();
+                }
+                Json(ctx, 200, new JObject
+                {
+                    ["id"] = machine.Id,
+                    ["uuid"] = machine.Uuid,
+                    ["jobs"] = jobs,
+                    ["polling_interval_seconds"] = SyncSeconds,
+                    ["policy_etag"] = machine.Policy?["etag"],
+                    ["schedules"] = JArray.FromObject(machine.Schedules),
+                });
+            }
             else if (method == "GET" && path == "/api/v1/machine/policy")
                 Json(ctx, 200, machine.Policy);
             else if (method == "GET" && path == "/api/v1/machine/schedule")
@@ -244,6 +268,26 @@ namespace StandIns
             }
             else
                 Json(ctx, 404, new JObject { ["error"] = "not found" });
+        }
+
+        /// <summary>
+        /// POST /stand-in/jobs/&lt;machine id&gt; {command, data}: the machine gets the job at its next sync.
+        /// </summary>
+        void QueueJob(HttpListenerContext ctx, string machineId)
+        {
+            var job = JObject.Parse(ReadText(ctx.Request));
+            job["id"] = Guid.NewGuid().ToString();
+            job["state"] = "Created";
+            lock (sync)
+            {
+                if (!machines.TryGetValue(machineId, out var machine))
+                {
+                    Json(ctx, 404, new JObject { ["error"] = "no such machine" });
+                    return;
+                }
+                machine.Jobs.Enqueue(job);
+            }
+            Json(ctx, 200, job);
         }
 
         void Upload(HttpListenerContext ctx, string slot)

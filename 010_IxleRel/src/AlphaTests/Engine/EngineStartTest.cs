@@ -18,7 +18,7 @@ namespace AlphaTests.Engine
     /// <summary>
     /// The service (mono-service out/IxleRel.exe) loads out/Engine/EAEngine.dll in its AppDomains and the engine
     /// starts against the stand-in server: the machine registers, the policy is fetched and loads the stand-in
-    /// plug-in, and the pipe server answers; SIGTERM stops it.
+    /// plug-in, the pipe server answers, a job from the server runs in the plug-in; SIGTERM stops it.
     /// </summary>
     [TestFixture]
     public class EngineStartTest
@@ -73,6 +73,24 @@ namespace AlphaTests.Engine
 
                     Assert.AreEqual("alpha-tests-account", (string)record["registrations"].Single()["request"]["account_token"]);
                     CollectionAssert.Contains(JObject.Parse(versions)["versions"].Select(v => (string)v["Name"]).ToList(), "AssetMgmtPlugin");
+
+                    // A scan job from the server reaches the plug-in through the engine's sync, and its results come back.
+                    var scanned = Directory.CreateDirectory(Path.Combine(data, "scanned")).FullName;
+                    File.WriteAllText(Path.Combine(scanned, "a.txt"), "a");
+                    File.WriteAllText(Path.Combine(scanned, "b.txt"), "b");
+                    var machineId = (string)record["registrations"].Single()["machine_id"];
+                    new WebClient().UploadString($"http://127.0.0.1:{port}/stand-in/jobs/{machineId}",
+                        new JObject { ["command"] = "command.threat.scan", ["data"] = new JObject { ["scan_path"] = scanned }.ToString() }.ToString());
+                    JToken results = null;
+                    Assert.IsTrue(SpinWait.SpinUntil(() =>
+                    {
+                        Thread.Sleep(500);
+                        record = JObject.Parse(new WebClient().DownloadString($"http://127.0.0.1:{port}/stand-in/record"));
+                        results = record["posts"].Select(p => p["body"] as JObject)
+                            .FirstOrDefault(b => (string)b?["command_context"]?["command"] == "command.threat.scan" && (int?)b["result_type"] == (int)BribeTro.ResultType.THREAT_SCAN_RESULT);
+                        return results != null;
+                    }, TimeSpan.FromSeconds(60)));
+                    Assert.AreEqual(2, (int)JObject.Parse((string)results["data"])["items_scanned"]);
 
                     Process.Start("kill", $"-TERM {File.ReadAllText(lockFile).Trim()}").WaitForExit();
                     Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(lockFile), TimeSpan.FromSeconds(60)));
