@@ -92,8 +92,11 @@ namespace AlphaTests.Engine
                     }, TimeSpan.FromSeconds(60)));
                     Assert.AreEqual(2, (int)JObject.Parse((string)results["data"])["items_scanned"]);
 
-                    Process.Start("kill", $"-TERM {File.ReadAllText(lockFile).Trim()}").WaitForExit();
+                    var pid = File.ReadAllText(lockFile).Trim();
+                    Process.Start("kill", $"-TERM {pid}").WaitForExit();
                     Assert.IsTrue(SpinWait.SpinUntil(() => !File.Exists(lockFile), TimeSpan.FromSeconds(60)));
+                    // The service's own registry writes reach the disk when its process ends.
+                    SpinWait.SpinUntil(() => !Directory.Exists("/proc/" + pid), TimeSpan.FromSeconds(30));
                 }
                 finally
                 {
