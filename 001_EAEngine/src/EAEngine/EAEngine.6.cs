@@ -430,7 +430,7 @@ namespace EAEngine
             }
             catch (Exception ex)
             {
-                log.Info($"Stopping {what} failed", ex);
+                log.Info($"{what} failed", ex);
             }
         }
 
@@ -1034,12 +1034,10 @@ namespace EAEngine
         public void PostResultsToNebulaAsync(CommandContext context, ResultType type, string jsonResults)
         {
             Try("module results", () => modulesManager?.HandleResult(context, type, jsonResults));
-            lock (pipeSubscriptions)
+            // The pipe processor adds subscriptions while results go out.
+            foreach (var subscription in pipeSubscriptions.ToArray())
             {
-                foreach (var subscription in pipeSubscriptions)
-                {
-                    Try("pipe results", () => subscription.HandleResult(context, type, jsonResults));
-                }
+                Try("pipe results", () => subscription.HandleResult(context, type, jsonResults));
             }
             var body = JsonConvert.SerializeObject(new { command_context = context, result_type = type, data = jsonResults });
             PostToNebulaAsync(ResultsApiUrl, body);
