@@ -12,7 +12,14 @@ namespace GrpcDotNetNamedPipes
         /// <summary>serverName "." is this machine, the only one a Unix socket reaches.</summary>
         public NamedPipeChannel(string serverName, string pipeName)
         {
-            _invoker = new Channel(Address(pipeName) + ":0", ChannelCredentials.Insecure).CreateCallInvoker();
+            // A pipe client connects afresh at each call, so the socket's reconnect back-off is kept
+            // short: a call soon after the server starts reaches it.
+            _invoker = new Channel(Address(pipeName) + ":0", ChannelCredentials.Insecure, new[]
+            {
+                new ChannelOption("grpc.initial_reconnect_backoff_ms", 100),
+                new ChannelOption("grpc.min_reconnect_backoff_ms", 100),
+                new ChannelOption("grpc.max_reconnect_backoff_ms", 1000)
+            }).CreateCallInvoker();
         }
 
         /// <summary>

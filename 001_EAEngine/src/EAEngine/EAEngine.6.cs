@@ -108,6 +108,7 @@ namespace EAEngine
         private EventAggregatorHelper aggregator;
         private TrayState _trayState;
         private LicensePipe licensePipe;
+        private GrpcDotNetNamedPipes.NamedPipeServer rpcServer;
         private EAPolicy policy;
         private IRestartSupervisor restartSupervisor;
         private PluginFactory pluginFactory;
@@ -300,7 +301,7 @@ namespace EAEngine
             UnregisterOnStop = Settings.GetBooleanSetting(EASettingsKeys.UnregisterOnStop) ?? false;
         }
 
-        // Event aggregator, tray state and the licence pipe.
+        // Event aggregator, tray state, the licence pipe and the gRPC server for the plug-in hosts.
         private void InitializeBasic()
         {
             eventAggregatorFactory = new EventAggregatorFactory();
@@ -308,6 +309,8 @@ namespace EAEngine
             _trayState = new TrayState(this);
             licensePipe = new LicensePipe(cancelSource.Token);
             licensePipe.Start();
+            rpcServer = Rpc.EngineRpcServer.Start(this);
+            log.Info("gRPC server listening on pipe " + Rpc.EngineRpcServer.PipeName);
         }
 
         // Web clients, the queue of posts and the machine's registration.
@@ -397,6 +400,7 @@ namespace EAEngine
             Try("agent info", () => _agentInfoSender?.Stop());
             Try("modules", StopModules);
             Try("licence pipe", () => licensePipe?.Stop());
+            Try("gRPC server", () => rpcServer?.Kill());
             Try("plugins", () => pluginFactory?.UnloadPlugins().Wait(30000));
             Try("scheduler", () => schedulerHost?.Shutdown());
             Try("unregister", () =>

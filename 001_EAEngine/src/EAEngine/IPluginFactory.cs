@@ -17,6 +17,11 @@ namespace EAEngine
         /// The returned int is the started plugin's process id.
         /// </summary>
         int LoadPluginAsProcess(string pluginAbsolutePath);
+        /// <summary>
+        /// Starts the plugin's host process and returns its connection once the host is ready, or
+        /// after 30 seconds with PipeServerExists false.
+        /// </summary>
+        Rpc.IHostPluginData LoadHostPlugin(string pluginFolderName, string productName, string clientAbsolutePath);
 
         /// <summary>
         /// Load a plugin library in the current app domain

@@ -139,6 +139,56 @@ namespace EAEngine
 			}
 		}
 
+		/// <summary>
+		/// Starts the plugin's host process and connects to it over the pipe named after the
+		/// plugin's package id.
+		/// </summary>
+		public IHostPluginData LoadHostPlugin(string pluginFolderName, string productName, string clientAbsolutePath)
+		{
+			string packageId = ProductPackageMap[Path.GetFileName(clientAbsolutePath)];
+			int processId = LoadPluginAsProcess(clientAbsolutePath);
+			string namedPipe = Path.GetFileNameWithoutExtension(clientAbsolutePath);
+			GrpcInterceptor interceptor = new GrpcInterceptor(packageId);
+			NamedPipeChannel channel = new NamedPipeChannel(".", packageId);
+			Grpc.Core.CallInvoker invoker = CallInvokerExtensions.Intercept(channel, interceptor);
+			int tries = 0;
+			bool ready;
+			// The host signals readiness through a named semaphore whose name is the client file
+			// name without extension. It is polled once a second for up to 30 seconds.
+			while (!(ready = IsPluginHostReady(namedPipe, new Draberia.EA.Rpc.IEAPlugin.IEAPluginClient(invoker))))
+			{
+				if (tries >= 30)
+				{
+					log.Info((object)("Plugin " + packageId + " did not signal the Engine that it is initialized."));
+					break;
+				}
+				Thread.Sleep(1000);
+				tries++;
+			}
+			return new HostPluginData(packageId, pluginFolderName, productName, clientAbsolutePath, processId, invoker, ready);
+		}
+
+		/// <summary>
+		/// Named semaphores do not reach across processes on Mono, so there the host counts as
+		/// ready once its pipe answers.
+		/// </summary>
+		private static bool IsPluginHostReady(string namedPipe, Draberia.EA.Rpc.IEAPlugin.IEAPluginClient client)
+		{
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				return Semaphore.TryOpenExisting(namedPipe, out var _);
+			}
+			try
+			{
+				client.GetName(new Empty(), deadline: DateTime.UtcNow.AddSeconds(1));
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
 		public IEAPlugin LoadPlugin(string pluginName)
 		{
 			string text = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
@@ -528,26 +578,8 @@ namespace EAEngine
 								// missing from ProductPackageMap throws KeyNotFoundException,
 								// which is caught and logged below.
 								string packageId = ProductPackageMap[fileName];
-								LoadPluginAsProcess(clientAbsolutePath);
-								string namedPipe = Path.GetFileNameWithoutExtension(clientAbsolutePath);
-								int tries = 0;
-								// The host signals readiness through a named semaphore whose name
-								// is the client file name without extension. It is polled once a
-								// second for up to 30 seconds; after that the uninstall calls go
-								// ahead anyway.
-								while (!Semaphore.TryOpenExisting(namedPipe, out var _))
-								{
-									if (tries >= 30)
-									{
-										log.Info((object)("Plugin " + packageId + " did not signal the Engine that it is initialized."));
-										break;
-									}
-									Thread.Sleep(1000);
-									tries++;
-								}
-								GrpcInterceptor interceptor = new GrpcInterceptor(packageId);
-								NamedPipeChannel channel = new NamedPipeChannel(".", packageId);
-								UninstallNewPlugin(new Draberia.EA.Rpc.IEAPlugin.IEAPluginClient(CallInvokerExtensions.Intercept(channel, interceptor)), packageId, pluginFolderName, pipeExists: true);
+								// After the 30 s wait for the host the uninstall calls go ahead anyway.
+								UninstallNewPlugin(LoadHostPlugin(pluginFolderName, null, clientAbsolutePath).PluginClient, packageId, pluginFolderName, pipeExists: true);
 							}
 							catch (Exception exception)
 							{

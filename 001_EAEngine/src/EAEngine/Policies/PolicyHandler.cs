@@ -47,7 +47,7 @@ namespace EAEngine.Policies
         }
 
         /// <summary>
-        /// Plugins hosted in their own process; this engine loads its plugins in AppDomains.
+        /// Plugins hosted in their own process (EAPluginHost), the newer plugins (IsNewPlugin).
         /// </summary>
         public IList<IHostPluginData> HostPlugins { get; } = new List<IHostPluginData>();
 
@@ -109,6 +109,10 @@ namespace EAEngine.Policies
         {
             try
             {
+                if (engine.IsNewPlugin(folder, out _, out var clientAbsolutePath))
+                {
+                    return ApplyHostPackage(folder, package, clientAbsolutePath);
+                }
                 var plugin = pluginFactory.GetPlugin(folder);
                 if (plugin != null && appliedPolicies.TryGetValue(folder, out var applied) && applied == package.Policy)
                 {
@@ -134,6 +138,32 @@ namespace EAEngine.Policies
                 log.Error($"Plugin of {package.ProductName} could not be started", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Starts the plugin's host process unless one is serving it already.
+        /// </summary>
+        private bool ApplyHostPackage(string folder, Package package, string clientAbsolutePath)
+        {
+            var hosted = HostPlugins.FirstOrDefault(h => h.ClientAbsolutePath == clientAbsolutePath);
+            if (hosted != null && hosted.PipeServerExists)
+            {
+                return true;
+            }
+            if (hosted != null)
+            {
+                HostPlugins.Remove(hosted);
+            }
+            hosted = pluginFactory.LoadHostPlugin(folder, package.ProductName, clientAbsolutePath);
+            if (!hosted.PipeServerExists)
+            {
+                log.Warn($"Plugin of {package.ProductName} did not start in its own process");
+                return false;
+            }
+            HostPlugins.Add(hosted);
+            var empty = new Google.Protobuf.WellKnownTypes.Empty();
+            log.Info($"Plugin {hosted.PluginClient.GetName(empty).Value} {hosted.PluginClient.GetPluginVersion(empty).Value} of {package.ProductName} runs in process {hosted.ProcessId}");
+            return true;
         }
 
         private static IEnumerable<string> PackageNames(Package package)

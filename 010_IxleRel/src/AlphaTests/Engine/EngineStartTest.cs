@@ -18,7 +18,8 @@ namespace AlphaTests.Engine
     /// <summary>
     /// The service (mono-service out/IxleRel.exe) loads out/Engine/EAEngine.dll in its AppDomains and the engine
     /// starts against the stand-in server: the machine registers, the policy is fetched and loads the stand-in
-    /// plug-in, the pipe server answers, a job from the server runs in the plug-in; SIGTERM stops it.
+    /// plug-ins (one in an AppDomain, one in its own process, EAPluginHost), the pipe server answers, a job from
+    /// the server runs in the plug-in; SIGTERM stops it.
     /// </summary>
     [TestFixture]
     public class EngineStartTest
@@ -73,6 +74,8 @@ namespace AlphaTests.Engine
 
                     Assert.AreEqual("alpha-tests-account", (string)record["registrations"].Single()["request"]["account_token"]);
                     CollectionAssert.Contains(JObject.Parse(versions)["versions"].Select(v => (string)v["Name"]).ToList(), "AssetMgmtPlugin");
+                    // The Event Log Collector (a 2.x plug-in) runs in EAPluginHost.exe: the engine asks its name and version over its pipe.
+                    CollectionAssert.Contains(JObject.Parse(versions)["versions"].Select(v => $"{v["Name"]} {v["Version"]}").ToList(), "EventLogCollectorPlugin 2.0.0.0");
 
                     // A scan job from the server reaches the plug-in through the engine's sync, and its results come back.
                     var scanned = Directory.CreateDirectory(Path.Combine(data, "scanned")).FullName;
@@ -91,6 +94,8 @@ namespace AlphaTests.Engine
                         return results != null;
                     }, TimeSpan.FromSeconds(60)));
                     Assert.AreEqual(2, (int)JObject.Parse((string)results["data"])["items_scanned"]);
+                    // The hosted plug-in's upload reached the server through the engine's gRPC server.
+                    Assert.IsTrue(record["posts"].Any(p => (int?)(p["body"] as JObject)?["result_type"] == (int)BribeTro.ResultType.EVENTLOG_UPLOAD));
 
                     var pid = File.ReadAllText(lockFile).Trim();
                     Process.Start("kill", $"-TERM {pid}").WaitForExit();
