@@ -5,8 +5,8 @@
 // fetch results, stop, uninstall cleanup, exit) on the pipe named after the plug-in's package id,
 // and hands the plug-in an IEAEngine whose calls go to the engine's gRPC server (EngineRPC) on the
 // pipe "EAEngine". Readiness: the named semaphore the engine waits for on Windows; elsewhere the
-// engine sees the pipe answer. It ends on Exit, or when the process that started it (the engine)
-// has ended.
+// engine sees the pipe answer. It logs to <engine data folder>/Logs/EAPluginHost.<package id>.txt
+// and ends on Exit, or when the process that started it (the engine) has ended.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -21,7 +21,9 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using GrpcDotNetNamedPipes;
 using log4net;
+using log4net.Appender;
 using log4net.Config;
+using log4net.Layout;
 using log4net.Repository.Hierarchy;
 using IEAPlugin = BribeTro.IEAPlugin;
 using RpcEngine = Draberia.EA.Rpc.IEAEngine;
@@ -39,19 +41,23 @@ namespace EAPluginHost
         public static int Main(string[] args)
         {
             var pluginPath = Argument(args, "-plugin=");
-            BasicConfigurator.Configure();
+            var packageId = EAEngine.PluginFactory.ProductPackageMap[Path.GetFileName(pluginPath)];
+            var engineClient = new RpcEngine.IEAEngineClient(new NamedPipeChannel(".", EnginePipe));
+            // The host logs beside the engine, in <data folder>/Logs/EAPluginHost.<package id>.txt.
+            var appender = new FileAppender
+            {
+                File = Path.Combine(engineClient.GetFolders(new Empty()).DataFolder, "Logs", $"EAPluginHost.{packageId}.txt"),
+                LockingModel = new FileAppender.MinimalLock(),
+                Layout = new PatternLayout("%date [%thread] %-5level %logger %message%newline")
+            };
+            appender.ActivateOptions();
+            BasicConfigurator.Configure(appender);
             var repository = (Hierarchy)LogManager.GetRepository();
             repository.Root.Level = repository.LevelMap[Argument(args, "-loglevel=") ?? "INFO"] ?? log4net.Core.Level.Info;
-            if (pluginPath == null || !File.Exists(pluginPath))
-            {
-                log.Error("No plug-in: " + pluginPath);
-                return 2;
-            }
 
-            var packageId = EAEngine.PluginFactory.ProductPackageMap[Path.GetFileName(pluginPath)];
             var type = Assembly.LoadFrom(pluginPath).GetExportedTypes().First(t => typeof(IEAPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             var plugin = (IEAPlugin)Activator.CreateInstance(type);
-            var engine = new EngineRelay(new RpcEngine.IEAEngineClient(new NamedPipeChannel(".", EnginePipe)));
+            var engine = new EngineRelay(engineClient);
             var exit = new ManualResetEventSlim();
             var server = new NamedPipeServer(packageId);
             RpcPlugin.BindService(server.ServiceBinder, new PluginService(plugin, exit));
