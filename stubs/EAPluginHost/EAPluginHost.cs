@@ -57,7 +57,7 @@ namespace EAPluginHost
 
             var type = Assembly.LoadFrom(pluginPath).GetExportedTypes().First(t => typeof(IEAPlugin).IsAssignableFrom(t) && !t.IsAbstract);
             var plugin = (IEAPlugin)Activator.CreateInstance(type);
-            var engine = new EngineRelay(engineClient);
+            var engine = new EngineRelay(engineClient, packageId);
             var exit = new ManualResetEventSlim();
             var server = new NamedPipeServer(packageId);
             RpcPlugin.BindService(server.ServiceBinder, new PluginService(plugin, exit));
@@ -157,10 +157,12 @@ namespace EAPluginHost
     internal class EngineRelay : BribeTro.IEAEngine, IEAEngineSettingsStore
     {
         private readonly RpcEngine.IEAEngineClient engine;
+        private readonly string packageId;
 
-        public EngineRelay(RpcEngine.IEAEngineClient engine)
+        public EngineRelay(RpcEngine.IEAEngineClient engine, string packageId)
         {
             this.engine = engine;
+            this.packageId = packageId;
         }
 
         public string DataFolder => engine.GetFolders(new Empty()).DataFolder;
@@ -188,9 +190,13 @@ namespace EAPluginHost
 
         public void PostToNebulaAsync(string url, string jsonResults) => throw new NotSupportedException("PostToNebulaAsync out of process");
 
+        /// <summary>
+        /// The engine knows a hosted plug-in by its package id; the answer comes back through
+        /// NebulaFetchResults to the hosted plug-in.
+        /// </summary>
         public Guid FetchFromNebula(string url, IEAPlugin toNotify)
         {
-            return Guid.Parse(engine.FetchFromNebula(new FetchRequest { Url = url, PluginName = toNotify.Name }).Value);
+            return Guid.Parse(engine.FetchFromNebula(new FetchRequest { Url = url, PluginName = packageId }).Value);
         }
 
         public void PluginUnloading(string name) => throw new NotSupportedException("PluginUnloading out of process");

@@ -208,8 +208,16 @@ namespace EAEngine
             if (!cancelSource.IsCancellationRequested)
             {
                 // This variant reports back through boomerang by plugin name rather than through
-                // an object reference, so the plugin does not have to stay reachable from here.
-                TaskSupport.Run(() => FetchFromNebulaAction(url, temp, pluginName), cancelSource.Token);
+                // an object reference, so the plugin does not have to stay reachable from here; a
+                // plugin in its own process gets the result over its pipe (HandleApiUrl).
+                if (PolicyHandler?.HostPlugins.Any(x => x.PluginName == pluginName) == true)
+                {
+                    TaskSupport.Run(() => HandleApiUrl(url, pluginName, temp), cancelSource.Token);
+                }
+                else
+                {
+                    TaskSupport.Run(() => FetchFromNebulaAction(url, temp, pluginName), cancelSource.Token);
+                }
             }
 
             return temp;

@@ -112,7 +112,7 @@ namespace EventLogCollector
 
         public void NebulaFetchResults(string json, Guid fetchId)
         {
-            log.Debug($"Fetch {fetchId}: {json}");
+            log.Info($"Fetch {fetchId}: {json}");
         }
 
         public void Stop()
