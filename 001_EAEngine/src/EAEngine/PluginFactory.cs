@@ -151,11 +151,12 @@ namespace EAEngine
 			GrpcInterceptor interceptor = new GrpcInterceptor(packageId);
 			NamedPipeChannel channel = new NamedPipeChannel(".", packageId);
 			Grpc.Core.CallInvoker invoker = CallInvokerExtensions.Intercept(channel, interceptor);
+			Draberia.EA.Rpc.IEAPlugin.IEAPluginClient client = new Draberia.EA.Rpc.IEAPlugin.IEAPluginClient(invoker);
 			int tries = 0;
 			bool ready;
 			// The host signals readiness through a named semaphore whose name is the client file
 			// name without extension. It is polled once a second for up to 30 seconds.
-			while (!(ready = IsPluginHostReady(namedPipe, new Draberia.EA.Rpc.IEAPlugin.IEAPluginClient(invoker))))
+			while (!(ready = IsPluginHostReady(namedPipe, client)))
 			{
 				if (tries >= 30)
 				{
