@@ -34,9 +34,15 @@ namespace EACmd.Commands
             return SendAndWait(NewContext());
         }
 
+        /// <summary>
+        /// The asset information is the command's answer and ends the wait, like an outcome event.
+        /// </summary>
         protected override void HandleCommandResponse(CommandContextWithResults context)
         {
-            HandleOutcome(context);
+            if (context.ResultType == ResultType.ASSET_INFORMATION)
+                PipeCancelTokenSource.Cancel();
+            else
+                HandleOutcome(context);
         }
     }
 }

@@ -51,9 +51,15 @@ namespace EACmd.Commands
             return SendAndWait(NewContext(JsonConvert.SerializeObject(scanCommand), _userSid));
         }
 
+        /// <summary>
+        /// The scan result is the command's answer and ends the wait, like an outcome event.
+        /// </summary>
         protected override void HandleCommandResponse(CommandContextWithResults context)
         {
-            HandleOutcome(context);
+            if (context.ResultType == ResultType.THREAT_SCAN_RESULT)
+                PipeCancelTokenSource.Cancel();
+            else
+                HandleOutcome(context);
         }
     }
 }
