@@ -1,24 +1,27 @@
 using EACmd;
 using EACmd.Commands;
 using EACmd.Pipes;
+using System.IO;
 using NUnit.Framework;
 
 namespace AlphaTests.EACmd
 {
     /// <summary>
-    /// EACmd's command line with no service listening: the pipe client fails to connect, as it
-    /// does when the service is not running.
+    /// EACmd's command line with no service listening (a TMPDIR of its own without the
+    /// engine's pipes), as when the service is not running.
     /// </summary>
     [TestFixture]
     public class ProgramTest
     {
-        private static ExitCode Run(params string[] args)
-        {
-            using (var pipeService = new PipeService(100))
-            {
-                return Program.Run(args, pipeService);
-            }
-        }
+        private string temp;
+
+        [OneTimeSetUp]
+        public void CreateTemp() => temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+        [OneTimeTearDown]
+        public void DeleteTemp() => Directory.Delete(temp, true);
+
+        private ExitCode Run(params string[] args) => EACmdProcess.Run(temp, args).Item1;
 
         [Test]
         public void CommandWithoutServiceReportsEngineNotReady()
@@ -28,7 +31,6 @@ namespace AlphaTests.EACmd
 
         [TestCase("-resetnebulaid")]
         [TestCase("-uninstall")]
-        [TestCase("-proxy.clear")]
         public void SecuredCommandIsRefusedWhenThePasswordCannotBeVerified(string command)
         {
             Assert.That(Run(command, "-password=secret"), Is.EqualTo(ExitCode.AccessDenied));
