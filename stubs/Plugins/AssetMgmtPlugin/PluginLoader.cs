@@ -34,6 +34,7 @@ namespace EAPluginLoader
         public const string ThreatScan = "command.threat.scan";
         public const string AssetRefresh = "command.asset.refresh";
         public const string Cancel = "command.cancel";
+        public const string CheckInProgress = "command.check.inprogress";
         private const int ProgressEvery = 100;
         private static readonly ILog log = LogManager.GetLogger("StandInPlugin");
         private IEAEngine engine;
@@ -67,7 +68,7 @@ namespace EAPluginLoader
             policy = string.IsNullOrWhiteSpace(jsonPolicy) ? new JObject() : JObject.Parse(jsonPolicy);
             PluginState = PluginState.Idle;
             log.Info($"Stand-in plugin initialised with policy {policy.ToString(Formatting.None)}");
-            return new[] { ThreatScan, AssetRefresh, Cancel };
+            return new[] { ThreatScan, AssetRefresh, Cancel, CheckInProgress };
         }
 
         public CommandCompletion Command(CommandContext context, string jsonCmd)
@@ -89,6 +90,9 @@ namespace EAPluginLoader
                 case Cancel:
                     cancelled = true;
                     return CommandCompletion.Success();
+                case CheckInProgress:
+                    // The data names the command asked about; a failure says it is running.
+                    return context.Data == ThreatScan && PluginState == PluginState.Scanning ? CommandCompletion.Errors("A scan is in progress") : CommandCompletion.Success();
                 default:
                     return CommandCompletion.UnKnown();
             }

@@ -163,6 +163,7 @@ namespace EAEngine.Boomerang
                     UuId = context.UuId,
                     ScheduleId = context.ScheduleId,
                     Command = context.Command,
+                    UserJobId = context.UserJobId,
                     ErrorCode = CommandCompletion.UnKnown().ErrorCode,
                     ErrorMessage = CommandCompletion.UnKnown().Mesage
                 });
@@ -174,12 +175,39 @@ namespace EAEngine.Boomerang
             }
         }
 
+        /// <summary>
+        /// The command's outcome event, to the server and the pipe clients waiting on it; a
+        /// failure carries the completion's code and message unless the command set its own.
+        /// </summary>
+        private void SendOutcome(CommandContext context, CommandCompletion completion)
+        {
+            if (completion == null || completion.ErrorCode == 0)
+            {
+                engine.NebulaEvent("event.command.success", context);
+                return;
+            }
+            if (context.ErrorCode == 0)
+            {
+                context.ErrorCode = completion.ErrorCode;
+            }
+            if (string.IsNullOrEmpty(context.ErrorMessage))
+            {
+                context.ErrorMessage = completion.Mesage;
+            }
+            engine.NebulaEvent("event.command.failure", context);
+        }
+
         private void RunEngineCommand(Func<CommandContext, CommandCompletion> execute, CommandContext context)
         {
             try
             {
                 var completion = execute(context);
                 log.Info($"{context.Command} finished with {completion?.ErrorCode}: {completion?.Mesage}");
+                // SetLoggingLevelCommand sends its own outcome.
+                if (context.Command != SetLoggingLevelCommand.CommandString)
+                {
+                    SendOutcome(context, completion);
+                }
             }
             catch (Exception ex)
             {
@@ -270,10 +298,8 @@ namespace EAEngine.Boomerang
                 if (completion != null && completion.ErrorCode != 0)
                 {
                     log.Warn($"{plugin.Name} could not run {context.Command}: {completion.Mesage}");
-                    context.ErrorCode = completion.ErrorCode;
-                    context.ErrorMessage = completion.Mesage;
-                    engine.NebulaEvent("event.command.failure", context);
                 }
+                SendOutcome(context, completion);
             }
             catch (Exception ex)
             {

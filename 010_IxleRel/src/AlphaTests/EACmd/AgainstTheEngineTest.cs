@@ -138,9 +138,10 @@ namespace AlphaTests.EACmd
         }
 
         [Test, Order(5)]
-        public void AssetScanRunsInThePlugin()
+        public void ScansRunInThePlugin()
         {
             Assert.That(Run("-assetscan").Item1, Is.EqualTo(ExitCode.Success));
+            Assert.That(Run("-threatscan").Item1, Is.EqualTo(ExitCode.Success));
         }
 
         [Test, Order(6)]
@@ -154,9 +155,10 @@ namespace AlphaTests.EACmd
         }
 
         [Test, Order(7)]
-        public void SettingTheEngineRefusesIsACommandFailure()
+        public void CommandsTheEngineRefusesAreCommandFailures()
         {
             Assert.That(Run("-updatesettings", "-setting=NoSuchSetting=1").Item1, Is.EqualTo(ExitCode.CommandFailure));
+            Assert.That(Run("-firewallstop=2", "-password=" + Password).Item1, Is.EqualTo(ExitCode.CommandFailure));
         }
 
         [Test, Order(8)]
