@@ -212,6 +212,7 @@ namespace EAEngine.Boomerang
             catch (Exception ex)
             {
                 log.Error($"{context.Command} failed", ex);
+                SendOutcome(context, CommandCompletion.Errors(ex.Message));
             }
             finally
             {
@@ -304,6 +305,7 @@ namespace EAEngine.Boomerang
             catch (Exception ex)
             {
                 log.Error($"{plugin.Name} failed on {context.Command}", ex);
+                SendOutcome(context, CommandCompletion.Errors(ex.Message));
             }
             finally
             {
