@@ -13,16 +13,14 @@ namespace EACmd.Pipes
     /// </summary>
     public sealed class PipeService : IProvidePipeCommunication
     {
-        public const int DefaultConnectTimeoutMilliseconds = 5000;
+        private const int ConnectTimeoutMilliseconds = 5000;
 
         private readonly EnginePipeClient _client = new EnginePipeClient();
         private readonly CancellationTokenSource _readCancel = new CancellationTokenSource();
-        private readonly int _connectTimeout;
         private Action<string> _onMessageReceived;
 
-        public PipeService(int connectTimeoutMilliseconds = DefaultConnectTimeoutMilliseconds)
+        public PipeService()
         {
-            _connectTimeout = connectTimeoutMilliseconds;
             _client.MessageReceived += message => _onMessageReceived?.Invoke(message);
             _client.Disconnected += () => Disconnected?.Invoke();
         }
@@ -44,7 +42,7 @@ namespace EACmd.Pipes
 
         public bool Connect()
         {
-            if (!_client.Connect(_connectTimeout))
+            if (!_client.Connect(ConnectTimeoutMilliseconds))
                 return false;
 
             _client.ReadMessages(_readCancel.Token);

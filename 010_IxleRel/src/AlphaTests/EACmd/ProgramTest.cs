@@ -53,7 +53,7 @@ namespace AlphaTests.EACmd
             var options = new Program.CommandLine();
             options.Parse(new[] { "-proxy.server=host", "-proxy.port=8080" });
 
-            var command = Program.CreateCommand(options, new PipeService(100));
+            var command = Program.CreateCommand(options, new PipeService());
 
             Assert.That(options.Commands, Is.EqualTo(new[] { "proxy" }));
             Assert.That(command, Is.TypeOf<RunUpdateProxySettingsCommand>());
