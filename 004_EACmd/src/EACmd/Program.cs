@@ -75,6 +75,8 @@ namespace EACmd
 
                 if (options.Commands[0] == "schedulediag")
                 {
+                    if (string.IsNullOrEmpty(options.RRule))
+                        return Usage(options, "Give the schedule with -rrule.");
                     result = new ScheduleDiagCommand(pipeService, new EnvelopeParser(), options.DiagSettings, options.RRule).Schedule();
                 }
                 else

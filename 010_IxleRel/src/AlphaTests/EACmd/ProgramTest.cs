@@ -42,6 +42,7 @@ namespace AlphaTests.EACmd
         [TestCase("-proxy.clear", "-proxy.server=host")]
         [TestCase("-setlogging=loud")]
         [TestCase("-verifypassword")]
+        [TestCase("-schedulediag")]
         public void InvalidCommandLineIsRejected(params string[] args)
         {
             Assert.That(Run(args), Is.EqualTo(ExitCode.InvalidArguments));
