@@ -85,6 +85,8 @@ namespace EAEngine.Boomerang
             engineCommands["command.schedule.userjob"] = cc => new ScheduleUserJobCommand(engine, webClientFactory, cc, cancelToken);
             engineCommands["command.test.connections"] = cc => new TestConnections(engine, webClientFactory, cc, cancelToken);
             engineCommands["command.logging.level.set"] = cc => new SetLoggingLevelCommand(engine, cc);
+            engineCommands[UpdateNowCommand.MachineUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken);
+            engineCommands[UpdateNowCommand.ProtectionUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken);
         }
 
         public void Subscribe(string plugInName, IEnumerable<string> cmds, bool syncResponse)

@@ -100,7 +100,7 @@ namespace AlphaTests.Engine
         /// The engine's pipe protocol: read from MBEA2_R, write one JSON envelope line to MBEA2_W; the reply
         /// carries the command's results.
         /// </summary>
-        private static string AskOverThePipe(string command, TimeSpan timeout)
+        internal static string AskOverThePipe(string command, TimeSpan timeout)
         {
             var until = DateTime.UtcNow + timeout;
             while (true)
