@@ -62,7 +62,12 @@ namespace EAEngine
         /// </summary>
         public uint Restart(int delaySeconds, string message)
         {
-            const uint SHTDN_REASON_MAJOR_APPLICATION = 0x00040000, SHTDN_REASON_FLAG_PLANNED = 0x80000000;
+            const uint SHTDN_REASON_MAJOR_APPLICATION = 0x00040000, SHTDN_REASON_FLAG_PLANNED = 0x80000000, ERROR_NOT_SUPPORTED = 50;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                // Only Windows is restarted by the agent: elsewhere the request is refused.
+                return ERROR_NOT_SUPPORTED;
+            }
             if (InitiateSystemShutdownEx(null, message, (uint)Math.Max(0, delaySeconds), true, true, SHTDN_REASON_MAJOR_APPLICATION | SHTDN_REASON_FLAG_PLANNED))
             {
                 return 0;

@@ -15,6 +15,11 @@ namespace EAEngine.Native
     /// </summary>
     public class WindowSession : IWindowSession
     {
+        // Off Windows there are no terminal-service sessions: this machine's one session, that of the
+        // user the agent runs as, stands in for them (its user token and the process start stay Windows calls).
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        private const uint ThisMachinesSession = 0;
+
         string IWindowSession.GetLastLogonUser() => GetLastLogonUser();
 
         string IWindowSession.GetUsernameBySessionId(uint sessionId) => GetUsernameBySessionId(sessionId);
@@ -24,7 +29,7 @@ namespace EAEngine.Native
         /// </summary>
         public static string GetLastLogonUser()
         {
-            var sessionId = Native.WTSGetActiveConsoleSessionId();
+            var sessionId = IsWindows ? Native.WTSGetActiveConsoleSessionId() : ThisMachinesSession;
             if (sessionId == 0xFFFFFFFF)
             {
                 return string.Empty;
@@ -44,6 +49,10 @@ namespace EAEngine.Native
         /// </summary>
         public static string GetSidForSessionId(uint sessionId)
         {
+            if (!IsWindows)
+            {
+                return null;
+            }
             if (!Native.WTSQueryUserToken(sessionId, out var token))
             {
                 return null;
@@ -64,6 +73,11 @@ namespace EAEngine.Native
         internal static List<Native.WTS_SESSION_INFO> ListSessionsInfo()
         {
             var sessions = new List<Native.WTS_SESSION_INFO>();
+            if (!IsWindows)
+            {
+                sessions.Add(new Native.WTS_SESSION_INFO { SessionID = ThisMachinesSession, pWinStationName = "Console", State = Native.WTS_CONNECTSTATE_CLASS.WTSActive });
+                return sessions;
+            }
             if (!Native.WTSEnumerateSessions(IntPtr.Zero, 0, 1, out var buffer, out var count))
             {
                 return sessions;
@@ -169,6 +183,12 @@ namespace EAEngine.Native
 
         private static string QuerySessionString(uint sessionId, Native.WTS_INFO_CLASS infoClass)
         {
+            if (!IsWindows)
+            {
+                return sessionId != ThisMachinesSession ? string.Empty
+                    : infoClass == Native.WTS_INFO_CLASS.WTSUserName ? Environment.UserName
+                    : infoClass == Native.WTS_INFO_CLASS.WTSDomainName ? Environment.UserDomainName : string.Empty;
+            }
             if (!Native.WTSQuerySessionInformation(IntPtr.Zero, sessionId, infoClass, out var buffer, out _))
             {
                 return string.Empty;

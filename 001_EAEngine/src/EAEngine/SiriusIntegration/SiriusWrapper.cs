@@ -96,9 +96,14 @@ namespace EAEngine.SiriusIntegration
             return Check(installed, false, cancellationToken);
         }
 
+        /// <summary>
+        /// Also asks for the user modules' packages (user agent, runtime): the engine updates them from
+        /// the same answer (ProcessSiriusModulesUpdateResponse).
+        /// </summary>
         public Task<UpdateResponse> GetServiceAndEngineVersionInfo(CancellationToken cancellationToken)
         {
-            return Check(new[] { Installed(engine.EnginePackageName, engine.Version), Installed(engine.ServicePackageName, engine.ServiceVersion) }, false, cancellationToken);
+            var modules = engine.ModulesManager?.Modules?.Values.Select(m => Installed(m.PackageName, m.Version)) ?? Enumerable.Empty<InstalledPackage>();
+            return Check(new[] { Installed(engine.EnginePackageName, engine.Version), Installed(engine.ServicePackageName, engine.ServiceVersion) }.Concat(modules), false, cancellationToken);
         }
 
         public Task<UpdateResponse> GetPackageUpdate(string packageName, Version currentVersion, bool ignoreMetering, CancellationToken cancellationToken)
