@@ -17,6 +17,9 @@ namespace EAEngine.Commands
         public const string MachineUpdateCommand = "command.machine.update.now";
         public const string ProtectionUpdateCommand = "command.protection.update.now";
 
+        // Between the passes of a protection update; a pass that handed an update to the host sees this
+        // engine stopped well within it.
+        private const int PassDelayMilliseconds = 5000;
         private static readonly ILog _log = LogManager.GetLogger("UpdateNowCommand");
         private readonly IEAEngineInternal _engine;
         private readonly CommandContext _command;
@@ -39,7 +42,7 @@ namespace EAEngine.Commands
                 var updateNow = new UpdateNowHelper(_engine);
                 while (!updateNow.Processing())
                 {
-                    if (_token.WaitHandle.WaitOne(SoftwareUpdatesHelper.ServiceEngineUpdateDelay))
+                    if (_token.WaitHandle.WaitOne(PassDelayMilliseconds))
                     {
                         _log.Info("The engine stops before the update request finished; it is resumed by the next request");
                         return CommandCompletion.Cancelled();
