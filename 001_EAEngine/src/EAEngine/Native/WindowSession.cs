@@ -16,7 +16,8 @@ namespace EAEngine.Native
     public class WindowSession : IWindowSession
     {
         // Off Windows there are no terminal-service sessions: this machine's one session, that of the
-        // user the agent runs as, stands in for them (its user token and the process start stay Windows calls).
+        // user the agent runs as, stands in for them. Its user has no SID; the user token and the process
+        // start stay Windows calls.
         private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         private const uint ThisMachinesSession = 0;
 
