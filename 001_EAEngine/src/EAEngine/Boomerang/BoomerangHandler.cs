@@ -92,18 +92,8 @@ namespace EAEngine.Boomerang
             engineCommands[FirewallStopCommand.Command] = cc => new FirewallStopCommand(engine, cc);
             engineTasks["command.machine.plugin.updateparts"] = cc => engine.UpdatePluginParts(cc);
             engineTasks["command.agent.info.refresh"] = cc => engine.UpdateAgentInfo(true, cc.Command);
-            engineTasks["command.machine.update.now"] = UpdateMachine;
-        }
-
-        /// <summary>
-        /// Checks the update server for the service, engine, modules and plugins now.
-        /// </summary>
-        private void UpdateMachine(CommandContext context)
-        {
-            var updates = new SoftwareUpdates.SoftwareUpdatesHelper(engine, cancelToken);
-            updates.Processing(context);
-            updates.Complete(context);
-            engine.NebulaEvent(context.ErrorCode == 0 ? "event.command.success" : "event.command.failure", context);
+            engineTasks[UpdateNowCommand.MachineUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken).Execute();
+            engineTasks[UpdateNowCommand.ProtectionUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken).Execute();
         }
 
         public void Subscribe(string plugInName, IEnumerable<string> cmds, bool syncResponse)
