@@ -1,11 +1,12 @@
 // Stand-in for the two outside servers the agent talks to, which can't be had here:
 //  - the management server (the engine's NebulaUri; clients: 007 NebulaCommunication and 001 EAEngine/Http):
-//    machine registration, token refresh, policy, schedules, exclusions, diagnostics upload, health,
-//    the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
+//    machine registration, token refresh, policy, schedules, exclusions, the sync that hands out jobs, diagnostics
+//    upload, health, the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
 //  - the update server (012 SiriusClient and the engine's update-server wrapper): the manifest and the package files.
-// It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received.
+// It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received,
+// POST /stand-in/jobs {command, data} queues a job for every registered machine (its next sync hands it out).
 // Usage: mono StandInServer.exe <port> [data folder]
-// Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions} served to every
+// Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions, polling_interval_seconds} served to every
 // registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
 using NebulaCommunication.Contract;
 using NebulaCommunication.Contract.Machine;
@@ -34,6 +35,7 @@ namespace StandIns
             public JToken Policy;
             public List<Schedule> Schedules;
             public List<Exclusion> Exclusions;
+            public List<NebulaJob> Jobs = new List<NebulaJob>();
         }
 
         class Grant
@@ -118,6 +120,8 @@ namespace StandIns
                     ServeFile(ctx, Path.Combine(dataFolder, "updates"), path.Substring("/updates/files/".Length));
                 else if (path == "/api/v1/updates/manifest" && method == "POST")
                     UpdateManifest(ctx);
+                else if (path == "/stand-in/jobs" && method == "POST")
+                    QueueJob(ctx);
                 else if (path.StartsWith("/stand-in/uploads/") && method == "PUT")
                     Upload(ctx, path.Substring("/stand-in/uploads/".Length));
                 else if (path == "/api/v1/machine" && method == "POST")
@@ -218,6 +222,24 @@ namespace StandIns
                 Json(ctx, 200, machine.Policy);
             else if (method == "GET" && path == "/api/v1/machine/schedule")
                 Json(ctx, 200, JArray.FromObject(machine.Schedules));
+            else if (method == "GET" && path == "/api/v1/machine/sync")
+            {
+                JObject answer;
+                lock (sync)
+                {
+                    answer = new JObject
+                    {
+                        ["id"] = machine.Id,
+                        ["uuid"] = machine.Uuid,
+                        ["policy_etag"] = (string)machine.Policy?["etag"],
+                        ["schedules"] = JArray.FromObject(machine.Schedules),
+                        ["jobs"] = JArray.FromObject(machine.Jobs),
+                        ["polling_interval_seconds"] = (int?)data["polling_interval_seconds"] ?? 60,
+                    };
+                    machine.Jobs.Clear();
+                }
+                Json(ctx, 200, answer);
+            }
             else if (method == "GET" && path == "/api/v1/machine/exclusions")
                 Json(ctx, 200, JArray.FromObject(machine.Exclusions));
             else if (method == "GET" && path == "/api/v1/machine/diagnostics_url")
@@ -244,6 +266,21 @@ namespace StandIns
             }
             else
                 Json(ctx, 404, new JObject { ["error"] = "not found" });
+        }
+
+        // A job for every registered machine: {command, data}; answers the job ids.
+        void QueueJob(HttpListenerContext ctx)
+        {
+            var request = JObject.Parse(ReadText(ctx.Request));
+            var ids = new JArray();
+            lock (sync)
+                foreach (var machine in machines.Values)
+                {
+                    var job = new NebulaJob { Id = Guid.NewGuid().ToString(), Command = (string)request["command"], Data = (string)request["data"] };
+                    machine.Jobs.Add(job);
+                    ids.Add(job.Id);
+                }
+            Json(ctx, 200, new JObject { ["ids"] = ids });
         }
 
         void Upload(HttpListenerContext ctx, string slot)

@@ -401,7 +401,10 @@ namespace EAEngine {
             get { return siriusCommunication.ClientFileVersion; }
         }
 
-        public ActiveDirectoryInfo ActiveDirectoryInfo
+        // Mono has no System.DirectoryServices.AccountManagement: off Windows there is no domain lookup.
+        public ActiveDirectoryInfo ActiveDirectoryInfo => IsWindows ? ActiveDirectoryInfoFromDomain : _adInfo;
+
+        private ActiveDirectoryInfo ActiveDirectoryInfoFromDomain
         {
             get
             {

@@ -923,6 +923,21 @@ namespace EAEngine
                     schedulerHost.ScheduleEngineJob<ScheduledEngineCheckSiriusJob>("EngineCheckSirius", null, policy.policy.SiriusUpdateSchedule, MisfireInstructions.FireOnce);
                 }
                 schedulerHost.ScheduleEngineJob<ScheduledEngineRefreshPolicyJob>("EngineRefreshPolicy", null, "FREQ=HOURLY;INTERVAL=1", MisfireInstructions.FireOnce);
+                // The user is warned while the machine is not registered.
+                if (RegistrationStatus == RegistrationStatus.Failed)
+                {
+                    schedulerHost.ScheduleEngineJob<ScheduledRegFailWarnJob>("EngineRegFailWarn", null, "FREQ=HOURLY;INTERVAL=1", MisfireInstructions.FireOnce);
+                }
+                else
+                {
+                    schedulerHost.RemoveScheduledJob("EngineRegFailWarn");
+                }
+                // One threat scan per installation, right after its first policy.
+                if (string.IsNullOrEmpty(_appSettings.Get(AppSettingsConfiguration.InitialScanDate)) && !schedulerHost.IsScheduled("EngineInitialScan"))
+                {
+                    var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = SchedulerPriorityQueue.ThreatScanCommandName };
+                    schedulerHost.ScheduleEngineJob<ScheduledInitialScanJob>("EngineInitialScan", JsonConvert.SerializeObject(scan), "FREQ=MINUTELY;COUNT=1", MisfireInstructions.FireOnce);
+                }
             }
             catch (Exception ex)
             {
@@ -969,9 +984,12 @@ namespace EAEngine
             {
                 return;
             }
+            // The sync carries only ids and etags: on a change the schedules themselves are fetched.
             if (await schedulerHost.ScheduledCommandsChangedAsync(scheduleEtags))
             {
-                await schedulerHost.ScheduleCommandsAsync(scheduleEtags);
+                var schedules = scheduleEtags.All(s => !string.IsNullOrEmpty(s.RRule)) ? scheduleEtags
+                    : await webClientFactory.GetAuthenticatedClient().GetSchedules(cancelSource.Token);
+                await schedulerHost.ScheduleCommandsAsync(schedules);
             }
         }
 

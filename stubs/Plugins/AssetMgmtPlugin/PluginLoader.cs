@@ -2,7 +2,8 @@
 // (EAPluginLoader.PluginLoader : IEAPluginLoader in Plugins\AssetMgmtPlugin) and does the
 // plug-in's part plainly. It takes its package policy and the commands it names; a scan command
 // walks the scan path and reports scan start, progress and results back through IEAEngine; an
-// asset refresh posts this machine's facts; every result is posted through the engine.
+// asset refresh posts this machine's facts; every result is posted through the engine. It
+// subscribes to the engine's exclusions: a scan skips the folders excluded from malware protection.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +12,9 @@ using System.Threading;
 using BribeTro;
 using BribeTro.Payloads;
 using log4net;
+using NebulaExclusions.DataContract;
+using NebulaExclusions.Host;
+using NebulaExclusions.Store;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -29,7 +33,7 @@ namespace EAPluginLoader
         }
     }
 
-    public class StandInPlugin : MarshalByRefObject, IEAPlugin
+    public class StandInPlugin : MarshalByRefObject, IEAPlugin, INotifyExclusionsChanged
     {
         public const string ThreatScan = "command.threat.scan";
         public const string AssetRefresh = "command.asset.refresh";
@@ -39,6 +43,7 @@ namespace EAPluginLoader
         private IEAEngine engine;
         private JObject policy = new JObject();
         private volatile bool cancelled;
+        private volatile string[] excludedFolders = new string[0];
 
         public override object InitializeLifetimeService()
         {
@@ -65,6 +70,7 @@ namespace EAPluginLoader
         {
             this.engine = engine;
             policy = string.IsNullOrWhiteSpace(jsonPolicy) ? new JObject() : JObject.Parse(jsonPolicy);
+            (engine as IProvideExclusionsRegistrar)?.ExclusionsRegistrar?.SubscribeToExclusionChanges(Name, this);
             PluginState = PluginState.Idle;
             log.Info($"Stand-in plugin initialised with policy {policy.ToString(Formatting.None)}");
             return new[] { ThreatScan, AssetRefresh, Cancel };
@@ -96,7 +102,7 @@ namespace EAPluginLoader
 
         /// <summary>
         /// Walks the scan path (the command's "scan_path", else the policy's
-        /// default_scan_settings.scan_path, else the engine's data folder) and counts its files.
+        /// default_scan_settings.scan_path, else the engine's data folder) and counts its files outside the excluded folders.
         /// </summary>
         private CommandCompletion Scan(CommandContext context)
         {
@@ -120,8 +126,13 @@ namespace EAPluginLoader
             progress.Status = ScanStatus.InProgress;
             try
             {
+                var excluded = excludedFolders;
                 foreach (var file in Directory.Exists(path) ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories) : Enumerable.Empty<string>())
                 {
+                    if (excluded.Any(folder => file.StartsWith(folder, StringComparison.Ordinal)))
+                    {
+                        continue;
+                    }
                     if (cancelled)
                     {
                         break;
@@ -159,6 +170,14 @@ namespace EAPluginLoader
             engine.PostResultsToNebulaAsync(context, ResultType.THREAT_SCAN_RESULT, results);
             (engine as IEAEngineSupportTrayIPCResultsEvents)?.FireCommandResults(new CommandResultsPayload { Command = context, Result = results });
             return progress.Status == ScanStatus.Error ? CommandCompletion.Errors(new[] { "Scan failed" }) : CommandCompletion.Success();
+        }
+
+        public void OnExclusionChanged(IExclusionStorage storage)
+        {
+            excludedFolders = storage.Exclusions
+                .Where(e => e.Type == ExclusionType.ExclusionTypePathFolder && e.ExcludeFrom?.MalwareProtection == true)
+                .Select(e => e.Value.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).ToArray();
+            log.Info($"Exclusions {storage.Etag}: {string.Join(", ", excludedFolders)}");
         }
 
         public void NebulaSyncResult(string json)

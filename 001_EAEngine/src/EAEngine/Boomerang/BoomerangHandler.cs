@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BribeTro;
 using EAEngine.Commands;
+using EAEngine.Exclusions;
 using EAEngine.Http;
 using EAEngine.Policies;
 using log4net;
@@ -122,6 +123,21 @@ namespace EAEngine.Boomerang
                     return;
                 }
                 handledJobs.Add(context.UuId);
+            }
+
+            // The engine's own notices: the machine's exclusions changed, its agent info is asked for.
+            switch (context.Command)
+            {
+                case ExclusionsProcessor.CommandString:
+                    engine.ProcessExclusionsEtag(JsonConvert.DeserializeObject<ExclusionsRefreshData>(context.Data ?? "{}")?.ExclusionEtag);
+                    return;
+                case UserModules.UserAgentModule.RefreshAgentInfoCommand:
+                    Task.Run(() =>
+                    {
+                        engine.UpdateAgentInfo(true, context.Command);
+                        engine.NebulaEvent("event.command.success", context);
+                    }, cancelToken);
+                    return;
             }
 
             if (engineCommands.TryGetValue(context.Command, out var create))

@@ -243,10 +243,12 @@ namespace EAEngine.Pipes
                     if (s)
                     {
                         String commandLine = null;
+                        // One reader for the connection: what it has buffered past a line is the next line.
+                        using var reader = new StreamReader(serverStream, Encoding.UTF8, true, 1024, true);
 
                         do
                         {
-                            commandLine = await WaitForMessages(serverStream);
+                            commandLine = await WaitForMessages(reader, serverStream);
 
                             if (!String.IsNullOrEmpty(commandLine))
                             {
@@ -299,20 +301,17 @@ namespace EAEngine.Pipes
         }
 
 
-        private async Task<String> WaitForMessages(NamedPipeServerStream stream)
+        private async Task<String> WaitForMessages(StreamReader reader, NamedPipeServerStream stream)
         {
-            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true, 1024, true))
+            try
             {
-                try
-                {
-                    String json = await reader.ReadLineAsync();
-                    return json;
-                }
-                catch (Exception e)
-                {
-                    log.Debug($"Could not read messages from pipe {stream}", e);
-                    return null;
-                }
+                String json = await reader.ReadLineAsync();
+                return json;
+            }
+            catch (Exception e)
+            {
+                log.Debug($"Could not read messages from pipe {stream}", e);
+                return null;
             }
         }
 

@@ -1,5 +1,6 @@
 using log4net;
 using BribeTro;
+using BribeTro.Payloads;
 using BribeTro.PubSubEvents;
 using Newtonsoft.Json;
 using System;
@@ -9,7 +10,7 @@ namespace EAEngine.Pipes
 {
     /// <summary>
     /// Forwards command results of the subscribed types to every connected pipe client, and relays
-    /// aggregator events named after this subscription to each client.
+    /// aggregator events named after this subscription to each client, both as Envelope lines.
     /// </summary>
     class PipeSubscription : ISubscribeToResults
     {
@@ -62,7 +63,12 @@ namespace EAEngine.Pipes
                 Clients.Add(client);
                 // The client id's string form is the aggregator subscriber key, so RemoveClient
                 // must use the same conversion.
-                _aggregator.SubscribeTo(Name, client.ToString(), (i, p) => Pipes.Send(client,p));
+                // An event goes out in an Envelope named after its payload type, as the replies do.
+                _aggregator.SubscribeTo(Name, client.ToString(), (i, p) => Pipes.Send(client, JsonConvert.SerializeObject(new Envelope
+                {
+                    TypeName = JsonConvert.DeserializeObject<PayloadContainerBase>(p).PayloadType,
+                    Message = p
+                })));
             }
         }
 

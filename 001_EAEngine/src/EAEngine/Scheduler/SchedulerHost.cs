@@ -370,7 +370,8 @@ namespace EAEngine.Scheduler
 
         public async Task<bool> IsScheduledAsync(string scheduleId, string group = "")
         {
-            return await scheduler.CheckExists(GetTriggerKey(scheduleId, group), cancelToken);
+            // A schedule's triggers are named trig_<id>_<n>; its job lives as long as one of them.
+            return await scheduler.CheckExists(GetJobKey(scheduleId, group), cancelToken);
         }
 
         public ITrigger GetTrigger(string scheduleId, string group = "")
@@ -807,7 +808,7 @@ namespace EAEngine.Scheduler
                             NextFireTime = nextFireTime.Value,
                             ScheduleId = trgJob.JobDataMap["scheduleId"].ToString(),
                             ScheduleEtag = trgJob.JobDataMap["scheduleEtag"].ToString(),
-                            ScheduleName = trgJob.JobDataMap["scheduleName"].ToString(),
+                            ScheduleName = trgJob.JobDataMap["scheduleName"]?.ToString(),
                             CommandName = trgJob.JobDataMap["command"].ToString()
                         };
 

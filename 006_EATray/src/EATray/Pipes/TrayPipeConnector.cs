@@ -1,12 +1,9 @@
 using BribeTro;
 using BribeTro.Payloads;
 using EACommon.Pipes;
-using EAEngine.Pipes;
 using EATray.Logging;
 using EATray.Utils;
 using Microsoft.Extensions.Logging;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -16,7 +13,7 @@ namespace EATray
 {
     /// <summary>
     /// The tray's link to the engine: connects over the engine's pipes, subscribes to the events
-    /// the tray shows, hands every message on as an Envelope line, and reconnects on the Fibonacci
+    /// the tray shows, hands on every Envelope line the engine sends, and reconnects on the Fibonacci
     /// delays of RetryStrategy while the tray runs.
     /// </summary>
     public class TrayPipeConnector
@@ -46,7 +43,7 @@ namespace EATray
 
         private TrayPipeConnector()
         {
-            _client.MessageReceived += line => EngineMessageReceived?.Invoke(this, AsEnvelope(line));
+            _client.MessageReceived += line => EngineMessageReceived?.Invoke(this, line);
         }
 
         public static TrayPipeConnector Instance { get; } = new TrayPipeConnector();
@@ -73,30 +70,6 @@ namespace EATray
         {
             _cancellation.Cancel();
             _client.Dispose();
-        }
-
-        /// <summary>
-        /// The engine sends its replies as Envelopes but its events as bare PayloadContainer JSON.
-        /// A bare payload is put in an Envelope named after its payload_type, so both reach the
-        /// tray's Envelope handlers; anything else is passed on as it came.
-        /// </summary>
-        internal static string AsEnvelope(string line)
-        {
-            try
-            {
-                var json = JObject.Parse(line);
-                var payloadType = (string)json["payload_type"];
-                if (json["type_name"] != null || string.IsNullOrEmpty(payloadType))
-                {
-                    return line;
-                }
-
-                return JsonConvert.SerializeObject(new Envelope { TypeName = payloadType, Message = line });
-            }
-            catch (JsonException)
-            {
-                return line;
-            }
         }
 
         private async Task RunAsync()

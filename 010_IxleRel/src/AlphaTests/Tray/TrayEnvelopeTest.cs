@@ -10,8 +10,8 @@ using NUnit.Framework;
 namespace AlphaTests.Tray
 {
     /// <summary>
-    /// Engine messages reach the tray's handler for their payload type: events come as bare
-    /// PayloadContainers, replies as CommandContextWithResults envelopes.
+    /// Engine messages reach the tray's handler for their payload type: events come as Envelopes
+    /// named after their payload type, replies as CommandContextWithResults envelopes.
     /// </summary>
     [TestFixture]
     public class TrayEnvelopeTest : TrayHostFixture
@@ -26,7 +26,7 @@ namespace AlphaTests.Tray
         [TestCase("EAEngine.Policies.EndpointUIOptions", false, false, true)]
         public void EngineEventIsRoutedByItsPayloadType(string payloadType, bool registration, bool deviceControl, bool payload)
         {
-            var envelope = new EnvelopeParser().GetEnvelope(TrayPipeConnector.AsEnvelope(TrayHost.Event(payloadType, new { })));
+            var envelope = new EnvelopeParser().GetEnvelope(TrayHost.Event(payloadType, new { }));
 
             Assert.That(envelope.IsRegistrationDetailsPayload(), Is.EqualTo(registration));
             Assert.That(envelope.IsDeviceControlPayload(), Is.EqualTo(deviceControl));

@@ -58,13 +58,16 @@ namespace AlphaTests.Tray
 
         public bool IsAvailable => false;
 
-        public void Receive(string engineLine) => Tray.EngineMessageReceivedHandler(TrayPipeConnector.AsEnvelope(engineLine), new EnvelopeParser());
+        public void Receive(string engineLine) => Tray.EngineMessageReceivedHandler(engineLine, new EnvelopeParser());
 
         /// <summary>
-        /// An event as the engine publishes it: a bare PayloadContainer, here with any payload type name.
+        /// An event as the engine sends it: a PayloadContainer in an Envelope named after its payload type, here any type name.
         /// </summary>
-        public static string Event(string payloadType, object data) =>
-            JsonConvert.SerializeObject(new { command_id = Guid.NewGuid(), payload_type = payloadType, data });
+        public static string Event(string payloadType, object data) => JsonConvert.SerializeObject(new Envelope
+        {
+            TypeName = payloadType,
+            Message = JsonConvert.SerializeObject(new { command_id = Guid.NewGuid(), payload_type = payloadType, data })
+        });
 
         public void Dispose() => Tray.Dispose();
 

@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data.Common;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BribeTro;
+using BribeTro.Payloads;
+using EACmd;
+using EACmd.Pipes;
+using EACommon.Pipes;
+using EACommon.Utils;
+using EAEngine;
+using EAEngine.Exclusions;
+using Microsoft.Win32;
+using NebulaExclusions.Store;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NUnit.Framework;
+using StandIns;
+
+namespace AlphaTests.EngineJobs
+{
+    /// <summary>
+    /// The engine's running jobs, each from its own trigger, with the service (mono-service out/IxleRel.exe)
+    /// started once against the stand-in server. The stand-in's data gives the machine a schedule due every
+    /// minute, an update check every minute, an excluded folder and a 1-second sync; what the engine does is
+    /// read from the stand-in's record, the scheduler's SQLite store, the exclusion store and a pipe client.
+    /// </summary>
+    [TestFixture]
+    [NonParallelizable]
+    public class EngineJobsTest
+    {
+        private const string Account = "engine-jobs-account";
+        private const string ScheduleId = "engine-jobs-asset-refresh";
+        private static readonly string[] Keys =
+        {
+            AppSettingsConfiguration.NebulaUri, AppSettingsConfiguration.SiriusUri, AppSettingsConfiguration.AccountToken, AppSettingsConfiguration.InitialScanDate
+        };
+        private static readonly string AgentData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Draberia Endpoint Agent");
+
+        private string data;
+        private string lockFile;
+        private int port;
+        private StandInServer server;
+        private Process service;
+        private System.Collections.Generic.Dictionary<string, string> previous;
+
+        [OneTimeSetUp]
+        public void StartTheServiceAgainstTheStandIn()
+        {
+            var repo = new DirectoryInfo(TestContext.CurrentContext.TestDirectory);
+            while (!File.Exists(Path.Combine(repo.FullName, "Security.sln")))
+            {
+                repo = repo.Parent;
+            }
+            var output = Path.Combine(repo.FullName, "out");
+            data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var standIn = JObject.Parse(File.ReadAllText(Path.Combine(repo.FullName, "stubs", "StandInServer", "StandInData", "standin.json")));
+            standIn["polling_interval_seconds"] = 1;
+            standIn["policy"]["contents"]["policy"]["sirius_update_schedule"] = "FREQ=MINUTELY;INTERVAL=1";
+            standIn["schedules"] = JArray.FromObject(new[]
+            {
+                new { id = ScheduleId, name = "Asset refresh", command = "command.asset.refresh", command_data = "{}", rrule = "FREQ=MINUTELY;INTERVAL=1;DTSTART=20250101T000000", etag = ScheduleId + ":1", recover = false }
+            });
+            standIn["exclusions"][0]["value"] = Path.Combine(data, "scan", "excluded");
+            File.WriteAllText(Path.Combine(data, "standin.json"), standIn.ToString());
+            Directory.CreateDirectory(Path.Combine(data, "scan", "excluded"));
+            File.WriteAllText(Path.Combine(data, "scan", "scanned.txt"), "scanned");
+            File.WriteAllText(Path.Combine(data, "scan", "excluded", "skipped.txt"), "skipped");
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            lockFile = Path.Combine(data, "IxleRel.lock");
+
+            var settings = AppSettingsConfiguration.Instance;
+            previous = Keys.ToDictionary(k => k, k => settings.Get(k));
+            server = new StandInServer(port, data);
+            server.Start();
+            settings.Set(AppSettingsConfiguration.NebulaUri, $"http://127.0.0.1:{port}");
+            settings.Set(AppSettingsConfiguration.SiriusUri, $"http://127.0.0.1:{port}");
+            settings.Set(AppSettingsConfiguration.AccountToken, Account);
+            // The initial scan runs once per installation: this one has had none.
+            settings.Set(AppSettingsConfiguration.InitialScanDate, string.Empty);
+            FlushRegistry();
+            var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} -d:{output} {Path.Combine(output, "IxleRel.exe")}") { UseShellExecute = false };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            service = Process.Start(start);
+            WaitFor("the policy applied", r => Posts(r, "/api/v1/machine/events").Any(p => (string)p["event_name"] == "event.policy.applied"), 120);
+        }
+
+        [OneTimeTearDown]
+        public void StopTheService()
+        {
+            try
+            {
+                if (service != null && File.Exists(lockFile))
+                {
+                    Process.Start("kill", $"-TERM {File.ReadAllText(lockFile).Trim()}").WaitForExit();
+                    if (!SpinWait.SpinUntil(() => !File.Exists(lockFile), TimeSpan.FromSeconds(60)))
+                    {
+                        Process.Start("kill", $"-KILL {File.ReadAllText(lockFile).Trim()}").WaitForExit();
+                    }
+                }
+            }
+            finally
+            {
+                server?.Dispose();
+                foreach (var key in Keys)
+                {
+                    AppSettingsConfiguration.Instance.Set(key, previous[key] ?? string.Empty);
+                }
+                FlushRegistry();
+                Directory.Delete(data, true);
+            }
+        }
+
+        [Test]
+        public void ServerScheduleIsAStoredTriggerThatFiresIntoTheCommandPath()
+        {
+            // The plug-in's asset refresh result carries the schedule it ran for.
+            WaitFor("the scheduled asset refresh", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl)
+                .Any(p => (string)p["command_context"]?["schedule_id"] == ScheduleId && (string)p["command_context"]?["command"] == "command.asset.refresh"), 150);
+
+            Assert.That(StoredTriggers(), Does.Contain($"Command/trig_{ScheduleId}_1"));
+        }
+
+        [Test]
+        public void EngineJobsFireOnTheirTriggers()
+        {
+            // The update check on the policy's schedule (every minute here) fires again and again.
+            WaitFor("two update checks", r => ((JArray)r["update_checks"]).Count >= 2, 150);
+            // The initial scan fires once and is done.
+            WaitFor("the initial scan's result", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl)
+                .Any(p => (string)p["command_context"]?["command"] == "command.threat.scan" && IsResult(p, ResultType.THREAT_SCAN_RESULT)), 60);
+
+            Assert.IsTrue(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(AppSettingsConfiguration.Instance.Get(AppSettingsConfiguration.InitialScanDate)), TimeSpan.FromSeconds(30)));
+            var triggers = StoredTriggers();
+            Assert.That(triggers, Does.Contain("DEFAULT/trig_EngineCheckSirius_1"));
+            Assert.That(triggers, Does.Contain("DEFAULT/trig_EngineRefreshPolicy_1"));
+            Assert.That(triggers, Has.None.Contains("EngineInitialScan"));
+            Assert.That(triggers, Has.None.Contains("EngineRegFailWarn"));
+        }
+
+        [Test]
+        public void UserJobFromEACmdIsStoredAndFires()
+        {
+            var uploads = ((JArray)Record()["uploads"]).Count;
+            var due = DateTime.Now.AddSeconds(20).ToString("yyyyMMdd'T'HHmmss");
+
+            Assert.That(RunEACmd("-schedulediag", "-upload", $"-rrule=FREQ=MINUTELY;COUNT=1;DTSTART={due}"), Is.EqualTo(ExitCode.Success));
+            var userJob = StoredTriggers().Where(t => t.StartsWith("DEFAULT/trig_")).Except(new[] { "DEFAULT/trig_EngineCheckSirius_1", "DEFAULT/trig_EngineRefreshPolicy_1" });
+            Assert.That(userJob, Is.Not.Empty);
+
+            WaitFor("the scheduled diagnostics upload", r => ((JArray)r["uploads"]).Count > uploads, 90);
+        }
+
+        [Test]
+        public void ExclusionRefreshFromTheServerIsStoredEncryptedAndToldToThePlugin()
+        {
+            var etag = "engine-jobs-" + Guid.NewGuid();
+
+            QueueJob(ExclusionsProcessor.CommandString, JsonConvert.SerializeObject(new ExclusionsRefreshData { ExclusionEtag = etag }));
+
+            // The store's key: the machine's server id (the stand-in's answer to the registration) and the account token.
+            var key = (string)Record()["registrations"].Last()["machine_id"] + Account;
+            var io = new IOWrapperImpl();
+            IExclusionStorage stored = null;
+            Assert.IsTrue(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(500);
+                // A store reads its file once, when it is made (and drops a file it cannot read).
+                stored = File.Exists(Path.Combine(AgentData, "exclusions.dat"))
+                    ? new ExclusionStore(new ExclusionEncryptor(() => key, io, new AESEncryption()), io, AgentData).Load() : null;
+                return stored?.Etag == etag;
+            }, TimeSpan.FromSeconds(60)), "exclusions.dat holds the refreshed etag");
+            CollectionAssert.Contains(stored.Exclusions.Select(e => e.Value).ToList(), Path.Combine(data, "scan", "excluded"));
+            Assert.IsFalse(File.ReadAllText(Path.Combine(AgentData, "exclusions.dat")).Contains("excluded"));
+
+            // The plug-in was told: its scan leaves the excluded folder out.
+            var scan = QueueJob("command.threat.scan", JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }));
+            Func<JObject, bool> scanResult = p => (string)p["command_context"]?["uuid"] == scan && IsResult(p, ResultType.THREAT_SCAN_RESULT);
+            var results = WaitFor("the scan's results", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl).Any(scanResult), 60);
+            var scanned = JObject.Parse((string)Posts(results, EAEngine.EAEngine.ResultsApiUrl).Single(scanResult)["data"]);
+            Assert.AreEqual(1, (int)scanned["items_scanned"]);
+        }
+
+        [Test]
+        public void DiagnosticsCommandUploadsItsZipToTheServersUrl()
+        {
+            var uploads = ((JArray)Record()["uploads"]).Count;
+
+            Assert.That(RunEACmd("-diag", "-upload"), Is.EqualTo(ExitCode.Success));
+
+            var upload = WaitFor("the diagnostics upload", r => ((JArray)r["uploads"]).Count > uploads, 60)["uploads"].Last();
+            Assert.AreEqual("application/zip", (string)upload["content_type"]);
+            using (var zip = ZipFile.OpenRead((string)upload["saved_as"]))
+            {
+                var entries = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
+                Assert.That(entries, Has.Some.EqualTo("Logs/EndpointAgent.txt"));
+                Assert.That(entries, Has.Some.EqualTo("agent.json"));
+            }
+        }
+
+        [Test]
+        public void AgentInfoRefreshPostsTheAgentInfo()
+        {
+            var posts = Posts(Record(), "/api/v1/machine/agent_info").Count();
+
+            Assert.That(RunEACmd("-refreshagentinfo"), Is.EqualTo(ExitCode.Success));
+
+            WaitFor("the agent info", r => Posts(r, "/api/v1/machine/agent_info").Count() > posts, 30);
+        }
+
+        [Test]
+        public void LoggingLevelCommandChangesTheLevelAndPostsTheEvent()
+        {
+            try
+            {
+                Assert.That(RunEACmd("-setlogging=DEBUG"), Is.EqualTo(ExitCode.Success));
+
+                WaitFor("the logging level event", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl)
+                    .Any(p => IsResult(p, ResultType.DaBoomerang) && ((string)p["data"]).Contains("event.logging.changed") && ((string)p["data"]).Contains("\"level\":\"debug\"")), 30);
+                // A new subscriber is told the service's current log4net level.
+                var level = ReadEvents(new[] { "event.logging.level_update" }, client => { }, e => (string)e["type_name"] == typeof(LoggingLevelPayload).FullName);
+                Assert.AreEqual(LoggingLevel.Debug, PayloadContainer<LoggingLevelPayload>.DeserializeThis((string)level["message"]).Data.Level);
+            }
+            finally
+            {
+                RunEACmd("-setlogging=INFO");
+            }
+        }
+
+        [Test]
+        public void SubscribedPipeClientGetsScanEventsAsEnvelopes()
+        {
+            var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = "command.threat.scan", Data = JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }) };
+
+            var progress = ReadEvents(new[] { "event.scan.progress_update" }, client => client.Send(scan), e => (string)e["type_name"] == typeof(ScanProgressPayload).FullName);
+
+            Assert.AreEqual(scan.UuId, PayloadContainer<ScanProgressPayload>.DeserializeThis((string)progress["message"]).Data.InitiatingCommand.UuId);
+        }
+
+        /// <summary>
+        /// A pipe client as the tray is one: it subscribes to events, sends, and reads Envelope lines until one is wanted.
+        /// </summary>
+        private static JObject ReadEvents(string[] subscriptions, Action<EnginePipeClient> send, Func<JObject, bool> wanted)
+        {
+            var lines = new BlockingCollection<string>();
+            using (var client = new EnginePipeClient())
+            using (var reading = new CancellationTokenSource())
+            {
+                client.MessageReceived += lines.Add;
+                Assert.IsTrue(client.Connect(), "connected to the engine's pipes");
+                client.ReadMessages(reading.Token);
+                if (subscriptions.Any())
+                {
+                    client.Send(new SubscriptionPayload { Subscriptions = subscriptions.ToList() });
+                }
+                send(client);
+                try
+                {
+                    return lines.GetConsumingEnumerable(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token).Select(JObject.Parse).First(wanted);
+                }
+                finally
+                {
+                    reading.Cancel();
+                }
+            }
+        }
+
+        private static ExitCode RunEACmd(params string[] args)
+        {
+            using (var pipeService = new PipeService())
+            {
+                return Program.Run(args, pipeService);
+            }
+        }
+
+        /// <summary>
+        /// A server job for the machine, handed out at its next sync; returns the job's id.
+        /// </summary>
+        private string QueueJob(string command, string jobData)
+        {
+            using (var web = new WebClient())
+            {
+                return (string)JObject.Parse(web.UploadString($"http://127.0.0.1:{port}/stand-in/jobs", JsonConvert.SerializeObject(new { command, data = jobData })))["ids"].Single();
+            }
+        }
+
+        private JObject Record()
+        {
+            using (var web = new WebClient())
+            {
+                return JObject.Parse(web.DownloadString($"http://127.0.0.1:{port}/stand-in/record"));
+            }
+        }
+
+        private JObject WaitFor(string what, Func<JObject, bool> seen, int seconds)
+        {
+            JObject record = null;
+            Assert.IsTrue(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(500);
+                record = Record();
+                return seen(record);
+            }, TimeSpan.FromSeconds(seconds)), "the stand-in saw " + what);
+            return record;
+        }
+
+        /// <summary>
+        /// The bodies the engine posted to a path (results and events are JSON bodies).
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<JObject> Posts(JObject record, string path)
+        {
+            return record["posts"].Where(p => (string)p["path"] == path).Select(p => p["body"] as JObject).Where(b => b != null);
+        }
+
+        /// <summary>
+        /// The triggers in the scheduler's SQLite store, as group/name (read through Mono's own SQLite provider).
+        /// </summary>
+        private static System.Collections.Generic.List<string> StoredTriggers()
+        {
+            var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
+            using (var connection = (DbConnection)Activator.CreateInstance(type, $"Data Source={Path.Combine(AgentData, Account, "Schedules.db")};Read Only=True"))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT TRIGGER_GROUP || '/' || TRIGGER_NAME FROM QRTZ_TRIGGERS";
+                    using (var reader = command.ExecuteReader())
+                    {
+                        var triggers = new System.Collections.Generic.List<string>();
+                        while (reader.Read())
+                        {
+                            triggers.Add(reader.GetString(0));
+                        }
+                        return triggers;
+                    }
+                }
+            }
+        }
+
+        private static bool IsResult(JObject post, ResultType type)
+        {
+            return (string)post["result_type"] == ((int)type).ToString() || (string)post["result_type"] == type.ToString();
+        }
+
+        private static void FlushRegistry()
+        {
+            // Mono writes registry changes to disk later; the service must read them now.
+            using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Draberia\EPA", true))
+            {
+                key?.Flush();
+            }
+        }
+    }
+}
