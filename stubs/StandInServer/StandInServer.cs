@@ -4,7 +4,8 @@
 //    upload, health, the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
 //  - the update server (012 SiriusClient and the engine's update-server wrapper): the manifest and the package files.
 // It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received,
-// POST /stand-in/jobs {command, data} queues a job for every registered machine (its next sync hands it out).
+// POST /stand-in/jobs {command, data} queues a job for every registered machine (its next sync hands it out),
+// PUT /stand-in/schedules [schedules] replaces every registered machine's schedules.
 // Usage: mono StandInServer.exe <port> [data folder]
 // Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions, polling_interval_seconds} served to every
 // registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
@@ -122,6 +123,8 @@ namespace StandIns
                     UpdateManifest(ctx);
                 else if (path == "/stand-in/jobs" && method == "POST")
                     QueueJob(ctx);
+                else if (path == "/stand-in/schedules" && method == "PUT")
+                    ReplaceSchedules(ctx);
                 else if (path.StartsWith("/stand-in/uploads/") && method == "PUT")
                     Upload(ctx, path.Substring("/stand-in/uploads/".Length));
                 else if (path == "/api/v1/machine" && method == "POST")
@@ -232,7 +235,7 @@ namespace StandIns
                         ["id"] = machine.Id,
                         ["uuid"] = machine.Uuid,
                         ["policy_etag"] = (string)machine.Policy?["etag"],
-                        ["schedules"] = JArray.FromObject(machine.Schedules),
+                        ["schedules"] = new JArray(machine.Schedules.Select(x => new JObject { ["id"] = x.Id, ["etag"] = x.Etag })),
                         ["jobs"] = JArray.FromObject(machine.Jobs),
                         ["polling_interval_seconds"] = (int?)data["polling_interval_seconds"] ?? 60,
                     };
@@ -281,6 +284,16 @@ namespace StandIns
                     ids.Add(job.Id);
                 }
             Json(ctx, 200, new JObject { ["ids"] = ids });
+        }
+
+        // New schedules for every registered machine (their etags reach the machines at the next sync).
+        void ReplaceSchedules(HttpListenerContext ctx)
+        {
+            var schedules = JsonConvert.DeserializeObject<List<Schedule>>(ReadText(ctx.Request));
+            lock (sync)
+                foreach (var machine in machines.Values)
+                    machine.Schedules = schedules;
+            Json(ctx, 200, new JObject { ["machines"] = machines.Count });
         }
 
         void Upload(HttpListenerContext ctx, string slot)

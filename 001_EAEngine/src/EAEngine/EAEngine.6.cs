@@ -984,12 +984,10 @@ namespace EAEngine
             {
                 return;
             }
-            // The sync carries only ids and etags: on a change the schedules themselves are fetched.
+            // The etags tell whether the schedules changed; the changed set is fetched from the server.
             if (await schedulerHost.ScheduledCommandsChangedAsync(scheduleEtags))
             {
-                var schedules = scheduleEtags.All(s => !string.IsNullOrEmpty(s.RRule)) ? scheduleEtags
-                    : await webClientFactory.GetAuthenticatedClient().GetSchedules(cancelSource.Token);
-                await schedulerHost.ScheduleCommandsAsync(schedules);
+                await schedulerHost.ScheduleCommandsAsync(await webClientFactory.GetAuthenticatedClient().GetSchedules(cancelSource.Token));
             }
         }
 

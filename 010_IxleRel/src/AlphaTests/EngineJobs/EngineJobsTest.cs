@@ -131,6 +131,20 @@ namespace AlphaTests.EngineJobs
         }
 
         [Test]
+        public void SchedulesChangedOnTheServerReachTheStoreAtTheNextSync()
+        {
+            var schedule = new { id = ScheduleId, name = "Asset refresh", command = "command.asset.refresh", command_data = "{}", rrule = "FREQ=MINUTELY;INTERVAL=1;DTSTART=20250101T000000", etag = ScheduleId + ":1", recover = false };
+            var added = new { id = "engine-jobs-daily-scan", name = "Daily scan", command = "command.threat.scan", command_data = "{}", rrule = "FREQ=DAILY;INTERVAL=1;DTSTART=20250101T030000", etag = "engine-jobs-daily-scan:1", recover = true };
+
+            ReplaceSchedules(new object[] { schedule, added });
+            Assert.IsTrue(SpinWait.SpinUntil(() => StoredTriggers().Contains("Command/trig_engine-jobs-daily-scan_1"), TimeSpan.FromSeconds(30)), "the added schedule is stored");
+
+            ReplaceSchedules(new object[] { schedule });
+            Assert.IsTrue(SpinWait.SpinUntil(() => !StoredTriggers().Contains("Command/trig_engine-jobs-daily-scan_1"), TimeSpan.FromSeconds(30)), "the dropped schedule is removed");
+            Assert.That(StoredTriggers(), Does.Contain($"Command/trig_{ScheduleId}_1"));
+        }
+
+        [Test]
         public void EngineJobsFireOnTheirTriggers()
         {
             // The update check on the policy's schedule (every minute here) fires again and again.
@@ -290,6 +304,14 @@ namespace AlphaTests.EngineJobs
             using (var web = new WebClient())
             {
                 return (string)JObject.Parse(web.UploadString($"http://127.0.0.1:{port}/stand-in/jobs", JsonConvert.SerializeObject(new { command, data = jobData })))["ids"].Single();
+            }
+        }
+
+        private void ReplaceSchedules(object[] schedules)
+        {
+            using (var web = new WebClient())
+            {
+                web.UploadString($"http://127.0.0.1:{port}/stand-in/schedules", "PUT", JsonConvert.SerializeObject(schedules));
             }
         }
 
