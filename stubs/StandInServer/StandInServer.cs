@@ -1,13 +1,13 @@
 // Stand-in for the two outside servers the agent talks to, which can't be had here:
 //  - the management server (the engine's NebulaUri; clients: 007 NebulaCommunication and 001 EAEngine/Http):
-//    machine registration, token refresh, policy, schedules, exclusions, the sync that hands out jobs, diagnostics
-//    upload, health, the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
+//    machine registration, token refresh, policy, schedules, exclusions, diagnostics upload, health,
+//    the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
 //  - the update server (012 SiriusClient and the engine's update-server wrapper): the manifest and the package files.
 // It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received,
-// POST /stand-in/jobs {command, data} queues a job for every registered machine (its next sync hands it out),
+// POST /stand-in/jobs/<machine id> {command, data} queues a job for the machine's next sync,
 // PUT /stand-in/schedules [schedules] replaces every registered machine's schedules.
 // Usage: mono StandInServer.exe <port> [data folder]
-// Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions, polling_interval_seconds} served to every
+// Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions} served to every
 // registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
 using NebulaCommunication.Contract;
 using NebulaCommunication.Contract.Machine;
@@ -36,7 +36,7 @@ namespace StandIns
             public JToken Policy;
             public List<Schedule> Schedules;
             public List<Exclusion> Exclusions;
-            public List<NebulaJob> Jobs = new List<NebulaJob>();
+            public Queue<JObject> Jobs = new Queue<JObject>();
         }
 
         class Grant
@@ -54,6 +54,7 @@ namespace StandIns
         readonly Dictionary<string, Grant> refreshTokens = new Dictionary<string, Grant>();
         readonly Dictionary<string, Machine> uploadSlots = new Dictionary<string, Machine>();
         readonly JObject record = new JObject();
+        const int SyncSeconds = 5;
 
         public StandInServer(int port, string dataFolder)
         {
@@ -121,16 +122,16 @@ namespace StandIns
                     ServeFile(ctx, Path.Combine(dataFolder, "updates"), path.Substring("/updates/files/".Length));
                 else if (path == "/api/v1/updates/manifest" && method == "POST")
                     UpdateManifest(ctx);
-                else if (path == "/stand-in/jobs" && method == "POST")
-                    QueueJob(ctx);
-                else if (path == "/stand-in/schedules" && method == "PUT")
-                    ReplaceSchedules(ctx);
                 else if (path.StartsWith("/stand-in/uploads/") && method == "PUT")
                     Upload(ctx, path.Substring("/stand-in/uploads/".Length));
                 else if (path == "/api/v1/machine" && method == "POST")
                     Register(ctx);
                 else if (path == "/api/v1/auth/refreshmachine" && method == "GET")
                     Refresh(ctx);
+                else if (path.StartsWith("/stand-in/jobs/") && method == "POST")
+                    QueueJob(ctx, path.Substring("/stand-in/jobs/".Length));
+                else if (path == "/stand-in/schedules" && method == "PUT")
+                    ReplaceSchedules(ctx);
                 else if (path.StartsWith("/api/v1/"))
                     MachineCall(ctx, path, method);
                 else
@@ -221,28 +222,29 @@ namespace StandIns
                 }
                 Json(ctx, 200, new JObject { ["id"] = machine.Id });
             }
+            else if (method == "GET" && path == "/api/v1/machine/sync")
+            {
+                // The engine's sync (EAEngine Boomerang/BoomerangHandler): pending jobs, once each, and the etags.
+                JArray jobs;
+                lock (sync)
+                {
+                    jobs = new JArray(machine.Jobs);
+                    machine.Jobs.Clear();
+                }
+                Json(ctx, 200, new JObject
+                {
+                    ["id"] = machine.Id,
+                    ["uuid"] = machine.Uuid,
+                    ["jobs"] = jobs,
+                    ["polling_interval_seconds"] = SyncSeconds,
+                    ["policy_etag"] = machine.Policy?["etag"],
+                    ["schedules"] = JArray.FromObject(machine.Schedules),
+                });
+            }
             else if (method == "GET" && path == "/api/v1/machine/policy")
                 Json(ctx, 200, machine.Policy);
             else if (method == "GET" && path == "/api/v1/machine/schedule")
                 Json(ctx, 200, JArray.FromObject(machine.Schedules));
-            else if (method == "GET" && path == "/api/v1/machine/sync")
-            {
-                JObject answer;
-                lock (sync)
-                {
-                    answer = new JObject
-                    {
-                        ["id"] = machine.Id,
-                        ["uuid"] = machine.Uuid,
-                        ["policy_etag"] = (string)machine.Policy?["etag"],
-                        ["schedules"] = new JArray(machine.Schedules.Select(x => new JObject { ["id"] = x.Id, ["etag"] = x.Etag })),
-                        ["jobs"] = JArray.FromObject(machine.Jobs),
-                        ["polling_interval_seconds"] = (int?)data["polling_interval_seconds"] ?? 60,
-                    };
-                    machine.Jobs.Clear();
-                }
-                Json(ctx, 200, answer);
-            }
             else if (method == "GET" && path == "/api/v1/machine/exclusions")
                 Json(ctx, 200, JArray.FromObject(machine.Exclusions));
             else if (method == "GET" && path == "/api/v1/machine/diagnostics_url")
@@ -271,19 +273,24 @@ namespace StandIns
                 Json(ctx, 404, new JObject { ["error"] = "not found" });
         }
 
-        // A job for every registered machine: {command, data}; answers the job ids.
-        void QueueJob(HttpListenerContext ctx)
+        /// <summary>
+        /// POST /stand-in/jobs/&lt;machine id&gt; {command, data}: the machine gets the job at its next sync.
+        /// </summary>
+        void QueueJob(HttpListenerContext ctx, string machineId)
         {
-            var request = JObject.Parse(ReadText(ctx.Request));
-            var ids = new JArray();
+            var job = JObject.Parse(ReadText(ctx.Request));
+            job["id"] = Guid.NewGuid().ToString();
+            job["state"] = "Created";
             lock (sync)
-                foreach (var machine in machines.Values)
+            {
+                if (!machines.TryGetValue(machineId, out var machine))
                 {
-                    var job = new NebulaJob { Id = Guid.NewGuid().ToString(), Command = (string)request["command"], Data = (string)request["data"] };
-                    machine.Jobs.Add(job);
-                    ids.Add(job.Id);
+                    Json(ctx, 404, new JObject { ["error"] = "no such machine" });
+                    return;
                 }
-            Json(ctx, 200, new JObject { ["ids"] = ids });
+                machine.Jobs.Enqueue(job);
+            }
+            Json(ctx, 200, job);
         }
 
         // New schedules for every registered machine (their etags reach the machines at the next sync).

@@ -16,6 +16,7 @@ using EACommon.Pipes;
 using EACommon.Utils;
 using EAEngine;
 using EAEngine.Exclusions;
+using EAEngine.Scheduler;
 using Microsoft.Win32;
 using NebulaExclusions.Store;
 using Newtonsoft.Json;
@@ -28,7 +29,7 @@ namespace AlphaTests.EngineJobs
     /// <summary>
     /// The engine's running jobs, each from its own trigger, with the service (mono-service out/IxleRel.exe)
     /// started once against the stand-in server. The stand-in's data gives the machine a schedule due every
-    /// minute, an update check every minute, an excluded folder and a 1-second sync; what the engine does is
+    /// minute, an update check every minute, an excluded folder; what the engine does is
     /// read from the stand-in's record, the scheduler's SQLite store, the exclusion store and a pipe client.
     /// </summary>
     [TestFixture]
@@ -61,7 +62,6 @@ namespace AlphaTests.EngineJobs
             var output = Path.Combine(repo.FullName, "out");
             data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             var standIn = JObject.Parse(File.ReadAllText(Path.Combine(repo.FullName, "stubs", "StandInServer", "StandInData", "standin.json")));
-            standIn["polling_interval_seconds"] = 1;
             standIn["policy"]["contents"]["policy"]["sirius_update_schedule"] = "FREQ=MINUTELY;INTERVAL=1";
             standIn["schedules"] = JArray.FromObject(new[]
             {
@@ -156,8 +156,9 @@ namespace AlphaTests.EngineJobs
             Assert.IsTrue(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(AppSettingsConfiguration.Instance.Get(AppSettingsConfiguration.InitialScanDate)), TimeSpan.FromSeconds(30)));
             var triggers = StoredTriggers();
             Assert.That(triggers, Does.Contain("DEFAULT/trig_EngineCheckSirius_1"));
-            Assert.That(triggers, Does.Contain("DEFAULT/trig_EngineRefreshPolicy_1"));
             Assert.That(triggers, Has.None.Contains("EngineInitialScan"));
+            // The server gave the policy and registered the machine: no retries, no warnings.
+            Assert.That(triggers, Has.None.Contains("EngineRefreshPolicy"));
             Assert.That(triggers, Has.None.Contains("EngineRegFailWarn"));
         }
 
@@ -168,8 +169,7 @@ namespace AlphaTests.EngineJobs
             var due = DateTime.Now.AddSeconds(20).ToString("yyyyMMdd'T'HHmmss");
 
             Assert.That(RunEACmd("-schedulediag", "-upload", $"-rrule=FREQ=MINUTELY;COUNT=1;DTSTART={due}"), Is.EqualTo(ExitCode.Success));
-            var userJob = StoredTriggers().Where(t => t.StartsWith("DEFAULT/trig_")).Except(new[] { "DEFAULT/trig_EngineCheckSirius_1", "DEFAULT/trig_EngineRefreshPolicy_1" });
-            Assert.That(userJob, Is.Not.Empty);
+            Assert.That(Stored("SELECT JOB_CLASS_NAME FROM QRTZ_JOB_DETAILS"), Has.Some.StartsWith(typeof(ScheduledUserJob).FullName + ","));
 
             WaitFor("the scheduled diagnostics upload", r => ((JArray)r["uploads"]).Count > uploads, 90);
         }
@@ -184,13 +184,15 @@ namespace AlphaTests.EngineJobs
             // The store's key: the machine's server id (the stand-in's answer to the registration) and the account token.
             var key = (string)Record()["registrations"].Last()["machine_id"] + Account;
             var io = new IOWrapperImpl();
+            var file = Path.Combine(AgentData, "exclusions.dat");
             IExclusionStorage stored = null;
             Assert.IsTrue(SpinWait.SpinUntil(() =>
             {
                 Thread.Sleep(500);
-                // A store reads its file once, when it is made (and drops a file it cannot read).
-                stored = File.Exists(Path.Combine(AgentData, "exclusions.dat"))
-                    ? new ExclusionStore(new ExclusionEncryptor(() => key, io, new AESEncryption()), io, AgentData).Load() : null;
+                // A store reads its file once, when it is made, and drops a file it cannot read: a copy is read.
+                var copy = Directory.CreateDirectory(Path.Combine(data, "exclusions")).FullName;
+                stored = File.Exists(file) && new FileInfo(file).Length > 0
+                    ? new ExclusionStore(new ExclusionEncryptor(() => key, io, new AESEncryption()), io, Path.GetDirectoryName(CopyTo(file, copy))).Load() : null;
                 return stored?.Etag == etag;
             }, TimeSpan.FromSeconds(60)), "exclusions.dat holds the refreshed etag");
             CollectionAssert.Contains(stored.Exclusions.Select(e => e.Value).ToList(), Path.Combine(data, "scan", "excluded"));
@@ -301,9 +303,10 @@ namespace AlphaTests.EngineJobs
         /// </summary>
         private string QueueJob(string command, string jobData)
         {
+            var machine = (string)Record()["registrations"].Last()["machine_id"];
             using (var web = new WebClient())
             {
-                return (string)JObject.Parse(web.UploadString($"http://127.0.0.1:{port}/stand-in/jobs", JsonConvert.SerializeObject(new { command, data = jobData })))["ids"].Single();
+                return (string)JObject.Parse(web.UploadString($"http://127.0.0.1:{port}/stand-in/jobs/{machine}", JsonConvert.SerializeObject(new { command, data = jobData })))["id"];
             }
         }
 
@@ -344,9 +347,17 @@ namespace AlphaTests.EngineJobs
         }
 
         /// <summary>
-        /// The triggers in the scheduler's SQLite store, as group/name (read through Mono's own SQLite provider).
+        /// The triggers in the scheduler's SQLite store, as group/name.
         /// </summary>
         private static System.Collections.Generic.List<string> StoredTriggers()
+        {
+            return Stored("SELECT TRIGGER_GROUP || '/' || TRIGGER_NAME FROM QRTZ_TRIGGERS");
+        }
+
+        /// <summary>
+        /// A column of the scheduler's SQLite store, read through Mono's own SQLite provider.
+        /// </summary>
+        private static System.Collections.Generic.List<string> Stored(string query)
         {
             var type = Type.GetType("Mono.Data.Sqlite.SqliteConnection, Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756", true);
             using (var connection = (DbConnection)Activator.CreateInstance(type, $"Data Source={Path.Combine(AgentData, Account, "Schedules.db")};Read Only=True"))
@@ -354,18 +365,25 @@ namespace AlphaTests.EngineJobs
                 connection.Open();
                 using (var command = connection.CreateCommand())
                 {
-                    command.CommandText = "SELECT TRIGGER_GROUP || '/' || TRIGGER_NAME FROM QRTZ_TRIGGERS";
+                    command.CommandText = query;
                     using (var reader = command.ExecuteReader())
                     {
-                        var triggers = new System.Collections.Generic.List<string>();
+                        var values = new System.Collections.Generic.List<string>();
                         while (reader.Read())
                         {
-                            triggers.Add(reader.GetString(0));
+                            values.Add(reader.GetString(0));
                         }
-                        return triggers;
+                        return values;
                     }
                 }
             }
+        }
+
+        private static string CopyTo(string file, string folder)
+        {
+            var copy = Path.Combine(folder, Path.GetFileName(file));
+            File.Copy(file, copy, true);
+            return copy;
         }
 
         private static bool IsResult(JObject post, ResultType type)
