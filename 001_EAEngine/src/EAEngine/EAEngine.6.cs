@@ -342,7 +342,6 @@ namespace EAEngine
             try
             {
                 schedulerHost = CreateSchedulerHost();
-                schedulerHost.Start();
                 new ScheduleStore(Settings).UpgradeScheduleStore(schedulerHost);
             }
             catch (Exception ex)
@@ -375,6 +374,17 @@ namespace EAEngine
             ReadyToProcessCommands = true;
             var policyResult = RefreshPolicy().Result;
             log.Info($"Policy {policy?.ETag} applied (from disk: {policyResult?.LoadedFromDisk}, server failed: {policyResult?.FailedFromNebula})");
+
+            // Due schedules fire once the policy's plug-ins are there to take their commands.
+            try
+            {
+                schedulerHost?.Start();
+            }
+            catch (Exception ex)
+            {
+                scheduleInitializationFailure = true;
+                log.Error("The scheduler could not be started", ex);
+            }
 
             _agentInfoSender.Start(60000, 24 * 60 * 60 * 1000);
             boomerang.Startup().Wait(token);
