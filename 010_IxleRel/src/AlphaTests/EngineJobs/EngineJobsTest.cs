@@ -14,6 +14,7 @@ using EACmd;
 using EACmd.Pipes;
 using EACommon.Pipes;
 using EACommon.Utils;
+using EATray.Pipes;
 using EAEngine;
 using EAEngine.Exclusions;
 using EAEngine.Scheduler;
@@ -243,7 +244,7 @@ namespace AlphaTests.EngineJobs
                 WaitFor("the logging level event", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl)
                     .Any(p => IsResult(p, ResultType.DaBoomerang) && ((string)p["data"]).Contains("event.logging.changed") && ((string)p["data"]).Contains("\"level\":\"debug\"")), 30);
                 // A new subscriber is told the service's current log4net level.
-                var level = ReadEvents(new[] { "event.logging.level_update" }, client => { }, e => (string)e["type_name"] == typeof(LoggingLevelPayload).FullName);
+                var level = ReadEvents(new[] { "event.logging.level_update" }, client => { }, e => (string)e["type_name"] == typeof(LoggingLevelPayload).FullName).Last();
                 Assert.AreEqual(LoggingLevel.Debug, PayloadContainer<LoggingLevelPayload>.DeserializeThis((string)level["message"]).Data.Level);
             }
             finally
@@ -253,19 +254,26 @@ namespace AlphaTests.EngineJobs
         }
 
         [Test]
-        public void SubscribedPipeClientGetsScanEventsAsEnvelopes()
+        public void SubscribedPipeClientGetsTrayEventsAsTheTrayReadsThem()
         {
             var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = "command.threat.scan", Data = JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }) };
 
-            var progress = ReadEvents(new[] { "event.scan.progress_update" }, client => client.Send(scan), e => (string)e["type_name"] == typeof(ScanProgressPayload).FullName);
+            var events = ReadEvents(new[] { "event.options.update_endpoint_interface", "event.registration.status_update", "event.scan.progress_update" },
+                client => client.Send(scan), e => (string)e["type_name"] == typeof(ScanProgressPayload).FullName);
 
-            Assert.AreEqual(scan.UuId, PayloadContainer<ScanProgressPayload>.DeserializeThis((string)progress["message"]).Data.InitiatingCommand.UuId);
+            // The tray's own envelope parsing: the interface options and scan progress are payloads, the registration its toast's.
+            var parser = new EAEngine.Pipes.EnvelopeParser();
+            var envelopes = events.Select(e => parser.GetEnvelope(e.ToString(Formatting.None))).ToList();
+            Assert.That(envelopes.Where(e => e.TypeName == "EAEngine.Policies.EndpointUIOptions" && e.IsPayload()), Is.Not.Empty);
+            Assert.That(envelopes.Where(e => e.IsRegistrationDetailsPayload() && !e.IsPayload()), Is.Not.Empty);
+            Assert.IsTrue(envelopes.Last().IsPayload());
+            Assert.AreEqual(scan.UuId, PayloadContainer<ScanProgressPayload>.DeserializeThis(envelopes.Last().Message).Data.InitiatingCommand.UuId);
         }
 
         /// <summary>
-        /// A pipe client as the tray is one: it subscribes to events, sends, and reads Envelope lines until one is wanted.
+        /// A pipe client as the tray is one: it subscribes to events, sends, and reads Envelope lines up to the one wanted.
         /// </summary>
-        private static JObject ReadEvents(string[] subscriptions, Action<EnginePipeClient> send, Func<JObject, bool> wanted)
+        private static System.Collections.Generic.List<JObject> ReadEvents(string[] subscriptions, Action<EnginePipeClient> send, Func<JObject, bool> wanted)
         {
             var lines = new BlockingCollection<string>();
             using (var client = new EnginePipeClient())
@@ -281,7 +289,16 @@ namespace AlphaTests.EngineJobs
                 send(client);
                 try
                 {
-                    return lines.GetConsumingEnumerable(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token).Select(JObject.Parse).First(wanted);
+                    var read = new System.Collections.Generic.List<JObject>();
+                    foreach (var line in lines.GetConsumingEnumerable(new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token))
+                    {
+                        read.Add(JObject.Parse(line));
+                        if (wanted(read.Last()))
+                        {
+                            return read;
+                        }
+                    }
+                    return read;
                 }
                 finally
                 {
