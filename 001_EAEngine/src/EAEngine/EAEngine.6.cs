@@ -580,6 +580,11 @@ namespace EAEngine
             {
                 var hierarchy = (Hierarchy)LogManager.GetRepository();
                 hierarchy.Root.Level = value;
+                // The log file's threshold is the engine's level too (plug-in hosts are started with it).
+                foreach (var appender in hierarchy.GetAppenders().OfType<log4net.Appender.RollingFileAppender>())
+                {
+                    appender.Threshold = value;
+                }
                 hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
                 FireLoggingLevelUpdate(LoggingLevelMapper.FromLog4netLevel(value));
             }

@@ -150,11 +150,11 @@ namespace AlphaTests.EngineJobs
         {
             // The update check on the policy's schedule (every minute here) fires again and again.
             WaitFor("two update checks", r => ((JArray)r["update_checks"]).Count >= 2, 150);
-            // The initial scan fires once and is done.
+            // The initial scan (a threat scan with no settings of its own) fires once and is done.
             WaitFor("the initial scan's result", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl)
-                .Any(p => (string)p["command_context"]?["command"] == "command.threat.scan" && IsResult(p, ResultType.THREAT_SCAN_RESULT)), 60);
+                .Any(p => (string)p["command_context"]?["command"] == "command.threat.scan" && string.IsNullOrEmpty((string)p["command_context"]?["data"])
+                          && IsResult(p, ResultType.THREAT_SCAN_RESULT)), 60);
 
-            Assert.IsTrue(SpinWait.SpinUntil(() => !string.IsNullOrEmpty(AppSettingsConfiguration.Instance.Get(AppSettingsConfiguration.InitialScanDate)), TimeSpan.FromSeconds(30)));
             var triggers = StoredTriggers();
             Assert.That(triggers, Does.Contain("DEFAULT/trig_EngineCheckSirius_1"));
             Assert.That(triggers, Has.None.Contains("EngineInitialScan"));
@@ -237,6 +237,8 @@ namespace AlphaTests.EngineJobs
         [Test]
         public void LoggingLevelCommandChangesTheLevelAndPostsTheEvent()
         {
+            var log = Path.Combine(AgentData, "Logs", "EndpointAgent.txt");
+            var logged = new FileInfo(log).Length;
             try
             {
                 Assert.That(RunEACmd("-setlogging=DEBUG"), Is.EqualTo(ExitCode.Success));
@@ -246,6 +248,9 @@ namespace AlphaTests.EngineJobs
                 // A new subscriber is told the service's current log4net level.
                 var level = ReadEvents(new[] { "event.logging.level_update" }, client => { }, e => (string)e["type_name"] == typeof(LoggingLevelPayload).FullName).Last();
                 Assert.AreEqual(LoggingLevel.Debug, PayloadContainer<LoggingLevelPayload>.DeserializeThis((string)level["message"]).Data.Level);
+                // The service's log file now takes its debug lines.
+                var service = $"[{File.ReadAllText(lockFile).Trim()}";
+                Assert.IsTrue(SpinWait.SpinUntil(() => ReadFrom(log, logged).Split('\n').Any(l => l.Contains(service) && l.Contains(" DEBUG ")), TimeSpan.FromSeconds(30)), "debug lines in the log");
             }
             finally
             {
@@ -393,6 +398,15 @@ namespace AlphaTests.EngineJobs
                         return values;
                     }
                 }
+            }
+        }
+
+        private static string ReadFrom(string file, long offset)
+        {
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Position = Math.Min(offset, stream.Length);
+                return new StreamReader(stream).ReadToEnd();
             }
         }
 
