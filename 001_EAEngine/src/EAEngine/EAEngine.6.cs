@@ -1056,8 +1056,9 @@ namespace EAEngine
         public void PostResultsToNebulaAsync(CommandContext context, ResultType type, string jsonResults)
         {
             Try("module results", () => modulesManager?.HandleResult(context, type, jsonResults));
-            // The pipe processor adds subscriptions while results go out.
-            foreach (var subscription in pipeSubscriptions.ToArray())
+            // The pipe processor adds subscriptions while results go out. A command's results go to the
+            // clients that sent it (their subscription is named after the command), once each.
+            foreach (var subscription in pipeSubscriptions.ToArray().Where(s => s.Name == context?.Command))
             {
                 Try("pipe results", () => subscription.HandleResult(context, type, jsonResults));
             }

@@ -263,22 +263,27 @@ namespace AlphaTests.EngineJobs
         {
             var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = "command.threat.scan", Data = JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }) };
 
+            var parser = new EAEngine.Pipes.EnvelopeParser();
+            Func<JObject, bool> scanResult = e => (string)e["type_name"] == typeof(EAEngine.Pipes.CommandContextWithResults).FullName
+                && JsonConvert.DeserializeObject<EAEngine.Pipes.CommandContextWithResults>((string)e["message"]).ResultType == ResultType.THREAT_SCAN_RESULT;
             var events = ReadEvents(new[] { "event.options.update_endpoint_interface", "event.registration.status_update", "event.scan.progress_update" },
-                client => client.Send(scan), e => (string)e["type_name"] == typeof(ScanProgressPayload).FullName);
+                client => client.Send(scan), scanResult, TimeSpan.FromSeconds(3));
 
             // The tray's own envelope parsing: the interface options and scan progress are payloads, the registration its toast's.
-            var parser = new EAEngine.Pipes.EnvelopeParser();
             var envelopes = events.Select(e => parser.GetEnvelope(e.ToString(Formatting.None))).ToList();
             Assert.That(envelopes.Where(e => e.TypeName == "EAEngine.Policies.EndpointUIOptions" && e.IsPayload()), Is.Not.Empty);
             Assert.That(envelopes.Where(e => e.IsRegistrationDetailsPayload() && !e.IsPayload()), Is.Not.Empty);
-            Assert.IsTrue(envelopes.Last().IsPayload());
-            Assert.AreEqual(scan.UuId, PayloadContainer<ScanProgressPayload>.DeserializeThis(envelopes.Last().Message).Data.InitiatingCommand.UuId);
+            var progress = envelopes.Where(e => e.TypeName == typeof(ScanProgressPayload).FullName).ToList();
+            Assert.That(progress.Select(e => e.IsPayload()), Is.Not.Empty.And.All.True);
+            Assert.AreEqual(scan.UuId, PayloadContainer<ScanProgressPayload>.DeserializeThis(progress.First().Message).Data.InitiatingCommand.UuId);
+            // The command's result comes once, however many events the client subscribed to.
+            Assert.AreEqual(1, events.Count(scanResult));
         }
 
         /// <summary>
         /// A pipe client as the tray is one: it subscribes to events, sends, and reads Envelope lines up to the one wanted.
         /// </summary>
-        private static System.Collections.Generic.List<JObject> ReadEvents(string[] subscriptions, Action<EnginePipeClient> send, Func<JObject, bool> wanted)
+        private static System.Collections.Generic.List<JObject> ReadEvents(string[] subscriptions, Action<EnginePipeClient> send, Func<JObject, bool> wanted, TimeSpan linger = default(TimeSpan))
         {
             var lines = new BlockingCollection<string>();
             using (var client = new EnginePipeClient())
@@ -300,8 +305,14 @@ namespace AlphaTests.EngineJobs
                         read.Add(JObject.Parse(line));
                         if (wanted(read.Last()))
                         {
-                            return read;
+                            break;
                         }
+                    }
+                    // And what follows it for a while.
+                    Thread.Sleep(linger);
+                    while (lines.TryTake(out var more))
+                    {
+                        read.Add(JObject.Parse(more));
                     }
                     return read;
                 }
