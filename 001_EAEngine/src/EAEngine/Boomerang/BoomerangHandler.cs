@@ -150,11 +150,12 @@ namespace EAEngine.Boomerang
                     engine.ProcessExclusionsEtag(JsonConvert.DeserializeObject<ExclusionsRefreshData>(context.Data ?? "{}")?.ExclusionEtag);
                     return;
                 case UserModules.UserAgentModule.RefreshAgentInfoCommand:
-                    Task.Run(() =>
+                    Task.Run(() => RunEngineCommand(cc =>
                     {
-                        engine.UpdateAgentInfo(true, context.Command);
-                        engine.NebulaEvent("event.command.success", context);
-                    }, cancelToken);
+                        engine.UpdateAgentInfo(true, cc.Command);
+                        engine.NebulaEvent("event.command.success", cc);
+                        return CommandCompletion.Success();
+                    }, context), cancelToken);
                     return;
             }
 

@@ -102,6 +102,13 @@ namespace AlphaTests.EngineJobs
             {
                 if (service != null && File.Exists(lockFile))
                 {
+                    // The posts still queued go out first, so no later start sends them to a server that no longer knows them.
+                    SpinWait.SpinUntil(() =>
+                    {
+                        var posts = ((JArray)Record()["posts"]).Count;
+                        Thread.Sleep(2000);
+                        return ((JArray)Record()["posts"]).Count == posts;
+                    }, TimeSpan.FromSeconds(20));
                     Process.Start("kill", $"-TERM {File.ReadAllText(lockFile).Trim()}").WaitForExit();
                     if (!SpinWait.SpinUntil(() => !File.Exists(lockFile), TimeSpan.FromSeconds(60)))
                     {
