@@ -91,7 +91,11 @@ namespace EAEngine.Boomerang
             engineCommands["command.settings.update"] = cc => new UpdateSettingsCommand(engine, cc, cancelToken);
             engineCommands[FirewallStopCommand.Command] = cc => new FirewallStopCommand(engine, cc);
             engineTasks["command.machine.plugin.updateparts"] = cc => engine.UpdatePluginParts(cc);
-            engineTasks["command.agent.info.refresh"] = cc => engine.UpdateAgentInfo(true, cc.Command);
+            engineTasks["command.agent.info.refresh"] = cc =>
+            {
+                engine.UpdateAgentInfo(true, cc.Command);
+                engine.NebulaEvent("event.command.success", cc);
+            };
             engineTasks["command.machine.update.now"] = UpdateMachine;
         }
 
@@ -143,20 +147,11 @@ namespace EAEngine.Boomerang
                 handledJobs.Add(context.UuId);
             }
 
-            // The engine's own notices: the machine's exclusions changed, its agent info is asked for.
-            switch (context.Command)
+            // The server's notice that the machine's exclusions changed.
+            if (context.Command == ExclusionsProcessor.CommandString)
             {
-                case ExclusionsProcessor.CommandString:
-                    engine.ProcessExclusionsEtag(JsonConvert.DeserializeObject<ExclusionsRefreshData>(context.Data ?? "{}")?.ExclusionEtag);
-                    return;
-                case UserModules.UserAgentModule.RefreshAgentInfoCommand:
-                    Task.Run(() => RunEngineCommand(cc =>
-                    {
-                        engine.UpdateAgentInfo(true, cc.Command);
-                        engine.NebulaEvent("event.command.success", cc);
-                        return CommandCompletion.Success();
-                    }, context), cancelToken);
-                    return;
+                engine.ProcessExclusionsEtag(JsonConvert.DeserializeObject<ExclusionsRefreshData>(context.Data ?? "{}")?.ExclusionEtag);
+                return;
             }
 
             if (engineCommands.TryGetValue(context.Command, out var create))

@@ -50,7 +50,7 @@ namespace EAEngine.UserModules
         internal const string SelfProtectionOffCommand = "command.threat.selfprotection.off";
         internal const string SelfProtectionDefaultCommand = "command.threat.selfprotection.default";
         private const string EventMachineSyncCommand = "event.machine.sync";
-        internal const string RefreshAgentInfoCommand = "command.agent.info.refresh";
+        private const string RefreshAgentInfoCommand = "command.agent.info.refresh";
 
         public string AppFolder
         {
