@@ -4,7 +4,8 @@
 //    the posts of results, events and command status, and file downloads (ETag, HEAD, Range);
 //  - the update server (012 SiriusClient and the engine's update-server wrapper): the manifest and the package files.
 // It listens on 127.0.0.1 only, keeps what it is sent and answers from that state; GET /stand-in/record lists what it received,
-// POST /stand-in/jobs/<machine id> {command, data} queues a job for the machine's next sync.
+// POST /stand-in/jobs/<machine id> {command, data} queues a job for the machine's next sync,
+// PUT /stand-in/schedules [schedules] replaces every registered machine's schedules.
 // Usage: mono StandInServer.exe <port> [data folder]
 // Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions} served to every
 // registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
@@ -129,6 +130,8 @@ namespace StandIns
                     Refresh(ctx);
                 else if (path.StartsWith("/stand-in/jobs/") && method == "POST")
                     QueueJob(ctx, path.Substring("/stand-in/jobs/".Length));
+                else if (path == "/stand-in/schedules" && method == "PUT")
+                    ReplaceSchedules(ctx);
                 else if (path.StartsWith("/api/v1/"))
                     MachineCall(ctx, path, method);
                 else
@@ -288,6 +291,16 @@ namespace StandIns
                 machine.Jobs.Enqueue(job);
             }
             Json(ctx, 200, job);
+        }
+
+        // New schedules for every registered machine (their etags reach the machines at the next sync).
+        void ReplaceSchedules(HttpListenerContext ctx)
+        {
+            var schedules = JsonConvert.DeserializeObject<List<Schedule>>(ReadText(ctx.Request));
+            lock (sync)
+                foreach (var machine in machines.Values)
+                    machine.Schedules = schedules;
+            Json(ctx, 200, new JObject { ["machines"] = machines.Count });
         }
 
         void Upload(HttpListenerContext ctx, string slot)

@@ -345,7 +345,6 @@ namespace EAEngine
             try
             {
                 schedulerHost = CreateSchedulerHost();
-                schedulerHost.Start();
                 new ScheduleStore(Settings).UpgradeScheduleStore(schedulerHost);
             }
             catch (Exception ex)
@@ -378,6 +377,17 @@ namespace EAEngine
             ReadyToProcessCommands = true;
             var policyResult = RefreshPolicy().Result;
             log.Info($"Policy {policy?.ETag} applied (from disk: {policyResult?.LoadedFromDisk}, server failed: {policyResult?.FailedFromNebula})");
+
+            // Due schedules fire once the policy's plug-ins are there to take their commands.
+            try
+            {
+                schedulerHost?.Start();
+            }
+            catch (Exception ex)
+            {
+                scheduleInitializationFailure = true;
+                log.Error("The scheduler could not be started", ex);
+            }
 
             _agentInfoSender.Start(60000, 24 * 60 * 60 * 1000);
             boomerang.Startup().Wait(token);
@@ -574,6 +584,11 @@ namespace EAEngine
             {
                 var hierarchy = (Hierarchy)LogManager.GetRepository();
                 hierarchy.Root.Level = value;
+                // The log file's threshold is the engine's level too (plug-in hosts are started with it).
+                foreach (var appender in hierarchy.GetAppenders().OfType<log4net.Appender.RollingFileAppender>())
+                {
+                    appender.Threshold = value;
+                }
                 hierarchy.RaiseConfigurationChanged(EventArgs.Empty);
                 FireLoggingLevelUpdate(LoggingLevelMapper.FromLog4netLevel(value));
             }
@@ -942,6 +957,12 @@ namespace EAEngine
                 }
                 ScheduleOrRemove<ScheduledEngineRefreshPolicyJob>(EngineRefreshPolicyJob, retryPolicyLater);
                 ScheduleOrRemove<ScheduledRegFailWarnJob>(EngineRegFailWarnJob, RegistrationStatus == RegistrationStatus.Failed);
+                // One threat scan per installation, right after its first policy.
+                if (string.IsNullOrEmpty(_appSettings.Get(AppSettingsConfiguration.InitialScanDate)) && !schedulerHost.IsScheduled("EngineInitialScan"))
+                {
+                    var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = SchedulerPriorityQueue.ThreatScanCommandName };
+                    schedulerHost.ScheduleEngineJob<ScheduledInitialScanJob>("EngineInitialScan", JsonConvert.SerializeObject(scan), "FREQ=MINUTELY;COUNT=1", MisfireInstructions.FireOnce);
+                }
             }
             catch (Exception ex)
             {
@@ -1000,9 +1021,10 @@ namespace EAEngine
             {
                 return;
             }
+            // The etags tell whether the schedules changed; the changed set is fetched from the server.
             if (await schedulerHost.ScheduledCommandsChangedAsync(scheduleEtags))
             {
-                await schedulerHost.ScheduleCommandsAsync(scheduleEtags);
+                await schedulerHost.ScheduleCommandsAsync(await webClientFactory.GetAuthenticatedClient().GetSchedules(cancelSource.Token));
             }
         }
 
@@ -1038,8 +1060,9 @@ namespace EAEngine
         public void PostResultsToNebulaAsync(CommandContext context, ResultType type, string jsonResults)
         {
             Try("module results", () => modulesManager?.HandleResult(context, type, jsonResults));
-            // The pipe processor adds subscriptions while results go out.
-            foreach (var subscription in pipeSubscriptions.ToArray())
+            // The pipe processor adds subscriptions while results go out. A command's results go to the
+            // clients that sent it (their subscription is named after the command), once each.
+            foreach (var subscription in pipeSubscriptions.ToArray().Where(s => s.Name == context?.Command))
             {
                 Try("pipe results", () => subscription.HandleResult(context, type, jsonResults));
             }

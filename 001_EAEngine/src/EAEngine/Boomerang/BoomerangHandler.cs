@@ -91,7 +91,11 @@ namespace EAEngine.Boomerang
             engineCommands["command.settings.update"] = cc => new UpdateSettingsCommand(engine, cc, cancelToken);
             engineCommands[FirewallStopCommand.Command] = cc => new FirewallStopCommand(engine, cc);
             engineTasks["command.machine.plugin.updateparts"] = cc => engine.UpdatePluginParts(cc);
-            engineTasks["command.agent.info.refresh"] = cc => engine.UpdateAgentInfo(true, cc.Command);
+            engineTasks["command.agent.info.refresh"] = cc =>
+            {
+                engine.UpdateAgentInfo(true, cc.Command);
+                engine.NebulaEvent("event.command.success", cc);
+            };
             engineTasks[UpdateNowCommand.MachineUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken).Execute();
             engineTasks[UpdateNowCommand.ProtectionUpdateCommand] = cc => new UpdateNowCommand(engine, cc, cancelToken).Execute();
         }
@@ -131,6 +135,13 @@ namespace EAEngine.Boomerang
                     return;
                 }
                 handledJobs.Add(context.UuId);
+            }
+
+            // The server's notice that the machine's exclusions changed.
+            if (context.Command == ExclusionsProcessor.CommandString)
+            {
+                engine.ProcessExclusionsEtag(JsonConvert.DeserializeObject<ExclusionsRefreshData>(context.Data ?? "{}")?.ExclusionEtag);
+                return;
             }
 
             if (engineCommands.TryGetValue(context.Command, out var create))
