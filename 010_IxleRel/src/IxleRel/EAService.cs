@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using System.Threading;
 using EACommon.Utils;
 using EAControllerDomain;
 using log4net;
@@ -112,13 +115,24 @@ namespace IxleRel
 
         /// <summary>
         /// Under mono-service Stop() only runs OnStop and leaves the process and its lock file;
-        /// mono-service ends the service on SIGTERM.
+        /// mono-service ends the service on SIGTERM. It catches SIGTERM only once OnStart has
+        /// returned: a SIGTERM before that ends the process without OnStop and leaves the lock file,
+        /// so the signal is sent once the process catches it.
         /// </summary>
         public void InternalOnlyStop()
         {
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
-                kill(Process.GetCurrentProcess().Id, SIGTERM);
+                new Thread(() =>
+                {
+                    SpinWait.SpinUntil(() =>
+                    {
+                        Thread.Sleep(100);
+                        return File.ReadLines("/proc/self/status").Where(l => l.StartsWith("SigCgt:"))
+                            .Any(l => (Convert.ToUInt64(l.Substring(7).Trim(), 16) & (1UL << (SIGTERM - 1))) != 0);
+                    });
+                    kill(Process.GetCurrentProcess().Id, SIGTERM);
+                }) { IsBackground = true }.Start();
             }
             else
             {
