@@ -118,9 +118,11 @@ namespace AlphaTests.Updates
                         {
                             return null;
                         }
-                        if (read.Result.Contains("\"payload_type\":\"BribeTro.RebootPostponeCommand\""))
+                        // Events come as Envelopes named after their payload type, the payload in the message.
+                        var envelope = JObject.Parse(read.Result);
+                        if ((string)envelope["type_name"] == "BribeTro.RebootPostponeCommand")
                         {
-                            return read.Result;
+                            return (string)envelope["message"];
                         }
                     }
                     return null;
