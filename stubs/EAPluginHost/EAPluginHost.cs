@@ -2,7 +2,7 @@
 // started by the engine's PluginFactory.LoadPluginAsProcess as
 // EAPluginHost.exe -plugin="<plug-in dll>" -loglevel=<level>. It loads the plug-in (the dll's
 // IEAPlugin class), serves the engine's calls to it (IEAPlugin: name, versions, SDK versions,
-// fetch results, stop, uninstall cleanup, exit) on the pipe named after the plug-in's package id,
+// fetch results, stop, uninstall cleanup, exit; the extra-details notice) on the pipe named after the plug-in's package id,
 // and hands the plug-in an IEAEngine whose calls go to the engine's gRPC server (EngineRPC) on the
 // pipe "EAEngine". Readiness: the named semaphore the engine waits for on Windows; elsewhere the
 // engine sees the pipe answer. It logs to <engine data folder>/Logs/EAPluginHost.<package id>.txt
@@ -61,6 +61,7 @@ namespace EAPluginHost
             var exit = new ManualResetEventSlim();
             var server = new NamedPipeServer(packageId);
             RpcPlugin.BindService(server.ServiceBinder, new PluginService(plugin, exit));
+            Draberia.EA.Rpc.IExtraDetailsHandler.BindService(server.ServiceBinder, new ExtraDetailsService(plugin));
 
             var commands = plugin.Initialize(engine, "{}");
             log.Info($"{plugin.Name} {plugin.PluginVersion} initialised (commands: {string.Join(", ", commands ?? Enumerable.Empty<string>())})");
@@ -146,6 +147,25 @@ namespace EAPluginHost
         public override Task<Empty> Exit(Empty request, ServerCallContext context)
         {
             exit.Set();
+            return Task.FromResult(new Empty());
+        }
+    }
+
+    /// <summary>
+    /// The engine's notice that the machine's account, group or policy changed, handed to a plug-in that takes it.
+    /// </summary>
+    internal class ExtraDetailsService : Draberia.EA.Rpc.IExtraDetailsHandler.IExtraDetailsHandlerBase
+    {
+        private readonly IEAPlugin plugin;
+
+        public ExtraDetailsService(IEAPlugin plugin)
+        {
+            this.plugin = plugin;
+        }
+
+        public override Task<Empty> ExtraDetailsChanged(Empty request, ServerCallContext context)
+        {
+            (plugin as BribeTro.IExtraDetailsHandler)?.ExtraDetailsChanged();
             return Task.FromResult(new Empty());
         }
     }

@@ -8,7 +8,7 @@
 // PUT /stand-in/schedules [schedules] replaces every registered machine's schedules.
 // Usage: mono StandInServer.exe <port> [data folder]
 // Data folder (default: StandInData beside the exe): standin.json {policy, schedules, exclusions} served to every
-// registered machine, downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
+// registered machine and the sync's polling_interval_seconds (default 5), downloads/ (served at /downloads/), updates/<package name>/<channel>/<semver>/<package file>.
 using NebulaCommunication.Contract;
 using NebulaCommunication.Contract.Machine;
 using NebulaExclusions.DataContract;
@@ -32,7 +32,7 @@ namespace StandIns
     {
         class Machine
         {
-            public string Id, Uuid;
+            public string Id, Uuid, AccountId;
             public JToken Policy;
             public List<Schedule> Schedules;
             public List<Exclusion> Exclusions;
@@ -53,13 +53,16 @@ namespace StandIns
         readonly Dictionary<string, Grant> authTokens = new Dictionary<string, Grant>();
         readonly Dictionary<string, Grant> refreshTokens = new Dictionary<string, Grant>();
         readonly Dictionary<string, Machine> uploadSlots = new Dictionary<string, Machine>();
+        // One account id for each account token the registrations carry.
+        readonly Dictionary<string, string> accountIds = new Dictionary<string, string>();
         readonly JObject record = new JObject();
-        const int SyncSeconds = 5;
+        readonly int syncSeconds;
 
         public StandInServer(int port, string dataFolder)
         {
             this.dataFolder = dataFolder;
             data = JObject.Parse(File.ReadAllText(Path.Combine(dataFolder, "standin.json")));
+            syncSeconds = (int?)data["polling_interval_seconds"] ?? 5;
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             foreach (var kind in new[] { "registrations", "unregistrations", "refreshes", "posts", "uploads", "update_checks" })
                 record[kind] = new JArray();
@@ -172,6 +175,9 @@ namespace StandIns
                     };
                     machines[machine.Id] = machine;
                 }
+                var accountToken = (string)request["account_token"] ?? "";
+                if (!accountIds.TryGetValue(accountToken, out machine.AccountId))
+                    accountIds[accountToken] = machine.AccountId = Guid.NewGuid().ToString();
                 response = new RegistrationResponse
                 {
                     Tokens = Issue(machine),
@@ -224,21 +230,26 @@ namespace StandIns
             }
             else if (method == "GET" && path == "/api/v1/machine/sync")
             {
-                // The engine's sync (EAEngine Boomerang/BoomerangHandler): pending jobs, once each, and the etags.
+                // The engine's sync (EAEngine Boomerang/BoomerangHandler): pending jobs, once each, the account and the etags
+                // (the exclusions' etag is their hash, so it changes with them).
                 JArray jobs;
+                string exclusionsEtag;
                 lock (sync)
                 {
                     jobs = new JArray(machine.Jobs);
                     machine.Jobs.Clear();
+                    exclusionsEtag = Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(machine.Exclusions))));
                 }
                 Json(ctx, 200, new JObject
                 {
                     ["id"] = machine.Id,
                     ["uuid"] = machine.Uuid,
+                    ["account_id"] = machine.AccountId,
                     ["jobs"] = jobs,
-                    ["polling_interval_seconds"] = SyncSeconds,
+                    ["polling_interval_seconds"] = syncSeconds,
                     ["policy_etag"] = machine.Policy?["etag"],
                     ["schedules"] = JArray.FromObject(machine.Schedules),
+                    ["exclusions_etag"] = exclusionsEtag,
                 });
             }
             else if (method == "GET" && path == "/api/v1/machine/policy")

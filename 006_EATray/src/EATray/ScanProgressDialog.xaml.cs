@@ -1,5 +1,6 @@
 using EATray.Logging;
 using Microsoft.Extensions.Logging;
+using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System;
 using System.Windows;
 using System.Windows.Interop;
@@ -39,14 +40,15 @@ namespace EATray
         {
             try
             {
-                // The native handle is created here. The shell property that kept the dialog from
-                // being pinned (PreventPinning, set through a library that is not served and has no
-                // .NET counterpart) is left out.
+                // Setting a window property needs a native handle. EnsureHandle creates one if it
+                // does not exist yet.
                 new WindowInteropHelper(this).EnsureHandle();
+                PropertyKey pk = new(new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), 9);
+                WindowProperties.SetWindowProperty(this, pk, "1");
             }
             catch (Exception ex)
             {
-                // Failure is only logged, so the dialog still shows.
+                // Failure is only logged, so the dialog still shows without the property.
                 AppLog.Error(log, "ScanProgressDialog_Loaded: ", ex);
             }
         }

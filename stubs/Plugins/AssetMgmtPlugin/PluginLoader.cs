@@ -105,14 +105,16 @@ namespace EAPluginLoader
         }
 
         /// <summary>
-        /// Walks the scan path (the command's "scan_path", else the policy's
+        /// Walks the scan path (the command's ScanCommand scan_settings.scan_path, else the policy's
         /// default_scan_settings.scan_path, else the engine's data folder) and counts its files outside the excluded folders.
+        /// With scan_path_from_list_file the scan path is a list file naming the files and folders to scan, one a line.
         /// </summary>
         private CommandCompletion Scan(CommandContext context)
         {
             cancelled = false;
-            var data = string.IsNullOrWhiteSpace(context.Data) ? new JObject() : JObject.Parse(context.Data);
-            var path = (string)data["scan_path"] ?? (string)policy["default_scan_settings"]?["scan_path"] ?? engine.DataFolder;
+            var settings = string.IsNullOrWhiteSpace(context.Data) ? null : JsonConvert.DeserializeObject<ScanCommand>(context.Data)?.Settings;
+            var path = settings?.ScanPath ?? (string)policy["default_scan_settings"]?["scan_path"] ?? engine.DataFolder;
+            var paths = new[] { path };
             var scanEvents = engine as IEAEngineSupportTrayIPCScanEvents;
             var progress = new ScanProgressPayload
             {
@@ -131,7 +133,11 @@ namespace EAPluginLoader
             try
             {
                 var excluded = excludedFolders;
-                foreach (var file in Directory.Exists(path) ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories) : Enumerable.Empty<string>())
+                if (settings?.ScanPathFromListFile == true)
+                {
+                    paths = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+                }
+                foreach (var file in paths.SelectMany(p => Directory.Exists(p) ? Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories) : File.Exists(p) ? new[] { p } : Enumerable.Empty<string>()))
                 {
                     if (excluded.Any(folder => file.StartsWith(folder, StringComparison.Ordinal)))
                     {
@@ -166,7 +172,7 @@ namespace EAPluginLoader
             var results = JsonConvert.SerializeObject(new
             {
                 status = progress.Status.ToString(),
-                scan_path = path,
+                scan_path = string.Join(";", paths),
                 items_scanned = progress.ItemsScanned,
                 threats_found = progress.NumberThreatsFound,
                 elapsed_seconds = progress.Elapsed

@@ -90,6 +90,8 @@ namespace EAEngine.Boomerang
             engineCommands["command.logging.level.set"] = cc => new SetLoggingLevelCommand(engine, cc);
             engineCommands["command.settings.update"] = cc => new UpdateSettingsCommand(engine, cc, cancelToken);
             engineCommands[FirewallStopCommand.Command] = cc => new FirewallStopCommand(engine, cc);
+            // A sync now, besides the timer's (EACmd -syncnow); a failed sync is the command's failure.
+            engineTasks["event.machine.sync"] = cc => Sync().GetAwaiter().GetResult();
             engineTasks["command.machine.plugin.updateparts"] = cc => engine.UpdatePluginParts(cc);
             engineTasks["command.agent.info.refresh"] = cc =>
             {

@@ -7,8 +7,8 @@ namespace EATray.Utils
     public static class PayloadTypeExtensions
     {
         /// <summary>
-        /// The type a PayloadContainer's payload_type names, looked up in BribeTro.dll and then in
-        /// the tray (which holds its own EAEngine.Policies.EndpointUIOptions); null if neither has it.
+        /// The type a PayloadContainer's payload_type names, looked up in BribeTro.dll (which also
+        /// holds EAEngine.Policies.EndpointUIOptions) and then in the tray; null if neither has it.
         /// </summary>
         public static Type DiscoverPayloadType(this string payload)
         {

@@ -18,7 +18,7 @@ namespace AlphaTests.EACmd
     /// <summary>
     /// EACmd's commands, one per family, through the real pipes against the engine the service
     /// (mono-service out/IxleRel.exe) starts with the stand-in server; the stand-in's policy sets
-    /// a tamper protection password. Service and EACmd get their own TMPDIR, where the pipes and
+    /// a tamper protection password and a sync every 300 s. Service and EACmd get their own TMPDIR, where the pipes and
     /// mono-service's lock file are, so no other agent on the machine answers.
     /// </summary>
     [TestFixture, NonParallelizable]
@@ -35,6 +35,7 @@ namespace AlphaTests.EACmd
         // Where EACmd's service control looks for the running service.
         private string lockFile;
         private StandInServer server;
+        private string serverUri;
         private Dictionary<string, string> previous;
         private JObject record;
 
@@ -48,12 +49,15 @@ namespace AlphaTests.EACmd
             lockFile = Path.Combine(temp, "IxleRel.exe.lock");
             var standIn = JObject.Parse(File.ReadAllText(Path.Combine(repo, "stubs", "StandInServer", "StandInData", "standin.json")));
             standIn["policy"]["contents"]["policy"]["endpoint_tamper_protection"] = new JObject { ["uninstall_password"] = PasswordHash };
+            // Jobs queued at the stand-in wait for the engine's next sync.
+            standIn["polling_interval_seconds"] = 300;
             File.WriteAllText(Path.Combine(data, "standin.json"), standIn.ToString());
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            serverUri = $"http://127.0.0.1:{port}";
             server = new StandInServer(port, data);
             server.Start();
             var settings = AppSettingsConfiguration.Instance;
@@ -73,7 +77,7 @@ namespace AlphaTests.EACmd
             Assert.IsTrue(SpinWait.SpinUntil(() =>
             {
                 Thread.Sleep(500);
-                record = JObject.Parse(new WebClient().DownloadString($"http://127.0.0.1:{port}/stand-in/record"));
+                record = Record();
                 return record["posts"].Any(p => (string)(p["body"] as JObject)?["event_name"] == "event.policy.applied");
             }, TimeSpan.FromSeconds(120)), "The engine did not apply the stand-in's policy");
         }
@@ -102,6 +106,23 @@ namespace AlphaTests.EACmd
 
         private (ExitCode, string) Run(params string[] args) => EACmdProcess.Run(temp, args);
 
+        private JObject Record() => JObject.Parse(new WebClient().DownloadString(serverUri + "/stand-in/record"));
+
+        // The scan results the stand-in received for the command that matches.
+        private JObject ScanResult(Func<JToken, bool> command)
+        {
+            JObject result = null;
+            SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(500);
+                result = Record()["posts"].Select(p => p["body"] as JObject)
+                    .FirstOrDefault(b => (int?)b?["result_type"] == (int)BribeTro.ResultType.THREAT_SCAN_RESULT && command(b["command_context"]));
+                return result != null;
+            }, TimeSpan.FromSeconds(30));
+            Assert.That(result, Is.Not.Null, "the scan's results reached the server");
+            return JObject.Parse((string)result["data"]);
+        }
+
         [Test, Order(1)]
         public void VersionsNameTheEngineAndThePlugin()
         {
@@ -118,6 +139,8 @@ namespace AlphaTests.EACmd
 
             Assert.That(exitCode, Is.EqualTo(ExitCode.Success));
             Assert.That(printed, Does.Contain("Nebula Machine Id: " + (string)record["registrations"].Last()["machine_id"]));
+            // The account id comes with the engine's sync.
+            Assert.That(printed, Does.Match(@"Account Id: \S+"));
         }
 
         [Test, Order(3)]
@@ -142,9 +165,37 @@ namespace AlphaTests.EACmd
         {
             Assert.That(Run("-assetscan").Item1, Is.EqualTo(ExitCode.Success));
             Assert.That(Run("-threatscan").Item1, Is.EqualTo(ExitCode.Success));
+
+            // -scan sends a list file: the plug-in scans the folder it names, not the one beside it.
+            var listed = Directory.CreateDirectory(Path.Combine(data, "listed")).FullName;
+            Directory.CreateDirectory(Path.Combine(data, "unlisted"));
+            File.WriteAllText(Path.Combine(listed, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(listed, "b.txt"), "b");
+            File.WriteAllText(Path.Combine(data, "unlisted", "c.txt"), "c");
+            var list = Path.Combine(data, "list.txt");
+            File.WriteAllText(list, listed + Environment.NewLine);
+
+            Assert.That(Run("-scan=" + list).Item1, Is.EqualTo(ExitCode.Success));
+            Assert.AreEqual(2, (int)ScanResult(c => ((string)c?["data"])?.Contains("list.txt") == true)["items_scanned"]);
         }
 
         [Test, Order(6)]
+        public void SyncNowRunsTheServersJobsAtOnce()
+        {
+            var scanned = Directory.CreateDirectory(Path.Combine(data, "synced")).FullName;
+            File.WriteAllText(Path.Combine(scanned, "a.txt"), "a");
+            var machineId = (string)record["registrations"].Last()["machine_id"];
+            var job = JObject.Parse(new WebClient().UploadString($"{serverUri}/stand-in/jobs/{machineId}", new JObject
+            {
+                ["command"] = "command.threat.scan",
+                ["data"] = new JObject { ["scan_settings"] = new JObject { ["scan_path"] = scanned } }.ToString(),
+            }.ToString()));
+
+            Assert.That(Run("-syncnow").Item1, Is.EqualTo(ExitCode.Success));
+            Assert.AreEqual(1, (int)ScanResult(c => (string)c?["uuid"] == (string)job["id"])["items_scanned"]);
+        }
+
+        [Test, Order(7)]
         public void DiagnosticsAreCollectedInTheGivenFolder()
         {
             var (exitCode, printed) = Run("-diag", "-path=" + data);
@@ -154,14 +205,14 @@ namespace AlphaTests.EACmd
             Assert.That(printed, Does.Contain(Directory.GetFiles(data, "*.zip").Single()));
         }
 
-        [Test, Order(7)]
+        [Test, Order(8)]
         public void CommandsTheEngineRefusesAreCommandFailures()
         {
             Assert.That(Run("-updatesettings", "-setting=NoSuchSetting=1").Item1, Is.EqualTo(ExitCode.CommandFailure));
             Assert.That(Run("-firewallstop=2", "-password=" + Password).Item1, Is.EqualTo(ExitCode.CommandFailure));
         }
 
-        [Test, Order(8)]
+        [Test, Order(9)]
         public void StopServiceStopsItWithThePassword()
         {
             Assert.That(Run("-stopservice", "-password=" + Password).Item1, Is.EqualTo(ExitCode.Success));

@@ -83,7 +83,7 @@ namespace AlphaTests.Engine
                     File.WriteAllText(Path.Combine(scanned, "b.txt"), "b");
                     var machineId = (string)record["registrations"].Single()["machine_id"];
                     new WebClient().UploadString($"http://127.0.0.1:{port}/stand-in/jobs/{machineId}",
-                        new JObject { ["command"] = "command.threat.scan", ["data"] = new JObject { ["scan_path"] = scanned }.ToString() }.ToString());
+                        new JObject { ["command"] = "command.threat.scan", ["data"] = new JObject { ["scan_settings"] = new JObject { ["scan_path"] = scanned } }.ToString() }.ToString());
                     JToken results = null;
                     Assert.IsTrue(SpinWait.SpinUntil(() =>
                     {

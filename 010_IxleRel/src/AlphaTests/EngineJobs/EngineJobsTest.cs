@@ -185,10 +185,7 @@ namespace AlphaTests.EngineJobs
         [Test]
         public void ExclusionRefreshFromTheServerIsStoredEncryptedAndToldToThePlugin()
         {
-            var etag = "engine-jobs-" + Guid.NewGuid();
-
-            QueueJob(ExclusionsProcessor.CommandString, JsonConvert.SerializeObject(new ExclusionsRefreshData { ExclusionEtag = etag }));
-
+            // The new machine's sync names the exclusions' etag: no refresh job is queued.
             // The store's key: the machine's server id (the stand-in's answer to the registration) and the account token.
             var key = (string)Record()["registrations"].Last()["machine_id"] + Account;
             var io = new IOWrapperImpl();
@@ -201,13 +198,12 @@ namespace AlphaTests.EngineJobs
                 var copy = Directory.CreateDirectory(Path.Combine(data, "exclusions")).FullName;
                 stored = File.Exists(file) && new FileInfo(file).Length > 0
                     ? new ExclusionStore(new ExclusionEncryptor(() => key, io, new AESEncryption()), io, Path.GetDirectoryName(CopyTo(file, copy))).Load() : null;
-                return stored?.Etag == etag;
-            }, TimeSpan.FromSeconds(60)), "exclusions.dat holds the refreshed etag");
-            CollectionAssert.Contains(stored.Exclusions.Select(e => e.Value).ToList(), Path.Combine(data, "scan", "excluded"));
+                return stored?.Exclusions?.Any(e => e.Value == Path.Combine(data, "scan", "excluded")) == true && !string.IsNullOrEmpty(stored.Etag);
+            }, TimeSpan.FromSeconds(60)), "exclusions.dat holds the server's exclusions and their etag");
             Assert.IsFalse(File.ReadAllText(Path.Combine(AgentData, "exclusions.dat")).Contains("excluded"));
 
             // The plug-in was told: its scan leaves the excluded folder out.
-            var scan = QueueJob("command.threat.scan", JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }));
+            var scan = QueueJob("command.threat.scan", JsonConvert.SerializeObject(new { scan_settings = new { scan_path = Path.Combine(data, "scan") } }));
             Func<JObject, bool> scanResult = p => (string)p["command_context"]?["uuid"] == scan && IsResult(p, ResultType.THREAT_SCAN_RESULT);
             var results = WaitFor("the scan's results", r => Posts(r, EAEngine.EAEngine.ResultsApiUrl).Any(scanResult), 60);
             var scanned = JObject.Parse((string)Posts(results, EAEngine.EAEngine.ResultsApiUrl).Single(scanResult)["data"]);
@@ -268,7 +264,7 @@ namespace AlphaTests.EngineJobs
         [Test]
         public void SubscribedPipeClientGetsTrayEventsAsTheTrayReadsThem()
         {
-            var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = "command.threat.scan", Data = JsonConvert.SerializeObject(new { scan_path = Path.Combine(data, "scan") }) };
+            var scan = new CommandContext { UuId = Guid.NewGuid().ToString(), Command = "command.threat.scan", Data = JsonConvert.SerializeObject(new { scan_settings = new { scan_path = Path.Combine(data, "scan") } }) };
 
             var parser = new EAEngine.Pipes.EnvelopeParser();
             Func<JObject, bool> scanResult = e => (string)e["type_name"] == typeof(EAEngine.Pipes.CommandContextWithResults).FullName
