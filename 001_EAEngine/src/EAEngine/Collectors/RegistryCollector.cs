@@ -122,7 +122,7 @@ namespace EAEngine.Collectors
                     parentKey = _registryWrapper.CurrentUser;
                     break;
                 case "HKEY_USERS":
-                    parentKey = _registryWrapper.CurrentUser;
+                    parentKey = _registryWrapper.Users;
                     break;
                 case "HKEY_CURRENT_CONFIG":
                     parentKey = _registryWrapper.CurrentConfig;

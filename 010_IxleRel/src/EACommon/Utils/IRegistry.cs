@@ -9,5 +9,6 @@ namespace EACommon.Utils
         IRegistryKeyWrap CurrentConfig { get; }
         IRegistryKeyWrap CurrentUser { get; }
         IRegistryKeyWrap LocalMachine { get; }
+        IRegistryKeyWrap Users { get; }
     }
 }

@@ -39,5 +39,14 @@ namespace EACommon.Utils
                 return subKeyWrap == null ? null : new RegistryKeyWrap(subKeyWrap);
             }
         }
+
+        public IRegistryKeyWrap Users
+        {
+            get
+            {
+                RegistryKey subKeyWrap = Microsoft.Win32.Registry.Users;
+                return subKeyWrap == null ? null : new RegistryKeyWrap(subKeyWrap);
+            }
+        }
     }
 }
