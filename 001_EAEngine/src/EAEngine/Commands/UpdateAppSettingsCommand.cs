@@ -106,14 +106,15 @@ namespace EAEngine.Commands
                                 {
                                     bFailed = true;
                                     log.Error("Unable to decrypt proxy password", ex);
+                                    continue;
                                 }
                             }
                             else
                             {
                                 log.Info($"Setting AppSetting: {i.Key}, {i.Value}");
                             }
-                            // Still runs after a decryption failure, so storeValue then keeps the
-                            // value as received.
+                            // Skipped after a decryption failure, so the value as received is
+                            // never stored.
                             appSettings.Set(storeKey, storeValue);
                         }
                         else
