@@ -151,9 +151,9 @@ namespace EAEngine.Commands
                                     bFailed = true;
                                     _log.Info($"File {storeFile} does not exists");
                                 }
-                                // Handling one file ends the whole delete loop, so keys after it
-                                // are skipped.
-                                break;
+                                // A file entry needs no registry or settings handling, so move on
+                                // to the next key.
+                                continue;
                             }
                             var appSettings = _engine.GetAppSettingConfig();
                             bool keyExistsInApp = _engine.RegistryKeyExists(Registry.LocalMachine, "SOFTWARE\\Draberia\\EPA", i.Key);
