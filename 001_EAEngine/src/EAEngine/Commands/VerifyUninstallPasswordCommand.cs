@@ -152,11 +152,11 @@ namespace EAEngine.Commands
 
                     _engine.Settings.SaveSetting(VerifyLockedUntilDateTime, DateTime.Now.AddMinutes(BaseLockoutDurationMinutes).ToString("G"));
                 }
-                _engine.Settings.SaveSetting(Verified, (_command.ErrorCode == (int)ExitCode.Success || _command.ErrorCode == (int)ExitCode.TamperProtectionEnabled).ToString());
+                _engine.Settings.SaveSetting(Verified, (_command.ErrorCode == (int)ExitCode.Success).ToString());
                 _engine.Settings.SaveSetting(VerifiedExpiration, string.Empty);
                 
                 // only set the verified expiration when verified
-                if (_command.ErrorCode == (int)ExitCode.Success || _command.ErrorCode == (int)ExitCode.TamperProtectionEnabled || _command.ErrorCode == (int)ExitCode.TamperProtectionDisabled)
+                if (_command.ErrorCode == (int)ExitCode.Success || _command.ErrorCode == (int)ExitCode.TamperProtectionDisabled)
                 {
                     _engine.Settings.SaveSetting(VerifiedExpiration, DateTime.Now.AddMinutes(5).ToString("G"));
 
@@ -254,7 +254,8 @@ namespace EAEngine.Commands
 
             // the password flag wasn't found or no password was supplied validate whether tamper protection is enabled and return
             // code back indicating whether it was locked or not.
-            if (string.IsNullOrWhiteSpace(commandLine.Substring(indexOfPasswordValue).Replace("\"", "").Trim()))
+            if (commandLine.IndexOf(PasswordCommandLineProperty, StringComparison.InvariantCultureIgnoreCase) == -1
+                || indexOfPasswordValue != -1 && string.IsNullOrWhiteSpace(commandLine.Substring(indexOfPasswordValue).Replace("\"", "").Trim()))
             {
                 _command.ErrorCode = (int)ExitCode.TamperProtectionEnabled;
                 _command.ErrorMessage = "This endpoint is currently secured with a tamper protection password";
