@@ -282,7 +282,14 @@ namespace EAEngine.Configuration
                         {
                             // Deserialising "null" gives a null dictionary but still returns true;
                             // callers then check Count and fail on it.
-                            settings = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+                            // Values saved with prettify may be embedded objects; they are read
+                            // back as compact JSON text.
+                            var raw = JsonConvert.DeserializeObject<Dictionary<string, JToken>>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                            settings = raw?.ToDictionary(
+                                kvp => kvp.Key,
+                                kvp => kvp.Value == null || kvp.Value.Type == JTokenType.Null ? null
+                                    : kvp.Value.Type == JTokenType.String ? (string)kvp.Value
+                                    : kvp.Value.ToString(Formatting.None));
                             loadedOkay = true;
                         }
                     }
@@ -429,7 +436,10 @@ namespace EAEngine.Configuration
                         }
 
                         // Make a copy of the current settings file.. just in case
-                        FileWrapper.Move(path, tempCurrentPath);
+                        if (FileWrapper.Exists(path))
+                        {
+                            FileWrapper.Move(path, tempCurrentPath);
+                        }
                         FileWrapper.Copy(validBackupFile, path);
 
                         // Remove the temp file
