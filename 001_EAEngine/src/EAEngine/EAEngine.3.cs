@@ -581,10 +581,17 @@ namespace EAEngine {
                         {
                             log.Debug("Start informing Details handler of change. Plugin: " + hostPlugin.PluginName);
 
-                            var services = hostPlugin.Services.OfType<Draberia.EA.Rpc.IExtraDetailsHandler.IExtraDetailsHandlerClient>();
-                            foreach (var service in services)
+                            try
                             {
-                                service.ExtraDetailsChanged(new Empty());
+                                var services = hostPlugin.Services.OfType<Draberia.EA.Rpc.IExtraDetailsHandler.IExtraDetailsHandlerClient>();
+                                foreach (var service in services)
+                                {
+                                    service.ExtraDetailsChanged(new Empty());
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                log.Error("Could not send extra details change to " + hostPlugin.PluginName, e);
                             }
 
                             log.Debug("End informing Details handler of change. Plugin: " + hostPlugin.PluginName);
