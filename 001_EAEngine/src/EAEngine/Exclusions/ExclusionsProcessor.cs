@@ -156,7 +156,8 @@ namespace EAEngine.Exclusions
                                 retryCount = 0;
                                 lock (critsec)
                                 {
-                                    etag = queue.Dequeue();
+                                    if (queue.Any() && queue.Peek() == etag)
+                                        queue.Dequeue();
                                 }
                                 log.Error($"Giving up on fetching from nebula for {etag} after {pauseSeconds.Length} retries.");
                                 continue;
