@@ -97,11 +97,16 @@ namespace EAEngine.Http
 
             using (var resp = await PostAsync(httpPolicy, RegistrationApiEndpoint, reqJsonString, headers, cancelToken))
             {
+                if (resp == null)
+                {
+                    cancelToken.ThrowIfCancellationRequested();
+                    return new RegistrationResponse { IsFailure = true };
+                }
 
                 // A JSON failure is a definitive answer from the server, so it is reported as a
-                // failed registration instead of an exception. ContentType is assumed present, so
-                // a response without a Content-Type header throws here.
-                if (resp.Content.Headers.ContentType.MediaType.Equals("application/json", StringComparison.OrdinalIgnoreCase)
+                // failed registration instead of an exception. A response without a Content-Type
+                // header is treated as non-JSON.
+                if (string.Equals(resp.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)
                     && HttpResponseCodes.Nebula.Registration.IsFailure(resp.StatusCode))
                     return new RegistrationResponse { HttpStatusCode = resp.StatusCode, IsFailure = true }; //bad registration, or malformed request
 
@@ -174,7 +179,7 @@ namespace EAEngine.Http
             IList<KeyValuePair<string, string>> headers, CancellationToken cancelToken)
         {
             HttpResponseMessage resp = null;
-            await policy.ExecuteAsync(async token =>
+            resp = await policy.ExecuteAsync(async token =>
             {
                 var mbTrace = string.Empty;
                 try
@@ -289,7 +294,7 @@ namespace EAEngine.Http
             // whatever its status. JSON bodies are left to the registration status table.
             if (null == response) { return false; } // transient errors
 
-            var mimeIsJson = response.Content.Headers.ContentType.MediaType.Equals("application/json", StringComparison.OrdinalIgnoreCase);
+            var mimeIsJson = string.Equals(response.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase);
             var shouldRetry = !mimeIsJson || HttpResponseCodes.Nebula.Registration.ShouldRetry(response.StatusCode);
 
             // do not log successful responses
@@ -381,10 +386,14 @@ namespace EAEngine.Http
                 headers.Add(new KeyValuePair<string, string>(TraceKey, req.Id.ToString()));
                 if (!string.IsNullOrEmpty(machineId)) { headers.Add(new KeyValuePair<string, string>(MachineKey, machineId)); }
                 if (!string.IsNullOrEmpty(NebMachineId)) { headers.Add(new KeyValuePair<string, string>(NebMachineKey, NebMachineId)); }
-                // A caller cancel makes PostAsync return null. Disposing null in using is allowed,
-                // so the entry is still removed as if posted.
+                // A caller cancel makes PostAsync return null; it is thrown as a cancel, so the
+                // entry is reset instead of removed. A null from a non-transient failure removes it.
                 using (var resp = await PostAsync(policy, req.ApiUrl, jsonDataString, headers, cancelToken))
                 {
+                    if (resp == null)
+                    {
+                        cancelToken.ThrowIfCancellationRequested();
+                    }
                     webClientStore.Remove(req);
                 }
             }
