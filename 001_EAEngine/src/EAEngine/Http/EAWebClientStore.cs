@@ -159,10 +159,9 @@ namespace EAEngine.Http
         {
             lock (_entries)
             {
-                // A fresh zero-count semaphore drops the releases left by the cleared entries.
+                // Draining the semaphore to zero drops the releases left by the cleared entries.
                 _entries.Clear();
-                semaphore?.Dispose();
-                semaphore = new SemaphoreSlim(0);
+                while (semaphore.Wait(0)) { }
                 if (FileWrapper.Exists(dataFile))
                 {
                     FileWrapper.Delete(dataFile);
