@@ -44,7 +44,7 @@ namespace EAEngine.Http
         private CommunicatorStatus _status = CommunicatorStatus.Stopped;
 
         private readonly IWebClientStore webClientStore;
-        private readonly CancellationTokenSource cancelSource = new CancellationTokenSource();
+        private CancellationTokenSource cancelSource = new CancellationTokenSource();
         private readonly object statusSync = new object();
         /// <summary>
         /// Created set, which means not paused.
@@ -88,6 +88,10 @@ namespace EAEngine.Http
             // and on pauseSync.
             if (communicationTask == null || communicationTask.Status != TaskStatus.Running)
             {
+                if (cancelSource.IsCancellationRequested)
+                {
+                    cancelSource = new CancellationTokenSource();
+                }
                 communicationTask = Task.Factory.StartNew(() => CommunicationProcessing(cancelSource.Token), TaskCreationOptions.LongRunning);
             }
 
