@@ -307,7 +307,7 @@ namespace EAEngine
 			var creatorOwnerSID = new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null);
 			var systemSID = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
 			security.AddAccessRule(new EventWaitHandleAccessRule(everyoneSID, EventWaitHandleRights.Synchronize, AccessControlType.Allow)); //signal across sessions.
-			security.AddAccessRule(new EventWaitHandleAccessRule(usersSID, EventWaitHandleRights.Modify | EventWaitHandleRights.TakeOwnership | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+			security.AddAccessRule(new EventWaitHandleAccessRule(usersSID, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
 			security.AddAccessRule(new EventWaitHandleAccessRule(creatorOwnerSID, EventWaitHandleRights.FullControl, AccessControlType.Allow));
 			security.AddAccessRule(new EventWaitHandleAccessRule(systemSID, EventWaitHandleRights.FullControl, AccessControlType.Allow));
 			return new EventWaitHandle(initialState, EventResetMode.ManualReset, eventName, out createdNew, security);
