@@ -34,9 +34,9 @@ namespace EAEngine
         {
             _engineInternal = engineInternal;
 
-            // The library is looked up relative to the current directory, not the executable's
-            // folder.
-            var curDirectory = Environment.CurrentDirectory;
+            // The library is looked up in the application's base folder, where the runtime loads
+            // it from, not the current directory.
+            var curDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
             var fileVerifier = new FileVerifier();
 
