@@ -347,8 +347,7 @@ namespace EAEngine.Monitor
         }
 
         /// <summary>
-        /// Picks the first listed package of a matching entry, which may differ from the entry that
-        /// is actually newer.
+        /// Picks the newest listed package of a matching entry that is newer than the current version.
         /// </summary>
         private bool IsUpdateAvailable(string packageName,
                                        Version currentVersion,
@@ -359,7 +358,11 @@ namespace EAEngine.Monitor
                     .Where(p => p.Name == packageName
                                 && p.AvailablePackages != null &&
                                 p.AvailablePackages.Any(a => VersionFormatter.IsSiriusVersionNewer(currentVersion, a.Semver)))
-                    .Select(p => p.AvailablePackages.FirstOrDefault()).FirstOrDefault();
+                    .Select(p => p.AvailablePackages
+                        .Where(a => VersionFormatter.IsSiriusVersionNewer(currentVersion, a.Semver))
+                        .Aggregate((best, a) => Version.TryParse(best.Semver, out Version bestVer)
+                                                && VersionFormatter.IsSiriusVersionNewer(bestVer, a.Semver) ? a : best))
+                    .FirstOrDefault();
 
             return package != null;
         }
