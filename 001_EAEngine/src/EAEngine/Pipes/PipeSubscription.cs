@@ -51,8 +51,11 @@ namespace EAEngine.Pipes
                 Message = JsonConvert.SerializeObject(result)
             };
 
-            // Clients is read here without taking the client lock.
-            foreach (var client in Clients)
+            // Clients is copied under the client lock and the copy is enumerated.
+            List<ulong> clients;
+            lock (_clientLock)
+                clients = new List<ulong>(Clients);
+            foreach (var client in clients)
                 Pipes.Send(client, JsonConvert.SerializeObject(wrapper));
         }
 
