@@ -224,26 +224,35 @@ namespace EAEngine
 				PluginData pluginData = new PluginData();
 				pluginData.AppDomain = appDomain;
 				string text4 = FindAssembly(text);
-				// The new AppDomain is not unloaded when no assembly is found, and nothing is
+				// The new AppDomain is unloaded when no assembly is found, and nothing is
 				// added to domains, so the caller gets null.
 				if (string.IsNullOrEmpty(text4))
 				{
 					log.WarnFormat("Could not locate valid plugin assembly for {0}", (object)pluginName);
+					AppDomain.Unload(appDomain);
 					return null;
 				}
-				if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(text4, "EAPluginLoader.PluginLoader") is IEAPluginLoader iEAPluginLoader)
+				try
 				{
-					iEAPlugin = iEAPluginLoader.GetInstance();
-					pluginData.Plugin = iEAPlugin;
-					// The entry is only stored after GetInstance succeeds, so domains never holds
-					// a PluginData whose Plugin is null from this path.
-					domains[pluginName] = pluginData;
+					if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(text4, "EAPluginLoader.PluginLoader") is IEAPluginLoader iEAPluginLoader)
+					{
+						iEAPlugin = iEAPluginLoader.GetInstance();
+						pluginData.Plugin = iEAPlugin;
+						// The entry is only stored after GetInstance succeeds, so domains never holds
+						// a PluginData whose Plugin is null from this path.
+						domains[pluginName] = pluginData;
+					}
+					else
+					{
+						string text5 = $"Error creating PluginLoader from name:{pluginName} file:{text4}";
+						log.Warn((object)text5);
+						throw new ConfigurationErrorsException(text5);
+					}
 				}
-				else
+				catch (Exception)
 				{
-					string text5 = $"Error creating PluginLoader from name:{pluginName} file:{text4}";
-					log.Warn((object)text5);
-					throw new ConfigurationErrorsException(text5);
+					AppDomain.Unload(appDomain);
+					throw;
 				}
 			}
 			return iEAPlugin;
