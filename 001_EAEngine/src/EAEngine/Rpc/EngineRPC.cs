@@ -355,6 +355,7 @@ namespace EAEngine.Rpc
 
         public override Task<StringValue> GetSiriusChannel(Empty request, ServerCallContext context)
         {
+            _engine.GrpcVerifier.Verify(context?.Peer);
             var result = new StringValue();
             // A blank or whitespace-only channel is returned as an empty StringValue.
             if (!string.IsNullOrWhiteSpace(_engine.SiriusConfiguration.Channel))
