@@ -15,21 +15,21 @@ namespace EAEngine.Scheduler
         {
             return (level, func, exception, parameters) =>
             {
-                // Only the parameters are joined and written, never the message template from
-                // func; calls with no parameters are dropped entirely, along with any exception
-                // they carry.
-                if (func != null && parameters.Length > 0)
+                // The message from func is written, followed by any parameters joined with
+                // spaces, along with any exception the call carries.
+                if (func != null)
                 {
+                    string message = name + " " + func() + " " + string.Join(" ", parameters);
                     switch (level)
                     {
                         case LogLevel.Info:
-                            log.Info(name + " " + string.Join(" ", parameters));
+                            log.Info(message);
                             break;
                         case LogLevel.Warn:
-                            log.Warn(name + " " + string.Join(" ", parameters));
+                            log.Warn(message);
                             break;
                         case LogLevel.Error:
-                            log.Error(name + " " + string.Join(" ", parameters));
+                            log.Error(message);
                             break;
                         case LogLevel.Debug:
                             // Debug output from Quartz is deliberately discarded, and Trace and
