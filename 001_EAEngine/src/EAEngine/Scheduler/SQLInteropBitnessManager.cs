@@ -143,6 +143,12 @@ namespace EAEngine.Scheduler
         {
             try
             {
+                // keep the existing destination when there is nothing to copy over it
+                if (!systemIOWraps.FileWrap.Exists(source))
+                {
+                    throw new FileNotFoundException($"Source file not found: {source}", source);
+                }
+
                 // cleanse destination
                 SafeFileDelete(destination);
 
