@@ -30,7 +30,7 @@ namespace EAEngine.SiriusIntegration
             {new FakeSiriusEntity{ PackageName = "epa.win.plugin.allefen", SiriusZipContentFolder = @"Plugins\EAIRPlugin\bin\{debug}"} },
             {new FakeSiriusEntity{ PackageName = "epa.win.useragent", SiriusZipContentFolder = @"UserAgent\bin\{debug}", SharedSubFolders = new [] { "32bit", "64bit" } } },
             {new FakeSiriusEntity{ PackageName = "epa.win.ctlr.64bit", SiriusZipContentFolder = @"Plugins\EAIRPlugin\bin\{debug}\MB3_64bit" ,  Controller = true} },
-            {new FakeSiriusEntity{ PackageName = "epa.win.ctlr.32bit", SiriusZipContentFolder = @"Plugins\EAIRPlugin\bin\{debug}\MB3_64bit" , Controller = true} },
+            {new FakeSiriusEntity{ PackageName = "epa.win.ctlr.32bit", SiriusZipContentFolder = @"Plugins\EAIRPlugin\bin\{debug}\MB3_32bit" , Controller = true} },
             {new FakeSiriusEntity{ PackageName = "epa.win.plugin.edr", SiriusZipContentFolder = @"Plugins\EDRPlugin\bin\{debug}", SharedSubFolders = new [] { "win32", "x64" } } },
             {new FakeSiriusEntity{ PackageName = "epa.win.plugin.siem", SiriusZipContentFolder = @"Plugins\SIEMPlugin\bin\{debug}"} }
         });
