@@ -30,8 +30,8 @@ namespace EAEngine.SoftwareUpdates
         if (settings.ContainsSetting(UpdateNowResult))
         {
           var str = settings.GetSetting(UpdateNowResult);
-          Enum.TryParse(str, out result);
-          result = engine.CheckSiriusWithResult();
+          if (!Enum.TryParse(str, out result))
+            result = engine.CheckSiriusWithResult();
         }
 
         switch (result)
