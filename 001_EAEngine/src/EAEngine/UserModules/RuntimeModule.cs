@@ -102,6 +102,7 @@ namespace EAEngine.UserModules
 
                 var unloadedFolder = Path.Combine(CacheFolder, "unloaded");
                 var oldRuntimeTemp = Path.Combine(unloadedFolder, AppName);
+                var oldRuntimeRemoved = false;
 
                 try
                 {
@@ -204,6 +205,7 @@ namespace EAEngine.UserModules
                         CopyFolder(_runtimeFolder, oldRuntimeTemp);
 
                         _log.Debug("Deleting current outdated Runtime folder.");
+                        oldRuntimeRemoved = true;
                         _systemIOWraps.DirectoryWrap.Delete(_runtimeFolder, true);
                     }
 
@@ -220,10 +222,18 @@ namespace EAEngine.UserModules
                     {
                         _engine.RestartService("Restart service due to runtime update", false);
                     }
+                    else if (oldRuntimeRemoved)
+                    {
+                        RestoreRuntime(oldRuntimeTemp);
+                    }
                 }
                 catch (Exception e)
                 {
                     _log.Error("Error updating Runtime", e);
+                    if (oldRuntimeRemoved)
+                    {
+                        RestoreRuntime(oldRuntimeTemp);
+                    }
                     SetRuntimeIntegrity(false);
                 }
             } // lock
@@ -303,7 +313,7 @@ namespace EAEngine.UserModules
             }
 
             var f1 = Directory.EnumerateFiles(r, "*.*", SearchOption.AllDirectories).ToList();
-            var f2 = Directory.EnumerateFiles(s, "*.*", SearchOption.AllDirectories).ToList();
+            var f2 = Directory.Exists(s) ? Directory.EnumerateFiles(s, "*.*", SearchOption.AllDirectories).ToList() : new List<string>();
             if (f2.Count > 0 && f1.Count == f2.Count)
             {
                 SetRuntimeIntegrity(true);
@@ -381,6 +391,23 @@ namespace EAEngine.UserModules
 
             return runtimeVersion;
         }
+        private void RestoreRuntime(string backupFolder)
+        {
+            try
+            {
+                _log.Info($"Restoring previous Runtime from {backupFolder}");
+                if (_systemIOWraps.DirectoryWrap.Exists(_runtimeFolder))
+                {
+                    _systemIOWraps.DirectoryWrap.Delete(_runtimeFolder, true);
+                }
+                CopyFolder(backupFolder, _runtimeFolder);
+            }
+            catch (Exception e)
+            {
+                _log.Error("Could not restore previous Runtime", e);
+            }
+        }
+
         private void SetRuntimeIntegrity(bool value)
         {
             if (value)
