@@ -309,7 +309,7 @@ namespace EAEngine.UserModules
                                 foreach (var systrayFile in systrayFiles)
                                 {
                                     var CurrentFilePath = Path.GetFileName(systrayFile);
-                                    var destPath = Path.Combine(unloadFolderPath, CurrentFilePath);
+                                    var destPath = Path.Combine(AppFolder, CurrentFilePath);
 
                                     try
                                     {
@@ -320,7 +320,7 @@ namespace EAEngine.UserModules
                                     }
                                     catch (Exception e)
                                     {
-                                        _log.Error($"Error deleting file {CurrentFilePath} from {unloadFolderPath}.", e);
+                                        _log.Error($"Error deleting file {CurrentFilePath} from {AppFolder}.", e);
                                         // Move it out of the way
                                         if (File.Exists(destPath + ".old"))
                                         {
@@ -338,7 +338,7 @@ namespace EAEngine.UserModules
 
                                     try
                                     {
-                                        var newFilePath = Path.Combine(unloadFolderPath, currentSystrayUpdateFile);
+                                        var newFilePath = Path.Combine(AppFolder, currentSystrayUpdateFile);
 
                                         if (!File.Exists(newFilePath))
                                         {
@@ -347,7 +347,7 @@ namespace EAEngine.UserModules
                                     }
                                     catch (Exception e)
                                     {
-                                        _log.Error($"Could not copy file {currentSystrayUpdateFile} to {unloadFolderPath}.", e);
+                                        _log.Error($"Could not copy file {currentSystrayUpdateFile} to {AppFolder}.", e);
                                     }
                                 }
                             }
