@@ -194,6 +194,7 @@ namespace EACmd
             }
             ServiceController[] services = ServiceController.GetServices();
             int numretries = 0;
+            int waitRounds = 0;
             // A stop failure on the fourth try (numretries 3 > 2) kills every process named
             // ProcessName except this one.
             const int maxretries = 2;
@@ -210,7 +211,7 @@ namespace EACmd
                         //
                         // Stop it
                         //
-                        if (sc.Status == ServiceControllerStatus.Running)
+                        if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.Paused)
                         {
                             try
                             {
@@ -253,6 +254,11 @@ namespace EACmd
                         //
                         // Wait a bit intil service is really stopepd
                         //
+                        if (waitRounds++ >= MaxWaitTime * 2)
+                        {
+                            log.Warn("Timed out waiting for the service to stop");
+                            return false;
+                        }
                         System.Threading.Thread.Sleep(500);
                         sc.Refresh(); // refresh status
                     }
