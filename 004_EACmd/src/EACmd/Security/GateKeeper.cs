@@ -63,13 +63,14 @@ namespace EACmd.Security
             // This counts attempts made: with maximumAttempts 3 the body runs for 1, 2 and 3. A
             // value of zero or less denies without asking.
             int attemptsLeft = 0;
+            SecureString suppliedPassword = keyMaster.SecurePassword;
             while (attemptsLeft++ < maximumAttempts)
             {
                 SecureString password;
 
                 //if this is a secured command and password had not been supplied in the command,
                 //then we need to ask the user for the password
-                if (keyMaster.Command.IsSecuredCommand && keyMaster.SecurePassword == null)
+                if (keyMaster.Command.IsSecuredCommand && suppliedPassword == null)
                 {
                     _log.Info("Password not supplied to the command, prompt the user to enter the password");
                     password = PromptForPassword();
@@ -77,7 +78,7 @@ namespace EACmd.Security
                 else
                 {
                     _log.Info("Password supplied via command line, evaluate the password");
-                    password = keyMaster.SecurePassword;
+                    password = suppliedPassword;
                 }
 
                 var passwordValidationResult = ValidatePassword(password);
@@ -91,6 +92,7 @@ namespace EACmd.Security
                 {
                     _console.WriteLine("Login incorrect");
                     keyMaster.SecurePassword?.Clear();
+                    suppliedPassword = null;
                 }
                 else if (passwordValidationResult.ExitCode == ExitCode.Locked)
                 {
