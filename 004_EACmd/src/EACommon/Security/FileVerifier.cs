@@ -281,7 +281,7 @@ namespace EACommon.Security
                 if (this.dwUnionChoice == UnionChoice.File)
                 {
                     WINTRUST_FILE_INFO wtfiInfo = new WINTRUST_FILE_INFO();
-                    Marshal.PtrToStructure(this.pInfoStruct, wtfiInfo);
+                    wtfiInfo = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(this.pInfoStruct, typeof(WINTRUST_FILE_INFO));
                     wtfiInfo.Dispose();
 
                     // DestroyStructure frees the unmanaged copy of the path string that
@@ -309,15 +309,21 @@ namespace EACommon.Security
                 using(var data = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
                 {
                     var wtdData = new WINTRUST_DATA(fileInfo);
+                    try
+                    {
+                        // The implicit conversion only hands out the raw pointer. The UnmanagedPointer
+                        // keeps ownership and frees it when the using block ends.
+                        IntPtr pWtd = data;
+                        Marshal.StructureToPtr(wtdData, pWtd, true);
 
-                    // The implicit conversion only hands out the raw pointer. The UnmanagedPointer
-                    // keeps ownership and frees it when the using block ends.
-                    IntPtr pWtd = data;
-                    Marshal.StructureToPtr(wtdData, pWtd, true);
-
-                    // The return sits inside both using blocks, so the unmanaged buffers stay
-                    // alive until the native call has returned.
-                    return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWtd);
+                        // The return sits inside both using blocks, so the unmanaged buffers stay
+                        // alive until the native call has returned.
+                        return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWtd);
+                    }
+                    finally
+                    {
+                        wtdData.Dispose();
+                    }
                 }
             }
         }
@@ -369,32 +375,38 @@ namespace EACommon.Security
                 using (var data = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
                 {
                     var wtdData = new WINTRUST_DATA(fileInfo);
-
-                    wtdData.dwUIChoice = UiChoice.None;
-                    wtdData.dwUIContext = UIContext.Execute;
-                    wtdData.pPolicyCallbackData = IntPtr.Zero;
-                    wtdData.pSIPCallbackData = IntPtr.Zero;
-                    // The revocation status of the whole certificate chain is checked, not just
-                    // the signer.
-                    wtdData.fdwRevocationChecks = RevocationCheckFlags.WholeChain;
-                    wtdData.dwStateAction = StateAction.Ignore;
-                    wtdData.hWVTStateData = IntPtr.Zero;
-                    wtdData.pwszURLReference = IntPtr.Zero;
-
-                    // Assigned, not combined, so this replaces the RevocationCheckNone default set
-                    // by the constructor.
-                    wtdData.dwProvFlags = TrustProviderFlags.RevocationCheckChain;
-                    if (!checkOnlineRevocation)
+                    try
                     {
-                        // Cache-only retrieval means no network fetch is made, so revocation data
-                        // must already be in the local cache for the check to use it.
-                        wtdData.dwProvFlags |= TrustProviderFlags.CacheOnlyUrlRetrieval;
+                        wtdData.dwUIChoice = UiChoice.None;
+                        wtdData.dwUIContext = UIContext.Execute;
+                        wtdData.pPolicyCallbackData = IntPtr.Zero;
+                        wtdData.pSIPCallbackData = IntPtr.Zero;
+                        // The revocation status of the whole certificate chain is checked, not just
+                        // the signer.
+                        wtdData.fdwRevocationChecks = RevocationCheckFlags.WholeChain;
+                        wtdData.dwStateAction = StateAction.Ignore;
+                        wtdData.hWVTStateData = IntPtr.Zero;
+                        wtdData.pwszURLReference = IntPtr.Zero;
+
+                        // Assigned, not combined, so this replaces the RevocationCheckNone default set
+                        // by the constructor.
+                        wtdData.dwProvFlags = TrustProviderFlags.RevocationCheckChain;
+                        if (!checkOnlineRevocation)
+                        {
+                            // Cache-only retrieval means no network fetch is made, so revocation data
+                            // must already be in the local cache for the check to use it.
+                            wtdData.dwProvFlags |= TrustProviderFlags.CacheOnlyUrlRetrieval;
+                        }
+
+                        IntPtr pWtd = data;
+                        Marshal.StructureToPtr(wtdData, pWtd, true);
+
+                        return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWtd);
                     }
-
-                    IntPtr pWtd = data;
-                    Marshal.StructureToPtr(wtdData, pWtd, true);
-
-                    return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWtd);
+                    finally
+                    {
+                        wtdData.Dispose();
+                    }
                 }
             }
         }
