@@ -496,6 +496,9 @@ namespace EATray
                             default:
                             {
                                 sb.AppendLine ("\tUnable to parse units from supplied value, using default");
+                                result = maxLogFileSizeBytes;
+                                logFileSize = logMaxFileSize;
+                                logFileUnits = string.Empty;
                                 break;
                             }
                         }
