@@ -14,7 +14,7 @@ namespace EATray
 	/// </summary>
 	public class PathTrimmingTextBlock : TextBlock, INotifyPropertyChanged
 	{
-		public static readonly DependencyProperty PathOrTextProperty = DependencyProperty.Register("PathOrText", typeof(string), typeof(PathTrimmingTextBlock), new UIPropertyMetadata(""));
+		public static readonly DependencyProperty PathOrTextProperty = DependencyProperty.Register("PathOrText", typeof(string), typeof(PathTrimmingTextBlock), new UIPropertyMetadata("", OnPathOrTextChanged));
 		private double _lastActualHeight;
 		private double _lastActualWidth;
 
@@ -28,6 +28,15 @@ namespace EATray
 		{
 			get { return (string)GetValue(PathOrTextProperty); }
 			set { SetValue(PathOrTextProperty, value); }
+		}
+
+		private static void OnPathOrTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+		{
+			var block = (PathTrimmingTextBlock)d;
+			if (block.IsLoaded)
+			{
+				block.Text = block.GetTrimmedPathOrText(block.ActualWidth, block.ActualHeight);
+			}
 		}
 
 		/// <summary>
@@ -78,8 +87,8 @@ namespace EATray
 		{
 			if (!checkIsLoaded || (checkIsLoaded && IsLoaded))
 			{
-				// PathOrText changes alone do not trigger recalculation; only a size change or
-				// Loaded does.
+				// PathOrText changes are recalculated by the property's change callback; here only
+				// a size change or Loaded does.
 				if (_lastActualWidth != ActualWidth ||
 					_lastActualHeight != ActualHeight)
 				{
