@@ -1024,7 +1024,7 @@ namespace EATray
         private void HandleSubscriptions(string payload)
         {
             var type = payload.DiscoverPayloadType();
-            AppLog.Debug(log, "payload: " + payload);
+            AppLog.Debug(log, "payload type: " + type?.FullName);
 
             Action<string> handler;
             if (_subscriptionsHandles.TryGetValue(type, out handler))
