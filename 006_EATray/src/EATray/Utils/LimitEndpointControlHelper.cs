@@ -29,7 +29,7 @@ namespace EATray.Utils
 
             // Scans the token claims for that SID. A claim that throws is logged and skipped, and
             // no match means the user is not an administrator.
-            foreach (var claim in windowsIdentity.UserClaims)
+            foreach (var claim in windowsIdentity.Claims)
             {
                 try
                 {
