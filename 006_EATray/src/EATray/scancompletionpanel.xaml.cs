@@ -12,18 +12,17 @@ namespace EATray
         }
 
 		/// <summary>
-		/// Walks up the logical tree and stops only at an element whose immediate base type is
+		/// Walks up the logical tree and stops at the first element that is a
 		/// Window.
 		/// </summary>
 		private Window GetTopParent()
 		{
 			DependencyObject current = this.Parent;
 
-			do
+			while (current != null && !(current is Window))
 			{
 				current = LogicalTreeHelper.GetParent(current);
 			}
-			while (current.GetType().BaseType != typeof(Window));
 
 			return current as Window;
 		}
