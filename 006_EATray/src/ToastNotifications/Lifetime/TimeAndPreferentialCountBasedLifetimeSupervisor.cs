@@ -186,7 +186,7 @@ namespace ToastNotifications.Lifetime
 			TimeSpan now = DateTimeNow.Local.TimeOfDay;
 
 			List<NotificationMetaData> expired = _notifications
-                .Where(x => x.Value.Notification.CanClose && (x.Value.CreateTime + _notificationLifetime) <= now)
+                .Where(x => x.Value.Notification.CanClose && (now >= x.Value.CreateTime ? now - x.Value.CreateTime : now - x.Value.CreateTime + TimeSpan.FromDays(1)) >= _notificationLifetime)
                 .Select(x => x.Value)
                 .ToList();
 
