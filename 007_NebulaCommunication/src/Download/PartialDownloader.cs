@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -222,6 +223,7 @@ namespace NebulaCommunication.Download
 							}
 						} while (localHeaderData != null && !localHeaderData.IsDownloadComplete && !cancellationToken.IsCancellationRequested);
 						chunkTries = 0;
+						cancellationToken.ThrowIfCancellationRequested();
 					}
 					// A null result counts as one more partial-download failure for this URI. A
 					// success below clears the count, so the count tracks failures in a row.
@@ -402,6 +404,7 @@ namespace NebulaCommunication.Download
 			if (data != null && !fileWrapper.Exists(data.TempPath))
 			{
 				//User has deleted temp file; Reset to download again
+				data.BytesRead = 0;
 				data = null;
 				lock (sync)
 				{
@@ -432,6 +435,19 @@ namespace NebulaCommunication.Download
 					using (var responseMessage = await client.SendAsync(requestMessage, cancelToken))
 					{
 						await responseMessage.EnsureSuccessStatusCodeAndReadBody();
+						if (responseMessage.StatusCode != HttpStatusCode.PartialContent)
+						{
+							lock (sync)
+							{
+								if (fileWrapper.Exists(data.TempPath))
+								{
+									fileWrapper.Delete(data.TempPath);
+								}
+								urlDownloadProgress.Remove(url);
+							}
+							log.Warn("Server did not return partial content for '" + url + "', aborting download");
+							return null;
+						}
 						var newEtag = responseMessage.Headers.ETag.Tag;
 						// A changed ETag means the remote file changed, so the partial file is
 						// discarded and the download starts over.
