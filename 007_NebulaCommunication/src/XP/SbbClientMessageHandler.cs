@@ -82,11 +82,10 @@ namespace NebulaCommunication.XP {
                                                 };
 
             // The blocking client call runs on a separate task; the caller only sees tcs.Task. If
-            // the token is already cancelled before the task starts, StartRequest never runs and
-            // tcs is never completed.
+            // the token is already cancelled, StartRequest still runs and cancels tcs.
             Task.Factory.StartNew(s => {
                                       StartRequest(s);
-                                  }, state, cancellationToken);
+                                  }, state, CancellationToken.None);
             return tcs.Task;
         }
         private void StartRequest(object obj) {
@@ -113,9 +112,9 @@ namespace NebulaCommunication.XP {
                     SetWebProxy(client);
                     // set request headers
                     SetRequestHeaders(state, client);
-                    if (state.Request.Content != null)
+                    if (state.Request.Content != null && state.Request.Content.Headers.ContentType != null)
                     {
-                        // Content with no Content-Type header throws here and fails the request.
+                        // Content with no Content-Type header leaves the client's content type unset.
                         client.RequestParameters.ContentType = state.Request.Content.Headers.ContentType.ToString();
                     }
                     // Cancellation is only checked before and after the blocking call; the call
@@ -224,15 +223,16 @@ namespace NebulaCommunication.XP {
             if (contentType != null) {
                 log.Debug("Setting response content");
                 // A declared charset makes the body get decoded to a string here, and the new
-                // StringContent uses its own default encoding. Without a charset the raw bytes are
-                // passed through.
+                // StringContent keeps the media type and encoding. Without a charset the raw bytes
+                // are passed through.
                 if (!string.IsNullOrEmpty(contentType.CharSet)) {
                     var reader = new StreamReader(responseStream, System.Text.Encoding.GetEncoding(contentType.CharSet));
                     var result = reader.ReadToEnd();
-                    response.Content = new StringContent(result);
+                    response.Content = new StringContent(result, reader.CurrentEncoding, contentType.MediaType);
                 }
                 else {
                     response.Content = new StreamContent(responseStream);
+                    response.Content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType.ToString());
                 }
             }
         }
@@ -254,7 +254,7 @@ namespace NebulaCommunication.XP {
                     // they fall through here; only Content-Type is kept, and it decides how the
                     // body is wrapped.
                     if (!response.Headers.TryAddWithoutValidation(heading[0], heading[1].TrimStart())) {
-                        if (heading[0] == "Content-Type") {
+                        if (string.Equals(heading[0], "Content-Type", StringComparison.OrdinalIgnoreCase)) {
                             contentType = new ContentType(heading[1].TrimStart());
                             log.Debug(string.Format("Content-Type : {0}", contentType));
                         }
