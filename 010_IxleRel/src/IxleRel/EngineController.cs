@@ -376,6 +376,7 @@ namespace IxleRel
                                 try
                                 {
                                     System.IO.File.Move(destFile, oldDestFile);
+                                    filesMoved = true;
                                     log.Debug("   Renaming file successful: " + destFile);
                                 }
                                 catch (Exception exi)
@@ -571,8 +572,8 @@ namespace IxleRel
                     catch (Exception ex)
                     {
                         // A failure to clear the old backup is only logged; the copy below can
-                        // then fail with existing files, which is also only logged, so the update
-                        // goes ahead with a backup that may be incomplete.
+                        // then fail with existing files, which stops the update before any
+                        // installed engine file is changed.
                         log.Error($"Could not remove or rename folder {engineUnloaded}", ex);
                     }
                 }
@@ -618,6 +619,7 @@ namespace IxleRel
                 catch (Exception e)
                 {
                     log.Error("Could not copy old version to unloaded dir", e);
+                    throw;
                 }
                 log.Info("Copying new engine files");
                 errorMessage = "Could not get file list";
@@ -855,11 +857,11 @@ namespace IxleRel
                 log.Info("Writing out restart service bat file");
                 // The hh format is a 12-hour clock and tt adds AM or PM, so names from the same
                 // minute in morning and evening stay distinct.
-                string restart = Path.Combine(Path.GetTempPath(), "restartservice_" + System.DateTime.Now.ToString("yyyy_MM_dd_hhmmsstt") + ".ps1");
+                string restart = Path.Combine(Path.GetTempPath(), "restartservice_" + System.DateTime.Now.ToString("yyyy_MM_dd_hhmmsstt") + "_" + Guid.NewGuid().ToString("N") + ".ps1");
                 using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("IxleRel.Utils.restartservice.ps1"))
                 {
                     log.Info("Writing restart service Powershell script file to " + restart);
-                    using (FileStream file = File.Create(restart))
+                    using (FileStream file = new FileStream(restart, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         resource.CopyTo(file);
                     }
