@@ -49,9 +49,9 @@ namespace IxleRel.Updating
                 using (Mutex appConfigMutex = new Mutex(false, MB_EA_APP_CONFIG_MUTEX_NAME))
                 {
                     // No timeout is given, so this waits until the other holder releases the
-                    // mutex. An abandoned mutex raises an exception here, which the outer catch
-                    // logs.
-                    if (appConfigMutex.WaitOne())
+                    // mutex. An abandoned mutex is still owned by this thread once the wait
+                    // returns, so it is treated as acquired and released below.
+                    if (WaitForAppConfigMutex(appConfigMutex))
                     {
                         Configuration config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = configFilePath }, ConfigurationUserLevel.None);
                         ConfigurationSection section = config.GetSection(assemblyBindingSection);
@@ -140,6 +140,19 @@ namespace IxleRel.Updating
             {
                 log.Info("Unable to create the default application configuration file", e);
                 return false;
+            }
+        }
+
+        private static bool WaitForAppConfigMutex(Mutex mutex)
+        {
+            try
+            {
+                return mutex.WaitOne();
+            }
+            catch (AbandonedMutexException e)
+            {
+                log.Info("The application configuration mutex was abandoned by a previous holder", e);
+                return true;
             }
         }
 
