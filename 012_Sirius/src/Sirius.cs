@@ -79,9 +79,26 @@ namespace Sirius
 				// is sent.
 				var task = request.Content.ReadAsStringAsync();
 				task.Wait();
-				logger.LogInfo(string.Format("Request content {0}", task.Result));
+				logger.LogInfo(string.Format("Request content {0}", maskContent(task.Result)));
 			}
 			return base.SendAsync(request, cancellationToken);
+		}
+
+		private static string maskContent(string content)
+		{
+			try
+			{
+				var obj = Newtonsoft.Json.Linq.JObject.Parse(content);
+				if (obj["installation_token"] != null)
+				{
+					obj["installation_token"] = "*****";
+				}
+				return obj.ToString(Formatting.None);
+			}
+			catch (JsonException)
+			{
+				return content;
+			}
 		}
 	}
 
@@ -187,12 +204,16 @@ namespace Sirius
 				var client = getSiriusHttpClient(ignoreMetering);
 				if(client.Timeout != Timeout)
 				{
+					siriusHttpClient = null;
+					client = getSiriusHttpClient(ignoreMetering);
 					client.Timeout = Timeout;
 				}
 				// The request properties are serialized under their own snake_case names, since
 				// UpdateRequest carries no JsonProperty attributes.
 				var httpContent = new StringContent(JsonConvert.SerializeObject(ur), Encoding.UTF8, "application/json");
-				var httpResponse = await client.PostAsync("/api/v1/updates/manifest", httpContent, cancel);
+				var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/updates/manifest") { Content = httpContent };
+				request.Headers.Add("ignore-metering", ignoreMetering ? "true" : "false");
+				var httpResponse = await client.SendAsync(request, cancel);
 				LogInfo(string.Format("Response status code {0}", httpResponse.StatusCode));
 				statusCode = httpResponse.StatusCode;
 				// Throws on a non-success status. The status code captured just before is passed
@@ -285,9 +306,8 @@ namespace Sirius
 			}
 			catch (TaskCanceledException e)
 			{
-				// Checks the token carried by the exception rather than the caller's, so a timeout
-				// still becomes TimeoutException.
-				if (e.CancellationToken.IsCancellationRequested)
+				// Checks the caller's token, so a timeout still becomes TimeoutException.
+				if (token.IsCancellationRequested)
 				{
 					throw;
 				}
@@ -324,8 +344,8 @@ namespace Sirius
 		HttpClient getSiriusHttpClient(bool ignoreMetering = false)
 		{
 			// Host, token and headers are read only when the client is first built. Later changes
-			// to these properties, or a different ignoreMetering value, do not reach an existing
-			// client.
+			// to these properties do not reach an existing client; the ignore-metering value set
+			// here is replaced by the header each update check sets on its own request.
 			if(siriusHttpClient == null) {
 				siriusHttpClient = getClient();
 				siriusHttpClient.BaseAddress = Host;
