@@ -1277,7 +1277,7 @@ namespace EAEngine
             package = siriusResponse.Manifest.Packages
                 .Where(p => p.Name == packageName && p.AvailablePackages != null
                             && p.AvailablePackages.Any(a => VersionFormatter.IsSiriusVersionNewer(currentVersion, a.Semver)))
-                .Select(p => p.AvailablePackages.FirstOrDefault()).FirstOrDefault();
+                .Select(p => p.AvailablePackages.FirstOrDefault(a => VersionFormatter.IsSiriusVersionNewer(currentVersion, a.Semver))).FirstOrDefault();
             return package != null;
         }
 
