@@ -246,6 +246,8 @@ namespace Sirius
 				var client = getDownloadClient();
 				if(client.Timeout != Timeout)
 				{
+					downloadClient = null;
+					client = getDownloadClient();
 					client.Timeout = Timeout;
 				}
 				var httpResponse = await client.GetAsync(uri, cancel);
@@ -275,6 +277,8 @@ namespace Sirius
 				var client = getDownloadClient();
                 if (client.Timeout != Timeout)
                 {
+                    downloadClient = null;
+                    client = getDownloadClient();
                     client.Timeout = Timeout;
                 }
 				// ResponseHeadersRead returns once headers arrive, so the body is streamed below
