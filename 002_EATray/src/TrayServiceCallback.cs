@@ -162,7 +162,7 @@ namespace EATray
         {
             try
             {
-                log.Debug("CommandResults " + payload);
+                log.Debug("CommandResults");
 
                 PayloadContainer<CommandResultsPayload> container = BribeTro.Payloads.PayloadContainer<CommandResultsPayload>.DeserializeThis(payload);
 
@@ -237,7 +237,7 @@ namespace EATray
             // one type that event expects and only then deserializes. A payload of another type is
             // logged as an error and not handled.
             Type payloadType = PayloadContainerBase.DiscoverPayloadType(payload);
-            log.Debug("eventId:" + eventId + " payload: " + payload);
+            log.Debug("eventId:" + eventId + " payload type: " + payloadType?.FullName);
 
             // Event ids are matched exactly, case included. An id that matches no branch is
             // ignored without a log entry beyond the debug line above.
