@@ -72,7 +72,17 @@ namespace EAEngine.Configuration
             // it.
             using (var mtx = new Mutex(false, "MB_EA_SETTINGS_STORE"))
             {
-                if (mtx.WaitOne())
+                bool owned;
+                try
+                {
+                    owned = mtx.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    // An abandoned mutex is still owned by this thread, so it is released below.
+                    owned = true;
+                }
+                if (owned)
                 {
                     try
                     {

@@ -81,9 +81,18 @@ namespace EACommon.Utils
             using (Mutex mutex = new Mutex(false, MB_EA_APP_CONFIG_MUTEX_NAME))
             {
                 // WaitOne with no timeout blocks until the other process releases the lock; if
-                // that process died holding it, this throws AbandonedMutexException rather than
-                // returning false.
-                if (mutex.WaitOne())
+                // that process died holding it, this thread owns it all the same and releases it
+                // below.
+                bool owned;
+                try
+                {
+                    owned = mutex.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                    owned = true;
+                }
+                if (owned)
                 {
                     try
                     {
