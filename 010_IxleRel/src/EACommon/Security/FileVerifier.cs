@@ -59,7 +59,9 @@ namespace EACommon.Security
 
                 // The call must finish inside the using blocks, because the structure it reads
                 // points into memory freed at scope exit.
-                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWVTData);
+                TrustResult result = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWVTData);
+                wintrustData.Dispose();
+                return result;
             }
         }
 
@@ -162,7 +164,7 @@ namespace EACommon.Security
                 if (dwUnionChoice == UnionChoice.File)
                 {
                     WINTRUST_FILE_INFO info = new WINTRUST_FILE_INFO();
-                    Marshal.PtrToStructure(this.pInfoStruct, info);
+                    info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(this.pInfoStruct, typeof(WINTRUST_FILE_INFO));
                     info.Dispose();
                     Marshal.DestroyStructure(this.pInfoStruct, typeof(WINTRUST_FILE_INFO));
                 }
@@ -288,7 +290,9 @@ namespace EACommon.Security
                 // changes to wintrustData are not seen.
                 Marshal.StructureToPtr(wintrustData, pWVTData, true);
 
-                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWVTData);
+                TrustResult result = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWVTData);
+                wintrustData.Dispose();
+                return result;
             }
         }
 
