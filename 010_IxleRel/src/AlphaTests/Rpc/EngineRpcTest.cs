@@ -1,4 +1,5 @@
 using System.IO;
+using System.Security;
 using Draberia.EA.Rpc;
 using EAEngine.Rpc;
 using Google.Protobuf.WellKnownTypes;
@@ -34,6 +35,12 @@ namespace AlphaTests.Rpc
                 engine.OnShutdown();
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Test]
+        public void SiriusChannelIsRefusedToAnUnverifiedCaller()
+        {
+            Assert.Throws<SecurityException>(() => new EngineRPC(new EAEngine.EAEngine()).GetSiriusChannel(new Empty(), null));
         }
     }
 }
