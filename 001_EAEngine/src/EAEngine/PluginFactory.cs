@@ -61,12 +61,12 @@ namespace EAEngine
 		public PluginFactory(IEAEngineInternal engine)
 		{
 			_engineInternal = engine;
-			string text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Runtime");
-			log.Debug((object)(".NET Runtime folder: " + text + "."));
+			string runtimeFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Runtime");
+			log.Debug(".NET Runtime folder: " + runtimeFolder + ".");
 			// DOTNET_ROOT points the hosted runtime at the bundled Runtime folder, and multilevel
 			// lookup is turned off so no machine-wide install is picked instead. The plugin host
 			// processes started here inherit these variables.
-			Environment.SetEnvironmentVariable("DOTNET_ROOT", text, EnvironmentVariableTarget.Process);
+			Environment.SetEnvironmentVariable("DOTNET_ROOT", runtimeFolder, EnvironmentVariableTarget.Process);
 			Environment.SetEnvironmentVariable("DOTNET_MULTILEVEL_LOOKUP", "0", EnvironmentVariableTarget.Process);
 			Version version = engine.OSVersion.Version;
 			// Applies to OS versions with major 6 and minor at most 2, and also to any lower major
@@ -81,20 +81,20 @@ namespace EAEngine
 
 		public Version GetPluginVersion(string pluginName)
 		{
-			log.InfoFormat("Attempting to load version for {0}", (object)pluginName);
-			string text = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
-			PluginCleanup.CleanupInterruptedPluginInstallOrUpdate(text, pluginName);
-			string text2 = FindAssembly(text);
-			if (!string.IsNullOrEmpty(text2) && File.Exists(text2))
+			log.InfoFormat("Attempting to load version for {0}", pluginName);
+			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			PluginCleanup.CleanupInterruptedPluginInstallOrUpdate(pluginFolder, pluginName);
+			string assemblyPath = FindAssembly(pluginFolder);
+			if (!string.IsNullOrEmpty(assemblyPath) && File.Exists(assemblyPath))
 			{
 				try
 				{
-					new FileVerifier().SOLSALIXVerify(text2);
-					return AssemblyName.GetAssemblyName(text2).Version;
+					new FileVerifier().SOLSALIXVerify(assemblyPath);
+					return AssemblyName.GetAssemblyName(assemblyPath).Version;
 				}
 				catch (Exception exception)
 				{
-					log.Error((object)string.Format("Could not verify assembly: {0}", (object)text2), exception);
+					log.Error(string.Format("Could not verify assembly: {0}", assemblyPath), exception);
 				}
 			}
 			return null;
@@ -102,7 +102,7 @@ namespace EAEngine
 
 		public int LoadPluginAsProcess(string pluginAbsolutePath)
 		{
-			log.Debug((object)("Loading plugin '" + pluginAbsolutePath + "' as external process."));
+			log.Debug("Loading plugin '" + pluginAbsolutePath + "' as external process.");
 			try
 			{
 				IEnumerable<IEAModule> values = _engineInternal?.ModulesManager?.Modules?.Values;
@@ -111,12 +111,12 @@ namespace EAEngine
 				// started rather than as a process id.
 				if (!((values != null) ? (values.FirstOrDefault((IEAModule x) => x.GetType() == typeof(RuntimeModule)) as RuntimeModule)?.IsValid() : null).GetValueOrDefault())
 				{
-					log.Info((object)(pluginAbsolutePath + " cannot be started, because runtime is missing or invalid... waiting for a valid runtime"));
+					log.Info(pluginAbsolutePath + " cannot be started, because runtime is missing or invalid... waiting for a valid runtime");
 					return 0;
 				}
 				AppDomain currentDomain = AppDomain.CurrentDomain;
-				string text = Path.Combine(currentDomain.BaseDirectory, "EAPluginHost.exe");
-				if (File.Exists(text))
+				string pluginHostPath = Path.Combine(currentDomain.BaseDirectory, "EAPluginHost.exe");
+				if (File.Exists(pluginHostPath))
 				{
 					// The plugin path is wrapped in quotes so paths containing spaces arrive as
 					// one argument; the host uses the same log threshold as this engine.
@@ -124,17 +124,17 @@ namespace EAEngine
 					// The native helper starts the host at the same protection level as this
 					// process. On failure the error is logged and processInformation.dwProcessId
 					// is still returned, which is expected to be 0.
-					if (!CreateProcessWithSamePPL(text, arguments, MbCutCreateProcessFlags.HiddenWindow, out var processInformation))
+					if (!CreateProcessWithSamePPL(pluginHostPath, arguments, MbCutCreateProcessFlags.HiddenWindow, out var processInformation))
 					{
-						log.Error((object)$"Unable to launch plugin host process: {text} {arguments}. Error {Marshal.GetLastWin32Error()}");
+						log.Error($"Unable to launch plugin host process: {pluginHostPath} {arguments}. Error {Marshal.GetLastWin32Error()}");
 					}
 					return processInformation.dwProcessId;
 				}
-				throw new FileNotFoundException("Failed to load plugin as process: " + pluginAbsolutePath + " because " + text + " is missing.");
+				throw new FileNotFoundException("Failed to load plugin as process: " + pluginAbsolutePath + " because " + pluginHostPath + " is missing.");
 			}
 			catch (Exception exception)
 			{
-				log.Error((object)("Failed to load plugin as process: " + pluginAbsolutePath), exception);
+				log.Error("Failed to load plugin as process: " + pluginAbsolutePath, exception);
 				throw;
 			}
 		}
@@ -160,7 +160,7 @@ namespace EAEngine
 			{
 				if (tries >= 30)
 				{
-					log.Info((object)("Plugin " + packageId + " did not signal the Engine that it is initialized."));
+					log.Info("Plugin " + packageId + " did not signal the Engine that it is initialized.");
 					break;
 				}
 				Thread.Sleep(1000);
@@ -192,11 +192,11 @@ namespace EAEngine
 
 		public IEAPlugin LoadPlugin(string pluginName)
 		{
-			string text = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
-			if (!Directory.Exists(text))
+			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			if (!Directory.Exists(pluginFolder))
 			{
-				string text2 = $"Plugin folder does not exist. {text}";
-				log.Warn((object)text2);
+				string message = $"Plugin folder does not exist. {pluginFolder}";
+				log.Warn(message);
 				return null;
 			}
 			IEAPlugin iEAPlugin = null;
@@ -210,31 +210,31 @@ namespace EAEngine
 			{
 				// The probing path includes "Engine" and the plugin's own folder. Assemblies that
 				// still do not resolve only produce a warning from Ad_AssemblyResolve.
-				string text3 = $"Engine;{text}";
-				log.InfoFormat("Plugin {0} PrivateBinPath: {1}", (object)pluginName, (object)text3);
+				string privateBinPath = $"Engine;{pluginFolder}";
+				log.InfoFormat("Plugin {0} PrivateBinPath: {1}", pluginName, privateBinPath);
 				AppDomain appDomain = AppDomain.CreateDomain(pluginName, AppDomain.CurrentDomain.Evidence, new AppDomainSetup
 				{
 					ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
 					ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile,
 					LoaderOptimization = LoaderOptimization.MultiDomainHost,
-					PrivateBinPath = text3
+					PrivateBinPath = privateBinPath
 				});
 				appDomain.AssemblyResolve += Ad_AssemblyResolve;
 				appDomain.UnhandledException += Ad_UnhandledException;
 				PluginData pluginData = new PluginData();
 				pluginData.AppDomain = appDomain;
-				string text4 = FindAssembly(text);
+				string assemblyPath = FindAssembly(pluginFolder);
 				// The new AppDomain is unloaded when no assembly is found, and nothing is
 				// added to domains, so the caller gets null.
-				if (string.IsNullOrEmpty(text4))
+				if (string.IsNullOrEmpty(assemblyPath))
 				{
-					log.WarnFormat("Could not locate valid plugin assembly for {0}", (object)pluginName);
+					log.WarnFormat("Could not locate valid plugin assembly for {0}", pluginName);
 					AppDomain.Unload(appDomain);
 					return null;
 				}
 				try
 				{
-					if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(text4, "EAPluginLoader.PluginLoader") is IEAPluginLoader iEAPluginLoader)
+					if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(assemblyPath, "EAPluginLoader.PluginLoader") is IEAPluginLoader iEAPluginLoader)
 					{
 						iEAPlugin = iEAPluginLoader.GetInstance();
 						pluginData.Plugin = iEAPlugin;
@@ -244,9 +244,9 @@ namespace EAEngine
 					}
 					else
 					{
-						string text5 = $"Error creating PluginLoader from name:{pluginName} file:{text4}";
-						log.Warn((object)text5);
-						throw new ConfigurationErrorsException(text5);
+						string message = $"Error creating PluginLoader from name:{pluginName} file:{assemblyPath}";
+						log.Warn(message);
+						throw new ConfigurationErrorsException(message);
 					}
 				}
 				catch (Exception)
@@ -260,19 +260,19 @@ namespace EAEngine
 
 		private void Ad_UnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
-			string text = string.Empty;
+			string domainName = string.Empty;
 			AppDomain appDomain = sender as AppDomain;
 			if (appDomain != null)
 			{
-				text = appDomain.FriendlyName;
+				domainName = appDomain.FriendlyName;
 			}
 			Exception ex = (Exception)e.ExceptionObject;
-			log.Error((object)("Ad_UnhandledException: " + text + " " + ex.Message), ex);
+			log.Error("Ad_UnhandledException: " + domainName + " " + ex.Message, ex);
 		}
 
 		private Assembly Ad_AssemblyResolve(object sender, ResolveEventArgs args)
 		{
-			log.Warn((object)("Ad_AssemblyResolve could not resolve: " + args.Name + " " + args.RequestingAssembly?.FullName));
+			log.Warn("Ad_AssemblyResolve could not resolve: " + args.Name + " " + args.RequestingAssembly?.FullName);
 			return null;
 		}
 
@@ -306,39 +306,39 @@ namespace EAEngine
 			{
 				return;
 			}
-			log.InfoFormat("Start UninstallPlugin {0} ", (object)pluginName);
-			log.DebugFormat("StopPlugin -- {0}", (object)pluginName);
+			log.InfoFormat("Start UninstallPlugin {0} ", pluginName);
+			log.DebugFormat("StopPlugin -- {0}", pluginName);
 			try
 			{
 				((IEAPlugin)plugin).Stop();
 			}
 			catch (Exception exception)
 			{
-				log.Warn((object)("Could not stop plugin: " + pluginName + "."), exception);
+				log.Warn("Could not stop plugin: " + pluginName + ".", exception);
 			}
 			// IUninstallPlugin takes precedence. UninstallCleanup only runs when the plugin does
 			// not implement it or the call through TryExecute fails.
 			if (!InterfaceWrapper.TryExecute<IUninstallPlugin>(plugin, log, delegate(IUninstallPlugin unplug)
 			{
-				log.DebugFormat("Supports IUninstallPlugin -- {0}", (object)pluginName);
+				log.DebugFormat("Supports IUninstallPlugin -- {0}", pluginName);
 				unplug.UninstallPlugin((IEAEngine)_engineInternal);
 			}))
 			{
-				log.DebugFormat("UninstallCleanup -- {0}", (object)pluginName);
+				log.DebugFormat("UninstallCleanup -- {0}", pluginName);
 				try
 				{
 					((IEAPlugin)plugin).UninstallCleanup();
 				}
 				catch (Exception exception2)
 				{
-					log.Warn((object)("Could not uninstall cleanup plugin: " + pluginName + "."), exception2);
+					log.Warn("Could not uninstall cleanup plugin: " + pluginName + ".", exception2);
 				}
 			}
-			log.DebugFormat("UnloadPlugin -- {0}", (object)pluginName);
+			log.DebugFormat("UnloadPlugin -- {0}", pluginName);
 			UnloadPlugin(pluginName);
-			log.InfoFormat("Finished UninstallPlugin {0} ", (object)pluginName);
-			string text = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
-			DirectoryInfo directoryInfo = new DirectoryInfo(text);
+			log.InfoFormat("Finished UninstallPlugin {0} ", pluginName);
+			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			DirectoryInfo directoryInfo = new DirectoryInfo(pluginFolder);
 			// Files are listed before deletion; folders are left in place. Each locked file is
 			// renamed to ".old" instead, with up to 3 nested attempts.
 			List<string> list = directoryInfo.EnumerateFiles("*", SearchOption.AllDirectories).Select((FileInfo f) => f.FullName).ToList();
@@ -363,7 +363,7 @@ namespace EAEngine
 			// unload does not block other lookups.
 			if (appDomain != null)
 			{
-				log.InfoFormat("Begin unloading domain {0}", (object)name);
+				log.InfoFormat("Begin unloading domain {0}", name);
 				appDomain.UnhandledException -= Ad_UnhandledException;
 				appDomain.AssemblyResolve -= Ad_AssemblyResolve;
 				try
@@ -372,13 +372,13 @@ namespace EAEngine
 				}
 				catch (Exception exception)
 				{
-					log.Debug((object)("Could not unload domain " + name), exception);
+					log.Debug("Could not unload domain " + name, exception);
 				}
 				finally
 				{
 					appDomain = null;
 				}
-				log.DebugFormat("Finished unloading domain {0}", (object)name);
+				log.DebugFormat("Finished unloading domain {0}", name);
 			}
 		}
 
@@ -386,7 +386,7 @@ namespace EAEngine
 		{
 			if (domains == null)
 			{
-				log.Info((object)"No plugin domains to unload");
+				log.Info("No plugin domains to unload");
 				return;
 			}
 			List<KeyValuePair<string, PluginData>> localDomains;
@@ -400,17 +400,17 @@ namespace EAEngine
 			{
 				Dictionary<string, Task<bool>> stopTasks = localDomains.ToDictionary((KeyValuePair<string, PluginData> d) => d.Key, (KeyValuePair<string, PluginData> d) => TaskSupport.Run(delegate
 				{
-					string text = d.Value?.AppDomain.FriendlyName ?? d.Key;
+					string domainName = d.Value?.AppDomain.FriendlyName ?? d.Key;
 					try
 					{
-						log.Info((object)("Stop called for " + text));
+						log.Info("Stop called for " + domainName);
 						d.Value?.Plugin?.Stop();
-						log.Info((object)("Stop completed for " + text));
+						log.Info("Stop completed for " + domainName);
 						return true;
 					}
 					catch (Exception exception)
 					{
-						log.Warn((object)("UnloadPlugins: Error stopping " + text + " plugin."), exception);
+						log.Warn("UnloadPlugins: Error stopping " + domainName + " plugin.", exception);
 					}
 					return false;
 				}));
@@ -430,13 +430,13 @@ namespace EAEngine
 						}
 						if (!flag)
 						{
-							log.Error((object)("Could not stop plugin " + item.Key + " in time"));
+							log.Error("Could not stop plugin " + item.Key + " in time");
 						}
 					}
 				}
 				catch (Exception exception)
 				{
-					log.Error((object)"An exception occurred stopping the plugin", exception);
+					log.Error("An exception occurred stopping the plugin", exception);
 				}
 				Exception lastException = null;
 				// Every domain is unloaded even after failures. Only the last exception is
@@ -450,7 +450,7 @@ namespace EAEngine
 					catch (Exception ex)
 					{
 						lastException = ex;
-						log.Error((object)("An exception occurred unloading the plugin, " + pair.Key + " appdomain"), ex);
+						log.Error("An exception occurred unloading the plugin, " + pair.Key + " appdomain", ex);
 					}
 				});
 				if (lastException != null)
@@ -462,17 +462,17 @@ namespace EAEngine
 
 		public void PluginUnloading(string name)
 		{
-			log.InfoFormat("Plugin Unloading {0}", (object)name);
+			log.InfoFormat("Plugin Unloading {0}", name);
 			lock (domains)
 			{
 				if (domains.ContainsKey(name))
 				{
 					domains.Remove(name);
-					log.InfoFormat("Domain removed for {0}", (object)name);
+					log.InfoFormat("Domain removed for {0}", name);
 				}
 				else
 				{
-					log.InfoFormat("No domain matching {0}", (object)name);
+					log.InfoFormat("No domain matching {0}", name);
 				}
 			}
 		}
@@ -494,9 +494,9 @@ namespace EAEngine
 			}
 			list.ForEach(delegate(KeyValuePair<string, PluginData> pair)
 			{
-				log.DebugFormat("Start UninstallPlugin = '{0}'", (object)pair.Key);
+				log.DebugFormat("Start UninstallPlugin = '{0}'", pair.Key);
 				UninstallPlugin(pair.Key);
-				log.DebugFormat("Finish UninstallPlugin = '{0}'", (object)pair.Key);
+				log.DebugFormat("Finish UninstallPlugin = '{0}'", pair.Key);
 			});
 			IPolicyHandler policyHandler = _engineInternal?.PolicyHandler;
 			if (policyHandler != null)
@@ -521,33 +521,33 @@ namespace EAEngine
 			{
 				try
 				{
-					log.Info((object)("Stop plugin " + pluginName));
+					log.Info("Stop plugin " + pluginName);
 					pluginClient.Stop(new Empty());
 				}
 				catch (Exception exception)
 				{
-					log.Error((object)("Error while stopping plugin " + pluginFolderName), exception);
+					log.Error("Error while stopping plugin " + pluginFolderName, exception);
 				}
 				try
 				{
-					log.Info((object)("Uninstalling plugin " + pluginName));
+					log.Info("Uninstalling plugin " + pluginName);
 					pluginClient.UninstallCleanup(new Empty());
 				}
 				catch (Exception exception2)
 				{
-					log.Error((object)("Error while uninstalling plugin " + pluginFolderName), exception2);
+					log.Error("Error while uninstalling plugin " + pluginFolderName, exception2);
 				}
 				try
 				{
-					log.Info((object)("Exiting plugin " + pluginName));
+					log.Info("Exiting plugin " + pluginName);
 					pluginClient.Exit(new Empty());
 				}
 				catch (Exception)
 				{
 				}
 			}
-			string text = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginFolderName);
-			DirectoryInfo directoryInfo = new DirectoryInfo(text);
+			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginFolderName);
+			DirectoryInfo directoryInfo = new DirectoryInfo(pluginFolder);
 			List<string> list = directoryInfo.EnumerateFiles("*", SearchOption.AllDirectories).Select((FileInfo f) => f.FullName).ToList();
 			list.ForEach(delegate(string f)
 			{
@@ -574,13 +574,13 @@ namespace EAEngine
 						IHostPluginData hostPluginData = _engineInternal.PolicyHandler?.HostPlugins.FirstOrDefault((IHostPluginData x) => x.ClientAbsolutePath == clientAbsolutePath);
 						if (hostPluginData != null)
 						{
-							log.Info((object)(pluginFolderName + " found in host plugin data."));
+							log.Info(pluginFolderName + " found in host plugin data.");
 							UninstallNewPlugin(hostPluginData.PluginClient, hostPluginData.PluginName, hostPluginData.PluginFolderName, hostPluginData.PipeServerExists);
 							_engineInternal.PolicyHandler.HostPlugins.Remove(hostPluginData);
 						}
 						else
 						{
-							log.Info((object)(pluginFolderName + " not found in host plugin data."));
+							log.Info(pluginFolderName + " not found in host plugin data.");
 							try
 							{
 								string fileName = Path.GetFileName(clientAbsolutePath);
@@ -593,7 +593,7 @@ namespace EAEngine
 							}
 							catch (Exception exception)
 							{
-								log.Error((object)("Could not uninstall plugin: " + pluginFolderName), exception);
+								log.Error("Could not uninstall plugin: " + pluginFolderName, exception);
 							}
 						}
 					});
@@ -623,7 +623,7 @@ namespace EAEngine
 					}
 					catch (Exception exception2)
 					{
-						log.Info((object)("Could not unload " + pair.Key), exception2);
+						log.Info("Could not unload " + pair.Key, exception2);
 						errorUnloading = true;
 					}
 				}
@@ -645,19 +645,19 @@ namespace EAEngine
 				// other DLL. A file that fails verification is skipped, not fatal.
 				foreach (string path in KnownAssemblies)
 				{
-					string text = Path.Combine(folderPath, path);
-					if (File.Exists(text))
+					string assemblyPath = Path.Combine(folderPath, path);
+					if (File.Exists(assemblyPath))
 					{
 						try
 						{
-							new FileVerifier().SOLSALIXVerify(text);
+							new FileVerifier().SOLSALIXVerify(assemblyPath);
 						}
 						catch (Exception ex)
 						{
-							log.InfoFormat("skipping unverified assembly : {0} : {1}", (object)text, (object)ex);
+							log.InfoFormat("skipping unverified assembly : {0} : {1}", assemblyPath, ex);
 							continue;
 						}
-						return text;
+						return assemblyPath;
 					}
 				}
 				FileSystemInfo[] fileSystemInfos = new DirectoryInfo(folderPath).GetFileSystemInfos("*.dll");
@@ -669,7 +669,7 @@ namespace EAEngine
 					}
 					catch (Exception ex2)
 					{
-						log.InfoFormat("skipping unverified assembly : {0} : {1}", (object)fileSystemInfo.FullName, (object)ex2);
+						log.InfoFormat("skipping unverified assembly : {0} : {1}", fileSystemInfo.FullName, ex2);
 						continue;
 					}
 					// Referenced assemblies are preloaded into the reflection-only context so that
@@ -689,11 +689,11 @@ namespace EAEngine
 			}
 			catch (BadImageFormatException innerException)
 			{
-				log.Warn((object)"FindAssembly - Loaded bad image while finding assembly info.", innerException);
+				log.Warn("FindAssembly - Loaded bad image while finding assembly info.", innerException);
 			}
 			catch (Exception exception)
 			{
-				log.Warn((object)"FindAssembly - General failure while finding assembly info.", exception);
+				log.Warn("FindAssembly - General failure while finding assembly info.", exception);
 			}
 			return null;
 		}
@@ -706,7 +706,7 @@ namespace EAEngine
 				// counted down only when a ".old" file already exists.
 				if (recurseLimit <= 0)
 				{
-					log.Warn((object)"SafeFileDelete - recursion limit reached - begin unwinding");
+					log.Warn("SafeFileDelete - recursion limit reached - begin unwinding");
 					return;
 				}
 				if (File.Exists(fileName))
@@ -714,25 +714,25 @@ namespace EAEngine
 					try
 					{
 						File.Delete(fileName);
-						log.Debug((object)("SafeDeleted file " + fileName + " "));
+						log.Debug("SafeDeleted file " + fileName + " ");
 					}
 					catch (Exception)
 					{
-						string text = fileName + ".old";
-						if (File.Exists(text))
+						string oldFileName = fileName + ".old";
+						if (File.Exists(oldFileName))
 						{
-							SafeFileDelete(text, --recurseLimit);
+							SafeFileDelete(oldFileName, --recurseLimit);
 						}
 						// The Move still throws when the ".old" file could not be removed. The
 						// outer catch logs this and rethrows to the caller.
-						File.Move(fileName, text);
-						log.Debug((object)("Renamed " + fileName + " to " + text));
+						File.Move(fileName, oldFileName);
+						log.Debug("Renamed " + fileName + " to " + oldFileName);
 					}
 				}
 			}
 			catch (Exception)
 			{
-				log.Info((object)("Failed SafeDeleting " + fileName));
+				log.Info("Failed SafeDeleting " + fileName);
 				throw;
 			}
 		}
@@ -771,17 +771,17 @@ namespace EAEngine
 				bool biosRestart = (rebootReasons & RebootReasons.BIOSRestart) == RebootReasons.BIOSRestart;
 				if (pendingReboot || biosRestart)
 				{
-					string text = instance.Get("AssetRebootReasonsFirstSeen");
+					string firstSeen = instance.Get("AssetRebootReasonsFirstSeen");
 					// The first sighting only records the time and passes the reasons through
 					// unchanged.
-					if (string.IsNullOrWhiteSpace(text))
+					if (string.IsNullOrWhiteSpace(firstSeen))
 					{
 						// Times are stored with DateTime.Now.ToString() and read back with
 						// DateTime.TryParse, both culture dependent. A value that no longer parses
 						// leaves the reasons unchanged and is never rewritten.
 						instance.Set("AssetRebootReasonsFirstSeen", DateTime.Now.ToString());
 					}
-					else if (DateTime.TryParse(text, out var result))
+					else if (DateTime.TryParse(firstSeen, out var result))
 					{
 						double totalHours = (DateTime.Now - result).TotalHours;
 						// Once reasons have persisted 24 hours, they are reported as None. The
@@ -790,13 +790,13 @@ namespace EAEngine
 						// 08:00 Monday, then from 08:00 Tuesday every call returns None.
 						if (totalHours >= 24.0)
 						{
-							string text2 = instance.Get("AssetRebootRequiredEventLastSeen");
-							if (string.IsNullOrWhiteSpace(text2))
+							string lastSeen = instance.Get("AssetRebootRequiredEventLastSeen");
+							if (string.IsNullOrWhiteSpace(lastSeen))
 							{
 								instance.Set("AssetRebootRequiredEventLastSeen", DateTime.Now.ToString());
 								_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);
 							}
-							else if (DateTime.TryParse(text2, out var result2))
+							else if (DateTime.TryParse(lastSeen, out var result2))
 							{
 								double totalHours2 = (DateTime.Now - result2).TotalHours;
 								if (totalHours2 >= 24.0)
@@ -805,7 +805,7 @@ namespace EAEngine
 									_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);
 								}
 							}
-							log.Debug((object)"Reset reboot reasons to no reboot");
+							log.Debug("Reset reboot reasons to no reboot");
 							return RebootReasons.NoReboot;
 						}
 					}
