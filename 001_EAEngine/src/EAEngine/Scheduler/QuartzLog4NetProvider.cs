@@ -16,20 +16,21 @@ namespace EAEngine.Scheduler
             return (level, func, exception, parameters) =>
             {
                 // The message from func is written, followed by any parameters joined with
-                // spaces, along with any exception the call carries.
+                // spaces, along with any exception the call carries; it is built only for the
+                // levels that are written.
                 if (func != null)
                 {
-                    string message = name + " " + func() + " " + string.Join(" ", parameters);
+                    string Message() => name + " " + func() + " " + string.Join(" ", parameters);
                     switch (level)
                     {
                         case LogLevel.Info:
-                            log.Info(message);
+                            log.Info(Message());
                             break;
                         case LogLevel.Warn:
-                            log.Warn(message);
+                            log.Warn(Message());
                             break;
                         case LogLevel.Error:
-                            log.Error(message);
+                            log.Error(Message());
                             break;
                         case LogLevel.Debug:
                             // Debug output from Quartz is deliberately discarded, and Trace and
