@@ -82,7 +82,7 @@ namespace EAEngine
 		public Version GetPluginVersion(string pluginName)
 		{
 			log.InfoFormat("Attempting to load version for {0}", pluginName);
-			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			string pluginFolder = Path.Combine(_engineInternal.PluginFolder, pluginName);
 			PluginCleanup.CleanupInterruptedPluginInstallOrUpdate(pluginFolder, pluginName);
 			string assemblyPath = FindAssembly(pluginFolder);
 			if (!string.IsNullOrEmpty(assemblyPath) && File.Exists(assemblyPath))
@@ -192,14 +192,14 @@ namespace EAEngine
 
 		public IEAPlugin LoadPlugin(string pluginName)
 		{
-			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			string pluginFolder = Path.Combine(_engineInternal.PluginFolder, pluginName);
 			if (!Directory.Exists(pluginFolder))
 			{
 				string message = $"Plugin folder does not exist. {pluginFolder}";
 				log.Warn(message);
 				return null;
 			}
-			IEAPlugin iEAPlugin = null;
+			IEAPlugin plugin = null;
 			// Any existing domain for this name is unloaded before the new one is created, so at
 			// most one domain per plugin name is kept in domains.
 			if (domains.ContainsKey(pluginName))
@@ -234,10 +234,10 @@ namespace EAEngine
 				}
 				try
 				{
-					if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(assemblyPath, "EAPluginLoader.PluginLoader") is IEAPluginLoader iEAPluginLoader)
+					if ((IEAPluginLoader)appDomain.CreateInstanceFromAndUnwrap(assemblyPath, "EAPluginLoader.PluginLoader") is IEAPluginLoader pluginLoader)
 					{
-						iEAPlugin = iEAPluginLoader.GetInstance();
-						pluginData.Plugin = iEAPlugin;
+						plugin = pluginLoader.GetInstance();
+						pluginData.Plugin = plugin;
 						// The entry is only stored after GetInstance succeeds, so domains never holds
 						// a PluginData whose Plugin is null from this path.
 						domains[pluginName] = pluginData;
@@ -255,7 +255,7 @@ namespace EAEngine
 					throw;
 				}
 			}
-			return iEAPlugin;
+			return plugin;
 		}
 
 		private void Ad_UnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -310,7 +310,7 @@ namespace EAEngine
 			log.DebugFormat("StopPlugin -- {0}", pluginName);
 			try
 			{
-				((IEAPlugin)plugin).Stop();
+				plugin.Stop();
 			}
 			catch (Exception exception)
 			{
@@ -321,13 +321,13 @@ namespace EAEngine
 			if (!InterfaceWrapper.TryExecute<IUninstallPlugin>(plugin, log, delegate(IUninstallPlugin unplug)
 			{
 				log.DebugFormat("Supports IUninstallPlugin -- {0}", pluginName);
-				unplug.UninstallPlugin((IEAEngine)_engineInternal);
+				unplug.UninstallPlugin(_engineInternal);
 			}))
 			{
 				log.DebugFormat("UninstallCleanup -- {0}", pluginName);
 				try
 				{
-					((IEAPlugin)plugin).UninstallCleanup();
+					plugin.UninstallCleanup();
 				}
 				catch (Exception exception2)
 				{
@@ -337,7 +337,7 @@ namespace EAEngine
 			log.DebugFormat("UnloadPlugin -- {0}", pluginName);
 			UnloadPlugin(pluginName);
 			log.InfoFormat("Finished UninstallPlugin {0} ", pluginName);
-			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginName);
+			string pluginFolder = Path.Combine(_engineInternal.PluginFolder, pluginName);
 			DirectoryInfo directoryInfo = new DirectoryInfo(pluginFolder);
 			// Files are listed before deletion; folders are left in place. Each locked file is
 			// renamed to ".old" instead, with up to 3 nested attempts.
@@ -423,12 +423,12 @@ namespace EAEngine
 						select d.Value, new TimeSpan(0, 2, 0));
 					foreach (KeyValuePair<string, Task<bool>> item in stopTasks)
 					{
-						bool flag = false;
+						bool stopped = false;
 						if (item.Value.IsCompleted)
 						{
-							flag = item.Value.Result;
+							stopped = item.Value.Result;
 						}
-						if (!flag)
+						if (!stopped)
 						{
 							log.Error("Could not stop plugin " + item.Key + " in time");
 						}
@@ -503,9 +503,9 @@ namespace EAEngine
 			{
 				// The list is walked backwards by index; after each plugin is uninstalled the
 				// whole list is cleared.
-				for (int num = policyHandler.HostPlugins.Count - 1; num >= 0; num--)
+				for (int index = policyHandler.HostPlugins.Count - 1; index >= 0; index--)
 				{
-					IHostPluginData hostPluginData = policyHandler.HostPlugins[num];
+					IHostPluginData hostPluginData = policyHandler.HostPlugins[index];
 					UninstallNewPlugin(hostPluginData.PluginClient, hostPluginData.PluginName, hostPluginData.PluginFolderName, hostPluginData.PipeServerExists);
 				}
 				policyHandler.HostPlugins?.Clear();
@@ -546,7 +546,7 @@ namespace EAEngine
 				{
 				}
 			}
-			string pluginFolder = Path.Combine(((IEAEngine)_engineInternal).PluginFolder, pluginFolderName);
+			string pluginFolder = Path.Combine(_engineInternal.PluginFolder, pluginFolderName);
 			DirectoryInfo directoryInfo = new DirectoryInfo(pluginFolder);
 			List<string> list = directoryInfo.EnumerateFiles("*", SearchOption.AllDirectories).Select((FileInfo f) => f.FullName).ToList();
 			list.ForEach(delegate(string f)
@@ -557,11 +557,11 @@ namespace EAEngine
 
 		public IEnumerable<string> UninstallPluginsExceptFor(IEnumerable<string> pluginsToKeep)
 		{
-			DirectoryInfo directoryInfo = new DirectoryInfo(((IEAEngine)_engineInternal).PluginFolder);
+			DirectoryInfo directoryInfo = new DirectoryInfo(_engineInternal.PluginFolder);
 			// Only plugin folders that contain files directly are candidates. Names are compared
 			// with Except's default, case-sensitive string comparer.
-			IEnumerable<string> enumerable = directoryInfo.GetDirectories().Where((DirectoryInfo d) => d.GetFiles().Any()).Select((DirectoryInfo s) => s.Name).Except(pluginsToKeep);
-			foreach (string pluginFolderName in enumerable)
+			IEnumerable<string> foldersToUninstall = directoryInfo.GetDirectories().Where((DirectoryInfo d) => d.GetFiles().Any()).Select((DirectoryInfo s) => s.Name).Except(pluginsToKeep);
+			foreach (string pluginFolderName in foldersToUninstall)
 			{
 				string clientAbsolutePath;
 				if (_engineInternal.IsNewPlugin(pluginFolderName, out var _, out clientAbsolutePath))
@@ -605,18 +605,18 @@ namespace EAEngine
 					LoadPlugin(pluginFolderName);
 				}
 			}
-			List<string> list = new List<string>();
-			List<KeyValuePair<string, PluginData>> list2;
+			List<string> uninstalledNames = new List<string>();
+			List<KeyValuePair<string, PluginData>> loadedDomains;
 			lock (domains)
 			{
-				list2 = domains.ToList();
+				loadedDomains = domains.ToList();
 			}
 			bool errorUnloading = false;
-			list2.ForEach(delegate(KeyValuePair<string, PluginData> pair)
+			loadedDomains.ForEach(delegate(KeyValuePair<string, PluginData> pair)
 			{
 				if (!pluginsToKeep.Contains(pair.Key))
 				{
-					list.Add(pair.Value.Plugin.Name);
+					uninstalledNames.Add(pair.Value.Plugin.Name);
 					try
 					{
 						UninstallPlugin(pair.Key);
@@ -634,7 +634,7 @@ namespace EAEngine
 				// have been tried.
 				throw new RestartNeededException("Could not uninstall plugins");
 			}
-			return list;
+			return uninstalledNames;
 		}
 
 		private string FindAssembly(string folderPath)
@@ -781,14 +781,14 @@ namespace EAEngine
 						// leaves the reasons unchanged and is never rewritten.
 						instance.Set("AssetRebootReasonsFirstSeen", DateTime.Now.ToString());
 					}
-					else if (DateTime.TryParse(firstSeen, out var result))
+					else if (DateTime.TryParse(firstSeen, out var firstSeenTime))
 					{
-						double totalHours = (DateTime.Now - result).TotalHours;
+						double hoursSinceFirstSeen = (DateTime.Now - firstSeenTime).TotalHours;
 						// Once reasons have persisted 24 hours, they are reported as None. The
 						// reboot-required event with None is posted at most once per 24 hours,
 						// tracked by AssetRebootRequiredEventLastSeen. Example: first seen at
 						// 08:00 Monday, then from 08:00 Tuesday every call returns None.
-						if (totalHours >= 24.0)
+						if (hoursSinceFirstSeen >= 24.0)
 						{
 							string lastSeen = instance.Get("AssetRebootRequiredEventLastSeen");
 							if (string.IsNullOrWhiteSpace(lastSeen))
@@ -796,10 +796,10 @@ namespace EAEngine
 								instance.Set("AssetRebootRequiredEventLastSeen", DateTime.Now.ToString());
 								_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);
 							}
-							else if (DateTime.TryParse(lastSeen, out var result2))
+							else if (DateTime.TryParse(lastSeen, out var lastSeenTime))
 							{
-								double totalHours2 = (DateTime.Now - result2).TotalHours;
-								if (totalHours2 >= 24.0)
+								double hoursSinceLastSeen = (DateTime.Now - lastSeenTime).TotalHours;
+								if (hoursSinceLastSeen >= 24.0)
 								{
 									instance.Set("AssetRebootRequiredEventLastSeen", DateTime.Now.ToString());
 									_engineInternal.InternalPostRebootRequiredEvent(RebootReasons.NoReboot);

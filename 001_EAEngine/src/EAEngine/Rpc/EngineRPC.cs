@@ -39,8 +39,8 @@ namespace EAEngine.Rpc
         public override Task<StringValue> Decrypt(StringValue request, ServerCallContext context)
         {
             _engine.GrpcVerifier.Verify(context?.Peer);
-            string text = _engine.Encryptor.Decrypt(request.Value);
-            return Task.FromResult(new StringValue { Value = text });
+            string decrypted = _engine.Encryptor.Decrypt(request.Value);
+            return Task.FromResult(new StringValue { Value = decrypted });
         }
 
         public override Task<Empty> DoReboot(RebootValue request, ServerCallContext context)
@@ -117,8 +117,8 @@ namespace EAEngine.Rpc
                 url = CommandApiUrlPrefix + newSerializedContext;
             }
 
-            string text = _engine.FetchFromNebula(url, request.PluginName);
-            return Task.FromResult(new StringValue { Value = text });
+            string response = _engine.FetchFromNebula(url, request.PluginName);
+            return Task.FromResult(new StringValue { Value = response });
         }
 
         public override Task<Draberia.EA.Rpc.Exclusions> GetExclusions(Empty request, ServerCallContext context)

@@ -422,9 +422,9 @@ namespace EAEngine.UserModules
                     var fileName = Path.Combine(AppFolder, processName + ".exe");
                     // A missing policy or setting counts as false; the value is only logged and
                     // does not gate the launch.
-                    var flag = (svcPolicy?.EndpointInterfaceOptions.ShowTrayIcon).GetValueOrDefault();
+                    var showTrayIcon = (svcPolicy?.EndpointInterfaceOptions.ShowTrayIcon).GetValueOrDefault();
 
-                    log.Info($"EnforceEndpointInterfacePolicy - ShowTrayPolicy setting = {flag}");
+                    log.Info($"EnforceEndpointInterfacePolicy - ShowTrayPolicy setting = {showTrayIcon}");
 
                     var sessionInfos = WindowSession.ListSessionsInfo();
                     foreach (var sessionInfo in sessionInfos)
