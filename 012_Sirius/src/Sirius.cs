@@ -160,8 +160,8 @@ namespace Sirius
 	}
 
 	/// <summary>
-	/// Holds one HttpClient for update checks and one for downloads, each created on first use.
-	/// Timeout is copied onto a client before every call.
+	/// Holds one HttpClient for update checks and one for downloads, each created on first use
+	/// and again whenever Timeout has changed.
 	/// </summary>
 	public class SiriusClient
 	{
@@ -202,12 +202,6 @@ namespace Sirius
 			try {
 				UpdateResponse ret = null;
 				var client = getSiriusHttpClient(ignoreMetering);
-				if(client.Timeout != Timeout)
-				{
-					siriusHttpClient = null;
-					client = getSiriusHttpClient(ignoreMetering);
-					client.Timeout = Timeout;
-				}
 				// The request properties are serialized under their own snake_case names, since
 				// UpdateRequest carries no JsonProperty attributes.
 				var httpContent = new StringContent(JsonConvert.SerializeObject(ur), Encoding.UTF8, "application/json");
@@ -244,12 +238,6 @@ namespace Sirius
 
 			try {
 				var client = getDownloadClient();
-				if(client.Timeout != Timeout)
-				{
-					downloadClient = null;
-					client = getDownloadClient();
-					client.Timeout = Timeout;
-				}
 				var httpResponse = await client.GetAsync(uri, cancel);
 				using (httpResponse) {
 					LogInfo(string.Format("Response status code {0}", httpResponse.StatusCode));
@@ -275,12 +263,6 @@ namespace Sirius
 			try
 			{
 				var client = getDownloadClient();
-                if (client.Timeout != Timeout)
-                {
-                    downloadClient = null;
-                    client = getDownloadClient();
-                    client.Timeout = Timeout;
-                }
 				// ResponseHeadersRead returns once headers arrive, so the body is streamed below
 				// instead of buffered.
 				var httpResponse = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
@@ -349,9 +331,11 @@ namespace Sirius
 		{
 			// Host, token and headers are read only when the client is first built. Later changes
 			// to these properties do not reach an existing client; the ignore-metering value set
-			// here is replaced by the header each update check sets on its own request.
-			if(siriusHttpClient == null) {
+			// here is replaced by the header each update check sets on its own request. A changed
+			// Timeout gets a new client, as a client that has sent a request can't take a new one.
+			if(siriusHttpClient == null || siriusHttpClient.Timeout != Timeout) {
 				siriusHttpClient = getClient();
+				siriusHttpClient.Timeout = Timeout;
 				siriusHttpClient.BaseAddress = Host;
 				siriusHttpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 				// Sent as Token token="<ConsumerApiToken>" on every update check.
@@ -363,8 +347,9 @@ namespace Sirius
 
 		HttpClient getDownloadClient()
 		{
-			if(downloadClient == null) {
+			if(downloadClient == null || downloadClient.Timeout != Timeout) {
 				downloadClient = getClient();
+				downloadClient.Timeout = Timeout;
 			}
 			return downloadClient;
 		}
