@@ -1,5 +1,6 @@
 using log4net;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -32,8 +33,9 @@ namespace EAEngine.Pipes
         Action<String, ulong> onMessageReceived = null;
 
         NamedPipeServerStream rootWriterStream;
-        Dictionary<ulong, NamedPipeServerStream> clientWriteStreams;
-        Dictionary<ulong, NamedPipeServerStream> clientReadStreams;
+        // The accept loop, each client's listener task and the senders use them at once.
+        ConcurrentDictionary<ulong, NamedPipeServerStream> clientWriteStreams;
+        ConcurrentDictionary<ulong, NamedPipeServerStream> clientReadStreams;
         private bool canGetPipePid;
         private readonly bool isWindows;
         private ulong legacyPipeCounter;
@@ -41,8 +43,8 @@ namespace EAEngine.Pipes
         public IPCPipes(CancellationToken cancelToken)
         {
             this.cancelToken = cancelToken;
-            clientWriteStreams = new Dictionary<ulong, NamedPipeServerStream>();
-            clientReadStreams = new Dictionary<ulong, NamedPipeServerStream>();
+            clientWriteStreams = new ConcurrentDictionary<ulong, NamedPipeServerStream>();
+            clientReadStreams = new ConcurrentDictionary<ulong, NamedPipeServerStream>();
             Version winSvr2008 = new Version(6, 0, 0, 0);
             // Off Windows the version is the kernel's, and pipes have no client PID call, no ACL
             // and no message mode.
@@ -108,10 +110,10 @@ namespace EAEngine.Pipes
 
                         if (clientReadStreams.ContainsKey(processId))
                         {
-                            clientReadStreams.Remove(processId);
+                            clientReadStreams.TryRemove(processId, out _);
                         }
 
-                        clientReadStreams.Add(processId, clientReaderStream);
+                        clientReadStreams.TryAdd(processId, clientReaderStream);
 
                         StartClientServerPipeListening(clientReaderStream, processId);
 
@@ -119,10 +121,10 @@ namespace EAEngine.Pipes
 
                         if (clientWriteStreams.ContainsKey(processId))
                         {
-                            clientWriteStreams.Remove(processId);
+                            clientWriteStreams.TryRemove(processId, out _);
                         }
 
-                        clientWriteStreams.Add(processId, clientWriterStream);
+                        clientWriteStreams.TryAdd(processId, clientWriterStream);
 
                     } while (!cancelToken.IsCancellationRequested && !String.IsNullOrEmpty(commandLine));
 
@@ -265,12 +267,12 @@ namespace EAEngine.Pipes
                 finally
                 {
                     serverStream.Dispose();
-                    clientReadStreams.Remove(clientPid);
+                    clientReadStreams.TryRemove(clientPid, out _);
 
                     if (clientWriteStreams.ContainsKey(clientPid))
                     {
                         clientWriteStreams[clientPid].Dispose();
-                        clientWriteStreams.Remove(clientPid);
+                        clientWriteStreams.TryRemove(clientPid, out _);
                     }
 
                     OnClientDisconnected?.Invoke(clientPid);
@@ -334,7 +336,7 @@ namespace EAEngine.Pipes
                     PipeAccessRights.ReadData | PipeAccessRights.WriteData |
                     PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes |
                     PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes |
-                    PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions,
+                    PipeAccessRights.ReadPermissions,
                     AccessControlType.Allow));
             sec.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.FullControl, AccessControlType.Allow));
             sec.AddAccessRule(new PipeAccessRule(localSys, PipeAccessRights.FullControl, AccessControlType.Allow));

@@ -42,8 +42,8 @@ namespace EAEngine.Pipes
                 // The network deny rule keeps remote callers out whatever the allow rules below
                 // grant.
                 pipeSecurity.AddAccessRule(new PipeAccessRule(network, PipeAccessRights.FullControl, AccessControlType.Deny));
-                // Built-in users may read, write and create new instances but get no full control,
-                // so they cannot change the pipe's permissions.
+                // Built-in users may read and write but get no full control, so they cannot change
+                // the pipe's permissions, nor create instances of their own under its name.
                 pipeSecurity.AddAccessRule(new PipeAccessRule(users,
                     PipeAccessRights.ReadData |
                     PipeAccessRights.WriteData |
@@ -51,7 +51,6 @@ namespace EAEngine.Pipes
                     PipeAccessRights.WriteAttributes |
                     PipeAccessRights.ReadExtendedAttributes |
                     PipeAccessRights.WriteExtendedAttributes |
-                    PipeAccessRights.CreateNewInstance |
                     PipeAccessRights.ReadPermissions,
                     AccessControlType.Allow));
                 pipeSecurity.AddAccessRule(new PipeAccessRule(owner, PipeAccessRights.FullControl, AccessControlType.Allow));
