@@ -388,7 +388,8 @@ namespace EAEngine.Scheduler
             await _asyncBarier.AcquireAsync(cancelToken);
             try
             {
-                var triggerKey = GetTriggerKey(scheduleId, group);
+                // The schedule's first trigger: they are named trig_<id>_<n> from 1.
+                var triggerKey = GetTriggerKey($"{scheduleId}_1", group);
                 if (await scheduler.CheckExists(triggerKey, cancelToken))
                 {
                     var trigger = await scheduler.GetTrigger(triggerKey, cancelToken);

@@ -33,6 +33,7 @@ namespace AlphaTests.EngineJobs
                 host.ScheduleCommand(command, MisfireInstructions.FireOnce);
 
                 Assert.IsTrue(host.IsScheduled(command.ScheduleId));
+                Assert.AreEqual(command.ScheduleId, host.GetTrigger(command.ScheduleId)?.JobKey.Name);
                 Assert.IsFalse(host.IsScheduled("plugin-other"));
                 host.RemoveScheduledJob(command.ScheduleId);
                 Assert.IsFalse(host.IsScheduled(command.ScheduleId));
