@@ -175,6 +175,7 @@ namespace EAEngine.Http
                     IWebStoreEntry requestEntry = webClientStore.Get(cancelToken);
                     if (requestEntry != null)
                     {
+                        Task response = null;
                         try
                         {
                             WaitIfPaused(cancelToken);
@@ -183,7 +184,7 @@ namespace EAEngine.Http
                                 LogRequestEntry(requestEntry); // this method should never fail - impact of failure very low 
                                 // The response is awaited, so posts go strictly one at a time in
                                 // store order.
-                                var response = client.PostWithRetryForever(requestEntry, cancelToken);
+                                response = client.PostWithRetryForever(requestEntry, cancelToken);
                                 response.Wait(cancelToken);
                             }
                         }
@@ -208,6 +209,12 @@ namespace EAEngine.Http
                             // able to troubleshoot issues quickly as well so we will log
                             // the error for now.
                         }
+                        finally
+                        {
+                            // An entry taken but not posted before cancellation goes back to the
+                            // store; a post started returns its own entry when cancelled.
+                            if (response == null && cancelToken.IsCancellationRequested) webClientStore.Reset(requestEntry);
+                        }
                     }
                 }
 
@@ -224,13 +231,14 @@ namespace EAEngine.Http
 
                     if (requestEntry != null)
                     {
+                        Task response = null;
                         try
                         {
                             WaitIfPaused(cancelSource.Token);
                             if (!cancelSource.IsCancellationRequested)
                             {
                                 LogRequestEntry(requestEntry); // this method should never fail - impact of failure very low
-                                var response = client.PostWithRetryForever(requestEntry, cancelSource.Token);
+                                response = client.PostWithRetryForever(requestEntry, cancelSource.Token);
                                 response.Wait(cancelSource.Token);
                             }
                         }
@@ -244,6 +252,10 @@ namespace EAEngine.Http
                             // error logging to avoid excessive logging but we need to be
                             // able to troubleshoot issues quickly as well so we will log
                             // the error for now.
+                        }
+                        finally
+                        {
+                            if (response == null && cancelSource.IsCancellationRequested) webClientStore.Reset(requestEntry);
                         }
                     }
                 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using EAEngine.Configuration;
+using EAEngine.DataContract;
 using EAEngine.Http;
 using NUnit.Framework;
 using SystemWrapper.IO;
@@ -37,6 +38,24 @@ namespace AlphaTests.Engine
 
             Assert.IsTrue(sender.Wait(5000));
             Assert.AreEqual(request.Id, sender.Result.Id);
+        }
+
+        [Test]
+        public void ARequestTakenWhileSendingIsPausedIsBackInTheQueueAfterStop()
+        {
+            var stores = new EAWebClientStoreFactory(new FileWrap(), folder);
+            var store = stores.GetWebClientStore();
+            var communicator = new NebulaCommunicator(store, new EAWebClientFactory(null, stores, null, RegistrationStatus.Failed));
+            communicator.Start(true);
+            Thread.Sleep(200);
+            communicator.Pause();
+            var request = store.CreateEntry();
+            store.Add(request);
+            Thread.Sleep(200);
+
+            communicator.Stop();
+
+            Assert.AreEqual(request.Id, store.Get(new CancellationTokenSource(1000).Token)?.Id);
         }
 
         [Test]
