@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -8,11 +9,10 @@ namespace IxleRel.Logging
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("LogUpdater");
         /// <summary>
-        /// This name is resolved against the process working directory, not AppDomain.BaseDirectory
-        /// as LogUpdateChecker uses, so both point at one file only when the two directories
-        /// coincide.
+        /// Beside the service, as LogUpdateChecker looks for it: a service's working directory is
+        /// not its own.
         /// </summary>
-        private static readonly string log4netConfigFile = "log4net.config";
+        private static readonly string log4netConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LogUpdateChecker.Log4netConfigFilename);
 
         private readonly bool validLog4netConfig;
 
