@@ -119,7 +119,8 @@ namespace EATray
 
 				Message = rebootPostponeCommand.Message;
 
-				if (rebootPostponeCommand.RemindMeIntervals != null)
+				// A missing or empty list (a plug-in's request without intervals arrives empty) keeps the current intervals.
+				if (rebootPostponeCommand.RemindMeIntervals?.Length > 0)
                 {
                     RemindMeIntervals = new List<int>(rebootPostponeCommand.RemindMeIntervals);
                 }
@@ -136,7 +137,6 @@ namespace EATray
 				}
 				else
 				{
-					// Throws if the command supplies an empty interval list.
 					RemindMeSelectedInterval = RemindMeIntervals[0];
 				}
 			}

@@ -419,22 +419,23 @@ namespace EATray.ViewModels
             {
                 
                 _patchPreDeploymentData.Header = "Required updates pending";
-                if (_patchPreDeploymentData.IsReminder)
-                {
-                    _patchPreDeploymentData.Header = "Reminder: Required updates";
-                }
+            }
 
-                if (_patchPreDeploymentData.IsFinalReminder)
-                {
-                    _patchPreDeploymentData.Header = "Required updates";
-                }
+            if (_patchPreDeploymentData.IsReminder)
+            {
+                _patchPreDeploymentData.Header = "Reminder: Required updates";
+            }
 
-                if (_patchPreDeploymentData.UpdateCompleted)
-                {
-                    _patchPreDeploymentData.Header = _patchPreDeploymentData.UpdateCompletedCode == 0 ? 
-                        "Updates successful"
-                        : "Updates fail";
-                }
+            if (_patchPreDeploymentData.IsFinalReminder)
+            {
+                _patchPreDeploymentData.Header = "Required updates";
+            }
+
+            if (_patchPreDeploymentData.UpdateCompleted)
+            {
+                _patchPreDeploymentData.Header = _patchPreDeploymentData.UpdateCompletedCode == 0 ? 
+                    "Updates successful"
+                    : "Updates fail";
             }
         }
 
